@@ -1,0 +1,12 @@
+namespace LauncherAvalonia
+{
+    static class StringDialogExt
+    {
+        /// <summary>
+        /// Whitespace-only input becomes null; any other input is returned untrimmed, spaces
+        /// included.
+        /// </summary>
+        public static string? NullIfEmpty(this string? s) =>
+            string.IsNullOrWhiteSpace(s) ? null : s;
+    }
+}

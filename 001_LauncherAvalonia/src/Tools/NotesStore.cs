@@ -1,0 +1,89 @@
+using System.IO;
+using System.Text.Json;
+using LauncherAvalonia.Backend;
+
+namespace LauncherAvalonia.Tools;
+
+/// <summary>便签单条。</summary>
+public sealed class NoteRec : ISyncItem
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public string Title { get; set; } = "";
+    public string Body { get; set; } = "";
+    public string Category { get; set; } = "";
+    public string Color { get; set; } = "#FFFFFF";
+    public DateTime CreatedAtUtc { get; set; } = DateTime.UtcNow;
+    public DateTime UpdatedAtUtc { get; set; } = DateTime.UtcNow;
+    public bool IsPinned { get; set; }
+    public int? PinnedScreenIndex { get; set; }
+    public int? PinnedX { get; set; }
+    public int? PinnedY { get; set; }
+    // 软删:有值即为墓碑。
+    public DateTime? DeletedAtUtc { get; set; }
+    /// <summary>
+    /// Sync treats any note with a deletion time as deleted; tombstones stay in the list instead of
+    /// being removed.
+    /// </summary>
+    bool ISyncItem.IsDeleted => DeletedAtUtc.HasValue;
+}
+
+/// <summary>notes.json 文档形态(便签 + 自定义分类)。</summary>
+public sealed class NotesData
+{
+    public List<NoteRec> Notes { get; set; } = new();
+    public List<string> Categories { get; set; } = new() { "工作", "生活", "想法" };
+}
+
+public static class NotesStore
+{
+    static NotesData? _data;
+    public static NotesData Data => _data ?? (_data = Load());
+
+    public const string Collection = "notes";
+
+    static string Dir => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LightExplorer");
+    static string FilePath => Path.Combine(Dir, "notes.json");
+
+    static NotesData Load()
+    {
+        // A missing, unreadable or malformed file yields an empty document with default
+        // categories, so the next Save overwrites it.
+        try { if (File.Exists(FilePath))
+                return JsonSerializer.Deserialize<NotesData>(File.ReadAllText(FilePath)) ?? new NotesData(); }
+        catch { }
+        return new NotesData();
+    }
+    public static void Save()
+    {
+        try
+        {
+            Directory.CreateDirectory(Dir);
+            // Writes failures are swallowed; an unwritable folder silently loses changes.
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(Data, new JsonSerializerOptions { WriteIndented = true }));
+        }
+        catch { }
+    }
+
+    static readonly JsonSerializerOptions SyncJson = new();
+
+    public static Task<SyncReport> SyncAsync(CancellationToken ct = default) => SyncEngine.SyncAsync(
+        Collection,
+        Data.Notes,
+        n => JsonSerializer.Serialize(n, SyncJson),
+        j => JsonSerializer.Deserialize<NoteRec>(j, SyncJson) ?? new NoteRec(),
+        (a, b) => a.Title == b.Title && a.Body == b.Body && (a.Category ?? "") == (b.Category ?? "")
+                  && a.Color == b.Color && a.IsPinned == b.IsPinned
+                  && a.DeletedAtUtc.HasValue == b.DeletedAtUtc.HasValue,
+        old => new NoteRec
+        {
+            Id = Guid.NewGuid().ToString("N"),
+            Title = (string.IsNullOrEmpty(old.Title) ? "(无标题)" : old.Title)
+                    + " (冲突副本·" + Environment.MachineName + ")",
+            Body = old.Body, Category = old.Category, Color = old.Color, IsPinned = false,
+            CreatedAtUtc = old.CreatedAtUtc, UpdatedAtUtc = DateTime.UtcNow,
+        },
+        n => n.DeletedAtUtc = DateTime.UtcNow,
+        ct
+    );
+}
