@@ -15,7 +15,6 @@ using Avalonia.VisualTree;
 using Avalonia.Win32.Input;
 using LauncherAvalonia.Controls;
 using LauncherAvalonia.Vfs;
-using LauncherAvalonia.Vfs.Providers;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -120,11 +119,11 @@ public partial class MainWindow : Window, INativeFileOps
             // The selection may have changed during the 500 ms wait. Rename only if this same row
             // is still the single selection and the index is still in range.
             if (_selIdx.Count != 1 || _selIndex != index || index < 0 || index >= _rows.Count) return;
-            var e = _rows[index].entry;
+            var e = _rows[index].Entry;
             // The row list may have been rebuilt meanwhile. The entry is compared by reference, so
             // a different item now sitting at the same index is not renamed, and neither is the
             // back row.
-            if (e is null || e != entry || _rows[index].isBack) return;
+            if (e is null || e != entry || _rows[index].IsUp) return;
             if (string.IsNullOrEmpty(e.FullPath)) return;
             // Inline rename: the name becomes an editable TextBox in place.
             BeginInlineRename(index, e);
@@ -179,7 +178,7 @@ public partial class MainWindow : Window, INativeFileOps
     {
         if (src is not Visual v) return -1;
         for (Visual? a = v; a is not null; a = a.GetVisualParent())
-            for (var i = 0; i < _rows.Count; i++) if (ReferenceEquals(a, _rows[i].border)) return i;
+            for (var i = 0; i < _rows.Count; i++) if (ReferenceEquals(a, _rows[i].Panel)) return i;
         return -1;
     }
 
@@ -251,8 +250,8 @@ public partial class MainWindow : Window, INativeFileOps
         foreach (var i in _marqueeBase) _selIdx.Add(i);
         for (var i = 0; i < _rows.Count; i++)
         {
-            if (_rows[i].isBack) continue;
-            var b = _rows[i].border;
+            if (_rows[i].IsUp) continue;
+            var b = _rows[i].Panel;
             // TranslatePoint returns null for a row that is not in the visual tree, and such a row
             // is skipped.
             var pos = b.TranslatePoint(new Point(0, 0), scroll);

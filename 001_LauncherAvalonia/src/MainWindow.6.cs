@@ -375,7 +375,7 @@ public partial class MainWindow : Window, INativeFileOps
         if (want == null) return;
         _pendingSelectPath = null;
         var idx = _rows.FindIndex(r =>
-            r.E is Entry en && !r.IsUp
+            r.Entry is Entry en && !r.IsUp
             && string.Equals(en.FullPath?.TrimEnd('\\', '/'), want.TrimEnd('\\', '/'),
                 StringComparison.OrdinalIgnoreCase));
         if (idx >= 0) MoveFocusTo(idx, KeyModifiers.None);
@@ -388,7 +388,7 @@ public partial class MainWindow : Window, INativeFileOps
         if (want == null) return;
         _pendingRenamePath = null;
         var idx = _rows.FindIndex(r =>
-            r.E is Entry en && !r.IsUp
+            r.Entry is Entry en && !r.IsUp
             && string.Equals(en.FullPath?.TrimEnd('\\', '/'), want.TrimEnd('\\', '/'),
                 StringComparison.OrdinalIgnoreCase));
         if (idx < 0) return;
@@ -397,7 +397,7 @@ public partial class MainWindow : Window, INativeFileOps
         Dispatcher.UIThread.Post(() =>
         {
             // Rechecks the index because the rows can be rebuilt before the posted call runs.
-            if (idx < _rows.Count && _rows[idx].E is { } en) BeginInlineRename(idx, en);
+            if (idx < _rows.Count && _rows[idx].Entry is { } en) BeginInlineRename(idx, en);
         }, DispatcherPriority.Loaded);
     }
 
@@ -412,7 +412,7 @@ public partial class MainWindow : Window, INativeFileOps
         var first = -1;
         for (var i = 0; i < _rows.Count; i++)
         {
-            if (_rows[i].IsUp || _rows[i].E is not { } en || en.FullPath is not { } fp) continue;
+            if (_rows[i].IsUp || _rows[i].Entry is not { } en || en.FullPath is not { } fp) continue;
             if (!set.Contains(fp.TrimEnd('\\', '/'))) continue;
             _selIdx.Add(i);
             if (first < 0) first = i;
@@ -423,7 +423,7 @@ public partial class MainWindow : Window, INativeFileOps
         _selIndex = first;
         _anchor = first;
         CommitSelection();
-        if (first < _rows.Count) _rows[first].Row.BringIntoView();
+        if (first < _rows.Count) _rows[first].Panel.BringIntoView();
     }
 
     /// <summary>当前视图模式的容器 + 行构造器：大/中/小图标用 WrapPanel 格子，其余视图直接逐行加入 host。</summary>

@@ -55,7 +55,7 @@ public partial class MainWindow
         // 成员不变 → 就地刷新变化条目（详细视图以外只更新 _entries）
         var fresh = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
         foreach (var e in raw) fresh[e.FullPath] = e;
-        bool details = _view == ViewMode.Details;
+        bool details = _view == ViewMode.Detail;
         for (int i = 0; i < _entries.Count; i++)
         {
             var old = _entries[i];
@@ -112,9 +112,9 @@ public partial class MainWindow
     /// <summary>侧栏 section 小标题。</summary>
     Control SectionHeader(string t) => new TextBlock { Text = t, FontSize = 14, FontWeight = FontWeight.SemiBold, Foreground = _accent, Margin = new Thickness(2, 4, 0, 8) };
     /// <summary>快速访问卡片随视图模式等比缩放（Win7：切换「查看」各模式时，快速访问仍保持预览态，只把图标+标题按比例缩放）。</summary>
-    double CardScale() => _view switch { ViewMode.Large => 1.30, ViewMode.Content => 1.15, ViewMode.Details or ViewMode.Small or ViewMode.List => 0.82, _ => 1.0 };
+    double CardScale() => _view switch { ViewMode.Large => 1.30, ViewMode.Content => 1.15, ViewMode.Detail or ViewMode.Small or ViewMode.List => 0.82, _ => 1.0 };
     /// <summary>视图模式是否用紧凑卡片（小/列表/详细 为紧凑）。</summary>
-    bool CompactHome() => _view is ViewMode.Details or ViewMode.Small or ViewMode.List;
+    bool CompactHome() => _view is ViewMode.Detail or ViewMode.Small or ViewMode.List;
 
     /// <summary>断开并清空详细视图的行索引/选择。
     /// 【关键】每次重建首页/列表时调用：否则残留的旧 Border 仍被 _selIdx/_rows 引用，

@@ -31,7 +31,7 @@ public partial class MainWindow : Window, INativeFileOps
     private List<string> _clipPaths = new();
     private bool _sortAsc = true;
     private readonly double[] _colW = { 280, 120, 160 };
-    private readonly List<(Border, Entry, bool)> _rows = new();
+    private readonly List<(Border Panel, Entry Entry, bool IsUp)> _rows = new();
     private int _selIndex = -1;
     private string _typeAhead = "";
     private readonly List<TabState> _tabs = new();
@@ -59,7 +59,7 @@ public partial class MainWindow : Window, INativeFileOps
     private readonly List<Hit> _hits = new();
     private readonly HashSet<string> _hitPaths = new(StringComparer.OrdinalIgnoreCase);
     private int _searchSel = -1;
-    private readonly List<(Border, Hit)> _searchRows = new();
+    private readonly List<(Border row, Hit hit)> _searchRows = new();
     private readonly HashSet<int> _marqueeBase = new();
     private readonly List<string> _recentClosed = new();
     private readonly List<Border> _qaCards = new();
@@ -70,8 +70,8 @@ public partial class MainWindow : Window, INativeFileOps
     private int _homeSel = -1;
     private string _homeType = "";
     private readonly HashSet<string> _collapsedSections = new();
-    private readonly Dictionary<string, LinkedListNode<(string, Bitmap)>> _thumbMap = new(StringComparer.OrdinalIgnoreCase);
-    private readonly LinkedList<(string, Bitmap)> _thumbLru = new();
+    private readonly Dictionary<string, LinkedListNode<(string Path, Bitmap Bmp)>> _thumbMap = new(StringComparer.OrdinalIgnoreCase);
+    private readonly LinkedList<(string Path, Bitmap Bmp)> _thumbLru = new();
     private readonly Dictionary<string, IReadOnlyList<AppAssoc>> _assocCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<Control> _rowVerbItems = new();
     private readonly List<(string, Border)> _driveNodes = new();

@@ -13,7 +13,6 @@ using Avalonia.Threading;
 using LauncherAvalonia.Vfs;
 using System.IO;
 using LauncherAvalonia.Platform;
-using LauncherAvalonia.Shell;
 using LauncherAvalonia.Tools;
 
 namespace LauncherAvalonia;
@@ -180,7 +179,7 @@ public partial class MainWindow : Window, INativeFileOps
     bool _marqueeShown;
     Point _marqueeStart;
 
-    (Control tb, Action commit)? _activeEditor;
+    (Control root, Action dismiss)? _activeEditor;
     Control _activeEditorExtra; // e.g. .rename-sub line so a later exit can strip it
 
     int _mqMoves;
