@@ -98,6 +98,7 @@ public static class CloudManager
             case CloudKind.OneDrive:
             case CloudKind.GoogleDrive:
             case CloudKind.Dropbox:
+            case CloudKind.Mega:
             case CloudKind.Rclone:
             {
                 string remote = a.Get("remoteName");

@@ -82,7 +82,7 @@ public sealed class S3Provider : IFileSystemProvider, IServerSearch
     private string BackendName(string backendPath) =>
         Path.GetFileName(backendPath.TrimEnd('/'));
 
-    public async Task<IReadOnlyList<VfsEntry>> ListAsync(string path, IProgress<int>? progress, CancellationToken ct)
+    public async Task<IReadOnlyList<VfsEntry>> ListAsync(string path, IProgress<int>? progress = null, CancellationToken ct = default)
     {
         var prefix = ToKey(path, dir: true);
         var result = new List<VfsEntry>();

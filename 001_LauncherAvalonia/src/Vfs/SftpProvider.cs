@@ -174,7 +174,7 @@ public sealed class SftpProvider : IFileSystemProvider, IDisposable
 
     private string MakeVirtual(string backendPath) => "cloud:" + _accountId + ":" + backendPath;
 
-    public async Task<IReadOnlyList<VfsEntry>> ListAsync(string path, IProgress<int>? progress, CancellationToken ct)
+    public async Task<IReadOnlyList<VfsEntry>> ListAsync(string path, IProgress<int>? progress = null, CancellationToken ct = default)
     {
         var client = await GetClientAsync(ct);
         var remote = ToRemote(path);

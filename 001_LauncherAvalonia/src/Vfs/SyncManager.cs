@@ -7,6 +7,13 @@ using System.Threading.Tasks;
 
 namespace LauncherAvalonia.Vfs;
 
+public enum SyncState { Queued, Running, Done, Failed }
+
+public enum SyncDirection { Upload, Download }
+
+/// <summary>Transfer: a copy or move the user started; WriteBack: a cloud file edited locally and sent back.</summary>
+public enum SyncKind { Transfer, WriteBack }
+
 public sealed class SyncJob
 {
     public string Id { get; init; } = Guid.NewGuid().ToString("N");
@@ -14,7 +21,7 @@ public sealed class SyncJob
     public string AccountName = "";
     public string BackendPath = "";
     public string Name = "";
-    public SyncDir Direction;
+    public SyncDirection Direction;
     public SyncKind Kind;
     public long Total;
     public long Done;
@@ -40,7 +47,7 @@ public static class CloudSyncManager
     public static bool HasActive => _jobs.Values.Any(j => j.State is SyncState.Running or SyncState.Queued);
     public static bool HasFailed => _jobs.Values.Any(j => j.State == SyncState.Failed);
 
-    public static SyncJob Begin(string accId, string accName, string backendPath, string name, SyncDir dir, SyncKind kind, long total, Func<CancellationToken, Task>? retry = null)
+    public static SyncJob Begin(string accId, string accName, string backendPath, string name, SyncDirection dir, SyncKind kind, long total, Func<CancellationToken, Task>? retry = null)
     {
         var j = new SyncJob { AccountId = accId, AccountName = accName, BackendPath = backendPath, Name = name,
             Direction = dir, Kind = kind, Total = total, State = SyncState.Running, StartedAt = DateTime.Now,
