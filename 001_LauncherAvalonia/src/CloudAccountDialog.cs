@@ -214,7 +214,7 @@ public sealed class CloudAccountDialog : Window
     /// empty panel and saves no protocol settings.
     /// </summary>
     private bool IsWebDavKind(CloudKind k) => k == CloudKind.WebDav || k == CloudKind.Nextcloud || k == CloudKind.Owncloud || k == CloudKind.Jianguoyun;
-    private bool IsRcloneKind(CloudKind k) => k == CloudKind.Rclone || k == CloudKind.OneDrive || k == CloudKind.GoogleDrive || k == CloudKind.Dropbox || k == CloudKind.Mega;
+    private bool IsRcloneKind(CloudKind k) => k == CloudKind.Rclone || k == CloudKind.OneDrive || k == CloudKind.GoogleDrive || k == CloudKind.Dropbox || k == CloudKind.Mega || k == CloudKind.AliyunDrive || k == CloudKind.BaiduPan;
 
     /// <summary>按当前协议切换字段面板显示。</summary>
     private void RebuildFields()
