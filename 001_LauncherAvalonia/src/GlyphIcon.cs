@@ -43,7 +43,7 @@ public static class GlyphIcon
         var g = Geom(cp);
         // A blank control of the same size keeps menu items aligned when a glyph is missing.
         if (g is null) return new Control { Width = size, Height = size };
-        return new Path
+        return new Avalonia.Controls.Shapes.Path
         {
             Data = g,
             Fill = fill ?? Brushes.Black,

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia;
 using Avalonia.Layout;
 using Avalonia.Media;
 using LauncherAvalonia.Platform;

@@ -11,7 +11,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using LauncherAvalonia.Knowledge;
-using LauncherAvalonia.ResourceManager;
+using Avalonia.Reactive;
 
 namespace LauncherAvalonia.Tools;
 
@@ -44,7 +44,7 @@ public sealed class KnowledgeWindow : ToolWindow
 
         var top = new Grid { ColumnDefinitions = new ColumnDefinitions("*"), Margin = new Thickness(14, 10, 14, 6) };
         top.Children.Add(_search);
-        _search.GetObservable(TextBox.TextProperty).Subscribe(new AnonObserver<string?>(_ => DebounceSearch()));
+        _search.GetObservable(TextBox.TextProperty).Subscribe(new AnonymousObserver<string?>(_ => DebounceSearch()));
         BuildPills();
         var pillScroll = new ScrollViewer { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,

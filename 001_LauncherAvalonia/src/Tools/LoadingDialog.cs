@@ -32,12 +32,16 @@ public sealed class LoadingDialog : ToolWindow
 
     /// <summary>
     /// Base height depends on mode: 210 with progress, 190 with a spinner only, 150 for message
-    /// only; MinHeight below keeps each 20 smaller.
+    /// only; MinHeight below keeps each 20 smaller. Callers name the progress mode progress,
+    /// showProgress or indeterminate (a bar that starts indeterminate); cancellable=false hides
+    /// the Cancel button.
     /// </summary>
     public LoadingDialog(string title, string? spinGlyph = null,
-                         bool showInTaskbar = false, bool progress = false)
-        : base(title, 340, progress ? 210 : (spinGlyph != null ? 190 : 150))
+                         bool showInTaskbar = false, bool progress = false,
+                         bool showProgress = false, bool indeterminate = false, bool cancellable = true)
+        : base(title, 340, progress || showProgress || indeterminate ? 210 : (spinGlyph != null ? 190 : 150))
     {
+        progress |= showProgress || indeterminate;
         MinWidth = 300;
         MinHeight = progress ? 190 : (spinGlyph != null ? 170 : 130);
         CanResize = false;
@@ -88,6 +92,7 @@ public sealed class LoadingDialog : ToolWindow
             Content = "取消",
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 0, 0, 14),
+            IsVisible = cancellable,
         };
         // Cancel only closes the window; cancellation reaches the caller through OnClosing raising
         // Cancelled.
@@ -111,7 +116,7 @@ public sealed class LoadingDialog : ToolWindow
                 MaxWidth = 300,
                 Margin = new Thickness(16, 0),
             };
-            _bar = new ProgressBar { Minimum = 0, Maximum = 100, Value = 0, Width = 280, Height = 10 };
+            _bar = new ProgressBar { Minimum = 0, Maximum = 100, Value = 0, Width = 280, Height = 10, IsIndeterminate = indeterminate };
             _pct = new TextBlock
             {
                 Text = "0%", FontSize = 12, Foreground = Brush("B.Text", Colors.Black),

@@ -400,7 +400,7 @@ public sealed class NetworkNeighborhoodWindow : ToolWindow
     }
 
     static Task<bool> ValidateDirectoryAsync(string path, CancellationToken token)
-        => NetworkIo.RunAsync(() => { using var entries = Directory.EnumerateFileSystemEntries(path).GetEnumerator(); entries.MoveNext(); return true; }, token: token);
+        => NetworkIo.RunAsync(() => { using var entries = Directory.EnumerateFileSystemEntries(path).GetEnumerator(); entries.MoveNext(); return true; }, cancellationToken: token);
 
     async Task MapShareAsync(LauncherAvalonia.Platform.NetworkPlace place)
     {

@@ -8,6 +8,7 @@ using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
+using Avalonia.Reactive;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -318,7 +319,7 @@ namespace LauncherAvalonia.Tools
                 return new Border { Child = item, CornerRadius = new CornerRadius(4), Margin = new Thickness(2) };
             }, supportsRecycling: true);
             _entryList.SelectionChanged += (_, _) => ShowEntryDetail(_entryList.SelectedItem as PasswordEntry);
-            _entrySearch.GetObservable(TextBox.TextProperty).Subscribe(new AnonObserver<string?>(_ => RefreshEntries()));
+            _entrySearch.GetObservable(TextBox.TextProperty).Subscribe(new AnonymousObserver<string?>(_ => RefreshEntries()));
             var newEntry = Btn("+ 新建条目", "new");
             newEntry.Click += async (_, _) => await ShowEntryEditorAsync(null, "");
             var top = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(10), ColumnSpacing = 8 };
