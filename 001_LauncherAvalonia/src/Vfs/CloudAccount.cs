@@ -34,7 +34,7 @@ public sealed class CloudAccount
 public static class CloudAccounts
 {
     // The data folder that DataDirectoryService picks by default (ApplicationData/LightExplorer).
-    internal static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LightExplorer");
+    internal static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "LightExplorer");
     private static string FilePath => Path.Combine(DataDir, "cloud-accounts.json");
     internal static readonly JsonSerializerOptions Json = new() { WriteIndented = true, Converters = { new JsonStringEnumConverter() } };
 

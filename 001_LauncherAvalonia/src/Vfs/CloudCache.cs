@@ -17,7 +17,7 @@ public static class CloudCache
     public static string? OverrideRoot;   // 覆盖缓存根目录，非空时生效
 
     private static string Base => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LightExplorer");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "LightExplorer");
 
     public static string RootDir =>
         !string.IsNullOrWhiteSpace(OverrideRoot) ? OverrideRoot! : Path.Combine(Base, "cloud-cache");

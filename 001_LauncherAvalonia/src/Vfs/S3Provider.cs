@@ -169,6 +169,8 @@ public sealed class S3Provider : IFileSystemProvider, IServerSearch
     public async Task<VfsStat?> StatAsync(string path, CancellationToken ct)
     {
         var key = ToKey(path, dir: false);
+        // The bucket root has no key of its own to ask about; it always exists.
+        if (key.Length == 0) return new VfsStat(true, 0, DateTime.MinValue);
         try
         {
             var meta = await _s3.GetObjectMetadataAsync(_bucket, key, ct);
