@@ -104,7 +104,9 @@ public class VfsOpsTests
         await Assert.ThrowsAsync<VfsException>(() => VfsOps.CreateFileAsync(Cloud(id, "/d"), "n.txt"));
         await Assert.ThrowsAsync<VfsException>(() => VfsOps.RenameAsync(Cloud(id, "/d/n.txt"), "a/b"));
         Assert.Equal(Cloud(id, "/d/m.txt"), await VfsOps.RenameAsync(Cloud(id, "/d/n.txt"), "m.txt"));
-        await VfsOps.DeleteAsync([Cloud(id, "/d")], false);
+        Assert.Equal(Cloud(id, "/e"), await VfsOps.RenameAsync(Cloud(id, "/d"), "e"));
+        Assert.Equal(["m.txt"], (await MountRegistry.Resolve(Cloud(id, "/")).provider!.ListAsync("/e", null, default)).Select(x => x.Name));
+        await VfsOps.DeleteAsync([Cloud(id, "/e")], false);
         Assert.Empty(await MountRegistry.Resolve(Cloud(id, "/")).provider!.ListAsync("/", null, default));
     }
 
