@@ -56,6 +56,10 @@ public sealed class AppSettings
     public string DialogView { get; set; } = "";
     public string CloudCacheDir { get; set; } = "";
     public string ScriptAction { get; set; } = "";
+    /// <summary>"run" once the user chose to run executables without asking.</summary>
+    public string ExecAction { get; set; } = "";
+    /// <summary>The update service's address that Updater asks for the latest version.</summary>
+    public string UpdateUrl { get; set; } = "";
     public HotkeySettings Hotkeys { get; set; } = new();
 
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true, NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals };
