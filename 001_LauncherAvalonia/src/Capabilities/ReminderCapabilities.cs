@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using LauncherAvalonia.Platform;
+using Notify = LauncherAvalonia.Platform.Notify;
 using LauncherAvalonia.Reminders;
 
 namespace LauncherAvalonia.Capabilities;

@@ -68,7 +68,7 @@ public static class PasswordVault
             .Where(x => !x.DeletedAtUtc.HasValue)
             .Select(x => x.Clone())
             .OrderByDescending(x => x.UpdatedUtc)
-            .ToList()
+            .ToArray()
         ?? Array.Empty<PasswordEntry>();
 
     public static IReadOnlyList<PasswordGenerationRecord> History
@@ -76,7 +76,7 @@ public static class PasswordVault
             .OrderByDescending(x => x.GeneratedUtc)
             .Take(MaxHistory)
             .Select(x => x.Clone())
-            .ToList()
+            .ToArray()
         ?? Array.Empty<PasswordGenerationRecord>();
 
     public static void Touch() => _lastActivityUtc = DateTimeOffset.UtcNow;
