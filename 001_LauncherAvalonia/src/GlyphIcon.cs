@@ -88,4 +88,7 @@ public static class GlyphIcon
     /// <summary>Context-menu helper: a single-color filled glyph in the action's
     /// palette color (<see cref="MenuBrush"/>).</summary>
     public static Control MakeMenu(int cp, double size = 15) => Make(cp, size, MenuBrush(cp));
+
+    /// <summary>The hard-drive glyph in the drive grey that the This-PC page uses.</summary>
+    public static Control MakeWindowsDrive(double size) => Make(0xEDA2, size, Brushes.Gray);
 }

@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 
 namespace LauncherAvalonia.Tools;
@@ -25,6 +26,7 @@ public sealed class DataListView : UserControl
     IEnumerable? _source;
     int _sortCol = -1;
     bool _sortAsc = true;
+    bool _resortPending;
 
     public event EventHandler? SelectionChanged;
     public event EventHandler? RowDoubleTapped;
@@ -111,10 +113,12 @@ public sealed class DataListView : UserControl
     }
 
     // Only an internally sorted view is a copy that must be rebuilt; otherwise the ListBox
-    // follows the collection itself.
+    // follows the collection itself. A burst of adds (search results) re-sorts once.
     void OnSourceChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
-        if (_sortCol >= 0 && ExternalSort == null) ApplySource();
+        if (_sortCol < 0 || ExternalSort != null || _resortPending) return;
+        _resortPending = true;
+        Dispatcher.UIThread.Post(() => { _resortPending = false; ApplySource(); });
     }
 
     void ApplySource()

@@ -79,6 +79,7 @@ public class UiBaseTests
         Assert.Equal(new[] { "a", "b", "ccc" }, box.ItemsSource!.Cast<string>());
         Click(w, nameHead);
         items.Add("d");
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal(new[] { "d", "ccc", "b", "a" }, box.ItemsSource!.Cast<string>());
 
         (int, bool)? external = null;
@@ -102,6 +103,14 @@ public class UiBaseTests
         var p = new Point(250, 380);
         w.MouseDown(p, MouseButton.Right); w.MouseUp(p, MouseButton.Right);
         Assert.True(bgMenu.IsOpen);
+        bgMenu.Hide();
+
+        // With RowMenuHugsText, the empty part of a row counts as background.
+        list.RowMenuHugsText = true;
+        p = second.TranslatePoint(new Point(second.Bounds.Width - 4, 13), w)!.Value;
+        w.MouseDown(p, MouseButton.Right); w.MouseUp(p, MouseButton.Right);
+        Assert.True(bgMenu.IsOpen);
+        Assert.False(rowMenu.IsOpen);
     }
 
     [AvaloniaFact]
