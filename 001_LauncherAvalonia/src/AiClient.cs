@@ -88,7 +88,10 @@ public static class AiClient
     private static string Url(string endpoint, string route)
     {
         if (string.IsNullOrWhiteSpace(endpoint)) throw new InvalidOperationException("未配置 AI Endpoint，请在「AI 设置」中填写。");
-        return endpoint.Trim().TrimEnd('/') + "/" + route;
+        var url = endpoint.Trim().TrimEnd('/') + "/" + route;
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
+            throw new InvalidOperationException("AI Endpoint 不是有效的 http(s) 地址：" + endpoint.Trim());
+        return url;
     }
 
     private static async Task<string> SendAsync(HttpRequestMessage req, string apiKey, CancellationToken ct)

@@ -49,6 +49,7 @@ public sealed class AiClientTests : IClassFixture<AiStub>
         Assert.False(bad.Ok);
         Assert.Contains("无法连接", bad.Error);
         Assert.False((await AiClient.ListModelsAsync(_stub.Endpoint, "")).Ok);
+        Assert.Contains("http(s)", (await AiClient.ListModelsAsync("127.0.0.1:8765", "k")).Error);
     }
 
     [Fact]
