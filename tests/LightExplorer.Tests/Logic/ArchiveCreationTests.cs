@@ -68,7 +68,7 @@ public class ArchiveCreationTests
         Assert.Empty(Directory.GetFiles(Path.Combine(tmp.Path, "out")));
     }
 
-    sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+    internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
     {
         public void Report(T value) => report(value);
     }
@@ -106,5 +106,22 @@ public class ArchiveExtractionSafetyTests
         for (int i = 200; i < 400; i++) bytes[i] ^= 0x5A;
         File.WriteAllBytes(damaged, bytes);
         Assert.ThrowsAny<Exception>(() => ArchiveExtraction.Test(damaged));
+    }
+
+    [Fact]
+    public async Task CancelledExtractionLeavesNoPartialFile()
+    {
+        using var tmp = new TempDir();
+        string zipPath = Path.Combine(tmp.Path, "big.zip");
+        using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+        {
+            using var s = zip.CreateEntry("big.bin", CompressionLevel.NoCompression).Open();
+            s.Write(new byte[2_000_000]);
+        }
+        string outDir = Path.Combine(tmp.Path, "out");
+        using var cts = new CancellationTokenSource();
+        var progress = new ArchiveCreationTests.SyncProgress<ArchiveExtraction.Progress>(p => { if (p.Fraction > 0) cts.Cancel(); });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ArchiveExtraction.ExtractAsync(zipPath, outDir, progress, cts.Token));
+        Assert.Empty(Directory.GetFileSystemEntries(outDir));
     }
 }
