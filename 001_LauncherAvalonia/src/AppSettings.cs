@@ -61,6 +61,8 @@ public sealed class AppSettings
     /// <summary>The update service's address that Updater asks for the latest version.</summary>
     public string UpdateUrl { get; set; } = "";
     public HotkeySettings Hotkeys { get; set; } = new();
+    public PasswordGeneratorConfig? PasswordGenerator { get; set; }
+    public int PasswordAutoLockMinutes { get; set; } = 5;
 
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true, NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
