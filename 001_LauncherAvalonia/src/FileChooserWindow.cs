@@ -809,7 +809,7 @@ public sealed class FileChooserWindow : Window
         return r;
     }
 
-    private static string FmtSize(long b)
+    internal static string FmtSize(long b)
     {
         // Below 1024 bytes the exact count is shown; above that it divides until under 1024 or TB
         // is reached. 1536 gives "1.5 KB" and 5,000,000 gives "4.8 MB".

@@ -11,13 +11,11 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using LauncherAvalonia.Tools;
 using LauncherAvalonia.Knowledge;
-using LauncherAvalonia.Cloud;
 using LauncherAvalonia.Platform;
 using LauncherAvalonia.Platform.Linux;
 using LauncherAvalonia.Platform.Mac;
 using LauncherAvalonia.Platform.Windows;
 using LauncherAvalonia.Vfs;
-using AvFileSystemEntry = LauncherAvalonia.Vfs.FileSystemEntry;
 
 namespace LauncherAvalonia;
 
@@ -131,6 +129,9 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
     {
         switch (id)
         {
+            // The built-in pages share the "::" form of the tool ids; the sidebar opens them too.
+            case Computer: case QaPath: case Cloud:
+                Navigate(id); break;
             case "::hw":
                 // Tool windows are created lazily once and then reused; Reveal brings the existing
                 // instance forward.
@@ -478,7 +479,7 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
         row.PointerPressed += (_, e) =>
         {
             if (!e.GetCurrentPoint(row).Properties.IsLeftButtonPressed) return;
-                SetCrumb(NavEntry.Expand(path));
+                SetCrumb(NavCrumb.Expand(path));
                 children.IsVisible = true; SyncChevron(chevron, true);
                 if (!loaded) { loaded = true; LoadTreeChildren(path, children, depth + 1); }
             SetStatus(path);

@@ -38,14 +38,7 @@ public partial class MainWindow
 
     IBrush Res(string key, IBrush fallback) => CtrlUtil.Res(key, fallback);
 
-    static string FmtSize(long b)
-    {
-        if (b < 1024) return b + " B";
-        string[] us = { "KB", "MB", "GB", "TB" };
-        double d = b; int i = -1;
-        do { d /= 1024; i++; } while (d >= 1024 && i < us.Length - 1);
-        return $"{d:0.#} {us[i]}";
-    }
+    static string FmtSize(long b) => FileChooserWindow.FmtSize(b);
 
     static Button awf(string text, bool primary) => MakeDialogButton(text, primary);
 
@@ -203,6 +196,32 @@ public partial class MainWindow
         return _windows[0].NewDialog("退出", body, 420, 170);
     }
 
+    /// <summary>
+    /// Moves the data folder (the settings' data page and the first-run choice), then restarts
+    /// the program with --relaunch so every store opens the new folder.
+    /// </summary>
+    internal async Task<DataMigrationResult> MigrateDataDirectoryAsync(string target, IProgress<DataMigrationProgress>? progress)
+    {
+        var r = await DataDirectoryService.MigrateAsync(target, progress);
+        if (!r.Success) return r;
+        try
+        {
+            SaveSettings();
+            var psi = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false };
+            psi.ArgumentList.Add("--relaunch");
+            System.Diagnostics.Process.Start(psi);
+        }
+        catch (Exception ex)
+        {
+            // Without the restart the old process keeps running on the new root; a later move
+            // must stay possible.
+            DataDirectoryService.ReleaseMigrationLockAfterRestartFailure();
+            return r with { Message = r.Message + "\n自动重启失败，请手动重启程序：" + ex.Message };
+        }
+        ExitApp();
+        return r;
+    }
+
     /// <summary>Opens a path in the first window, as the tray and the second-instance pipe do.</summary>
     public void OpenPathInManager(string path)
     {
@@ -242,7 +261,19 @@ public partial class MainWindow
         };
         _addrBox.LostFocus += (_, _) => EndAddressEdit();
         _userChip.PointerPressed += (_, _) => OpenTool("::login");
+        // Tunnel: the window sees the keys before the list's ScrollViewer scrolls with them.
+        AddHandler(KeyDownEvent, OnMainKeyDown, RoutingStrategies.Tunnel);
         KeyUp += OnKeyUp;
+        var scroll = this.FindControl<ScrollViewer>("ListScroll")!;
+        scroll.AddHandler(ContextRequestedEvent, (_, e) =>
+        {
+            if (e.Handled || IsSpecialPage) return;
+            e.Handled = true;
+            BuildBlankMenu().ShowAt(scroll, true);
+        }, RoutingStrategies.Bubble);
+        _preview.IsVisible = _settings.ShowPreview;
+        WireSearch();
+        WireAddressSuggestions();
         RefreshUserChip();
     }
 
@@ -389,7 +420,7 @@ public partial class MainWindow
         PersistSettings();
     }
 
-    static void PersistSettings()
+    internal static void PersistSettings()
     {
         try { _settings.Save(); } catch (Exception ex) { Program.LogCrash("PersistSettings", ex); }
     }
@@ -465,7 +496,7 @@ public partial class MainWindow
         _sidebar.Children.Add(Head("网盘"));
         _sidebar.Children.Add(NavNode("网盘", Cloud, "\uE753", _accent, 6));
         foreach (var acc in CloudManager.Accounts)
-            _sidebar.Children.Add(BuildCloudTreeNode(MountRegistry.AccountRoot(acc.Id), acc.DisplayName, CloudManager.GlyphFor(acc.Kind), _accent, null, 0));
+            _sidebar.Children.Add(BuildCloudTreeNode(MountRegistry.AccountRoot(acc.Id), acc.DisplayName, CloudManager.GlyphFor(acc.Kind), _accent, CloudAccountMenu(acc), 0));
 
         _sidebar.Children.Add(Head("工具"));
         foreach (var (label, id) in ToolNodes)
@@ -476,6 +507,12 @@ public partial class MainWindow
     // ---------------- Status, title, buttons ----------------
 
     void SetStatus(string text) => _statusText.Text = text;
+
+    /// <summary>After a setting that changes what every window lists (hidden files).</summary>
+    internal void RefreshAll()
+    {
+        foreach (var w in _windows) { w.BuildSidebar(); w.Refresh(); }
+    }
 
     void UpdateStatus()
     {

@@ -263,6 +263,7 @@ public partial class MainWindow
     {
         var m = new AccessKeyMenuFlyout();
         _bgFlyout = m;
+        if (_current == Cloud) m.Items.Add(Mi("添加网盘(_A)", () => _ = AddCloudAccount(), 0xE710));
         bool writable = InRealDir || (MountRegistry.IsCloud(_current) && _current != Cloud) || TryParseArchivePath(_current, out _, out _);
         var nw = new MenuItem { Header = "新建(_W)", Icon = MenuIcon(0xE710), IsEnabled = writable };
         nw.Items.Add(Mi("文件夹(_F)", () => _ = CreateFolder(), 0xE8B7));

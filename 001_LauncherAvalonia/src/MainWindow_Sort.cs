@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using LauncherAvalonia.Vfs;
-using static LauncherAvalonia.CloudTransfer;
 
 namespace LauncherAvalonia;
 
