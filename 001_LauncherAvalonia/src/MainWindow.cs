@@ -13,7 +13,6 @@ using Avalonia.Threading;
 using LauncherAvalonia.Vfs;
 using System.IO;
 using LauncherAvalonia.Platform;
-using LauncherAvalonia.Shell;
 using LauncherAvalonia.Tools;
 
 namespace LauncherAvalonia;

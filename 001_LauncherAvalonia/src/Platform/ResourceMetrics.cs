@@ -27,9 +27,8 @@ public static class ResourceMetrics
 
     private static IResourceMetricsProvider CreateProvider()
     {
-        if (OperatingSystem.IsWindows()) return new WindowsResourceMetricsProvider();
+        // Windows and macOS: their providers come with issue 5.
         if (OperatingSystem.IsLinux()) return new LinuxResourceMetricsProvider();
-        if (OperatingSystem.IsMacOS()) return new MacResourceMetricsProvider();
         return new FallbackResourceMetricsProvider();
     }
 }

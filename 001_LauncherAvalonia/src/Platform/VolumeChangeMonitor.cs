@@ -476,7 +476,7 @@ internal sealed class LinuxVolumeChangeMonitor : PollingVolumeChangeMonitor
                 .Replace(@"\134", "\\", StringComparison.Ordinal);
 }
 
-internal sealed class MacVolumeChangeMonitor : PollingVolumeChangeMonitor
+internal sealed class MacVolumeChangeMonitor : DriveInfoVolumeChangeMonitor
 {
     private const string DiskArbitration = "/System/Library/Frameworks/DiskArbitration.framework/DiskArbitration";
     private const string CoreFoundation = "/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation";
@@ -691,7 +691,14 @@ internal sealed class MacVolumeChangeMonitor : PollingVolumeChangeMonitor
             Program.LogCrash("Platform.VolumeMonitor.MacCallback", ex);
         }
     }
+}
 
+/// <summary>
+/// Polls DriveInfo: the plain form on other systems, and the snapshot that the macOS disk
+/// notifications refresh.
+/// </summary>
+internal class DriveInfoVolumeChangeMonitor : PollingVolumeChangeMonitor
+{
     protected override Dictionary<string, string> Capture()
     {
         var result = NewSnapshot(ignoreCase: false);

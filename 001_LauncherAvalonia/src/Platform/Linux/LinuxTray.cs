@@ -34,7 +34,7 @@ internal static class LinuxTray
     private static async Task<bool> ProbeAsync()
     {
         // Uses the shared session connection, which is not disposed here.
-        var conn = Connection.Session;
+        var conn = DBusConnection.Session;
         await conn.ConnectAsync();
         var msg = BuildNameHasOwnerMsg(conn);
         // NameHasOwner returns a single boolean: whether any client owns the watcher name.
@@ -43,7 +43,7 @@ internal static class LinuxTray
             null);
     }
 
-    private static MessageBuffer BuildNameHasOwnerMsg(Connection conn)
+    private static MessageBuffer BuildNameHasOwnerMsg(DBusConnection conn)
     {
         var writer = conn.GetMessageWriter();
         writer.WriteMethodCallHeader(

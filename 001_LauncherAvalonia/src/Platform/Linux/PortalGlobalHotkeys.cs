@@ -21,7 +21,7 @@ public sealed class PortalGlobalHotkeys : IGlobalHotkeys
     private const string Obj = "/org/freedesktop/portal/desktop";
     private const string Iface = "org.freedesktop.portal.GlobalShortcuts";
 
-    private Connection? _conn;
+    private DBusConnection? _conn;
     /// <summary>
     /// Continuations run asynchronously so the signal handler that completes it does not run the
     /// binding wait inline.
@@ -69,7 +69,8 @@ public sealed class PortalGlobalHotkeys : IGlobalHotkeys
     {
         try
         {
-            _conn = Connection.Session;
+            // An own connection: Uninstall disposes it, and the shared Session one serves the tray probe.
+            _conn = new DBusConnection(DBusAddress.Session!);
             await _conn.ConnectAsync();
 
             // 监听 Request.Response（不按路径过滤）与 GlobalShortcuts.Activated 信号。

@@ -48,6 +48,10 @@ public sealed class X11DragSource
     /// </summary>
     private volatile int _curX, _curY;
     public volatile bool SawTarget;
+    /// <summary>Set once the drop went out to a target that accepted it.</summary>
+    public volatile bool Delivered;
+    public ulong? DropTarget { get; private set; }
+    private readonly ManualResetEventSlim _dropSettled = new();
 
     /// <summary>
     /// Only the drag thread touches the fields from here down, so they need no locking.
@@ -88,6 +92,15 @@ public sealed class X11DragSource
     public void Drop() { _dropReq = true; Wake(); }
     public void Cancel() { _cancelReq = true; Wake(); }
 
+    /// <summary>False once the drag thread has ended, so the caller stops following the pointer.</summary>
+    public bool Move(Avalonia.PixelPoint p) { UpdatePosition(p.X, p.Y); return _thread is { IsAlive: true }; }
+
+    /// <summary>
+    /// Drops and waits only until the drop is sent or refused, not for XdndFinished: the target
+    /// may be this app's own window, whose UI thread is the caller.
+    /// </summary>
+    public bool Finish() { Drop(); _dropSettled.Wait(1000); return Delivered; }
+
     private void Wake()
     {
         if (_ctrl[1] >= 0) { try { write(_ctrl[1], new byte[] { 1 }, 1); } catch { } }
@@ -103,6 +116,7 @@ public sealed class X11DragSource
         catch (Exception ex) { Program.LogCrash("X11DragSource", ex); }
         finally
         {
+            _dropSettled.Set();
             if (_dpy != IntPtr.Zero)
             {
                 try { if (_srcWin != 0) XDestroyWindow(_dpy, _srcWin); } catch { }
@@ -205,7 +219,7 @@ public sealed class X11DragSource
                 _dropReq = false;
                 // A drop goes out only when the current target's last XdndStatus set the accept
                 // bit; otherwise the drag ends as cancelled.
-                if (_target != 0 && _accepted) { SendDrop(_target); _awaitingFinish = true; _dropDeadline = Environment.TickCount64 + 4000; }
+                if (_target != 0 && _accepted) { SendDrop(_target); DropTarget = _target; Delivered = true; _dropSettled.Set(); _awaitingFinish = true; _dropDeadline = Environment.TickCount64 + 4000; }
                 else
                 {
                     if (_target != 0) SendLeave(_target);
@@ -410,7 +424,7 @@ public sealed class X11DragSource
         XFlush(_dpy);
     }
 
-    private string BuildUriList()
+    internal string BuildUriList()
     {
         var sb = new StringBuilder();
         // text/uri-list puts CRLF after every line, the last one included.
@@ -418,7 +432,7 @@ public sealed class X11DragSource
         return sb.ToString();
     }
 
-    private string BuildGnome()
+    internal string BuildGnome()
     {
         var sb = new StringBuilder();
         // The gnome-copied-files form is an action word, then one URI per line, with no trailing

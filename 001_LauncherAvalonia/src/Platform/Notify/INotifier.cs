@@ -16,6 +16,8 @@ public enum NotifierCaps
     None      = 0,
     Actions   = 1 << 0,   // 原生操作按钮
     Icon      = 1 << 1,   // 独立图标快路径
+    Sound     = 1 << 2,
+    Title     = 1 << 3,
 }
 
 public sealed record NotifyAction(string Id, string Label);

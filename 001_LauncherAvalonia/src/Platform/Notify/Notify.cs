@@ -5,12 +5,6 @@ using LauncherAvalonia.Platform;
 
 namespace LauncherAvalonia.Platform.Notify;
 
-public sealed record NotifyResult(bool Delivered, string? ActionId = null)
-{
-    public static readonly NotifyResult NotDelivered = new(false);
-    public static readonly NotifyResult DeliveredNoAction = new(true);
-}
-
 public static class NotificationCenter
 {
     private static readonly FallbackNotifier Fallback = new();
