@@ -133,3 +133,39 @@ sealed class PendingWriteBack
     public string CloudPath { get; init; } = "";
     public DateTime LastWriteUtc { get; set; }
 }
+
+/// <summary>SHELLEXECUTEINFO for ShellExecuteEx (the properties verb), Unicode.</summary>
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+struct SHELLEXECUTEINFO
+{
+    public int cbSize;
+    public uint fMask;
+    public IntPtr hwnd;
+    public string? lpVerb;
+    public string? lpFile;
+    public string? lpParameters;
+    public string? lpDirectory;
+    public int nShow;
+    public IntPtr hInstApp;
+    public IntPtr lpIDList;
+    public string? lpClass;
+    public IntPtr hkeyClass;
+    public uint dwHotKey;
+    public IntPtr hIcon;
+    public IntPtr hProcess;
+}
+
+/// <summary>SHFILEOPSTRUCT for SHFileOperation: pFrom and pTo are double-NUL-terminated lists.</summary>
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+struct SHFILEOPSTRUCT
+{
+    public IntPtr hwnd;
+    public uint wFunc;
+    public string pFrom;
+    public string pTo;
+    public ushort fFlags;
+    [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Bool)]
+    public bool fAnyOperationsAborted;
+    public IntPtr hNameMappings;
+    public string? lpszProgressTitle;
+}
