@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using LauncherAvalonia.Services;
-using LauncherAvalonia.Services.Cloud;
 
 namespace LauncherAvalonia.Backend;
 

@@ -88,13 +88,13 @@ public sealed class CloudSyncWindow : ToolWindow
 
     private void AddSection(string title)
     {
-        Controls c = _list.Children;
+        var c = _list.Children;
         c.Add(new TextBlock { Text = title, FontWeight = FontWeight.SemiBold, FontSize = 13, Foreground = Brush("B.Text", Colors.Black), Margin = new Thickness(2, 12, 0, 4) });
     }
 
     private void AddHint(string s)
     {
-        Controls c = _list.Children;
+        var c = _list.Children;
         c.Add(new TextBlock { Text = s, FontSize = 12, Foreground = Brush("B.Text3", Color.Parse("#888")), Margin = new Thickness(8, 2, 0, 2) });
     }
 
