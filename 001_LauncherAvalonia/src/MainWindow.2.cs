@@ -407,11 +407,11 @@ public partial class MainWindow : Window, INativeFileOps
 
     // Explorer-style drop effect: Ctrl+Shift / Alt = link, Ctrl = copy, Shift = move,
     // otherwise move on the same volume and copy across volumes or into cloud folders.
-    private static DragDropEffects DragEffectFor(DragEventArgs e, string? targetDir, bool targetExe)
+    private static DragDropEffects DragEffectFor(DragEventArgs e, string? targetDir, bool dropOnProgram)
     {
         var files = e.DataTransfer?.TryGetFiles();
         if (files is null) return DragDropEffects.None;
-        if (targetExe) return DragDropEffects.Link;
+        if (dropOnProgram) return DragDropEffects.Link;
         var cloud = targetDir is not null && MountRegistry.IsCloud(targetDir);
         var mods = e.KeyModifiers;
         if (!cloud && ((mods.HasFlag(KeyModifiers.Control) && mods.HasFlag(KeyModifiers.Shift)) || mods.HasFlag(KeyModifiers.Alt)))

@@ -87,7 +87,7 @@ public partial class MainWindow : Window, INativeFileOps
             var rt = new RenderTargetBitmap(new PixelSize(w, h), new Avalonia.Vector(96, 96));
             dlg.Measure(size); dlg.Arrange(new Rect(size));
             rt.Render(dlg);
-            rt.Save(png, null);
+            rt.Save(png);
         }
         catch (Exception ex) { Program.LogCrash("ShotDialog", ex); }
         dlg.Close();
@@ -281,7 +281,7 @@ public partial class MainWindow : Window, INativeFileOps
 
     private static bool HiddenSkipped(FileAttributes a, bool showHidden) => !showHidden && (a.HasFlag(FileAttributes.Hidden) || a.HasFlag(FileAttributes.System));
 
-    private static (List<Entry> Items, string? Err) EnumerateDir(string path, SortKey key, bool asc, bool showHidden, CancellationToken ct, Action<int>? onProgress) {
+    private static (List<Entry> Items, string? Err) EnumerateDir(string path, SortKey key, bool asc, bool showHidden, CancellationToken ct = default, Action<int>? onProgress = null) {
         var items = new List<Entry>();
         try {
             var opts = new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = FileAttributes.None };

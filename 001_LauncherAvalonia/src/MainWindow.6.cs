@@ -136,7 +136,7 @@ public partial class MainWindow : Window, INativeFileOps
             _loadError = null;
             BuildRows();
             // 连接阶段只改控件文案；不弹窗、不动页面 Opacity
-            var stat = FindControl<TextBlock>("StatCount");
+            var stat = this.FindControl<TextBlock>("StatCount");
             if (stat != null) stat.Text = "连接中…";
             var cts0 = new System.Threading.CancellationTokenSource();
             _loadCts = cts0;
@@ -148,7 +148,7 @@ public partial class MainWindow : Window, INativeFileOps
             var connTick = new DispatcherTimer(DispatcherPriority.Normal) { Interval = TimeSpan.FromMilliseconds(180) };
             connTick.Tick += (_, __) =>
             {
-                var st = FindControl<TextBlock>("StatCount");
+                var st = this.FindControl<TextBlock>("StatCount");
                 if (st != null) st.Text = "连接中…";
             };
             connTick.Start();
@@ -187,7 +187,7 @@ public partial class MainWindow : Window, INativeFileOps
         _entries = new List<Entry>();
         _loadError = null;
         BuildRows(); // 只建行骨架，文件行稍后由后台 Task 追加
-        var sc = FindControl<TextBlock>("StatCount");
+        var sc = this.FindControl<TextBlock>("StatCount");
         if (sc != null) sc.Text = "加载中…";
         var cts = new CancellationTokenSource();
         _loadCts = cts;
@@ -279,7 +279,7 @@ public partial class MainWindow : Window, INativeFileOps
     /// </summary>
     private async Task RenderEntriesAsync(int token, System.Threading.CancellationToken ct)
     {
-        var host = FindControl<StackPanel>("ListRows");
+        var host = this.FindControl<StackPanel>("ListRows");
         if (host == null)
         {
             CleanupLoad(token, null);

@@ -90,7 +90,7 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
             // Only the left button navigates; right-click is left to the context flyout.
             if (!e.GetCurrentPoint(node).Properties.IsLeftButtonPressed) return;
             if (target.StartsWith("::")) OpenTool(target);
-            else Navigate(target, addHistory: true);
+            else Navigate(target, record: true);
         };
         // The Computer root and tool entries get no folder menu and no drop target; both also
         // require the directory to exist right now.

@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
 using LauncherAvalonia.Controls;
 using LauncherAvalonia.Tools;
 using LauncherAvalonia.Vfs;

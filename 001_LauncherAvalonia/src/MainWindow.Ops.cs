@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -174,6 +175,7 @@ public partial class MainWindow
             m.Items.Add(Mi("粘贴到此文件夹(_P)", () => _ = DoTransfer(_clipPaths.ToList(), path, _clipCut), 0xE77F));
         if (!cloud && !dirLike && IsArchiveAny(path))
             AddArchiveItems(m, path);
+        if (!cloud) m.Items.Add(Mi("添加到压缩文件(_Z)…", () => _ = CreateArchiveFrom(MenuTargets(path)), 0xF012));
         m.Items.Add(Mi("复制完整路径(_F)", () => _ = CopyTextAsync(path), 0xE71B));
         m.Items.Add(new Separator());
         _renameItem = Mi("重命名(_M)", () => _ = RenameItem(path), 0xE8AC);
@@ -537,9 +539,98 @@ public partial class MainWindow
     /// After a drop into another program's window, brings that window forward (KDE leaves the
     /// drop target behind the drag source otherwise).
     /// </summary>
-    async Task KdeActivateDropTarget(LauncherAvalonia.Platform.Linux.X11DragSource src, IntPtr target)
+    async Task KdeActivateDropTarget(LauncherAvalonia.Platform.Linux.X11DragSource src, ulong target)
     {
         await Task.Delay(150);
-        try { ForegroundHelper.Bring(target); } catch { }
+        try { ForegroundHelper.Bring((IntPtr)(long)target); } catch { }
+    }
+
+    // ---------------- Archives and search ----------------
+
+    /// <summary>解压到 and 测试压缩包 for an archive item.</summary>
+    void AddArchiveItems(MenuFlyout m, string path)
+    {
+        m.Items.Add(Mi("解压到(_E)…", () => _ = ExtractArchive(path), 0xE8B7));
+        m.Items.Add(Mi("测试压缩包(_Y)", () => _ = TestArchive(path), 0xE73E));
+    }
+
+    async Task ExtractArchive(string archive)
+    {
+        var name = Path.GetFileName(archive);
+        foreach (var suffix in new[] { ".tar.gz", ".tar.bz2", ".tar.xz" })
+            if (name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) { name = name[..^suffix.Length]; break; }
+        if (name == Path.GetFileName(archive)) name = Path.GetFileNameWithoutExtension(archive);
+        var dest = await PromptText("解压到", Path.Combine(Path.GetDirectoryName(archive) ?? _current, name));
+        if (string.IsNullOrWhiteSpace(dest)) return;
+        var dlg = new LoadingDialog("正在解压", null, progress: true);
+        var cts = new CancellationTokenSource();
+        dlg.Cancelled += () => cts.Cancel();
+        dlg.Show(this);
+        try
+        {
+            await ArchiveExtraction.ExtractAsync(archive, dest.Trim(), new Progress<ArchiveExtraction.Progress>(p =>
+            {
+                dlg.SetText(p.CurrentEntry);
+                dlg.SetProgress(p.ArchiveName, p.Indeterminate ? -1 : p.Fraction);
+            }), cts.Token);
+            dlg.Complete();
+            _pendingSelectPath = dest.Trim();
+            Refresh();
+            SetStatus("已解压到 " + dest.Trim());
+        }
+        catch (OperationCanceledException) { dlg.Complete(); Refresh(); SetStatus("已取消解压"); }
+        catch (Exception ex) { dlg.Complete(); Refresh(); SetStatus("解压失败：" + ex.Message); await ShowInfo("解压失败", ex.Message); }
+    }
+
+    async Task TestArchive(string archive)
+    {
+        SetStatus("正在测试 " + Path.GetFileName(archive) + "…");
+        try
+        {
+            await Task.Run(() => ArchiveExtraction.Test(archive));
+            await ShowInfo("测试压缩包", Path.GetFileName(archive) + " 测试通过，没有发现错误。");
+        }
+        catch (Exception ex) { await ShowInfo("测试压缩包", Path.GetFileName(archive) + " 有错误：" + ex.Message); }
+        SetStatus("");
+    }
+
+    /// <summary>添加到压缩文件: the archive dialog, then the archive written with progress.</summary>
+    async Task CreateArchiveFrom(List<string> sources)
+    {
+        if (sources.Count == 0) return;
+        var first = sources[0].TrimEnd('/', '\\');
+        var baseName = sources.Count == 1 ? Path.GetFileNameWithoutExtension(first) : Path.GetFileName(Path.GetDirectoryName(first) ?? "archive");
+        var dlg = new ArchiveCreateDialog(Path.Combine(Path.GetDirectoryName(first) ?? _current, baseName), ArchiveFormat.Zip, ArchiveCompressionLevel.Normal);
+        await dlg.ShowDialog(this);
+        if (dlg.Result is not { } opt) return;
+        var busy = new LoadingDialog("正在压缩", null, progress: true);
+        var cts = new CancellationTokenSource();
+        busy.Cancelled += () => cts.Cancel();
+        busy.Show(this);
+        try
+        {
+            var r = await ArchiveCreation.CreateAsync(sources, opt, new Progress<ArchiveCreationProgress>(p =>
+            {
+                busy.SetText(p.CurrentItem);
+                busy.SetProgress($"{p.CompletedEntries}/{p.TotalEntries}", p.Fraction);
+            }), cts.Token);
+            busy.Complete();
+            _pendingSelectPath = r.DestinationPath;
+            Refresh();
+            SetStatus($"已创建 {Path.GetFileName(r.DestinationPath)}（{r.EntryCount} 项）");
+        }
+        catch (OperationCanceledException) { busy.Complete(); SetStatus("已取消压缩"); }
+        catch (Exception ex) { busy.Complete(); SetStatus("压缩失败：" + ex.Message); await ShowInfo("压缩失败", ex.Message); }
+    }
+
+    SearchWindow? _searchWin;
+
+    /// <summary>文件搜索 in a folder, or in the cloud account that a cloud path belongs to.</summary>
+    void OpenSearchIn(string dir)
+    {
+        _searchWin ??= new SearchWindow(this);
+        if (MountRegistry.ParseCloud(dir, out var accId, out _)) _searchWin.SelectCloudSource(accId, dir);
+        else _searchWin.SetSearchDir(Directory.Exists(dir) ? dir : InitialPath());
+        _searchWin.Reveal();
     }
 }

@@ -22,9 +22,9 @@ namespace LauncherAvalonia;
 
 public partial class MainWindow
 {
-    private async Task DeleteSelected(bool permanent = false)
+    private async Task DeleteSelected(bool permanent = false, List<string>? paths = null)
     {
-        var targets = SelectedEntries().ToList();
+        var targets = paths?.Select(p => new Entry(Path.GetFileName(p.TrimEnd('\\', '/')), p, Directory.Exists(p), 0, default, "", false, "", false)).ToList() ?? SelectedEntries().ToList();
         if (targets.Count == 0) { SetStatus("请先选中项目"); return; }
         // Whether the delete is a cloud delete is decided from the first selected item only. The
         // whole batch is treated the same way.
@@ -36,7 +36,7 @@ public partial class MainWindow
         if (!await Confirm(title, msg)) return;
         // Entries with an empty path are dropped, so the count reported afterwards can be smaller
         // than the count shown in the confirmation.
-        var paths = targets.Select(t => t.FullPath).Where(p => !string.IsNullOrEmpty(p)).ToList();
+        paths = targets.Select(t => t.FullPath).Where(p => !string.IsNullOrEmpty(p)).ToList();
         try
         {
             // The recycle bin is used only for a non-permanent, non-cloud delete. Cloud items are
@@ -50,9 +50,9 @@ public partial class MainWindow
         catch (Exception ex) { Refresh(); SetStatus("删除失败：" + ex.Message); }
     }
 
-    private void SetClip(bool cut)
+    private void SetClip(bool cut, List<string>? paths = null)
     {
-        var paths = SelectedEntries().Select(e => e.FullPath).Where(p => !string.IsNullOrEmpty(p)).ToList();
+        paths ??= SelectedEntries().Select(e => e.FullPath).Where(p => !string.IsNullOrEmpty(p)).ToList();
         if (paths.Count == 0) { SetStatus("请先选中项目"); return; }
         _clipPaths = paths; _clipCut = cut;
         SetStatus($"已{(cut ? "剪切" : "复制")} {paths.Count} 项");
@@ -315,7 +315,7 @@ public partial class MainWindow
         void CloseLoading()
         {
             if (!shown) return;
-            try { ldb.Close(); } catch { }
+            try { ldb.Complete(); } catch { }
             shown = false;
         }
 
@@ -345,7 +345,7 @@ public partial class MainWindow
             {
                 // 选中「被跳过」的文件：用源剪贴板顶层名字 + 当前 _current 拼出逻辑目标。
                 _pendingSelectPaths = vnames
-                    .Where(n => conflicts.GetValueOrDefault(n, WindowsVirtualFilePaste.ConflictAction.Replace)
+                    .Where(n => conflicts.GetValueOrDefault(n, WindowsVirtualFilePaste.ConflictAction.Overwrite)
                         == WindowsVirtualFilePaste.ConflictAction.Skip)
                     .Select(n => Path.Combine(_current, n))
                     .ToList();
@@ -496,7 +496,7 @@ public partial class MainWindow
         body.Children.Add(box);
         body.Children.Add(btnBar);
 
-        var dlg = NewDialog(title, body, 400, height: string.IsNullOrEmpty(hint) ? 158 : 184);
+        var dlg = NewDialog(title, body, 400, h: string.IsNullOrEmpty(hint) ? 158 : 184);
 
         string? result = null;
         // The result stays null when the dialog is cancelled or closed. An empty string is a

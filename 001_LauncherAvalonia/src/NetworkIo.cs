@@ -15,7 +15,7 @@ internal static class NetworkIo
     public static readonly TimeSpan TransferTimeout = TimeSpan.FromSeconds(30);
     public static readonly TimeSpan IconTimeout = TimeSpan.FromMilliseconds(250);
     private static readonly SemaphoreSlim Slots = new(4, 4);
-    private static readonly HashSet<string> LinuxNetworkFileSystems = new(StringComparer.OrdinalIgnoreCase)
+    internal static readonly HashSet<string> LinuxNetworkFileSystems = new(StringComparer.OrdinalIgnoreCase)
     {
         "nfs", "nfs4", "cifs", "smb3", "smbfs",
         "sshfs", "fuse.sshfs", "davfs", "fuse.rclone", "fuse.gvfsd-fuse",

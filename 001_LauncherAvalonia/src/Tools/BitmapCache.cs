@@ -48,6 +48,38 @@ internal static class BitmapCache
         }
     }
 
+    /// <summary>
+    /// Stores a bitmap under its path in the tier its pixel count selects, replacing an older one,
+    /// then evicts that tier's least recently used entries until it is back under its byte limit.
+    /// The bitmap just stored is never evicted, even when it alone is over the limit.
+    /// </summary>
+    public static void Put(string path, Avalonia.Media.Imaging.Bitmap bmp)
+    {
+        var px = (long)bmp.PixelSize.Width * bmp.PixelSize.Height;
+        var bytes = px * 4;
+        bool large = px > LargePxThreshold;
+        lock (_lock)
+        {
+            if (Get(path) is { } same && ReferenceEquals(same, bmp)) return;
+            Invalidate(path);
+            var map = large ? _large : _small;
+            var lru = large ? _largeLru : _smallLru;
+            var entry = new Entry { Bmp = bmp, Bytes = bytes };
+            entry.Node = lru.AddLast(path);
+            map[path] = entry;
+            if (large) _largeBytes += bytes; else _smallBytes += bytes;
+            var limit = large ? LargeLimit : SmallLimit;
+            while ((large ? _largeBytes : _smallBytes) > limit && lru.First is { } oldest && oldest.Value != path)
+            {
+                var old = map[oldest.Value];
+                lru.RemoveFirst();
+                map.Remove(oldest.Value);
+                if (large) _largeBytes -= old.Bytes; else _smallBytes -= old.Bytes;
+                old.Bmp.Dispose();
+            }
+        }
+    }
+
     // Полная инвалидация по пути в обоих слоях.
     public static void Invalidate(string path)
     {
