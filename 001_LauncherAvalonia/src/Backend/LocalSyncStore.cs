@@ -53,7 +53,7 @@ CREATE TABLE IF NOT EXISTS attachments(hash TEXT PRIMARY KEY, size INTEGER NOT N
             File.WriteAllText(path, s);
             return s;
         }
-        catch (IOException) { return "dev-" + Guid.NewGuid().ToString("N")[..8]; }
+        catch (Exception) { return "dev-" + Guid.NewGuid().ToString("N")[..8]; }
     });
 
     private SqliteCommand Command(string sql, SqliteConnection c, string col, string id)
