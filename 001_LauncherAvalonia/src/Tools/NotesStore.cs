@@ -20,6 +20,12 @@ public sealed class NoteRec : ISyncItem
     public int? PinnedY { get; set; }
     // 软删:有值即为墓碑。
     public DateTime? DeletedAtUtc { get; set; }
+    /// <summary>"plain" or "markdown"; notes written before the format existed are plain.</summary>
+    public string BodyFormat { get; set; } = "plain";
+    /// <summary>Descriptors of the library images this note uses, kept by NoteImages.Reconcile.</summary>
+    public List<NoteImage>? Images { get; set; }
+    /// <summary>Earlier bodies, newest last; their image links keep those images referenced.</summary>
+    public List<NoteVersion> History { get; set; } = [];
     /// <summary>
     /// Sync treats any note with a deletion time as deleted; tombstones stay in the list instead of
     /// being removed.
@@ -27,11 +33,27 @@ public sealed class NoteRec : ISyncItem
     bool ISyncItem.IsDeleted => DeletedAtUtc.HasValue;
 }
 
+/// <summary>One earlier body of a note, kept when an editing session changed it.</summary>
+public sealed class NoteVersion
+{
+    public string Body { get; set; } = "";
+    public string BodyFormat { get; set; } = "plain";
+    public DateTime SavedAtUtc { get; set; } = DateTime.UtcNow;
+}
+
 /// <summary>notes.json 文档形态(便签 + 自定义分类)。</summary>
 public sealed class NotesData
 {
     public List<NoteRec> Notes { get; set; } = new();
     public List<string> Categories { get; set; } = new() { "工作", "生活", "想法" };
+    // A file written before the image library lacks these, so the initialisers fill them: an empty
+    // table and a new library id. An explicit null or blank value stays and counts as corrupt.
+    public List<NoteImage> Images { get; set; } = [];
+    public string ImageOwner { get; set; } = Guid.NewGuid().ToString("N");
+    /// <summary>Set once the notes are synced, so cleanup waits for a successful sync.</summary>
+    public bool ImageSyncUsed { get; set; }
+    /// <summary>The image folder, local or cloud; null is NoteImages.DefaultDirectory.</summary>
+    public string? ImageDirectory { get; set; }
 }
 
 public static class NotesStore
@@ -41,7 +63,7 @@ public static class NotesStore
 
     public const string Collection = "notes";
 
-    static string Dir => Path.Combine(
+    internal static string Dir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LightExplorer");
     static string FilePath => Path.Combine(Dir, "notes.json");
 
@@ -50,19 +72,34 @@ public static class NotesStore
         // A missing, unreadable or malformed file yields an empty document with default
         // categories, so the next Save overwrites it.
         try { if (File.Exists(FilePath))
-                return JsonSerializer.Deserialize<NotesData>(File.ReadAllText(FilePath)) ?? new NotesData(); }
+                return JsonSerializer.Deserialize<NotesData>(File.ReadAllText(FilePath), ReadJson) ?? new NotesData(); }
         catch { }
         return new NotesData();
     }
+    // Migration writes notes.json in camelCase; this file writes PascalCase. Both read back.
+    static readonly JsonSerializerOptions ReadJson = new() { PropertyNameCaseInsensitive = true };
+
     public static void Save()
     {
-        try
-        {
-            Directory.CreateDirectory(Dir);
-            // Writes failures are swallowed; an unwritable folder silently loses changes.
-            File.WriteAllText(FilePath, JsonSerializer.Serialize(Data, new JsonSerializerOptions { WriteIndented = true }));
-        }
+        // Write failures are swallowed; an unwritable folder silently loses changes.
+        try { Write(); }
         catch { }
+    }
+
+    /// <summary>
+    /// Recounts the image references, then writes; any failure is thrown to the caller. Callers
+    /// hold NoteImages.SyncRoot.
+    /// </summary>
+    public static void SaveOrThrow()
+    {
+        NoteImages.Reconcile(Data, DateTime.UtcNow);
+        Write();
+    }
+
+    static void Write()
+    {
+        Directory.CreateDirectory(Dir);
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(Data, new JsonSerializerOptions { WriteIndented = true }));
     }
 
     static readonly JsonSerializerOptions SyncJson = new();
