@@ -345,7 +345,7 @@ public partial class MainWindow
             {
                 // 选中「被跳过」的文件：用源剪贴板顶层名字 + 当前 _current 拼出逻辑目标。
                 _pendingSelectPaths = vnames
-                    .Where(n => conflicts.GetValueOrDefault(n, WindowsVirtualFilePaste.ConflictAction.Replace)
+                    .Where(n => conflicts.GetValueOrDefault(n, WindowsVirtualFilePaste.ConflictAction.Overwrite)
                         == WindowsVirtualFilePaste.ConflictAction.Skip)
                     .Select(n => Path.Combine(_current, n))
                     .ToList();
