@@ -27,8 +27,9 @@ public static class ResourceMetrics
 
     private static IResourceMetricsProvider CreateProvider()
     {
-        // Windows and macOS: their providers come with issue 5.
+        if (OperatingSystem.IsWindows()) return new WindowsResourceMetricsProvider();
         if (OperatingSystem.IsLinux()) return new LinuxResourceMetricsProvider();
+        if (OperatingSystem.IsMacOS()) return new MacResourceMetricsProvider();
         return new FallbackResourceMetricsProvider();
     }
 }
