@@ -133,8 +133,7 @@ public partial class MainWindow
         _titleBar.PointerReleased += (_, _) => _titleDragArmed = false;
         PropertyChanged += (_, e) =>
         {
-            if (e.Property == WindowStateProperty && _btnMax.Content is Control)
-                _btnMax.Content = GlyphIcon.Make(WindowState == WindowState.Maximized ? 0xE923 : 0xE922, 11, null);
+            if (e.Property == WindowStateProperty) _btnMax.Content = WindowState == WindowState.Maximized ? "❐" : "□";
         };
 
         // With no system frame, the outer 6 px of the window resize it.
@@ -275,6 +274,7 @@ public partial class MainWindow
         _preview.IsVisible = _settings.ShowPreview;
         WireSearch();
         WireAddressSuggestions();
+        BuildFaves();
         RefreshUserChip();
     }
 

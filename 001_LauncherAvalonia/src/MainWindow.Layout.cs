@@ -39,11 +39,12 @@ public partial class MainWindow
 
     double Size(string key, double fallback) => this.TryFindResource(key, out var v) && v is double d ? d : fallback;
 
-    static Button CmdButton(string cls, int glyph, string? text, string tip)
+    static Button CmdButton(string cls, int glyph, string text, string tip)
     {
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
-        content.Children.Add(GlyphIcon.Make(glyph, cls == "nav" ? 16 : 17, null));
-        if (text != null) content.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
+        // Nav buttons show a plain arrow; the icon glyphs draw blank without their path data.
+        if (cls != "nav") content.Children.Add(GlyphIcon.Make(glyph, 17, null));
+        content.Children.Add(new TextBlock { Text = text, FontSize = cls == "nav" ? 16 : 13.5, VerticalAlignment = VerticalAlignment.Center });
         var b = new Button { Content = content };
         b.Classes.Add(cls);
         ToolTip.SetTip(b, tip);
@@ -69,26 +70,26 @@ public partial class MainWindow
         titleGrid.Children.Add(appTitle);
         _userChip = new TextBlock { FontSize = 12.5, Foreground = Res("B.Text2", Brushes.Gray), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0), Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
         Grid.SetColumn(_userChip, 2); titleGrid.Children.Add(_userChip);
-        _btnMin = WinButton(0xE921, "最小化"); Grid.SetColumn(_btnMin, 3); titleGrid.Children.Add(_btnMin);
-        _btnMax = WinButton(0xE922, "最大化"); Grid.SetColumn(_btnMax, 4); titleGrid.Children.Add(_btnMax);
-        var btnClose = Named("BtnClose", WinButton(0xE8BB, "关闭")); btnClose.Classes.Add("close");
+        _btnMin = WinButton("—", "最小化"); Grid.SetColumn(_btnMin, 3); titleGrid.Children.Add(_btnMin);
+        _btnMax = WinButton("□", "最大化"); Grid.SetColumn(_btnMax, 4); titleGrid.Children.Add(_btnMax);
+        var btnClose = Named("BtnClose", WinButton("✕", "关闭")); btnClose.Classes.Add("close");
         Grid.SetColumn(btnClose, 5); titleGrid.Children.Add(btnClose);
         var titleBar = Named("TitleBar", new Border { Height = Size("S.TitlebarH", 38), Background = Res("B.Titlebar", Brushes.Gainsboro), Child = titleGrid });
         root.Children.Add(titleBar);
 
         // Tab strip: the recently closed and tab list buttons, the scrolling tabs, the new tab button.
         var tabGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto"), Margin = new Thickness(8, 0, 8, 0) };
-        var btnRecent = Named("BtnRecent", CmdButton("nav", 0xE81C, null, "最近关闭的标签"));
+        var btnRecent = Named("BtnRecent", CmdButton("nav", 0xE81C, "↺", "最近关闭的标签"));
         tabGrid.Children.Add(btnRecent);
         var tabs = Named("Tabs", new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, VerticalAlignment = VerticalAlignment.Bottom });
         var tabScroll = Named("TabScroll", new ScrollViewer { Content = tabs, HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, Margin = new Thickness(6, 0, 6, 0) });
         Grid.SetColumn(tabScroll, 1); tabGrid.Children.Add(tabScroll);
-        var tabAdd = new Button { Content = GlyphIcon.Make(0xE710, 13, null), VerticalAlignment = VerticalAlignment.Center };
+        var tabAdd = new Button { Content = "+", VerticalAlignment = VerticalAlignment.Center };
         tabAdd.Classes.Add("tabadd");
         ToolTip.SetTip(tabAdd, "新建标签 (Ctrl+T)");
         tabAdd.Click += (_, _) => NewTab(StartPagePath());
         Grid.SetColumn(tabAdd, 2); tabGrid.Children.Add(tabAdd);
-        var btnTabList = Named("BtnTabList", CmdButton("nav", 0xE70D, null, "标签列表"));
+        var btnTabList = Named("BtnTabList", CmdButton("nav", 0xE70D, "⌄", "标签列表"));
         Grid.SetColumn(btnTabList, 3); tabGrid.Children.Add(btnTabList);
         var tabStrip = new Border { Height = Size("S.TabstripH", 40), Background = Res("B.TabstripBg", Brushes.WhiteSmoke), Child = tabGrid };
         Grid.SetRow(tabStrip, 1); root.Children.Add(tabStrip);
@@ -96,11 +97,11 @@ public partial class MainWindow
         // Command bar.
         var cmds = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0) };
         _btnNew = CmdButton("new", 0xE710, "新建", "新建文件夹或文件");
-        _btnCut = CmdButton("cmd", 0xE8C6, null, "剪切 (Ctrl+X)");
-        _btnCopy = CmdButton("cmd", 0xE8C8, null, "复制 (Ctrl+C)");
-        _btnPaste = CmdButton("cmd", 0xE77F, null, "粘贴 (Ctrl+V)");
-        _btnRename = CmdButton("cmd", 0xE8AC, null, "重命名 (F2)");
-        _btnDelete = CmdButton("cmd", 0xE74D, null, "删除 (Delete)");
+        _btnCut = CmdButton("cmd", 0xE8C6, "剪切", "剪切 (Ctrl+X)");
+        _btnCopy = CmdButton("cmd", 0xE8C8, "复制", "复制 (Ctrl+C)");
+        _btnPaste = CmdButton("cmd", 0xE77F, "粘贴", "粘贴 (Ctrl+V)");
+        _btnRename = CmdButton("cmd", 0xE8AC, "重命名", "重命名 (F2)");
+        _btnDelete = CmdButton("cmd", 0xE74D, "删除", "删除 (Delete)");
         _btnSort = CmdButton("cmd", 0xE8CB, "排序", "排序方式");
         _btnView = CmdButton("cmd", 0xE8A9, "查看", "查看方式");
         _btnPreview = CmdButton("cmd", 0xE8A1, "预览", "预览窗格");
@@ -115,10 +116,10 @@ public partial class MainWindow
         // Address row: navigation buttons, the breadcrumb (an editable path on click), the search box.
         var addrGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,280"), Margin = new Thickness(8, 0) };
         var nav = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-        _btnBack = CmdButton("nav", 0xE72B, null, "后退 (Alt+←)");
-        _btnFwd = CmdButton("nav", 0xE72A, null, "前进 (Alt+→)");
-        _btnUp = CmdButton("nav", 0xE74A, null, "上一级 (Alt+↑)");
-        _btnRefresh = CmdButton("nav", 0xE72C, null, "刷新 (F5)");
+        _btnBack = CmdButton("nav", 0xE72B, "←", "后退 (Alt+←)");
+        _btnFwd = CmdButton("nav", 0xE72A, "→", "前进 (Alt+→)");
+        _btnUp = CmdButton("nav", 0xE74A, "↑", "上一级 (Alt+↑)");
+        _btnRefresh = CmdButton("nav", 0xE72C, "⟳", "刷新 (F5)");
         foreach (var b in new[] { _btnBack, _btnFwd, _btnUp, _btnRefresh }) nav.Children.Add(b);
         addrGrid.Children.Add(nav);
         _crumbs = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -196,9 +197,9 @@ public partial class MainWindow
         Content = overlay;
     }
 
-    Button WinButton(int glyph, string tip)
+    Button WinButton(string symbol, string tip)
     {
-        var b = new Button { Content = GlyphIcon.Make(glyph, 11, null) };
+        var b = new Button { Content = symbol, FontSize = 13 };
         b.Classes.Add("wctl");
         ToolTip.SetTip(b, tip);
         return b;

@@ -628,7 +628,8 @@ public partial class MainWindow
     /// <summary>文件搜索 in a folder, or in the cloud account that a cloud path belongs to.</summary>
     void OpenSearchIn(string dir)
     {
-        _searchWin ??= new SearchWindow(this);
+        // The search window really closes, so a closed one is replaced by a new one.
+        if (_searchWin == null) { _searchWin = new SearchWindow(this); _searchWin.Closed += (_, _) => _searchWin = null; }
         if (MountRegistry.ParseCloud(dir, out var accId, out _)) _searchWin.SelectCloudSource(accId, dir);
         else _searchWin.SetSearchDir(Directory.Exists(dir) ? dir : InitialPath());
         _searchWin.Reveal();

@@ -178,6 +178,7 @@ public partial class MainWindow : Window, INativeFileOps
             StartIpcServer();
             StartClipboardWatcher();
             InstallHotkeys();
+            NotesWindow.RestoreAtStartup();
             if (OperatingSystem.IsWindows()) Updater.CheckOnStartup(this);
             // The path is copied into a local before posting, so the deferred callback uses the
             // value read now. The open runs after construction finishes and tabs exist.
@@ -440,7 +441,13 @@ public partial class MainWindow : Window, INativeFileOps
             var miUpdate = new NativeMenuItem("检查更新 (v" + LauncherAvalonia.AppInfo.CurrentVersion + ")");
             miUpdate.Click += (_, _) => { ActivateOrOpen(); Updater.CheckManual(_windows.FirstOrDefault() ?? this); };
             var miExit = new NativeMenuItem("退出"); miExit.Click += async (_, _) => { if (await ConfirmExitAsync()) ExitApp(); };
-            menu.Add(miOpen); menu.Add(miNew); menu.Add(miSettings); menu.Add(miUpdate);
+            // The sync window really closes, so a closed one is replaced by a new one.
+            var sync = new TraySyncStatus(() =>
+            {
+                if (_syncWin == null) { _syncWin = new CloudSyncWindow(); _syncWin.Closed += (_, _) => _syncWin = null; }
+                _syncWin.Reveal();
+            });
+            menu.Add(miOpen); menu.Add(miNew); menu.Add(miSettings); menu.Add(miUpdate); menu.Add(sync.Item);
             menu.Add(new NativeMenuItemSeparator());
             menu.Add(miExit);
             _tray.Menu = menu;
