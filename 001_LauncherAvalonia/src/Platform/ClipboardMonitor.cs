@@ -33,7 +33,7 @@ public static class ClipboardMonitor
     private static readonly Lazy<IClipboardMonitor> _current = new(() =>
         OperatingSystem.IsMacOS() ? new MacClipboardMonitor()
         : OperatingSystem.IsLinux() ? new LinuxClipboardMonitor()
-        // Windows: the clipboard listener comes with issue 5.
+        : OperatingSystem.IsWindows() ? new Windows.WindowsClipboardMonitor()
         : new NoClipboardMonitor());
 
     public static IClipboardMonitor Current => _current.Value;

@@ -42,7 +42,7 @@ public static class GlobalHotkeys
             if (LinuxSession.PreferX11() && LinuxSession.HasX11) return new X11GlobalHotkeys();
             if (LinuxSession.IsWayland) return new PortalGlobalHotkeys();
         }
-        // Windows: RegisterHotKey backend comes with issue 5.
+        if (OperatingSystem.IsWindows()) return new Windows.WindowsGlobalHotkeys();
         return new NoGlobalHotkeys();
     }
 
