@@ -43,7 +43,8 @@ public static class JumpList
         // A trailing backslash would escape the closing quote: a drive root keeps it doubled.
         var p = folder.TrimEnd('\\');
         string arg = "\"" + (p.EndsWith(':') ? p + "\\\\" : p) + "\"";
-        bool viaHost = Path.GetFileNameWithoutExtension(processPath).Equals("dotnet", StringComparison.OrdinalIgnoreCase);
+        var host = processPath.Split('\\', '/')[^1];
+        bool viaHost = host.Equals("dotnet.exe", StringComparison.OrdinalIgnoreCase) || host == "dotnet";
         return viaHost && !string.IsNullOrEmpty(entryDll) ? (processPath, "\"" + entryDll + "\" " + arg) : (processPath, arg);
     }
 
