@@ -209,6 +209,9 @@ public partial class MainWindow
     void AddRowStyles()
     {
         void Add(Selector s, AvaloniaProperty p, object v) => Styles.Add(new Style { Selector = s, Setters = { new Setter(p, v) } });
+        // Rows take their background from styles only, so hover and selection can change it; the
+        // transparent base keeps the whole row clickable.
+        Add(Selectors.OfType<Border>(null).Class("row"), Border.BackgroundProperty, Brushes.Transparent);
         Add(Selectors.OfType<Border>(null).Class("row").Class(":pointerover"), Border.BackgroundProperty, Res("B.SurfaceHover", Brushes.WhiteSmoke));
         Add(Selectors.OfType<Border>(null).Class("row").Class("sel"), Border.BackgroundProperty, Res("B.SelBg", Brushes.LightBlue));
         Add(Selectors.OfType<Border>(null).Class("tnode"), Border.BackgroundProperty, Brushes.Transparent);

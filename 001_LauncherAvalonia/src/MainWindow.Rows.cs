@@ -26,7 +26,7 @@ public partial class MainWindow
             Cell(g, 2, string.IsNullOrEmpty(e.Info) ? TypeOf(e) : e.Info);
             Cell(g, 3, e.Modified == default ? "" : e.Modified.ToString("yyyy-MM-dd HH:mm"));
         }
-        var row = new Border { Height = DetailRowH, Background = Brushes.Transparent, CornerRadius = new CornerRadius(4), Margin = new Thickness(4, 0), Child = g };
+        var row = new Border { Height = DetailRowH, CornerRadius = new CornerRadius(4), Margin = new Thickness(4, 0), Child = g };
         row.Classes.Add("row");
         WireRow(row, e, isUp, index);
         return row;
@@ -45,7 +45,7 @@ public partial class MainWindow
         var sp = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         sp.Children.Add(IconFor(e, isUp, 16, false));
         sp.Children.Add(new TextBlock { Text = e.Name, FontSize = 13, Foreground = NameBrush(e, isUp), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
-        var row = new Border { Height = ListRowH, Background = Brushes.Transparent, CornerRadius = new CornerRadius(4), Margin = new Thickness(4, 0), Child = sp };
+        var row = new Border { Height = ListRowH, CornerRadius = new CornerRadius(4), Margin = new Thickness(4, 0), Child = sp };
         row.Classes.Add("row");
         WireRow(row, e, isUp, index);
         return row;
@@ -67,7 +67,7 @@ public partial class MainWindow
             if (!e.IsDir) right.Children.Add(new TextBlock { Text = "大小: " + FmtSize(e.Size), FontSize = 11.5, Foreground = _text3, HorizontalAlignment = HorizontalAlignment.Right });
             Grid.SetColumn(right, 2); g.Children.Add(right);
         }
-        var row = new Border { Background = Brushes.Transparent, CornerRadius = new CornerRadius(4), Margin = new Thickness(4, 0), BorderBrush = _soft, BorderThickness = new Thickness(0, 0, 0, 1), Child = g };
+        var row = new Border { CornerRadius = new CornerRadius(4), Margin = new Thickness(4, 0), BorderBrush = _soft, BorderThickness = new Thickness(0, 0, 0, 1), Child = g };
         row.Classes.Add("row");
         WireRow(row, e, isUp, index);
         return row;
@@ -92,8 +92,6 @@ public partial class MainWindow
     void WireIconCell(Border cell, Border inner, Entry e, bool isUp, int index)
     {
         inner.Classes.Add("row");
-        inner.Background = Brushes.Transparent;
-        inner.ClearValue(Border.BackgroundProperty);
         WireRow(cell, e, isUp, index);
     }
 

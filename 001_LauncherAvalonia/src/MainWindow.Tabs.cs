@@ -471,6 +471,10 @@ public partial class MainWindow
         {
             // Enter, Escape and focus loss can all fire, so only the first call takes effect.
             if (done) return; done = true;
+            // The name comes back in place of the box; a committed rename then patches the row.
+            int bi = host.Children.IndexOf(box);
+            if (bi >= 0) host.Children[bi] = nameTb;
+            ClearActiveEditor(box);
             if (commit) { var nn = box.Text?.Trim(); if (!string.IsNullOrEmpty(nn) && nn != e.Name) DoRename(e, nn); }
             if (ReferenceEquals(_inlineBox, box)) { _inlineBox = null; _inlineRenaming = false; }   // 行可能已被 BuildRows 复用/丢弃，匹配相同才清
         }
