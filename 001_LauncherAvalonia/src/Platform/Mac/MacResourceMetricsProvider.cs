@@ -14,7 +14,7 @@ namespace LauncherAvalonia.Platform;
 [SupportedOSPlatform("macos")]
 internal sealed class MacResourceMetricsProvider : ResourceMetricsProviderBase
 {
-    private readonly IntPtr _host = mach_host_self();
+    private readonly uint _host = mach_host_self();
     private uint[]? _lastTicks;
     private ulong _lastRead, _lastWrite;
     private long _lastIoTicks;
@@ -102,9 +102,9 @@ internal sealed class MacResourceMetricsProvider : ResourceMetricsProviderBase
 
     private const int HOST_CPU_LOAD_INFO = 3, HOST_VM_INFO64 = 4;
 
-    [DllImport("libSystem.dylib")] private static extern IntPtr mach_host_self();
-    [DllImport("libSystem.dylib")] private static extern int host_statistics(IntPtr host, int flavor, uint[] info, ref int count);
-    [DllImport("libSystem.dylib")] private static extern int host_statistics64(IntPtr host, int flavor, uint[] info, ref int count);
-    [DllImport("libSystem.dylib")] private static extern int host_page_size(IntPtr host, out nuint size);
+    [DllImport("libSystem.dylib")] private static extern uint mach_host_self();
+    [DllImport("libSystem.dylib")] private static extern int host_statistics(uint host, int flavor, uint[] info, ref int count);
+    [DllImport("libSystem.dylib")] private static extern int host_statistics64(uint host, int flavor, uint[] info, ref int count);
+    [DllImport("libSystem.dylib")] private static extern int host_page_size(uint host, out nuint size);
     [DllImport("libSystem.dylib")] private static extern int sysctlbyname(string name, ref long value, ref nuint size, IntPtr newp, nuint newlen);
 }

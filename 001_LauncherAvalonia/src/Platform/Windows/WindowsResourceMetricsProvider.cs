@@ -9,7 +9,7 @@ namespace LauncherAvalonia.Platform;
 /// (WMI thermal zones), so it stays empty.
 /// </summary>
 [SupportedOSPlatform("windows")]
-internal sealed class WindowsResourceMetricsProvider : ResourceMetricsProviderBase, IDisposable
+internal sealed class WindowsResourceMetricsProvider : ResourceMetricsProviderBase
 {
     private ulong _lastIdle, _lastKernel, _lastUser;
     private bool _hasCpu;
@@ -89,12 +89,6 @@ internal sealed class WindowsResourceMetricsProvider : ResourceMetricsProviderBa
         finally { Marshal.FreeHGlobal(buf); }
     }
 
-    public void Dispose()
-    {
-        if (_query != IntPtr.Zero) PdhCloseQuery(_query);
-        _query = IntPtr.Zero;
-    }
-
     [StructLayout(LayoutKind.Sequential)]
     private struct MEMORYSTATUSEX
     {
@@ -119,5 +113,4 @@ internal sealed class WindowsResourceMetricsProvider : ResourceMetricsProviderBa
     [DllImport("pdh.dll")] private static extern int PdhGetFormattedCounterValue(IntPtr counter, uint format, IntPtr type, out PDH_FMT_COUNTERVALUE value);
     [DllImport("pdh.dll", CharSet = CharSet.Unicode, EntryPoint = "PdhGetFormattedCounterArrayW")]
     private static extern int PdhGetFormattedCounterArray(IntPtr counter, uint format, ref uint size, out uint count, IntPtr items);
-    [DllImport("pdh.dll")] private static extern int PdhCloseQuery(IntPtr query);
 }
