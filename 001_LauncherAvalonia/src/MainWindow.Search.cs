@@ -349,6 +349,8 @@ public partial class MainWindow
         switch (id)
         {
             case "filemanager": w.ToggleVisible(); break;
+            // The stash key hides the foreground window of whatever program has it (StashWindow's hint).
+            case "stash" when OperatingSystem.IsWindows(): WindowStash.StashForeground(); break;
             case "stash": w.Show(); w.OpenTool("::stashwin"); break;
         }
     }
