@@ -29,7 +29,7 @@ public sealed class CloudAccountDialog : Window
 
     private readonly TextBox _name = Tb("如：我的坚果云");
     private readonly ComboBox _kind = new() { HorizontalAlignment = HorizontalAlignment.Stretch };
-    private readonly TextBlock _hint = new() { Foreground = Brushes.Gray, FontSize = 12, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+    private readonly GlyphStatus _hint = new() { Foreground = Brushes.Gray, FontSize = 12, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
 
     // ---- WebDAV 字段 ----
     private readonly TextBox _url = Tb("https://dav.jianguoyun.com/dav/");

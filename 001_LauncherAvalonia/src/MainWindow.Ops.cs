@@ -286,7 +286,7 @@ public partial class MainWindow
         AddViewItems(view.Items);
         m.Items.Add(view);
         m.Items.Add(Mi("刷新(_R)", Refresh, 0xE72C));
-        m.Items.Add(new Separator());
+        if (InRealDir || !_current.StartsWith("::")) m.Items.Add(new Separator());
         if (InRealDir)
         {
             m.Items.Add(Mi("在终端打开(_E)", OpenTerminalHere, 0xE756));

@@ -212,6 +212,10 @@ public partial class MainWindow
     {
         if (path == Computer) return "此电脑";
         if (path == QaPath) return "快速访问";
+        if (path == Cloud) return "网盘";
+        // An account's root is named after the account, not after the cloud:<id>: prefix.
+        if (MountRegistry.ParseCloud(path, out var accId, out var sub) && sub.Trim('/').Length == 0)
+            return CloudManager.Find(accId)?.DisplayName ?? accId;
         string p = path.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
         // A path made only of separators trims to empty; return it as it was, or "/" if it was
         // empty to begin with.
