@@ -64,8 +64,8 @@ public sealed class NotesWindow : ToolWindow
             Margin = new Thickness(4, 2),
             Children =
             {
-                new TextBlock { Text = (n.IsPinned ? "📌 " : "") + (string.IsNullOrWhiteSpace(n.Title) ? "(无标题)" : n.Title), FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis },
-                new TextBlock { Text = (n.Category.Length > 0 ? n.Category + " · " : "") + n.UpdatedAtUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), FontSize = 11, Foreground = Brushes.Gray },
+                new TextBlock { Text = string.IsNullOrWhiteSpace(n.Title) ? "(无标题)" : n.Title, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis },
+                new TextBlock { Text = (n.IsPinned ? "已固定 · " : "") + (n.Category.Length > 0 ? n.Category + " · " : "") + n.UpdatedAtUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), FontSize = 11, Foreground = Brushes.Gray },
             },
         });
         _list.SelectionChanged += (_, _) => { if (!_loading) Open(_list.SelectedItem as NoteRec); };
@@ -110,6 +110,7 @@ public sealed class NotesWindow : ToolWindow
         LoadCategories();
         _search.GetObservable(TextBox.TextProperty).Subscribe(new AnonymousObserver<string?>(_ => Reload()));
         Open(_items.FirstOrDefault());
+        UpdateSync();
         StartCleanup();
     }
 

@@ -96,10 +96,11 @@ public sealed class PinnedNoteWindow : Window
         var body = new TextBox { Text = note.Body, AcceptsReturn = true, AcceptsTab = true, TextWrapping = TextWrapping.Wrap, BorderThickness = new Thickness(0), Background = Brushes.Transparent, Padding = new Thickness(10), FontSize = 14, VerticalContentAlignment = VerticalAlignment.Top };
         _body = body;
         // Every text change, down to single keystrokes, writes the whole store; loads through
-        // Apply are skipped via _loading so they are not saved back.
+        // Apply are skipped via _loading so they are not saved back, and so is the unchanged text
+        // the subscription reports first, which would otherwise touch UpdatedAtUtc at each start.
         _body.GetObservable(TextBox.TextProperty).Subscribe(new NoteObserver(v =>
         {
-            if (_loading) return;
+            if (_loading || (v ?? "") == _note.Body) return;
             _note.Body = v ?? "";
             _note.UpdatedAtUtc = DateTime.UtcNow;
             NotesStore.Save();
