@@ -63,8 +63,9 @@ public static class NotesStore
 
     public const string Collection = "notes";
 
+    // DoNotVerify: without it a missing ~/.config gives "" and notes.json lands in the current folder.
     internal static string Dir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LightExplorer");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "LightExplorer");
     static string FilePath => Path.Combine(Dir, "notes.json");
 
     static NotesData Load()

@@ -22,8 +22,6 @@ public class NotesTests : IDisposable
 
     public NotesTests()
     {
-        // GetFolderPath(ApplicationData) gives "" for a config folder that does not exist yet.
-        Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "LightExplorer"));
         Restart(delete: true);
     }
 
@@ -69,6 +67,7 @@ public class NotesTests : IDisposable
     public void CamelCaseFileFromTheMigrationLoadsAndGetsAnImageLibrary()
     {
         // The shape Migration.ImportNotes writes: camelCase, no image members.
+        Directory.CreateDirectory(NotesStore.Dir);
         File.WriteAllText(NotesFile, """{"notes":[{"id":"n1","title":"Old","body":"text","category":"","createdAtUtc":"2020-01-01T00:00:00Z","updatedAtUtc":"2020-01-02T00:00:00Z","deletedAtUtc":null}],"categories":["A"]}""");
         Restart();
         Assert.Equal(("text", "plain"), (Live("Old").Body, Live("Old").BodyFormat));
