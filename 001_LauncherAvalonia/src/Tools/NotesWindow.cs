@@ -462,8 +462,8 @@ public sealed class NotesWindow : ToolWindow
     {
         bool ok = false;
         var dlg = new Window { Title = title, Width = w, Height = h, CanResize = false, ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-        var yes = new Button { Content = "确定", MinWidth = 76 };
-        var no = new Button { Content = "取消", MinWidth = 76 };
+        var yes = new Button { Content = "确定", MinWidth = 76, IsDefault = true };
+        var no = new Button { Content = "取消", MinWidth = 76, IsCancel = true };
         yes.Click += (_, _) => { ok = true; dlg.Close(); };
         no.Click += (_, _) => dlg.Close();
         dlg.Content = new StackPanel { Margin = new Thickness(18), Spacing = 16, Children = { body,
