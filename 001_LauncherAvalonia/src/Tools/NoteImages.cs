@@ -35,7 +35,7 @@ public static class NoteImages
     public static readonly TimeSpan Retention = TimeSpan.FromDays(15);
     public static readonly object SyncRoot = new();
     static readonly SemaphoreSlim Transfers = new(1);
-    public static string DefaultDirectory => Path.Combine(NotesStore.Dir, "note-images");
+    public static string DefaultDirectory => Path.Combine(DataDirectoryService.Root, "note-images");
 
     /// <summary>
     /// Rebuilds the reference lists from the note bodies. An image stays referenced while an active
@@ -211,7 +211,7 @@ public static class NoteImages
                 try
                 {
                     var (provider, path) = Resolve(image.Path);
-                    var backupDirectory = Path.Combine(NotesStore.Dir, "note-image-cleanup");
+                    var backupDirectory = Path.Combine(DataDirectoryService.Root, "note-image-cleanup");
                     var backup = Path.Combine(backupDirectory, image.Hash + ".bak");
                     if (await provider.StatAsync(path, ct) is not null)
                     {

@@ -63,9 +63,9 @@ public static class NotesStore
 
     public const string Collection = "notes";
 
-    // DoNotVerify: without it a missing ~/.config gives "" and notes.json lands in the current folder.
-    internal static string Dir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "LightExplorer");
+    // The data folder the user chose, where the note images live too; by default the same
+    // ApplicationData/LightExplorer as before, and never the current folder when ~/.config is missing.
+    static string Dir => DataDirectoryService.Root;
     static string FilePath => Path.Combine(Dir, "notes.json");
 
     static NotesData Load()

@@ -3,17 +3,23 @@ using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
+using LauncherAvalonia;
 using LauncherAvalonia.Tools;
 using LauncherAvalonia.Vfs;
 using LightExplorer.Tests.Vfs;
 
 namespace LightExplorer.Tests.Notes;
 
+/// <summary>NotesStore is process-wide: these tests run alone, after the parallel ones.</summary>
+[CollectionDefinition(nameof(NotesTests), DisableParallelization = true)]
+public class NotesStoreCollection;
+
 /// <summary>
 /// The notes window's jobs through NotesWindow as the sidebar opens it, and the rules of the store,
 /// the import and the image library. Each test starts from an empty notes.json; "restart" drops the
 /// loaded store so the next access reads the file again.
 /// </summary>
+[Collection(nameof(NotesTests))]
 public class NotesTests : IDisposable
 {
     static readonly FieldInfo Loaded = typeof(NotesStore).GetField("_data", BindingFlags.NonPublic | BindingFlags.Static)!;
@@ -27,7 +33,7 @@ public class NotesTests : IDisposable
 
     public void Dispose() => _tmp.Dispose();
 
-    static string NotesFile => Path.Combine(NotesStore.Dir, "notes.json");
+    static string NotesFile => Path.Combine(DataDirectoryService.Root, "notes.json");
 
     static void Restart(bool delete = false)
     {
@@ -67,7 +73,7 @@ public class NotesTests : IDisposable
     public void CamelCaseFileFromTheMigrationLoadsAndGetsAnImageLibrary()
     {
         // The shape Migration.ImportNotes writes: camelCase, no image members.
-        Directory.CreateDirectory(NotesStore.Dir);
+        Directory.CreateDirectory(DataDirectoryService.Root);
         File.WriteAllText(NotesFile, """{"notes":[{"id":"n1","title":"Old","body":"text","category":"","createdAtUtc":"2020-01-01T00:00:00Z","updatedAtUtc":"2020-01-02T00:00:00Z","deletedAtUtc":null}],"categories":["A"]}""");
         Restart();
         Assert.Equal(("text", "plain"), (Live("Old").Body, Live("Old").BodyFormat));
@@ -153,7 +159,7 @@ public class NotesTests : IDisposable
         Assert.Equal(1, await NoteImages.CollectAsync(since + NoteImages.Retention));
         Assert.False(File.Exists(file));
         Assert.True(image.Deleted);
-        Assert.Empty(Directory.GetFiles(Path.Combine(NotesStore.Dir, "note-image-cleanup")));
+        Assert.Empty(Directory.GetFiles(Path.Combine(DataDirectoryService.Root, "note-image-cleanup")));
     }
 
     [AvaloniaFact]
