@@ -22,7 +22,8 @@ public class LinuxJobsTests
     [Fact]
     public async Task OpenWithListsDesktopEntriesAndShellStartsTheRightPrograms()
     {
-        Assert.SkipUnless(OperatingSystem.IsLinux(), "Linux desktop entries");
+        // xdg-open uses desktop entries only in a graphical session.
+        Kit.NeedsX();
         Kit.NeedsTool("xdg-mime");
         Kit.NeedsTool("file");
         using var tmp = new TempDir();
