@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using LauncherAvalonia.Platform.Notify;
 
 namespace LightExplorer.Tests.Platform;
@@ -28,30 +27,14 @@ public class NotifyTests
     {
         Assert.SkipUnless(OperatingSystem.IsLinux(), "notify-send");
         Kit.NeedsTool("notify-send");
-        Kit.NeedsTool("dbus-daemon");
-        Assert.SkipWhen(Kit.Run("/usr/bin/python3", null, "-c", "import dbus, gi; print('ok')").Trim() != "ok", "python3-dbus / python3-gi missing");
-        using var bus = Process.Start(new ProcessStartInfo("dbus-daemon", ["--session", "--nofork", "--print-address=1"]) { RedirectStandardOutput = true })!;
-        var saved = Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS");
-        Process? daemon = null;
-        try
-        {
-            var address = (await bus.StandardOutput.ReadLineAsync())!.Trim();
-            Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", address);
-            daemon = Process.Start(new ProcessStartInfo("/usr/bin/python3", ["-c", Daemon]) { RedirectStandardOutput = true })!;
-            Assert.Equal("ready", await daemon.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+        Kit.NeedsPythonDbus();
+        using var bus = new PrivateBus(Daemon);
+        Assert.Equal("ready", await bus.ReadLine());
 
-            Assert.True(new SystemNotifier().Caps.HasFlag(NotifierCaps.Title));
-            var r = await NotificationCenter.NotifyAsync("提醒", "该开会了", sound: "none");
-            Assert.True(r.Delivered);
-            Assert.Null(r.ActionId);
-            Assert.Equal("LightExplorer|提醒|该开会了", await daemon.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", saved);
-            if (daemon is { HasExited: false }) daemon.Kill();
-            daemon?.Dispose();
-            bus.Kill();
-        }
+        Assert.True(new SystemNotifier().Caps.HasFlag(NotifierCaps.Title));
+        var r = await NotificationCenter.NotifyAsync("提醒", "该开会了", sound: "none");
+        Assert.True(r.Delivered);
+        Assert.Null(r.ActionId);
+        Assert.Equal("LightExplorer|提醒|该开会了", await bus.ReadLine());
     }
 }

@@ -37,4 +37,37 @@ static class Kit
             if (cond()) return true;
         return cond();
     }
+
+    public static void NeedsPythonDbus() =>
+        Assert.SkipWhen(!File.Exists("/usr/bin/dbus-daemon") || Run("/usr/bin/python3", null, "-c", "import dbus, gi; print('ok')").Trim() != "ok",
+            "dbus-daemon, python3-dbus or python3-gi missing (.ci/run installs them)");
+}
+
+/// <summary>
+/// A private D-Bus session bus (DBUS_SESSION_BUS_ADDRESS points at it until disposed) with a
+/// Python service on it; ReadLine returns what the service prints.
+/// </summary>
+sealed class PrivateBus : IDisposable
+{
+    private readonly Process _bus, _service;
+    private readonly string? _saved = Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS");
+
+    public PrivateBus(string python)
+    {
+        _bus = Process.Start(new ProcessStartInfo("dbus-daemon", ["--session", "--nofork", "--print-address=1"]) { RedirectStandardOutput = true })!;
+        Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", _bus.StandardOutput.ReadLine()!.Trim());
+        _service = Process.Start(new ProcessStartInfo("/usr/bin/python3", ["-c", python]) { RedirectStandardOutput = true })!;
+    }
+
+    public Task<string?> ReadLine() => _service.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", _saved);
+        foreach (var p in new[] { _service, _bus })
+        {
+            try { if (!p.HasExited) p.Kill(); } catch { }
+            p.Dispose();
+        }
+    }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using LauncherAvalonia.Platform;
 using LauncherAvalonia.Platform.Linux;
 
@@ -40,36 +39,24 @@ public class PortalHotkeyTests
     public async Task PortalBindsAndFiresShortcutsAndLeavesTheSharedBusToTheTrayProbe()
     {
         Assert.SkipUnless(OperatingSystem.IsLinux(), "D-Bus portal");
-        Kit.NeedsTool("dbus-daemon");
-        Assert.SkipWhen(Kit.Run("/usr/bin/python3", null, "-c", "import dbus, gi; print('ok')").Trim() != "ok", "python3-dbus / python3-gi missing");
-        using var bus = Process.Start(new ProcessStartInfo("dbus-daemon", ["--session", "--nofork", "--print-address=1"]) { RedirectStandardOutput = true })!;
-        var saved = Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS");
-        Process? portal = null;
+        Kit.NeedsPythonDbus();
+        using var bus = new PrivateBus(Portal);
         var hotkeys = new PortalGlobalHotkeys();
         try
         {
-            Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", (await bus.StandardOutput.ReadLineAsync())!.Trim());
-            portal = Process.Start(new ProcessStartInfo("/usr/bin/python3", ["-c", Portal]) { RedirectStandardOutput = true })!;
-            Assert.Equal("ready", await portal.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal("ready", await bus.ReadLine());
             // No StatusNotifierWatcher on this bus: a working probe answers false.
             Assert.False(LinuxTray.HasStatusNotifierHost());
 
             var fired = new TaskCompletionSource();
             hotkeys.SetBindings([new HotkeyBinding(HotkeyParser.Parse("Ctrl+Alt+E"), () => fired.TrySetResult(), ":open", "打开")]);
             hotkeys.Install();
-            Assert.Equal("open|打开|CTRL+ALT+e", await portal.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal("open|打开|CTRL+ALT+e", await bus.ReadLine());
             await fired.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
             hotkeys.Uninstall();
             Assert.False(LinuxTray.HasStatusNotifierHost());
         }
-        finally
-        {
-            hotkeys.Uninstall();
-            Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", saved);
-            if (portal is { HasExited: false }) portal.Kill();
-            portal?.Dispose();
-            bus.Kill();
-        }
+        finally { hotkeys.Uninstall(); }
     }
 }
