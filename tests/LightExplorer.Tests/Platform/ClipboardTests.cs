@@ -23,6 +23,8 @@ public class ClipboardTests
         mon.Start();
         try
         {
+            // The monitor takes what is on the clipboard when it starts as its baseline.
+            await Task.Delay(1500);
             File.WriteAllText(Path.Combine(tmp.Path, "t"), "剪贴板 text");
             Kit.XclipSet("UTF8_STRING", Path.Combine(tmp.Path, "t"));
             Assert.True(await Kit.Until(() => { lock (got) return got.Any(c => c.Kind == "text" && c.Text == "剪贴板 text"); }));

@@ -139,8 +139,6 @@ internal sealed class LinuxClipboardMonitor : IClipboardMonitor
     {
         if (_thread is not null || !Supported) return;
         _run = true;
-        // What is already on the clipboard at Start is the baseline, not a new copy.
-        _last = Signature(ReadNow());
         _thread = new Thread(Loop) { IsBackground = true, Name = "ClipboardWatcherLinux" };
         _thread.Start();
     }
@@ -149,6 +147,9 @@ internal sealed class LinuxClipboardMonitor : IClipboardMonitor
 
     private void Loop()
     {
+        // What is already on the clipboard at Start is the baseline, not a new copy; it is read
+        // here so Start does not run the clipboard tool on the UI thread.
+        try { _last = Signature(ReadNow()); } catch { }
         while (_run)
         {
             Thread.Sleep(1000);
