@@ -116,7 +116,9 @@ internal static class IconTheme
     {
         if (isDir) return Load("folder", size);
         if (string.IsNullOrEmpty(ext) || !MimeDb.Value.Globs.TryGetValue(ext, out var mime)) return null;
+        // The type's own icon, then its generic icon, then the media type's (e.g. "image-x-generic").
         return Load(mime.Replace('/', '-'), size)
-               ?? (MimeDb.Value.Generic.TryGetValue(mime, out var g) ? Load(g, size) : null);
+               ?? (MimeDb.Value.Generic.TryGetValue(mime, out var g) ? Load(g, size) : null)
+               ?? Load(mime.Split('/')[0] + "-x-generic", size);
     }
 }
