@@ -68,6 +68,7 @@ public class HotkeyTests
         var hotkeys = GlobalHotkeys.Current;
         Assert.IsType<X11GlobalHotkeys>(hotkeys);
         var fired = new TaskCompletionSource();
+        // Not Ctrl+Alt+F-keys: the X keymap turns those into console switches.
         hotkeys.SetBindings([new HotkeyBinding(HotkeyParser.Parse("Win+Shift+F5"), () => fired.TrySetResult(), "fm", "文件管理器")]);
         hotkeys.Install();
         var other = new X11GlobalHotkeys();
