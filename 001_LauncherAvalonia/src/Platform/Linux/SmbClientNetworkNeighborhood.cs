@@ -66,17 +66,29 @@ internal sealed class SmbClientNetworkNeighborhood : INetworkNeighborhood
     {
         var (host, port) = SplitPort(server);
         var uri = "smb://" + server + "/" + Uri.EscapeDataString(share);
-        var r = await NetworkProcess.RunAsync("gio", ["mount", uri], TimeSpan.FromSeconds(60), ct).ConfigureAwait(false);
-        // gvfs exposes the mount under $XDG_RUNTIME_DIR/gvfs (or ~/.gvfs with older setups).
+        // -a: a guest share needs no questions; gio has no terminal here to ask for a password.
+        var r = await NetworkProcess.RunAsync("gio", ["mount", "-a", uri], TimeSpan.FromSeconds(60), ct).ConfigureAwait(false);
+        // gvfs exposes the mount under $XDG_RUNTIME_DIR/gvfs (or ~/.gvfs with older setups) as a
+        // folder named like "smb-share:port=1445,server=nas,share=public" (keys in any order).
         var runtime = Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR");
-        var name = "smb-share:server=" + host.ToLowerInvariant() + (port != null ? ",port=" + port : "") + ",share=" + share.ToLowerInvariant();
         foreach (var root in new[] { runtime != null ? Path.Combine(runtime, "gvfs") : null, Path.Combine(Shell.UserHomeDirectory, ".gvfs") })
         {
             if (root == null || !Directory.Exists(root)) continue;
-            var hit = Directory.GetDirectories(root).FirstOrDefault(d => Path.GetFileName(d).Equals(name, StringComparison.OrdinalIgnoreCase));
-            if (hit != null) return hit;
+            foreach (var dir in Directory.GetDirectories(root))
+            {
+                var name = Path.GetFileName(dir);
+                if (!name.StartsWith("smb-share:")) continue;
+                var keys = name[10..].Split(',').Select(kv => kv.Split('=', 2)).Where(kv => kv.Length == 2)
+                    .ToDictionary(kv => kv[0], kv => Uri.UnescapeDataString(kv[1]), StringComparer.OrdinalIgnoreCase);
+                if (keys.GetValueOrDefault("server", "").Equals(host, StringComparison.OrdinalIgnoreCase)
+                    && keys.GetValueOrDefault("share", "").Equals(share, StringComparison.OrdinalIgnoreCase)
+                    && keys.GetValueOrDefault("port") == port)
+                    return dir;
+            }
         }
-        throw new IOException(NetworkProcess.FirstUsefulLine(r.Error, r.Output, "无法连接 " + uri + "（需要 gvfs 的 SMB 支持）。"));
+        // GLib warnings about volume monitors come before gio's own message.
+        var error = string.Join("\n", r.Error.Split('\n').Where(l => !l.Contains("-WARNING **")));
+        throw new IOException(NetworkProcess.FirstUsefulLine(error, r.Output, "无法连接 " + uri + "（需要 gvfs 的 SMB 支持）。"));
     }
 
     private static (string Host, string? Port) SplitPort(string server)
