@@ -113,6 +113,8 @@ public class LinuxJobsTests
         using var tmp = new TempDir();
         var d = tmp.Path;
         foreach (var sub in new[] { "share", "lock", "state", "cache", "private", "pid", "rpc" }) Directory.CreateDirectory(Path.Combine(d, sub));
+        // Guests are served as "nobody", who must reach the share.
+        File.SetUnixFileMode(d, (UnixFileMode)0b111_101_101);
         var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();
         int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
@@ -150,6 +152,8 @@ public class LinuxJobsTests
             var shares = await NetworkNeighborhood.Current.ListSharesAsync("127.0.0.1:" + port, CancellationToken.None);
             var share = Assert.Single(shares);
             Assert.Equal(("public", "public", "LE test share", "127.0.0.1:" + port), (share.Name, share.Share, share.Detail, share.Server));
+            File.WriteAllText(Path.Combine(d, "share", "readme.txt"), "hello smb");
+            await ConnectThroughGvfs(share);
 
             // Nothing listens on the port any more: the error names the failure.
             smbd.Kill(entireProcessTree: true);
@@ -164,5 +168,27 @@ public class LinuxJobsTests
             if (File.Exists(pidFile) && int.TryParse(File.ReadAllText(pidFile).Trim(), out var pid))
                 try { Process.GetProcessById(pid).Kill(entireProcessTree: true); } catch { }
         }
+    }
+
+    /// <summary>
+    /// Connecting mounts the share through gvfs (started on demand on a private bus) and gives the
+    /// folder through which it is browsed.
+    /// </summary>
+    private static async Task ConnectThroughGvfs(NetworkPlace share)
+    {
+        if (!File.Exists("/usr/libexec/gvfsd-smb") || !File.Exists("/usr/libexec/gvfsd-fuse") || !File.Exists("/dev/fuse")) return;
+        using var runtime = new TempDir();
+        File.SetUnixFileMode(runtime.Path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var saved = Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR");
+        Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", runtime.Path);
+        try
+        {
+            using var bus = new PrivateBus();
+            var path = await NetworkNeighborhood.Current.ConnectShareAsync(share.Server, share.Share!, CancellationToken.None);
+            try { Assert.Equal("hello smb", File.ReadAllText(Path.Combine(path, "readme.txt"))); }
+            finally { Kit.Run("fusermount", null, "-u", Path.Combine(runtime.Path, "gvfs")); }
+            await Assert.ThrowsAsync<IOException>(() => NetworkNeighborhood.Current.ConnectShareAsync(share.Server, "nosuch", CancellationToken.None));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", saved); }
     }
 }

@@ -44,30 +44,33 @@ static class Kit
 }
 
 /// <summary>
-/// A private D-Bus session bus (DBUS_SESSION_BUS_ADDRESS points at it until disposed) with a
-/// Python service on it; ReadLine returns what the service prints.
+/// A private D-Bus session bus (DBUS_SESSION_BUS_ADDRESS points at it until disposed), with a
+/// Python service on it when given; ReadLine returns what the service prints. Services that the
+/// bus starts on demand end with it.
 /// </summary>
 sealed class PrivateBus : IDisposable
 {
-    private readonly Process _bus, _service;
+    private readonly Process _bus;
+    private readonly Process? _service;
     private readonly string? _saved = Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS");
 
-    public PrivateBus(string python)
+    public PrivateBus(string? python = null)
     {
         _bus = Process.Start(new ProcessStartInfo("dbus-daemon", ["--session", "--nofork", "--print-address=1"]) { RedirectStandardOutput = true })!;
         Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", _bus.StandardOutput.ReadLine()!.Trim());
-        _service = Process.Start(new ProcessStartInfo("/usr/bin/python3", ["-c", python]) { RedirectStandardOutput = true })!;
+        if (python != null)
+            _service = Process.Start(new ProcessStartInfo("/usr/bin/python3", ["-c", python]) { RedirectStandardOutput = true })!;
     }
 
-    public Task<string?> ReadLine() => _service.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
+    public Task<string?> ReadLine() => _service!.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", _saved);
         foreach (var p in new[] { _service, _bus })
         {
-            try { if (!p.HasExited) p.Kill(); } catch { }
-            p.Dispose();
+            try { if (p is { HasExited: false }) p.Kill(entireProcessTree: true); } catch { }
+            p?.Dispose();
         }
     }
 }
