@@ -28,7 +28,7 @@ public sealed class ReminderWindow : ToolWindow
     private readonly CheckBox[] _days = DayNames.Select(d => new CheckBox { Content = d, MinWidth = 0 }).ToArray();
     private readonly CheckBox _network = new() { Content = "网络(多设备)" };
     private readonly TextBlock _status = new() { Foreground = Brushes.Firebrick, VerticalAlignment = VerticalAlignment.Center };
-    private readonly StackPanel _intervalRow, _daysRow;
+    private readonly StackPanel _intervalRow, _daysRow, _editor = new() { Spacing = 6, Margin = new Thickness(10) };
     private string? _editingId;   // null: the editor makes a new reminder
     private bool _refreshing;     // a reload keeps what is being typed in the editor
 
@@ -36,7 +36,7 @@ public sealed class ReminderWindow : ToolWindow
     {
         _list = new DataListView(
             new ListColumn { Title = "标题", Width = 0, Text = o => ((Reminder)o).Title },
-            new ListColumn { Title = "时间", Width = 130, Text = o => ((Reminder)o).EffectiveDueUtc.ToLocalTime().ToString(TimeFormat) },
+            new ListColumn { Title = "时间", Width = 145, Text = o => ((Reminder)o).EffectiveDueUtc.ToLocalTime().ToString(TimeFormat) },
             new ListColumn { Title = "重复", Width = 140, Text = o => ((Reminder)o).Repeat.Describe() },
             new ListColumn { Title = "状态", Width = 70, Text = o => StateText((Reminder)o) },
             new ListColumn { Title = "范围", Width = 60, Text = o => ((Reminder)o).Scope == ReminderScope.Network ? "网络" : "本机" });
@@ -53,17 +53,16 @@ public sealed class ReminderWindow : ToolWindow
         _repeat.SelectionChanged += (_, _) => ShowRepeatFields();
         _intervalRow = Row(new TextBlock { Text = "间隔(分钟)", VerticalAlignment = VerticalAlignment.Center }, _interval);
         _daysRow = Row(_days);
-        var editor = new StackPanel { Spacing = 6, Margin = new Thickness(10) };
-        editor.Children.Add(_title);
-        editor.Children.Add(_body);
-        editor.Children.Add(Row(new TextBlock { Text = "时间", VerticalAlignment = VerticalAlignment.Center }, _when, _repeat, _network));
-        editor.Children.Add(_intervalRow);
-        editor.Children.Add(_daysRow);
-        editor.Children.Add(Row(Btn("保存", Save), _status));
+        _editor.Children.Add(_title);
+        _editor.Children.Add(_body);
+        _editor.Children.Add(Row(new TextBlock { Text = "时间", VerticalAlignment = VerticalAlignment.Center }, _when, _repeat, _network));
+        _editor.Children.Add(_intervalRow);
+        _editor.Children.Add(_daysRow);
+        _editor.Children.Add(Row(Btn("保存", Save), _status));
 
         var grid = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
-        Grid.SetRow(_list, 1); Grid.SetRow(editor, 2);
-        grid.Children.Add(bar); grid.Children.Add(_list); grid.Children.Add(editor);
+        Grid.SetRow(_list, 1); Grid.SetRow(_editor, 2);
+        grid.Children.Add(bar); grid.Children.Add(_list); grid.Children.Add(_editor);
         SetBody(grid);
 
         // Both events may come from the scheduler's timer or the sync thread.
@@ -83,16 +82,21 @@ public sealed class ReminderWindow : ToolWindow
         _list.ItemsSource = rows;
         _list.SelectedItem = rows.FirstOrDefault(r => r.Id == selId);
         _refreshing = false;
+        // The shown reminder changed elsewhere (fired, advanced, snoozed): reload it unless it is being edited.
+        if (_list.SelectedItem is Reminder shown && shown.Id == _editingId && !Typing) LoadEditor(shown);
         _network.IsEnabled = ReminderSync.IsConfigured || _network.IsChecked == true;
     }
 
-    private static string StateText(Reminder r) => !r.Enabled ? "已停用" : r.State switch
+    private static string StateText(Reminder r) => r.State switch
     {
         ReminderState.Done => "已处理",
         ReminderState.Missed => "已过期",
+        _ when !r.Enabled => "已停用",
         ReminderState.Fired => "已响",
         _ => r.SnoozeUntilUtc > r.TriggerAtUtc ? "稍后" : "待触发",
     };
+
+    private bool Typing => _title.IsFocused || _body.IsFocused || _when.IsFocused || _interval.IsFocused;
 
     private void OnSelected(Action<Reminder> act)
     {

@@ -74,7 +74,6 @@ public sealed class ToolboxWindow : ToolWindow
         grid.Children.Add(_search); grid.Children.Add(_list); grid.Children.Add(detail);
         SetBody(grid);
         Filter();
-        Select(null);
         Opened += (_, _) => _search.Focus();
     }
 
@@ -85,6 +84,7 @@ public sealed class ToolboxWindow : ToolWindow
         _list.ItemsSource = rows;
         // The first hit is selected, so typing a name and pressing 运行 needs no click in the list.
         _list.SelectedItem = rows.FirstOrDefault();
+        Select(_list.SelectedItem as Entry);
     }
 
     private void Select(Entry? e)

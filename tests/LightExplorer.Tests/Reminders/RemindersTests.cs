@@ -189,7 +189,8 @@ public class RemindersTests
         var search = Find<TextBox>(w, t => t.PlaceholderText?.StartsWith("搜索") == true);
         var input = Find<TextBox>(w, t => t.AcceptsReturn && !t.IsReadOnly);
         var output = Find<TextBox>(w, t => t.IsReadOnly);
-        var run = Btn(w, "运行");
+        var run = Find<Button>(w);
+        Assert.True(run.IsEnabled);
         List<ToolboxWindow.Entry> Rows() => ((IEnumerable<ToolboxWindow.Entry>)list.ItemsSource!).ToList();
         string Run(string name, string text)
         {
