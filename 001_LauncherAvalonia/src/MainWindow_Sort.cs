@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using LauncherAvalonia.Vfs;
-using static LauncherAvalonia.CloudTransfer;
 
 namespace LauncherAvalonia;
 
