@@ -320,9 +320,12 @@ public partial class MainWindow
 
     void EndAddressEdit()
     {
+        if (!_addrBox.IsVisible) return;
         _addrBox.IsVisible = false;
         _crumbs.IsVisible = true;
         _addrSugBox.IsVisible = false;
+        // The keys go back to the list, not to the hidden box.
+        this.FindControl<ScrollViewer>("ListScroll")?.Focus();
     }
 
     /// <summary>A typed address: This PC, a folder, a path inside a zip, a cloud path, or a file to open.</summary>

@@ -415,6 +415,13 @@ public partial class MainWindow
             }
         }
 
+        // Linux has no clipboard sequence number: another program's copy shows as other files.
+        if (OperatingSystem.IsLinux() && _clipPaths.Count > 0 && LinuxFileClipboard.TryGetFiles(out var osFiles, out _)
+            && osFiles.Count > 0 && !osFiles.SequenceEqual(_clipPaths))
+        {
+            if (await PasteFromOsClipboard()) return;
+        }
+
         if (_clipPaths.Count == 0)
         {
             if (await PasteFromOsClipboard()) return;
