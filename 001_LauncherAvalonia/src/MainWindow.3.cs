@@ -630,7 +630,7 @@ public partial class MainWindow : Window, INativeFileOps
         {
             if (ev.Key == Key.Escape)
             {
-                src.Finish();
+                src.Cancel();
                 Finish();
             }
         };

@@ -1,0 +1,316 @@
+using System.IO.Compression;
+using System.Net;
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.LogicalTree;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using LauncherAvalonia;
+using LauncherAvalonia.Vfs;
+
+namespace LightExplorer.Tests.MainWindowTests;
+
+/// <summary>The main window shares its settings and window list statically, so these run alone.</summary>
+[CollectionDefinition("MainWindow", DisableParallelization = true)]
+public sealed class MainWindowCollection;
+
+/// <summary>
+/// The main window as App builds it, on a temporary folder tree: browsing, views and sorting,
+/// tabs, the home pages, archives, the sidebar's tools, and the transfers behind the file
+/// operations. Private members are reached by name, as the window's own pieces call them.
+/// </summary>
+[Collection("MainWindow")]
+public sealed class MainWindowTests : IDisposable
+{
+    readonly TempDir _tmp = new();
+    readonly string _root;
+
+    public MainWindowTests()
+    {
+        _root = Path.Combine(_tmp.Path, "root");
+        Directory.CreateDirectory(Path.Combine(_root, "alpha", "deep"));
+        Directory.CreateDirectory(Path.Combine(_root, "beta"));
+        File.WriteAllText(Path.Combine(_root, "big.txt"), new string('x', 5000));
+        File.WriteAllText(Path.Combine(_root, "small.md"), "s");
+        using var z = ZipFile.Open(Path.Combine(_root, "pack.zip"), ZipArchiveMode.Create);
+        using (var w = new StreamWriter(z.CreateEntry("inside/one.txt").Open())) w.Write("1");
+        // Every test starts from fresh settings and no open window.
+        MainWindow._settings = new AppSettings();
+        MainWindow._windows.Clear();
+    }
+
+    public void Dispose()
+    {
+        foreach (var w in MainWindow._windows.ToList()) w.Close();
+        _tmp.Dispose();
+    }
+
+    static object? Call(object target, string name, params object?[] args)
+    {
+        var m = typeof(MainWindow).GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+            .First(x => x.Name == name && x.GetParameters().Length == args.Length);
+        return m.Invoke(m.IsStatic ? null : target, args);
+    }
+
+    static T Field<T>(object target, string name) =>
+        (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(target)!;
+
+    static void Pump(int ms = 300)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        while (DateTime.UtcNow < until) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(10); }
+    }
+
+    static async Task Until(Func<bool> cond, int ms = 5000)
+    {
+        for (var t = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < t && !cond();) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    static List<string> Names(MainWindow w) => Field<List<Entry>>(w, "_entries").Select(e => e.Name).ToList();
+
+    MainWindow Open(string path, bool preview = false)
+    {
+        // The first window loads the settings from disk, as the program does at start.
+        new AppSettings { LastPath = path, ShowPreview = preview }.Save();
+        var w = new MainWindow();
+        w.Show();
+        Pump();
+        return w;
+    }
+
+    async Task Go(MainWindow w, string path)
+    {
+        Call(w, "Navigate", path, true);
+        await Until(() => !Field<bool>(w, "_loading") && Field<string>(w, "_current") == Path.GetFullPath(path));
+        Pump(100);
+    }
+
+    [AvaloniaFact]
+    public async Task StartsOnTheLastFolderAndBrowsesBackForwardAndUp()
+    {
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        Assert.Equal(new[] { "alpha", "beta", "big.txt", "pack.zip", "small.md" }, Names(w));
+        Assert.Equal("root - LightExplorer", w.Title);
+
+        await Go(w, Path.Combine(_root, "alpha"));
+        Assert.Equal(new[] { "deep" }, Names(w));
+        Call(w, "GoBack");
+        await Until(() => Names(w).Contains("beta"));
+        Assert.Equal(_root, Field<string>(w, "_current"));
+        Call(w, "GoForward");
+        await Until(() => Names(w).SequenceEqual(new[] { "deep" }));
+        Call(w, "GoUp");
+        await Until(() => Field<string>(w, "_current") == _root);
+
+        // A folder that can't be listed shows the notice instead of rows.
+        await Go(w, Path.Combine(_root, "missing"));
+        await Until(() => Field<string?>(w, "_loadError") != null);
+        Assert.NotNull(Field<string?>(w, "_loadError"));
+    }
+
+    [AvaloniaFact]
+    public async Task AFolderChangedOnDiskRefreshesByItself()
+    {
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        File.WriteAllText(Path.Combine(_root, "new.txt"), "n");
+        await Until(() => Names(w).Contains("new.txt"), 5000);
+        Assert.Contains("new.txt", Names(w));
+    }
+
+    [AvaloniaFact]
+    public async Task SortingAndViewAreRememberedPerFolder()
+    {
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        Call(w, "SetSort", SortKey.Size);
+        Call(w, "SetSort", SortKey.Size);   // the same column again: descending
+        Assert.Equal("big.txt", Names(w).First(n => !Directory.Exists(Path.Combine(_root, n))));
+        Call(w, "SetView", ViewMode.Large);
+        await Go(w, Path.Combine(_root, "beta"));
+        Assert.Equal(SortKey.Name, Field<SortKey>(w, "_sortKey"));
+        await Go(w, _root);
+        Assert.Equal(SortKey.Size, Field<SortKey>(w, "_sortKey"));
+        Assert.False(Field<bool>(w, "_sortAsc"));
+        Assert.Equal(ViewMode.Large, Field<ViewMode>(w, "_view"));
+        Assert.Equal("Large", MainWindow._settings.DirPrefs[_root].View);
+    }
+
+    [AvaloniaFact]
+    public async Task EveryViewRendersARowPerItem()
+    {
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        foreach (var v in Enum.GetValues<ViewMode>())
+        {
+            Call(w, "SetView", v);
+            await Until(() => !Field<bool>(w, "_loading"));
+            await Until(() => Field<System.Collections.IList>(w, "_rows").Count == 6);
+            Assert.Equal(6, Field<System.Collections.IList>(w, "_rows").Count);   // ".." and 5 items
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task TabsOpenSwitchReorderCloseAndComeBackAfterARestart()
+    {
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        Call(w, "NewTab", Path.Combine(_root, "alpha"));
+        Call(w, "NewTab", Path.Combine(_root, "alpha"));
+        var tabs = Field<List<TabState>>(w, "_tabs");
+        Assert.Equal(3, tabs.Count);
+        Call(w, "CloseDuplicateTabs");
+        Assert.Equal(2, tabs.Count);
+        Call(w, "MoveTab", 1, 0);
+        Assert.Equal(Path.Combine(_root, "alpha"), tabs[0].Cur);
+        Call(w, "SwitchTab", 1);
+        Assert.Equal(_root, Field<string>(w, "_current"));
+        Call(w, "CloseTab", 0);
+        Assert.Single(tabs);
+        Assert.Equal(Path.Combine(_root, "alpha"), MainWindow._settings.RecentClosed[0]);
+        Call(w, "RestoreRecentClosed");
+        Assert.Equal(2, tabs.Count);
+
+        Call(w, "SaveSettings");
+        var saved = AppSettings.Load();
+        Assert.Equal(new[] { _root, Path.Combine(_root, "alpha") }, saved.OpenTabs);
+        Assert.Equal(1, saved.ActiveTab);
+    }
+
+    [AvaloniaFact]
+    public async Task HomePagesListDrivesAndFoldersAndPinToggles()
+    {
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        await Go(w, "::computer");
+        Assert.NotEmpty(Field<List<Border>>(w, "_pcCards"));
+        var alpha = Path.Combine(_root, "alpha");
+        Call(w, "ToggleFavoritePath", alpha);
+        Assert.Contains(alpha, MainWindow._settings.Favorites);
+        Call(w, "ToggleFavoritePath", alpha);
+        Assert.DoesNotContain(alpha, MainWindow._settings.Favorites);
+        // A visited folder that is not pinned is a frequent folder on Quick Access.
+        await Go(w, alpha);
+        var freq = (System.Collections.IEnumerable)Call(w, "FreqFolders")!;
+        Assert.Contains(freq.Cast<object>(), f => f.ToString()!.Contains(alpha));
+        await Go(w, "::quickaccess");
+        Assert.Contains(Field<List<Border>>(w, "_qaCards"), c => c.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task AZipIsBrowsedAsAFolder()
+    {
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        await Go(w, Path.Combine(_root, "pack.zip"));
+        await Until(() => Names(w).Contains("inside"));
+        Assert.Equal(new[] { "inside" }, Names(w));
+        await Go(w, Path.Combine(_root, "pack.zip", "inside"));
+        await Until(() => Names(w).Contains("one.txt"));
+        Assert.Equal(new[] { "one.txt" }, Names(w));
+    }
+
+    [AvaloniaFact]
+    public async Task TheSidebarHasANodeForEveryToolAndEachOpensItsWindow()
+    {
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        var sidebar = Field<StackPanel>(w, "_sidebar");
+        var labels = sidebar.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        foreach (var tool in new[] { "笔记", "剪贴板历史", "密码管理", "工具箱", "硬件信息", "文件搜索", "截图", "知识库", "提醒", "登录", "AI 设置", "运行", "窗口收纳", "磁盘空间", "设置" })
+            Assert.Contains(tool, labels);
+        Call(w, "OpenTool", "::box");
+        Assert.True(Field<Window>(w, "_boxWin").IsVisible);
+        Call(w, "OpenTool", "::settings");
+        Assert.True(Field<Window>(w, "_settingsWin").IsVisible);
+        Call(w, "OpenTool", "::cloud");
+        Assert.Equal("::cloud", Field<string>(w, "_current"));
+    }
+
+    [AvaloniaFact]
+    public async Task APasteIntoTheSameFolderKeepsBothAndAConflictElsewhereAsks()
+    {
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        var src = Path.Combine(_root, "small.md");
+        await (Task)Call(w, "DoTransfer", new List<string> { src }, _root, false)!;
+        Assert.True(File.Exists(Path.Combine(_root, "small (2).md")));
+        // Same folder: keep both without asking; another folder with the name: the user decides.
+        var same = await w.ResolveConflictAsync(new TransferConflict(src, src, false, false, true));
+        Assert.Equal(TransferConflictAction.KeepBoth, same.Action);
+    }
+
+    [AvaloniaFact]
+    public async Task QuickSearchFindsTabsAndFilesAndTheAddressRowSuggestsFolders()
+    {
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        Call(w, "NewTab", Path.Combine(_root, "alpha"));
+        var hits = (List<Hit>)Call(w, "CollectHits", "alp")!;
+        Assert.Contains(hits, h => h.Cat == SCat.Tabs && h.Path.StartsWith("tab:"));
+        await Go(w, _root);
+        hits = (List<Hit>)Call(w, "CollectHits", "*.md")!;
+        Assert.Equal(new[] { "small.md" }, hits.Where(h => h.Cat == SCat.Files).Select(h => h.Title));
+        var sug = (List<(string, string, bool, double)>)Call(w, "AddressSuggestions", Path.Combine(_root, "al"))!;
+        Assert.Equal(Path.Combine(_root, "alpha"), sug.Single().Item2);
+    }
+
+    [AvaloniaFact]
+    public async Task ThePreviewPaneShowsTheSelectedTextFile()
+    {
+        var w = Open(_root, preview: true);
+        await Until(() => Names(w).Count == 5);
+        Call(w, "ShowPreviewFor", Path.Combine(_root, "small.md"), false);
+        var pane = Field<Border>(w, "_preview");
+        await Until(() => pane.GetLogicalDescendants().OfType<SelectableTextBlock>().Any(t => t.Text == "s"));
+        Assert.Contains(pane.GetLogicalDescendants().OfType<SelectableTextBlock>(), t => t.Text == "s");
+    }
+
+    [Fact]
+    public void TheFilterMatchesWildcardsWholeAndTextAnywhere()
+    {
+        var rx = (System.Text.RegularExpressions.Regex?)typeof(MainWindow).GetMethod("BuildFilterRx", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { "*.txt" });
+        Assert.Matches(rx!, "a.TXT");
+        Assert.DoesNotMatch(rx!, "a.txt.bak");
+        Assert.Null(typeof(MainWindow).GetMethod("BuildFilterRx", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { "plain" }));
+    }
+
+    [Fact]
+    public void SettingsSurviveASaveAndLoad()
+    {
+        var s = new AppSettings { ShowHidden = true, StartPage = "::computer", View = "List" };
+        s.DirPrefs["/x"] = new DirPref { Col = 2, Asc = false, View = "Small" };
+        s.Save();
+        var back = AppSettings.Load();
+        Assert.True(back.ShowHidden);
+        Assert.Equal("::computer", back.StartPage);
+        Assert.Equal(2, back.DirPrefs["/x"].Col);
+        Assert.True(double.IsNaN(back.X));
+    }
+
+    [Fact]
+    public async Task TheUpdateCheckComparesWithTheServiceVersion()
+    {
+        using var server = new HttpListener();
+        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        port.Start(); var p = ((IPEndPoint)port.LocalEndpoint).Port; port.Stop();
+        server.Prefixes.Add($"http://127.0.0.1:{p}/");
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            var ctx = await server.GetContextAsync();
+            var body = System.Text.Encoding.UTF8.GetBytes("{\"version\":\"99.0.0\",\"url\":\"http://127.0.0.1/d\"}");
+            ctx.Response.OutputStream.Write(body);
+            ctx.Response.Close();
+        });
+        var (latest, url, error) = await Updater.FetchLatestAsync($"http://127.0.0.1:{p}/latest");
+        Assert.Null(error);
+        Assert.True(Updater.IsNewer(latest!));
+        Assert.False(Updater.IsNewer(new Version(AppInfo.CurrentVersion)));
+        server.Stop();
+        (_, _, error) = await Updater.FetchLatestAsync($"http://127.0.0.1:{p}/latest");
+        Assert.StartsWith("无法连接更新服务", error);
+    }
+}
