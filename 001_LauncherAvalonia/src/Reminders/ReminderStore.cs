@@ -8,7 +8,7 @@ namespace LauncherAvalonia.Reminders;
 
 /// <summary>
 /// 提醒数据：SQLite。
-/// 库位置：%LOCALAPPDATA%\LightExplorer\reminders\reminders.db
+/// 库位置：数据目录（DataDirectoryService.RemindersDirectory）下的 reminders.db
 /// </summary>
 public static class ReminderStore
 {
@@ -17,9 +17,8 @@ public static class ReminderStore
     /// </summary>
     private static readonly Lazy<string> ConnStr = new(() =>
     {
-        var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "LightExplorer", "reminders");
+        // The data folder the user chose; a relocation moves the old LocalAppData folder there.
+        var dir = DataDirectoryService.RemindersDirectory;
         Directory.CreateDirectory(dir);
         var s = "Data Source=" + Path.Combine(dir, "reminders.db");
         EnsureSchema(s);

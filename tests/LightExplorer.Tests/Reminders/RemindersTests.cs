@@ -106,10 +106,12 @@ public class RemindersTests
         ReminderService.Init();
         Assert.Equal([ReminderState.Missed, ReminderState.Missed, ReminderState.Pending], rows.Select(r => ReminderService.Get(r.Id)!.State));
         foreach (var r in rows) ReminderService.Delete(r.Id);
+        // The store lives in the data folder that DataDirectoryService chooses (and relocates).
+        Assert.True(File.Exists(Path.Combine(DataDirectoryService.RemindersDirectory, "reminders.db")));
     }
 
     [Fact]
-    public async Task CreateCapabilityRefusesMissingFieldsBadTimesAndSignedOutNetwork()
+    public async Task ReminderCapabilitiesRefuseMissingFieldsBadTimesAndSignedOutNetwork()
     {
         var cap = new ReminderCreateCapability();
         var future = DateTimeOffset.Now.AddDays(1).ToString("yyyy-MM-ddTHH:mm:sszzz");
@@ -137,6 +139,15 @@ public class RemindersTests
         var wr = made.Single(r => r.Title == "w").Repeat;
         Assert.Equal([(int)local.DayOfWeek], wr.Days);
         Assert.Equal(local.Hour * 60 + local.Minute, wr.TimeOfDayMinutes);
+
+        // Snooze: an unknown id is refused; minutes below 1 become 1, a missing count 10.
+        var snooze = new ReminderSnoozeCapability();
+        Assert.Equal("找不到该 id 的提醒", (await snooze.ExecuteAsync(Args(new { id = "nope", minutes = 5 }))).Content);
+        var id = made[0].Id;
+        Assert.Equal($"已推迟提醒 {id} 1 分钟", (await snooze.ExecuteAsync(Args(new { id, minutes = -5 }))).Content);
+        Assert.Equal($"已推迟提醒 {id} 10 分钟", (await snooze.ExecuteAsync(Args(new { id }))).Content);
+        Assert.InRange(ReminderService.Get(id)!.SnoozeUntilUtc!.Value - DateTime.UtcNow, TimeSpan.FromMinutes(9), TimeSpan.FromMinutes(10));
+        Assert.Equal("缺少 title", (await new NotifySendCapability().ExecuteAsync(Args(new { body = "x" }))).Content);
         made.ForEach(r => ReminderService.Delete(r.Id));
     }
 
