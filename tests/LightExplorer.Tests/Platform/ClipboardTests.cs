@@ -91,8 +91,8 @@ public class ClipboardTests
         using var tmp = new TempDir();
         File.WriteAllText(Path.Combine(tmp.Path, "u"), "# from dolphin\r\nfile:///home/u/x.png\r\nhttps://example.org/\r\n");
         Kit.XclipSet("text/uri-list", Path.Combine(tmp.Path, "u"));
-        await Task.Delay(300);
-        Assert.True(LinuxFileClipboard.TryGetFiles(out files, out cut));
+        cut = true;
+        Assert.True(await Kit.Until(() => LinuxFileClipboard.TryGetFiles(out files, out cut) && files[0] == "/home/u/x.png"));
         Assert.False(cut);
         Assert.Equal(["/home/u/x.png"], files);
 

@@ -44,7 +44,11 @@ internal static class ClipTool
             if (p == null) return false;
             p.StandardInput.BaseStream.Write(data);
             p.StandardInput.Close();
-            return p.WaitForExit(3000) && p.ExitCode == 0;
+            if (!p.WaitForExit(3000) || p.ExitCode != 0) return false;
+            // The tool takes the clipboard in its background child, after the parent exits: wait
+            // (up to 1 s) until the new data is served, so a read right after sees it.
+            for (int i = 0; i < 40 && !(Read(type) ?? []).AsSpan().SequenceEqual(data); i++) Thread.Sleep(25);
+            return true;
         }
         catch { return false; }
     }
