@@ -74,9 +74,13 @@ public class HotkeyTests
         var other = new X11GlobalHotkeys();
         try
         {
-            await Task.Delay(500);
-            Kit.Run("xdotool", null, "key", "super+shift+F5");
-            await fired.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            // The grab is made on the hotkey thread; press until it has taken effect.
+            for (int i = 0; i < 10 && !fired.Task.IsCompleted; i++)
+            {
+                await Task.Delay(500);
+                Kit.Run("xdotool", null, "key", "super+shift+F5");
+            }
+            await fired.Task.WaitAsync(TimeSpan.FromSeconds(2));
 
             // A second client asking for the same keys is refused by the X server.
             var clash = new TaskCompletionSource<IReadOnlyList<string>>();
