@@ -166,6 +166,8 @@ public partial class MainWindow : Window, INativeFileOps
         Closed += (_, _) =>
         {
             _windows.Remove(this);
+            // A closed window can't ask about conflicts any more; one that is still open does.
+            if (VfsOps.LocalNative == this) VfsOps.LocalNative = _windows.FirstOrDefault();
             _windows.FirstOrDefault()?.ScheduleJumpListRefresh(true);
         };
         // Tray, watchdog, verb cache, IPC pipe, clipboard monitor and hotkeys are process-wide, so

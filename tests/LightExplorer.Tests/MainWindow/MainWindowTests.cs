@@ -42,6 +42,9 @@ public sealed class MainWindowTests : IDisposable
     public void Dispose()
     {
         foreach (var w in MainWindow._windows.ToList()) w.Close();
+        // The first window starts the process-wide watchers; later tests start from none.
+        LauncherAvalonia.Platform.GlobalHotkeys.Current.Uninstall();
+        LauncherAvalonia.Platform.ClipboardMonitor.Current.Stop();
         _tmp.Dispose();
     }
 
