@@ -66,7 +66,7 @@ public sealed class AppSettings
 
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true, NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
-    public static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LightExplorer", "filemanager.json");
+    public static string FilePath => DataDirectoryService.Combine("filemanager.json");
 
     public static AppSettings Load()
     {

@@ -1096,24 +1096,8 @@ public sealed class FileChooserWindow : Window
             var zip = Path.Combine(parent, baseName + ".zip");
             // Collisions get numbered names: "a.zip", then "a (2).zip", "a (3).zip".
             int n = 2; while (File.Exists(zip)) zip = Path.Combine(parent, $"{baseName} ({n++}).zip");
-            var src = fullPath;
-            bool isDir = Directory.Exists(fullPath);
-            await Task.Run(() =>
-            {
-                using var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create);
-                if (isDir)
-                {
-                    var root = src.TrimEnd('\\', '/');
-                    foreach (var f in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
-                    {
-                        var rel = Path.GetRelativePath(root, f);
-                        System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(archive, f,
-                            Path.GetFileName(root) + "/" + rel.Replace('\\', '/'));
-                    }
-                }
-                else
-                    System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(archive, src, Path.GetFileName(src));
-            });
+            // The same archive code as the main window's 添加到压缩文件 writes the zip.
+            await ArchiveCreation.CreateAsync(new[] { fullPath }, new ArchiveCreationOptions(zip, ArchiveFormat.Zip, ArchiveCompressionLevel.Normal));
             Reload(Path.GetFileName(zip));
         }
         catch (Exception ex) { MsgBox("压缩失败：" + ex.Message); }

@@ -8,14 +8,14 @@ namespace LauncherAvalonia;
 
 /// <summary>
 /// 一次性数据迁移：从旧版 DesktopLauncher(+LightExplorer)导入用户数据。
-/// - 运行后写标记 %APPDATA%\LightExplorer\.migrated-from-old
+/// - 运行后在数据目录（DataDirectoryService.Root）写标记 .migrated-from-old
 /// - 目标文件已存在则跳过（用户已在新版里自己建过，不覆盖）
 /// - 全程静默：任何失败都吞掉，绝不阻塞启动
 /// </summary>
 public static class Migration
 {
-    static string Roaming => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LightExplorer");
-    static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+    static string Roaming => DataDirectoryService.Root;
+    static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
     static string Marker => Path.Combine(Roaming, ".migrated-from-old");
 
     public static void RunOnce()
@@ -45,7 +45,7 @@ public static class Migration
         try
         {
             string oldDir = Path.Combine(LocalAppData, "DesktopLauncher", "knowledge");
-            string newDir = Path.Combine(LocalAppData, "LightExplorer", "knowledge");
+            string newDir = DataDirectoryService.KnowledgeDirectory;
             string oldDb = Path.Combine(oldDir, "knowledge.db");
             string newDb = Path.Combine(newDir, "knowledge.db");
             // Presence of the new database means the user already has one here; copying over it
@@ -219,7 +219,7 @@ public static class Migration
                                    .Take(50).ToList();
         // All-blank commands yield no file rather than an empty history.
         if (cmds.Count == 0) return 0;
-        File.WriteAllText(target, JsonSerializer.Serialize(new { history = cmds }, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(target, JsonSerializer.Serialize(new { Items = cmds }, new JsonSerializerOptions { WriteIndented = true }));
         return 1;
     }
 }

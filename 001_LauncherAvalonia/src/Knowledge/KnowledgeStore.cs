@@ -21,9 +21,7 @@ public static class KnowledgeStore
     public const string FORMAT_IMAGE_REF = "image-ref";
     public const string FORMAT_FILES = "files";
 
-    public static string BlobsDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "LightExplorer", "knowledge", "blobs");
+    public static string BlobsDir => Path.Combine(DataDirectoryService.KnowledgeDirectory, "blobs");
 
     /// <summary>
     /// Lazy so the directories and schema are created once, on first use, before any connection
@@ -31,9 +29,7 @@ public static class KnowledgeStore
     /// </summary>
     static readonly Lazy<string> _connStr = new Lazy<string>(() =>
     {
-        var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "LightExplorer", "knowledge");
+        var dir = DataDirectoryService.KnowledgeDirectory;
         Directory.CreateDirectory(dir);
         Directory.CreateDirectory(Path.Combine(dir, "blobs"));
         var dbPath = Path.Combine(dir, "knowledge.db");

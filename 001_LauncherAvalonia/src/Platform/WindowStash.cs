@@ -40,8 +40,7 @@ public static class WindowStash
     private static readonly object Gate = new();
     private static List<StashEntry>? _items;
 
-    internal static string FilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LightExplorer", "stash.json");
+    internal static string FilePath = DataDirectoryService.Combine("stash.json");
 
     public static IReadOnlyList<StashEntry> Items
     {

@@ -345,9 +345,7 @@ public static class ReminderService
         // differs on each run.
         try
         {
-            var dir = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "LightExplorer", "reminders");
+            var dir = DataDirectoryService.RemindersDirectory;
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, "device.id");
             if (File.Exists(path))

@@ -8,7 +8,7 @@ namespace LauncherAvalonia.Reminders;
 
 /// <summary>
 /// 提醒数据：SQLite。
-/// 库位置：%LOCALAPPDATA%\LightExplorer\reminders\reminders.db
+/// 库位置：DataDirectoryService.RemindersDirectory/reminders.db
 /// </summary>
 public static class ReminderStore
 {
@@ -17,9 +17,7 @@ public static class ReminderStore
     /// </summary>
     private static readonly Lazy<string> ConnStr = new(() =>
     {
-        var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "LightExplorer", "reminders");
+        var dir = DataDirectoryService.RemindersDirectory;
         Directory.CreateDirectory(dir);
         var s = "Data Source=" + Path.Combine(dir, "reminders.db");
         EnsureSchema(s);

@@ -63,8 +63,7 @@ public static class NotesStore
 
     public const string Collection = "notes";
 
-    internal static string Dir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LightExplorer");
+    internal static string Dir => DataDirectoryService.Root;
     static string FilePath => Path.Combine(Dir, "notes.json");
 
     static NotesData Load()

@@ -30,9 +30,7 @@ public static class PasswordVault
     private static DateTimeOffset _lastActivityUtc = DateTimeOffset.UtcNow;
     private static string? _storageDirectoryOverride;
 
-    private static string BaseDirectoryPath => _storageDirectoryOverride ?? Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "LightExplorer");
+    private static string BaseDirectoryPath => _storageDirectoryOverride ?? DataDirectoryService.Root;
 
     public static string VaultDirectoryPath => Path.Combine(BaseDirectoryPath, "PasswordManager");
 

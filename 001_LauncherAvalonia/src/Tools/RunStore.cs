@@ -45,8 +45,7 @@ public static class RunStore
     /// Loaded lazily on first use and then kept in memory for the process lifetime.
     /// </summary>
     private static Data D => _data ??= Load();
-    private static string NewDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LightExplorer");
+    private static string NewDir => DataDirectoryService.Root;
     private static string FilePath => Path.Combine(NewDir, "run.json");
     private static string OldFilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OmniDesk", "run.json");

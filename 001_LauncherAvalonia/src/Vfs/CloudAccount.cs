@@ -33,8 +33,8 @@ public sealed class CloudAccount
 /// <summary>The account list, cloud-accounts.json in the program's data folder.</summary>
 public static class CloudAccounts
 {
-    // The data folder that DataDirectoryService picks by default (ApplicationData/LightExplorer).
-    internal static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "LightExplorer");
+    // The data folder that DataDirectoryService chose (and moves).
+    internal static string DataDir => DataDirectoryService.Root;
     private static string FilePath => Path.Combine(DataDir, "cloud-accounts.json");
     internal static readonly JsonSerializerOptions Json = new() { WriteIndented = true, Converters = { new JsonStringEnumConverter() } };
 

@@ -12,12 +12,11 @@ namespace LauncherAvalonia.Vfs;
 /// </summary>
 public static class CloudCache
 {
-    /// <summary>跨平台默认缓存根（ApplicationData/LightExplorer/cloud-cache）；
+    /// <summary>默认缓存根（数据目录 DataDirectoryService.Root 下的 cloud-cache）；
     /// 可经 <see cref="OverrideRoot"/> 覆盖。</summary>
     public static string? OverrideRoot;   // 覆盖缓存根目录，非空时生效
 
-    private static string Base => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "LightExplorer");
+    private static string Base => DataDirectoryService.Root;
 
     public static string RootDir =>
         !string.IsNullOrWhiteSpace(OverrideRoot) ? OverrideRoot! : Path.Combine(Base, "cloud-cache");
