@@ -208,6 +208,8 @@ public partial class MainWindow
         {
             SaveSettings();
             var psi = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false };
+            // Started as "dotnet LightExplorer.dll", the host needs the program's path again.
+            if (Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet") psi.ArgumentList.Add(typeof(Program).Assembly.Location);
             psi.ArgumentList.Add("--relaunch");
             System.Diagnostics.Process.Start(psi);
         }

@@ -139,7 +139,6 @@ public partial class MainWindow
         var m = new AccessKeyMenuFlyout();
         _rowMenu = m;
         bool cloud = MountRegistry.IsCloud(path);
-        bool dirLike = isDir || (File.Exists(path) && IsArchiveZip(path));
         m.Items.Add(Bold(Mi("打开(_O)", () => { if (isDir) Navigate(path); else OpenFile(path); }, 0xE8E5)));
         if (isDir)
         {
@@ -173,7 +172,7 @@ public partial class MainWindow
         m.Items.Add(Mi("复制(_C)", () => SetClip(false, MenuTargets(path)), 0xE8C8));
         if (isDir && _clipPaths.Count > 0)
             m.Items.Add(Mi("粘贴到此文件夹(_P)", () => _ = DoTransfer(_clipPaths.ToList(), path, _clipCut), 0xE77F));
-        if (!cloud && !dirLike && IsArchiveAny(path))
+        if (!cloud && !isDir && IsArchiveAny(path))
             AddArchiveItems(m, path);
         if (!cloud) m.Items.Add(Mi("添加到压缩文件(_Z)…", () => _ = CreateArchiveFrom(MenuTargets(path)), 0xF012));
         m.Items.Add(Mi("复制完整路径(_F)", () => _ = CopyTextAsync(path), 0xE71B));
