@@ -38,8 +38,6 @@ public class RecurrenceTests
     [Fact]
     public void StoreLoadsOnlyPendingAndFiredAsActive()
     {
-        // ReminderStore puts its database under LocalApplicationData, which .NET reports only once it exists.
-        Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!);
         var now = DateTime.UtcNow;
         Reminder Make(ReminderState s) => new() { Title = s.ToString(), State = s, TriggerAtUtc = now, CreatedAtUtc = now, UpdatedAtUtc = now, CreatedBy = ReminderSource.AI, Scope = ReminderScope.Network };
         var rows = Enum.GetValues<ReminderState>().Select(Make).ToList();

@@ -22,8 +22,6 @@ public class RemindersCollection;
 [Collection("Reminders")]
 public class RemindersTests
 {
-    static RemindersTests() => Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!);
-
     static JsonElement Args(object value) => JsonSerializer.SerializeToElement(value);
 
     static DateTime WholeSeconds(DateTime t) => new(t.Ticks - t.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc);
