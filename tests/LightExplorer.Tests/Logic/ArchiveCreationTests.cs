@@ -106,6 +106,18 @@ public class ArchiveExtractionSafetyTests
         for (int i = 200; i < 400; i++) bytes[i] ^= 0x5A;
         File.WriteAllBytes(damaged, bytes);
         Assert.ThrowsAny<Exception>(() => ArchiveExtraction.Test(damaged));
+
+        // Damage that still decodes is caught by the entry's checksum, and nothing is extracted.
+        string flipped = Path.Combine(tmp.Path, "flipped.zip");
+        using (var zip = ZipFile.Open(flipped, ZipArchiveMode.Create))
+        using (var w = new StreamWriter(zip.CreateEntry("s.txt", CompressionLevel.NoCompression).Open()))
+            w.Write("hello archive");
+        bytes = File.ReadAllBytes(flipped);
+        bytes[bytes.AsSpan().IndexOf("hello archive"u8)] ^= 1;
+        File.WriteAllBytes(flipped, bytes);
+        Assert.Contains("校验和", Assert.Throws<InvalidDataException>(() => ArchiveExtraction.Test(flipped)).Message);
+        await Assert.ThrowsAsync<InvalidDataException>(() => ArchiveExtraction.ExtractAsync(flipped, Path.Combine(tmp.Path, "o3"), null, CancellationToken.None));
+        Assert.Empty(Directory.GetFiles(Path.Combine(tmp.Path, "o3")));
     }
 
     [Fact]
