@@ -212,6 +212,10 @@ public partial class MainWindow
     {
         if (path == Computer) return "此电脑";
         if (path == QaPath) return "快速访问";
+        if (path == Cloud) return "网盘";
+        // An account's root is named after the account, not after the cloud:<id>: prefix.
+        if (MountRegistry.ParseCloud(path, out var accId, out var sub) && sub.Trim('/').Length == 0)
+            return CloudManager.Find(accId)?.DisplayName ?? accId;
         string p = path.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
         // A path made only of separators trims to empty; return it as it was, or "/" if it was
         // empty to begin with.
@@ -471,6 +475,10 @@ public partial class MainWindow
         {
             // Enter, Escape and focus loss can all fire, so only the first call takes effect.
             if (done) return; done = true;
+            // The name comes back in place of the box; a committed rename then patches the row.
+            int bi = host.Children.IndexOf(box);
+            if (bi >= 0) host.Children[bi] = nameTb;
+            ClearActiveEditor(box);
             if (commit) { var nn = box.Text?.Trim(); if (!string.IsNullOrEmpty(nn) && nn != e.Name) DoRename(e, nn); }
             if (ReferenceEquals(_inlineBox, box)) { _inlineBox = null; _inlineRenaming = false; }   // 行可能已被 BuildRows 复用/丢弃，匹配相同才清
         }

@@ -64,8 +64,8 @@ public sealed class NotesWindow : ToolWindow
             Margin = new Thickness(4, 2),
             Children =
             {
-                new TextBlock { Text = (n.IsPinned ? "📌 " : "") + (string.IsNullOrWhiteSpace(n.Title) ? "(无标题)" : n.Title), FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis },
-                new TextBlock { Text = (n.Category.Length > 0 ? n.Category + " · " : "") + n.UpdatedAtUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), FontSize = 11, Foreground = Brushes.Gray },
+                new TextBlock { Text = string.IsNullOrWhiteSpace(n.Title) ? "(无标题)" : n.Title, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis },
+                new TextBlock { Text = (n.IsPinned ? "已固定 · " : "") + (n.Category.Length > 0 ? n.Category + " · " : "") + n.UpdatedAtUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm"), FontSize = 11, Foreground = Brushes.Gray },
             },
         });
         _list.SelectionChanged += (_, _) => { if (!_loading) Open(_list.SelectedItem as NoteRec); };
@@ -110,6 +110,7 @@ public sealed class NotesWindow : ToolWindow
         LoadCategories();
         _search.GetObservable(TextBox.TextProperty).Subscribe(new AnonymousObserver<string?>(_ => Reload()));
         Open(_items.FirstOrDefault());
+        UpdateSync();
         StartCleanup();
     }
 
@@ -461,8 +462,8 @@ public sealed class NotesWindow : ToolWindow
     {
         bool ok = false;
         var dlg = new Window { Title = title, Width = w, Height = h, CanResize = false, ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-        var yes = new Button { Content = "确定", MinWidth = 76 };
-        var no = new Button { Content = "取消", MinWidth = 76 };
+        var yes = new Button { Content = "确定", MinWidth = 76, IsDefault = true };
+        var no = new Button { Content = "取消", MinWidth = 76, IsCancel = true };
         yes.Click += (_, _) => { ok = true; dlg.Close(); };
         no.Click += (_, _) => dlg.Close();
         dlg.Content = new StackPanel { Margin = new Thickness(18), Spacing = 16, Children = { body,
