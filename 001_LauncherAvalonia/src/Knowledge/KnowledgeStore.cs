@@ -21,9 +21,10 @@ public static class KnowledgeStore
     public const string FORMAT_IMAGE_REF = "image-ref";
     public const string FORMAT_FILES = "files";
 
-    public static string BlobsDir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "LightExplorer", "knowledge", "blobs");
+    /// <summary>The store is initialised first, since that creates the folder that callers write into.</summary>
+    public static string BlobsDir { get { Init(); return Path.Combine(_dir!, "blobs"); } }
+
+    static string? _dir;
 
     /// <summary>
     /// Lazy so the directories and schema are created once, on first use, before any connection
@@ -31,9 +32,10 @@ public static class KnowledgeStore
     /// </summary>
     static readonly Lazy<string> _connStr = new Lazy<string>(() =>
     {
-        var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "LightExplorer", "knowledge");
+        // A knowledge base of an older version stays in its folder until moving the data folder
+        // merges it into the data folder's own, which is used otherwise.
+        var legacy = DataDirectoryService.LegacyKnowledgeDirectories[0];
+        var dir = _dir = File.Exists(Path.Combine(legacy, "knowledge.db")) ? legacy : DataDirectoryService.KnowledgeDirectory;
         Directory.CreateDirectory(dir);
         Directory.CreateDirectory(Path.Combine(dir, "blobs"));
         var dbPath = Path.Combine(dir, "knowledge.db");

@@ -19,9 +19,7 @@ public sealed class AiConfig
 
     public static AiConfig Current => _current ??= Load();
 
-    public static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
-        "LightExplorer", "ai.json");
+    public static string FilePath => Path.Combine(DataDirectoryService.Root, "ai.json");
 
     public static void Save()
     {

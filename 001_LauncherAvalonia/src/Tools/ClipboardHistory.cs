@@ -31,7 +31,7 @@ namespace LauncherAvalonia.Tools
     {
         static readonly object _lock = new();
         static SqliteConnection? _db;
-        static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LightExplorer");
+        static string Dir => DataDirectoryService.Root;
         static string DbPath => Path.Combine(Dir, "clipboard.db");
 
         static SqliteConnection Db()

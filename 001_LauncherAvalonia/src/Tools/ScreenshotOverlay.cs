@@ -60,6 +60,9 @@ namespace LauncherAvalonia.Tools
             if (rgba.Length > 0)
                 using (var ms = new MemoryStream(rgba)) bmp = new Bitmap(ms);
             CaptureOk = bmp != null;
+            // Only the Windows grab hands back the pixels; elsewhere the colour picker reads them
+            // from the decoded screenshot.
+            if (bmp != null && order == null) (order, rw, rh) = PixelsOf(bmp);
 
             WindowDecorations = WindowDecorations.None;
             Topmost = true;
@@ -325,7 +328,7 @@ namespace LauncherAvalonia.Tools
         {
             var b = new Button
             {
-                Content = glyph, Width = 25, Height = 25, FontSize = 13, Foreground = Brushes.White, Background = Brushes.Transparent,
+                Content = new ScreenshotToolIcon(tool), Width = 25, Height = 25, FontSize = 13, Foreground = Brushes.White, Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(4), Padding = new Thickness(0),
                 HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center
             };
@@ -403,6 +406,22 @@ namespace LauncherAvalonia.Tools
             Close();
             // An empty export, such as a failed render, is never passed on to the handler.
             if (png.Length > 0) sink(png);
+        }
+
+        /// <summary>The bitmap's pixels as 0xRRGGBB, row by row, in the form OverlayView's picker reads.</summary>
+        internal static (int[] px, int w, int h) PixelsOf(Bitmap bmp)
+        {
+            int w = bmp.PixelSize.Width, h = bmp.PixelSize.Height;
+            var buf = new byte[w * h * 4];
+            var pin = System.Runtime.InteropServices.GCHandle.Alloc(buf, System.Runtime.InteropServices.GCHandleType.Pinned);
+            try { bmp.CopyPixels(new Avalonia.PixelRect(0, 0, w, h), pin.AddrOfPinnedObject(), buf.Length, w * 4); }
+            finally { pin.Free(); }
+            // Decoded bitmaps are BGRA or RGBA, depending on the platform's native order.
+            int ri = bmp.Format == Avalonia.Platform.PixelFormat.Rgba8888 ? 0 : 2, bi = 2 - ri;
+            var px = new int[w * h];
+            for (int i = 0; i < px.Length; i++)
+                px[i] = buf[i * 4 + ri] << 16 | buf[i * 4 + 1] << 8 | buf[i * 4 + bi];
+            return (px, w, h);
         }
 
         private Avalonia.Rect Phys(Avalonia.PixelRect pr, Avalonia.PixelRect b)
