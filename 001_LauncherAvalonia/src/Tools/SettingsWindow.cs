@@ -179,7 +179,7 @@ public sealed class SettingsWindow : ToolWindow
         ai.Content = null;
         var models = new Button { Content = "可用模型…", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(20, 0, 0, 12) };
         models.Classes.Add("outline");
-        models.Click += (_, _) => new AiModelsWindow(Services.AiConfig.Current.Endpoint, Services.AiConfig.Current.ApiKey).Reveal();
+        models.Click += (_, _) => new AiModelsWindow(Services.AiConfig.Current.Endpoint, Services.AiConfig.Current.ApiKey) { DestroyOnClose = true }.Reveal();
         var dock = new DockPanel();
         DockPanel.SetDock(models, Dock.Bottom);
         dock.Children.Add(models);
