@@ -23,6 +23,8 @@ public class ClipboardTests
         mon.Start();
         try
         {
+            // The monitor takes what is on the clipboard when it starts as its baseline.
+            await Task.Delay(1500);
             File.WriteAllText(Path.Combine(tmp.Path, "t"), "剪贴板 text");
             Kit.XclipSet("UTF8_STRING", Path.Combine(tmp.Path, "t"));
             Assert.True(await Kit.Until(() => { lock (got) return got.Any(c => c.Kind == "text" && c.Text == "剪贴板 text"); }));
@@ -89,8 +91,8 @@ public class ClipboardTests
         using var tmp = new TempDir();
         File.WriteAllText(Path.Combine(tmp.Path, "u"), "# from dolphin\r\nfile:///home/u/x.png\r\nhttps://example.org/\r\n");
         Kit.XclipSet("text/uri-list", Path.Combine(tmp.Path, "u"));
-        await Task.Delay(300);
-        Assert.True(LinuxFileClipboard.TryGetFiles(out files, out cut));
+        cut = true;
+        Assert.True(await Kit.Until(() => LinuxFileClipboard.TryGetFiles(out files, out cut) && files[0] == "/home/u/x.png"));
         Assert.False(cut);
         Assert.Equal(["/home/u/x.png"], files);
 

@@ -68,14 +68,19 @@ public class HotkeyTests
         var hotkeys = GlobalHotkeys.Current;
         Assert.IsType<X11GlobalHotkeys>(hotkeys);
         var fired = new TaskCompletionSource();
+        // Not Ctrl+Alt+F-keys: the X keymap turns those into console switches.
         hotkeys.SetBindings([new HotkeyBinding(HotkeyParser.Parse("Win+Shift+F5"), () => fired.TrySetResult(), "fm", "文件管理器")]);
         hotkeys.Install();
         var other = new X11GlobalHotkeys();
         try
         {
-            await Task.Delay(500);
-            Kit.Run("xdotool", null, "key", "super+shift+F5");
-            await fired.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            // The grab is made on the hotkey thread; press until it has taken effect.
+            for (int i = 0; i < 10 && !fired.Task.IsCompleted; i++)
+            {
+                await Task.Delay(500);
+                Kit.Run("xdotool", null, "key", "super+shift+F5");
+            }
+            await fired.Task.WaitAsync(TimeSpan.FromSeconds(2));
 
             // A second client asking for the same keys is refused by the X server.
             var clash = new TaskCompletionSource<IReadOnlyList<string>>();

@@ -44,7 +44,11 @@ internal static class ClipTool
             if (p == null) return false;
             p.StandardInput.BaseStream.Write(data);
             p.StandardInput.Close();
-            return p.WaitForExit(3000) && p.ExitCode == 0;
+            if (!p.WaitForExit(3000) || p.ExitCode != 0) return false;
+            // The tool takes the clipboard in its background child, after the parent exits: wait
+            // (up to 1 s) until the new data is served, so a read right after sees it.
+            for (int i = 0; i < 40 && !(Read(type) ?? []).AsSpan().SequenceEqual(data); i++) Thread.Sleep(25);
+            return true;
         }
         catch { return false; }
     }
@@ -139,8 +143,6 @@ internal sealed class LinuxClipboardMonitor : IClipboardMonitor
     {
         if (_thread is not null || !Supported) return;
         _run = true;
-        // What is already on the clipboard at Start is the baseline, not a new copy.
-        _last = Signature(ReadNow());
         _thread = new Thread(Loop) { IsBackground = true, Name = "ClipboardWatcherLinux" };
         _thread.Start();
     }
@@ -149,6 +151,9 @@ internal sealed class LinuxClipboardMonitor : IClipboardMonitor
 
     private void Loop()
     {
+        // What is already on the clipboard at Start is the baseline, not a new copy; it is read
+        // here so Start does not run the clipboard tool on the UI thread.
+        try { _last = Signature(ReadNow()); } catch { }
         while (_run)
         {
             Thread.Sleep(1000);
