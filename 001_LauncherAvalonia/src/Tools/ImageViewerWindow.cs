@@ -48,6 +48,8 @@ namespace LauncherAvalonia.Tools
         // UI
         private readonly Canvas _canvas;
         private readonly Image _img;
+        // Animated GIFs play here, laid over _img with the same transform; _img keeps the first frame.
+        private readonly Avalonia.Labs.Gif.GifImage _gif = new() { Stretch = Avalonia.Media.Stretch.None, RenderTransformOrigin = RelativePoint.Center, IsHitTestVisible = false };
         private readonly TextBlock _info;
         private readonly TextBlock _nameBar;
         private readonly TextBlock _hint;
@@ -103,7 +105,7 @@ namespace LauncherAvalonia.Tools
             // only in case; that falls back to the first image.
             _index = Math.Max(0, _images.IndexOf(path));
 
-            _img = new Image { Stretch = Avalonia.Media.Stretch.None };
+            _img = ImageQuality.Apply(new Image { Stretch = Avalonia.Media.Stretch.None });
             // Centering the transform origin makes zoom, rotation and flips pivot on the image
             // centre, which ApplyTransform relies on when it places the untransformed image
             // centred on the canvas.
@@ -167,6 +169,7 @@ namespace LauncherAvalonia.Tools
 
             Canvas.SetLeft(_img, 0); Canvas.SetTop(_img, 0);
             _canvas.Children.Add(_img);
+            _canvas.Children.Add(_gif);
             Canvas.SetLeft(_info, 8); Canvas.SetTop(_info, 8);
             _canvas.Children.Add(_info);
             Canvas.SetTop(_nameBar, 8);
@@ -188,7 +191,8 @@ namespace LauncherAvalonia.Tools
             _canvas.PointerPressed += OnPointerPressed;
             _canvas.PointerMoved += OnPointerMoved;
             _canvas.PointerReleased += OnPointerReleased;
-            KeyDown += OnKeyDown;
+            // Tunnel, so the arrows page before focus navigation takes them for the buttons.
+            AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
 
             // A bitmap can finish loading before the canvas has a size; the first real layout then
             // reruns the initial zoom with valid bounds. After bounds are valid once, later
@@ -231,6 +235,9 @@ namespace LauncherAvalonia.Tools
             if (_loading) return;
             _loading = true;
             _img.Source = null;
+            var oldGif = _gif.Source;
+            _gif.Source = null;
+            (oldGif as IDisposable)?.Dispose();
             _info.Text = "加载中…";
             try
             {
@@ -239,12 +246,15 @@ namespace LauncherAvalonia.Tools
                 var bmp = BitmapCache.Get(path)
                           ?? await Task.Run(() =>
                           {
-                              var b = new Bitmap(path);
+                              var b = Decode(path);
                               BitmapCache.Put(path, b);
                               return b;
                           });
                 _bitmap = bmp;
                 _img.Source = bmp;
+                _gif.Source = path.EndsWith(".gif", StringComparison.OrdinalIgnoreCase)
+                    ? await Task.Run(() => { using var s = File.OpenRead(path); return AnimatedGif.ReadSource(s); }) : null;
+                _img.Opacity = _gif.Source == null ? 1 : 0;
                 // Flip and rotation reset per image, but zoom is recalculated rather than carried
                 // over.
                 _flipH = _flipV = false;
@@ -265,6 +275,18 @@ namespace LauncherAvalonia.Tools
             finally { _loading = false; }
         }
 
+        /// <summary>
+        /// HEIC/HEIF and SVG go through ImageFormatDecoder; the rest (a GIF's first frame too)
+        /// through Avalonia's own loader.
+        /// </summary>
+        internal static Bitmap Decode(string path)
+        {
+            if (!ImageFormatDecoder.IsHeif(path) && !path.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
+                return new Bitmap(path);
+            using var s = File.OpenRead(path);
+            return ImageFormatDecoder.IsHeif(path) ? ImageFormatDecoder.DecodeHeif(s) : ImageFormatDecoder.DecodeSvg(s, 4096, 4096);
+        }
+
         private async Task PrefetchAsync(CancellationToken ct)
         {
             // Prefetches the next two images before the previous one, favouring forward paging.
@@ -282,7 +304,7 @@ namespace LauncherAvalonia.Tools
                     {
                         await Task.Run(() =>
                         {
-                            var b = new Bitmap(p);
+                            var b = Decode(p);
                             BitmapCache.Put(p, b);
                         }, ct);
                     }
@@ -407,6 +429,7 @@ namespace LauncherAvalonia.Tools
                 tf.Children.Add(new RotateTransform(_rotation));
             tf.Children.Add(new ScaleTransform(_zoom, _zoom));
             _img.RenderTransform = tf;
+            _gif.RenderTransform = tf;
 
             // The image keeps its pixel size in layout and is centred on the canvas; zoom only
             // affects rendering around the centre, so scrolling is done purely through the pan
@@ -416,6 +439,8 @@ namespace LauncherAvalonia.Tools
             Canvas.SetLeft(_img, x);
             Canvas.SetTop(_img, y);
             _img.Width = bw; _img.Height = bh;
+            Canvas.SetLeft(_gif, x); Canvas.SetTop(_gif, y);
+            _gif.Width = bw; _gif.Height = bh;
 
             RepositionAll();
         }
