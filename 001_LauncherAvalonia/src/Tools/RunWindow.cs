@@ -36,6 +36,8 @@ public sealed class RunWindow : ToolWindow
     private DispatcherTimer? _debounce;
     private static readonly IBrush SelBrush = new SolidColorBrush(Color.Parse("#d8ecfd"));
     private readonly MainWindow _main;
+    private readonly TextBlock _hint;
+    const string HintText = "提示：notepad、cmd、%APPDATA%、网址、d:\\路径，支持参数与 && | 等；空输入时下方为常用命令(右键可改)；Ctrl+Enter 以管理员身份运行";
 
     static readonly HashSet<string> Interpreters = new(StringComparer.OrdinalIgnoreCase)
     { "python","python3","py","node","nodejs","java","javaw","ruby","perl","pwsh","powershell","cmd","bash","sh","dotnet","php","go","deno","npx","npm" };
@@ -53,7 +55,7 @@ public sealed class RunWindow : ToolWindow
         // schedules a rebuild.
         _input.GetObservable(TextBox.TextProperty).Subscribe(new Obs(_ => Schedule()));
 
-        var hint = new TextBlock { Text = "提示：notepad、cmd、%APPDATA%、网址、d:\\路径，支持参数与 && | 等；空输入时下方为常用命令(右键可改)；Ctrl+Enter 以管理员身份运行", FontSize = 11.5, Foreground = Brush("B.Text3", Colors.Gray), Margin = new Thickness(2, 8, 0, 0), TextWrapping = TextWrapping.Wrap };
+        var hint = _hint = new TextBlock { Text = HintText, FontSize = 11.5, Foreground = Brush("B.Text3", Colors.Gray), Margin = new Thickness(2, 8, 0, 0), TextWrapping = TextWrapping.Wrap };
         _listBox = new Border { IsVisible = false, Background = Brush("B.Surface", Colors.White), BorderBrush = Brush("B.BorderStrong", Color.Parse("#d4d9e3")), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Margin = new Thickness(0, 6, 0, 0),
             Child = new ScrollViewer { MaxHeight = 360, Content = _listHost = new StackPanel(), VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto } };
 
@@ -61,7 +63,7 @@ public sealed class RunWindow : ToolWindow
         stack.Children.Add(_input); stack.Children.Add(_listBox); stack.Children.Add(hint);
         SetBody(stack);
 
-        Opened += (_, _) => { ProgramIndex.EnsureStarted(); _input.Text = ""; _input.Focus(); Rebuild(); };
+        Opened += (_, _) => { _hint.Text = HintText; ProgramIndex.EnsureStarted(); _input.Text = ""; _input.Focus(); Rebuild(); };
     }
 
     // ---------- 输入 ----------
@@ -400,7 +402,8 @@ public sealed class RunWindow : ToolWindow
         // command is recorded before this branch, so folders also appear among the frequent
         // commands.
         if (Directory.Exists(p)) { _main.OpenPathInManager(p); Close(); return; }
-        Shell.Execute(cmd, null);
+        // An unknown program keeps the box open and says so in place of the hint.
+        if (!Shell.Execute(cmd, null)) { _hint.Text = "无法运行：" + cmd; return; }
         Close();
     }
 

@@ -374,7 +374,7 @@ public sealed class SpaceUsageWindow : ToolWindow
             long dirsDelta = data.Dirs - node.DirectoryCount;
             node.Apply(data);
             // The walk follows Parent up to the scan root. The summary node is not a parent, so it
-            // keeps the totals from the last full scan.
+            // takes the root's new totals after the walk.
             for (SpaceNode? ancestor = node.Parent; ancestor != null; ancestor = ancestor.Parent)
             {
                 ancestor.SetMetrics(
@@ -383,6 +383,7 @@ public sealed class SpaceUsageWindow : ToolWindow
                     ancestor.DirectoryCount + dirsDelta);
                 ancestor.SortChildren();
             }
+            if (_scanRoot != null) _summaryNode?.SetMetrics(_scanRoot.Size, _scanRoot.FileCount, _scanRoot.DirectoryCount);
             SetScanning(false, FormatComplete(data));
         }
         catch (OperationCanceledException)
