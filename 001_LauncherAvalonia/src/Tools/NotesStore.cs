@@ -63,8 +63,9 @@ public static class NotesStore
 
     public const string Collection = "notes";
 
-    internal static string Dir => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LightExplorer");
+    // The data folder the user chose, where the note images live too; by default the same
+    // ApplicationData/LightExplorer as before, and never the current folder when ~/.config is missing.
+    static string Dir => DataDirectoryService.Root;
     static string FilePath => Path.Combine(Dir, "notes.json");
 
     static NotesData Load()
