@@ -323,6 +323,7 @@ public class ToolsTests
         var w = new NetworkNeighborhoodWindow(null!);
         w.Show();
         var address = All<TextBox>(w).First();
+        Assert.True(await Until(() => !Shows(w, "正在发现"), 30000));   // discovery on open ends first
         async Task<string> Try(string text)
         {
             address.Text = text;
@@ -335,7 +336,33 @@ public class ToolsTests
         Assert.Contains("请输入服务器名", await Try(@"\\bad host!\share"));
         Assert.DoesNotContain("请输入服务器名", await Try("smb://127.0.0.1/share"));
         Assert.DoesNotContain("请输入服务器名", await Try(@"\\127.0.0.1\share"));
-        w.Close();
+
+        // A host alone lists its shares: Debian's samba on 127.0.0.1:445 (needs root and a free port).
+        if (!OperatingSystem.IsLinux() || !File.Exists("/usr/sbin/smbd") || Environment.UserName != "root") { w.Close(); return; }
+        try { var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 445); l.Start(); l.Stop(); }
+        catch (System.Net.Sockets.SocketException) { w.Close(); return; }
+        using var tmp = new TempDir();
+        var d = tmp.Path;
+        File.SetUnixFileMode(d, (UnixFileMode)0b111_101_101);
+        var dirs = new[] { "lock directory", "state directory", "cache directory", "private dir", "pid directory", "ncalrpc dir" };
+        foreach (var i in Enumerable.Range(0, dirs.Length)) Directory.CreateDirectory(Path.Combine(d, "s" + i));
+        File.WriteAllText(Path.Combine(d, "smb.conf"), "[global]\ninterfaces = 127.0.0.1\nbind interfaces only = yes\nsmb ports = 445\n"
+            + "disable netbios = yes\nmap to guest = Bad User\nload printers = no\nprintcap name = /dev/null\n"
+            + string.Concat(dirs.Select((k, i) => $"{k} = {d}/s{i}\n")) + $"[leshare]\npath = {d}\nguest ok = yes\nread only = yes\n");
+        using var smbd = Process.Start("/usr/sbin/smbd", ["-F", "--no-process-group", "-s", Path.Combine(d, "smb.conf")])!;
+        try
+        {
+            Assert.True(await Until(() => { try { using var c = new System.Net.Sockets.TcpClient("127.0.0.1", 445); return true; } catch { return false; } }));
+            await Try(@"\\127.0.0.1");
+            Assert.True(await Until(() => Shows(w, "127.0.0.1 上有 1 个共享") && Shows(w, "leshare"), 30000), Dump(w));
+        }
+        finally
+        {
+            smbd.Kill(entireProcessTree: true);
+            if (File.Exists(Path.Combine(d, "s4", "samba-dcerpcd.pid")) && int.TryParse(File.ReadAllText(Path.Combine(d, "s4", "samba-dcerpcd.pid")).Trim(), out var pid))
+                try { Process.GetProcessById(pid).Kill(entireProcessTree: true); } catch { }
+            w.Close();
+        }
     }
 
     [AvaloniaFact]
