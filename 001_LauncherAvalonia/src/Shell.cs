@@ -292,9 +292,10 @@ public static class Shell
         var whole = ExpandVars(command.Trim('"'));
         if (isUrl || Directory.Exists(whole) || (File.Exists(whole) && !IsUnixExecutable(whole)))
             return Open(isUrl ? first : whole);
-        // The shell would print "not found" where nobody sees it, so an unknown program is reported.
+        // The shell would print "not found" where nobody sees it, so an unknown program is reported
+        // (shell syntax in the first word, such as VAR=x or a subshell, is left to the shell).
         using (var chk = Process.Start(new ProcessStartInfo("/bin/sh") { ArgumentList = { "-c", "command -v \"$1\" >/dev/null", "sh", first } }))
-            if (chk != null && (chk.WaitForExit(3000) ? chk.ExitCode : 0) != 0 && !first.Contains('=')) return false;
+            if (chk != null && (chk.WaitForExit(3000) ? chk.ExitCode : 0) != 0 && first.IndexOfAny(['=', '(', '{', '$', '`', ';', '|', '&', '<', '>']) < 0) return false;
         // A command line goes through the shell, so pipes, quotes and variables work as typed.
         return Launch("/bin/sh", ["-c", command], workDir);
     }
