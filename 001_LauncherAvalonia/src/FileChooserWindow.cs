@@ -743,7 +743,7 @@ public sealed class FileChooserWindow : Window
         }
     }
 
-    private static bool GlobMatch(string name, string patterns)
+    internal static bool GlobMatch(string name, string patterns)
     {
         // Several patterns are separated by ';' and any one matching is enough, e.g.
         // "*.png;*.jpg".
@@ -1202,10 +1202,13 @@ public sealed class FileChooserWindow : Window
         ?? (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow
             as LauncherAvalonia.MainWindow;
 
-    private void MsgBox(string msg)
+    /// <summary>Shows a message; with ask, also a 取消 button, and completes with whether 确定 was pressed.</summary>
+    private async Task<bool> MsgBox(string msg, bool ask = false)
     {
-        var ok = new Button { Content = "确定", MinWidth = 76, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
+        var ok = new Button { Content = "确定", MinWidth = 76 };
         ok.Classes.Add("new");
+        var no = new Button { Content = "取消", MinWidth = 76, IsVisible = ask };
+        bool yes = false;
         var dlg = new Window
         {
             Title = "提示", Width = 360, SizeToContent = Avalonia.Controls.SizeToContent.Height,
@@ -1217,12 +1220,14 @@ public sealed class FileChooserWindow : Window
                 Children =
                 {
                     new TextBlock { Text = msg, TextWrapping = TextWrapping.Wrap, Foreground = Res("B.Text", Brushes.Black) },
-                    ok
+                    new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, Children = { ok, no } }
                 }
             }
         };
-        ok.Click += (_, _) => dlg.Close();
-        dlg.ShowDialog(this);
+        ok.Click += (_, _) => { yes = true; dlg.Close(); };
+        no.Click += (_, _) => dlg.Close();
+        await dlg.ShowDialog(this);
+        return yes;
     }
 
     private void SetView(FileView v)
@@ -1333,7 +1338,7 @@ public sealed class FileChooserWindow : Window
         catch { _previewText.Text = r.TypeStr + "\n" + r.SizeStr; _previewText.IsVisible = true; }
     }
 
-    private void Confirm()
+    private async void Confirm()
     {
         switch (_mode)
         {
@@ -1381,9 +1386,16 @@ public sealed class FileChooserWindow : Window
             case Mode.SaveFile:
                 var nm = (_nameBox.Text ?? "").Trim();
                 if (nm.Length == 0) return;
-                // Save returns the path whether or not the file exists; relative names are placed
-                // in the current directory and no extension is added.
-                _result = Path.IsPathRooted(nm) ? nm : Path.Combine(_dir, nm);
+                // Relative names are placed in the current directory; a name without an extension
+                // gets the active filter's first one.
+                if (!Path.HasExtension(nm) && _activeExts is { Length: > 0 }) nm += _activeExts[0];
+                var target = Path.IsPathRooted(nm) ? nm : Path.Combine(_dir, nm);
+                // A name the file system refuses, a folder or a missing parent is not returned.
+                if (Path.GetFileName(nm).IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || Directory.Exists(target)
+                    || !Directory.Exists(Path.GetDirectoryName(target)))
+                { MsgBox("文件名无效：" + nm); return; }
+                if (File.Exists(target) && !await MsgBox(Path.GetFileName(target) + " 已存在。\n要替换它吗？", ask: true)) return;
+                _result = target;
                 break;
         }
         if (_result != null) Close(_result);
