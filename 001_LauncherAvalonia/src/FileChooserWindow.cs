@@ -1152,8 +1152,8 @@ public sealed class FileChooserWindow : Window
                 }
             }
         };
-        ok.Click += (_, _) => { dlg.Close(); tcs.TrySetResult(box.Text); };
-        cancel.Click += (_, _) => { dlg.Close(); tcs.TrySetResult(null); };
+        ok.Click += (_, _) => { tcs.TrySetResult(box.Text); dlg.Close(); };
+        cancel.Click += (_, _) => { tcs.TrySetResult(null); dlg.Close(); };
         dlg.Opened += (_, _) => { box.SelectAll(); box.Focus(); };
         // Closing by the title bar also completes the task with null; TrySetResult keeps the
         // earlier Ok or Cancel result when Close triggers this handler after them.

@@ -66,9 +66,9 @@ public sealed class FileNameBox : Grid
         Grid.SetColumn(_sugPopup, 1); Children.Add(_sugPopup);
 
         _input.KeyDown += InputKey;
-        // Suggestions refresh on every text edit except in DirOnly mode and during arrow-key
-        // filling.
-        _input.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty && !_dirOnly && !_navFilling) UpdateSuggestions(); };
+        // Suggestions refresh on every text edit except in DirOnly mode, during arrow-key
+        // filling and while the box has no focus (a name set by a list selection).
+        _input.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty && !_dirOnly && !_navFilling && _input.IsFocused) UpdateSuggestions(); };
         // The popup is not light-dismissable, so losing focus is what closes it.
         _input.LostFocus += (_, _) => _sugPopup.IsOpen = false;
     }

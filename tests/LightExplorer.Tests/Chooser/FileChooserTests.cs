@@ -153,7 +153,7 @@ public sealed class FileChooserTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task MenusCopyPasteCreateAndCopyThePath()
+    public async Task MenusCopyPasteCreateRenameAndCopyThePath()
     {
         var open = FileChooserWindow.OpenFileAsync(_owner, "open", null, _tmp.Path);
         var dlg = Dialog();
@@ -169,6 +169,14 @@ public sealed class FileChooserTests : IDisposable
         Assert.True(Directory.Exists(Path.Combine(_tmp.Path, "新建文件夹")));
         Assert.True(File.Exists(Path.Combine(_tmp.Path, "新建文本文档.txt")));
         Assert.Contains("新建文件夹", Names(dlg));
+
+        ClickMenu(Menu(dlg, "C.TXT").Items, "重命名(_M)");
+        var prompt = dlg.OwnedWindows.Single();
+        Find<TextBox>(prompt).Text = "d.txt";
+        Push(prompt, "确定");
+        for (int i = 0; i < 50 && !File.Exists(Path.Combine(_tmp.Path, "d.txt")); i++)
+        { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
+        Assert.Contains("d.txt", Names(dlg));
 
         ClickMenu(Menu(dlg, "b.md").Items, "复制完整路径(_F)");
         Assert.Equal(Path.Combine(_tmp.Path, "b.md"), await dlg.Clipboard!.TryGetTextAsync());
