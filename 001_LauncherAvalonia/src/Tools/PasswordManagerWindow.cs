@@ -92,6 +92,8 @@ namespace LauncherAvalonia.Tools
         private bool _unlockPromptOpen;
         private bool _refreshingIdleChoice;
         private bool _settingGeneratedText;
+        // TextChanged is raised after the setter returns, so the text set by code is kept as well.
+        private string? _generatedByCode;
         private string _lastGeneratedRuleName = "当前规则";
         private PasswordRuleConfig _workingRule = new();
 
@@ -152,8 +154,10 @@ namespace LauncherAvalonia.Tools
             _tabs.Items.Add(new TabItem { Header = "密码库", Content = BuildVaultPage() });
             _tabs.Items.Add(new TabItem { Header = "生成历史", Content = BuildHistoryPage() });
             _tabs.Items.Add(new TabItem { Header = "安全", Content = BuildSecurityPage() });
-            _tabs.SelectionChanged += async (_, _) =>
+            _tabs.SelectionChanged += async (_, e) =>
             {
+                // The lists inside the pages raise SelectionChanged too, and it bubbles up to here.
+                if (e.Source != _tabs) return;
                 var index = _tabs.SelectedIndex;
                 if (index is 1 or 2 && !PasswordVault.IsUnlocked) await EnsureUnlockedAsync();
                 PasswordVault.Touch();
@@ -571,6 +575,7 @@ namespace LauncherAvalonia.Tools
         private void SetGeneratedText(string value)
         {
             _settingGeneratedText = true;
+            _generatedByCode = value;
             try { _generated.Text = value; }
             finally { _settingGeneratedText = false; }
             UpdateGeneratedActions(value);
@@ -578,8 +583,8 @@ namespace LauncherAvalonia.Tools
 
         private void OnGeneratedTextChanged()
         {
-            if (_settingGeneratedText) return;
             var current = _generated.Text ?? "";
+            if (_settingGeneratedText || current == _generatedByCode) return;
             UpdateGeneratedActions(current);
             if (current.Length == 0)
             {
