@@ -5,7 +5,8 @@ using LauncherAvalonia.Tools;
 
 namespace LightExplorer.Tests.Logic;
 
-// PasswordVault is static, so its tests share one class and run one after another.
+// PasswordVault is static, so its tests share one class (and collection) and run one after another.
+[Collection("PasswordVault")]
 public sealed class PasswordVaultTests : IDisposable
 {
     const string Master = "correct horse battery";
