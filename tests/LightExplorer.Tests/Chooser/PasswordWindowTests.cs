@@ -14,11 +14,19 @@ public class PasswordWindowTests
 {
     static T Find<T>(Window w) => w.GetLogicalDescendants().OfType<T>().First();
 
+    // The window reads only the main window's settings; a real MainWindow starts process-wide
+    // services (reminders, cloud, file operations) that other tests own.
+    static PasswordManagerWindow Open()
+    {
+        var win = new PasswordManagerWindow((MainWindow)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(MainWindow)));
+        win.Show();
+        return win;
+    }
+
     [AvaloniaFact]
     public void PresetShowsTheEntropy()
     {
-        var win = new PasswordManagerWindow(new MainWindow());
-        win.Show();
+        var win = Open();
         var preset = win.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, "强密码"));
         preset.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
@@ -34,8 +42,7 @@ public class PasswordWindowTests
         PasswordVault.SetStorageDirectoryForTests(tmp.Path);
         await PasswordVault.CreateAsync("correct horse battery");
         await PasswordVault.UpsertEntryAsync(new PasswordEntry { Title = "mail", Password = "pw" });
-        var win = new PasswordManagerWindow(new MainWindow());
-        win.Show();
+        var win = Open();
         Find<TabControl>(win).SelectedIndex = 1;
         Dispatcher.UIThread.RunJobs();
         Find<ListBox>(win).SelectedIndex = 0;
