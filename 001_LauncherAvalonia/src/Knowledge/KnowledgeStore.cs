@@ -21,7 +21,6 @@ public static class KnowledgeStore
     public const string FORMAT_IMAGE_REF = "image-ref";
     public const string FORMAT_FILES = "files";
 
-    public static string BlobsDir => Path.Combine(DataDirectoryService.KnowledgeDirectory, "blobs");
     /// <summary>The store is initialised first, since that creates the folder that callers write into.</summary>
     public static string BlobsDir { get { Init(); return Path.Combine(_dir!, "blobs"); } }
 
@@ -33,7 +32,6 @@ public static class KnowledgeStore
     /// </summary>
     static readonly Lazy<string> _connStr = new Lazy<string>(() =>
     {
-        var dir = DataDirectoryService.KnowledgeDirectory;
         // A knowledge base of an older version stays in its folder until moving the data folder
         // merges it into the data folder's own, which is used otherwise.
         var legacy = DataDirectoryService.LegacyKnowledgeDirectories[0];

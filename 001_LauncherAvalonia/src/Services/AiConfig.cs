@@ -20,7 +20,6 @@ public sealed class AiConfig
     public static AiConfig Current => _current ??= Load();
 
     public static string FilePath => DataDirectoryService.Combine("ai.json");
-    public static string FilePath => Path.Combine(DataDirectoryService.Root, "ai.json");
 
     public static void Save()
     {
