@@ -1,9 +1,5 @@
 using System.Runtime.CompilerServices;
 
-// The program's stores, the X clipboard, global hotkeys and the reminder scheduler are shared
-// process-wide, so the test classes run one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace LightExplorer.Tests;
 
 static class TestEnvironment

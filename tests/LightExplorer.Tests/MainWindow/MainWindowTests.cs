@@ -10,16 +10,13 @@ using LauncherAvalonia.Vfs;
 
 namespace LightExplorer.Tests.MainWindowTests;
 
-/// <summary>The main window shares its settings and window list statically, so these run alone.</summary>
-[CollectionDefinition("MainWindow", DisableParallelization = true)]
-public sealed class MainWindowCollection;
-
 /// <summary>
-/// The main window as App builds it, on a temporary folder tree: browsing, views and sorting,
+/// The main window as App builds it. It grabs hotkeys and watches the X clipboard, so it runs in
+/// the platform tests' serial "display" collection; it works on a temporary folder tree: browsing, views and sorting,
 /// tabs, the home pages, archives, the sidebar's tools, and the transfers behind the file
 /// operations. Private members are reached by name, as the window's own pieces call them.
 /// </summary>
-[Collection("MainWindow")]
+[Collection("display")]
 public sealed class MainWindowTests : IDisposable
 {
     readonly TempDir _tmp = new();
@@ -42,9 +39,11 @@ public sealed class MainWindowTests : IDisposable
     public void Dispose()
     {
         foreach (var w in MainWindow._windows.ToList()) w.Close();
-        // The first window starts the process-wide watchers; later tests start from none.
+        // The first window starts the process-wide services; later tests start from none.
         LauncherAvalonia.Platform.GlobalHotkeys.Current.Uninstall();
         LauncherAvalonia.Platform.ClipboardMonitor.Current.Stop();
+        VfsOps.LocalNative = null;
+        typeof(LauncherAvalonia.Reminders.ReminderService).GetField("_inited", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
         _tmp.Dispose();
     }
 
