@@ -80,7 +80,8 @@ public class DataFolderTests
         Assert.Equal("dav", Assert.Single(CloudAccounts.Load()).DisplayName);
         Assert.StartsWith(target, AiConfig.FilePath);
         Assert.True(File.Exists(AiConfig.FilePath));
-        Assert.StartsWith(target, KnowledgeStore.BlobsDir);
+        // KnowledgeStore opens its database once a process; the folder it would open now is here.
+        Assert.StartsWith(target, DataDirectoryService.KnowledgeDirectory);
         Assert.StartsWith(target, CloudCache.DefaultRootDir);
     }
 
@@ -138,7 +139,15 @@ public class DataFolderTests
         Assert.Equal("旧收藏", AppSettings.Load().FavoriteNames["/srv"]);
         Assert.Equal("旧笔记", Assert.Single(NotesStore.Data.Notes).Title);
         Assert.Equal(["echo one", "ls"], RunStore.Top(5).Select(e => e.Cmd).Order());
-        Assert.Contains(KnowledgeStore.Recent(), k => k.Title == "旧条目");
+        // Read from the data folder's own database: KnowledgeStore keeps the one it opened first.
+        using (var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(DataDirectoryService.KnowledgeDirectory, "knowledge.db") + ";Pooling=False"))
+        {
+            db.Open();
+            using var cmd = db.CreateCommand();
+            cmd.CommandText = "SELECT COUNT(*) FROM knowledge_items WHERE title = $t";
+            cmd.Parameters.AddWithValue("$t", "旧条目");
+            Assert.Equal(1L, (long)cmd.ExecuteScalar()!);
+        }
 
         // A second start imports nothing again, even when the old profile changed.
         string notes = Path.Combine(DataDirectoryService.Root, "notes.json");
