@@ -41,6 +41,11 @@ public class PortalHotkeyTests
         Assert.SkipUnless(OperatingSystem.IsLinux(), "D-Bus portal");
         Kit.NeedsPythonDbus();
         using var bus = new PrivateBus(Portal);
+        // The shared session connection and its address are fixed at their first use (another
+        // test's window may have made it): this test's probe must reach its own bus.
+        const System.Reflection.BindingFlags Hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        typeof(Tmds.DBus.Protocol.DBusAddress).GetField("_sessionAddress", Hidden)?.SetValue(null, null);
+        typeof(Tmds.DBus.Protocol.DBusConnection).GetField("s_sessionConnection", Hidden)?.SetValue(null, null);
         var hotkeys = new PortalGlobalHotkeys();
         try
         {
