@@ -332,12 +332,12 @@ public partial class MainWindow
     internal void InstallHotkeys()
     {
         var gh = GlobalHotkeys.Current;
-        try { gh.Uninstall(); } catch { }
         var h = _settings.Hotkeys;
         var list = new List<HotkeyBinding>();
         AddHotkey(h.FileManager, "filemanager", "显示/隐藏文件管理器", h, list);
         AddHotkey(h.Stash, "stash", "窗口收纳", h, list);
-        if (list.Count == 0) return;
+        // Disabled (or no key set): nothing stays grabbed.
+        if (list.Count == 0) { try { gh.Uninstall(); } catch { } return; }
         gh.OnConflict = names => Dispatcher.UIThread.Post(() => SetStatus("全局快捷键注册失败（已被占用）：" + string.Join("、", names)));
         try { gh.SetBindings(list); gh.Install(); }
         catch (Exception ex) { SetStatus("全局快捷键不可用：" + ex.Message); }

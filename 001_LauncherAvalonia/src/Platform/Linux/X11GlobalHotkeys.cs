@@ -70,6 +70,8 @@ public sealed class X11GlobalHotkeys : IGlobalHotkeys
     // Install is ignored when already running. Uninstall clears _thread, but the loop closes the
     // pipe on exit, so a second Install gets a fresh pipe.
     if (_thread != null) return;
+    // A stop left by an earlier Uninstall would end the new loop at once.
+    _stop = false;
     if (pipe(_ctrl) != 0) { _ctrl[0] = _ctrl[1] = -1; }
         _thread = new Thread(Loop) { IsBackground = true, Name = "X11Hotkeys" };
         _thread.Start();
