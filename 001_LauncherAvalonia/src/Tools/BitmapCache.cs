@@ -61,7 +61,14 @@ internal static class BitmapCache
         lock (_lock)
         {
             if (Get(path) is { } same && ReferenceEquals(same, bmp)) return;
-            Invalidate(path);
+            // A bitmap already stored for the path leaves the cache undisposed: a window that
+            // loaded it at the same time may be showing it.
+            foreach (var (m, l, small) in new[] { (_small, _smallLru, true), (_large, _largeLru, false) })
+                if (m.Remove(path, out var old))
+                {
+                    if (old.Node != null) l.Remove(old.Node);
+                    if (small) _smallBytes -= old.Bytes; else _largeBytes -= old.Bytes;
+                }
             var map = large ? _large : _small;
             var lru = large ? _largeLru : _smallLru;
             var entry = new Entry { Bmp = bmp, Bytes = bytes };
