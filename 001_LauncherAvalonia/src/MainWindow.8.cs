@@ -190,6 +190,8 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
                     {
                         SetStatus("已登录云同步: " + user);
                         RefreshUserChip();
+                        // The window is built for the state it opens in: the next open shows 退出登录.
+                        _loginWin = null;
                         // 登录后把账号注册进云挂载。
                         EnsureBackendCloudAccount(user);
                     };
@@ -197,6 +199,7 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
                     {
                         SetStatus("已退出云同步登录");
                         RefreshUserChip();
+                        _loginWin = null;
                         // 退出后移除由账号派生的云挂载账号。
                         RemoveBackendCloudAccount();
                     };

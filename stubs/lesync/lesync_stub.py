@@ -10,18 +10,21 @@ Not the real service: a small loopback server with the routes the program calls.
   DELETE /api/sync/<collection>/<id> {deviceId}          -> record marked deleted (404 if unknown)
 A record is {id, json, deviceId, updatedAtUtc, deleted}; each user has their own records. Every route but
 /api/login needs "Authorization: Bearer <token>"; a missing, unknown or expired token gets 401.
+  /dav/...  the signed-in user's own files over WebDAV (Basic auth: user name and token), handed on to
+            Debian's `rclone serve webdav` on a folder of that user (under --dav-root).
 
 Start: python3 stubs/lesync/lesync_stub.py --user alice:secret [--user ...] [--port 8790] [--ttl 3600] [--data FILE]
 It listens on 127.0.0.1 only and prints "listening on http://127.0.0.1:PORT" (--port 0 picks a free port).
 Records stay in memory, or in the JSON file given with --data.
 """
-import argparse, json, os, secrets, threading, time
+import argparse, base64, http.client, json, os, secrets, socket, subprocess, tempfile, threading, time
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs, unquote
 
 lock = threading.Lock()
 users, tokens, data = {}, {}, {}   # user -> password; token -> (user, exp); user -> {collection -> {id -> record}}
+davs = {}   # user -> port of the rclone WebDAV server on that user's folder
 args = None
 
 
@@ -45,6 +48,13 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(body)
 
     def body(self):
+        raw = self.raw_body()
+        try:
+            return json.loads(raw or b"{}")
+        except ValueError:
+            return None
+
+    def raw_body(self):
         if self.headers.get("Transfer-Encoding", "").lower() == "chunked":   # .NET's JSON content comes chunked
             raw = b""
             while (n := int(self.rfile.readline().split(b";")[0], 16)) > 0:
@@ -53,10 +63,7 @@ class Handler(BaseHTTPRequestHandler):
             self.rfile.readline()
         else:
             raw = self.rfile.read(int(self.headers.get("Content-Length") or 0))
-        try:
-            return json.loads(raw or b"{}")
-        except ValueError:
-            return None
+        return raw
 
     def user(self):
         auth = self.headers.get("Authorization", "")
@@ -69,7 +76,34 @@ class Handler(BaseHTTPRequestHandler):
     def log_message(self, *a):
         pass
 
+    def dav(self, method):
+        raw = self.raw_body()
+        name, _, tok = base64.b64decode(self.headers.get("Authorization", "Basic ")[6:] or b"").decode(errors="replace").partition(":")
+        t = tokens.get(tok)
+        if t is None or t[0] != name or t[1] <= time.time():
+            self.send_response(401)
+            self.send_header("WWW-Authenticate", 'Basic realm="lesync"')
+            self.send_header("Content-Length", "0")
+            self.end_headers()
+            return
+        conn = http.client.HTTPConnection("127.0.0.1", dav_port(name), timeout=60)
+        skip = ("host", "authorization", "transfer-encoding", "content-length", "connection")
+        conn.request(method, self.path, body=raw, headers={k: v for k, v in self.headers.items() if k.lower() not in skip})
+        r = conn.getresponse()
+        out = r.read()
+        self.send_response(r.status)
+        for k, v in r.getheaders():
+            if k.lower() not in skip:
+                self.send_header(k, v)
+        self.send_header("Content-Length", str(len(out)))
+        self.end_headers()
+        if method != "HEAD":
+            self.wfile.write(out)
+        conn.close()
+
     def route(self, method):
+        if self.path.startswith("/dav"):
+            return self.dav(method)
         url = urlsplit(self.path)
         parts = [unquote(p) for p in url.path.split("/") if p]
         b = self.body()   # read first, so a refused request leaves nothing on the kept-alive connection
@@ -121,6 +155,35 @@ class Handler(BaseHTTPRequestHandler):
     def do_POST(self): self.route("POST")
     def do_PUT(self): self.route("PUT")
     def do_DELETE(self): self.route("DELETE")
+    def do_HEAD(self): self.route("HEAD")
+    def do_OPTIONS(self): self.route("OPTIONS")
+    def do_PROPFIND(self): self.route("PROPFIND")
+    def do_MKCOL(self): self.route("MKCOL")
+    def do_MOVE(self): self.route("MOVE")
+    def do_COPY(self): self.route("COPY")
+
+
+def dav_port(user):
+    """Starts (once) rclone's WebDAV server on the user's folder and returns its port."""
+    with lock:
+        if user in davs:
+            return davs[user]
+        root = os.path.join(args.dav_root, user)
+        os.makedirs(root, exist_ok=True)
+        s = socket.socket()
+        s.bind(("127.0.0.1", 0))
+        port = s.getsockname()[1]
+        s.close()
+        subprocess.Popen(["rclone", "serve", "webdav", root, "--addr", f"127.0.0.1:{port}", "--baseurl", "/dav"],
+                         stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
+        for _ in range(100):
+            try:
+                socket.create_connection(("127.0.0.1", port), timeout=0.2).close()
+                break
+            except OSError:
+                time.sleep(0.1)
+        davs[user] = port
+        return port
 
 
 def main():
@@ -130,6 +193,7 @@ def main():
     p.add_argument("--port", type=int, default=8790)
     p.add_argument("--ttl", type=int, default=3600, help="token lifetime in seconds")
     p.add_argument("--data", help="JSON file that keeps the records between runs")
+    p.add_argument("--dav-root", default=tempfile.mkdtemp(prefix="lesync-dav-"), help="folder of the users' WebDAV files")
     args = p.parse_args()
     for u in args.user:
         name, _, pw = u.partition(":")
