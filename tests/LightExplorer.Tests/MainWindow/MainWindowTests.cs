@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Reflection;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -314,5 +315,35 @@ public sealed class MainWindowTests : IDisposable
         server.Stop();
         (_, _, error) = await Updater.FetchLatestAsync($"http://127.0.0.1:{p}/latest");
         Assert.StartsWith("无法连接更新服务", error);
+    }
+}
+
+/// <summary>The drop effect that dragged files get, by modifier keys, target program and volume.</summary>
+public sealed class DropEffectTests
+{
+    static DragDropEffects Effect(string src, string? targetDir, KeyModifiers mods, bool onProgram = false)
+    {
+        var item = (Avalonia.Platform.Storage.IStorageItem)typeof(MainWindow).GetMethod("BclWrap", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { src })!;
+        var data = new DataTransfer();
+        data.Add(DataTransferItem.CreateFile(item));
+        var e = new DragEventArgs(DragDrop.DropEvent, data, new Border(), default, mods);
+        return (DragDropEffects)typeof(MainWindow).GetMethod("DragEffectFor", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object?[] { e, targetDir, onProgram })!;
+    }
+
+    [Fact]
+    public void ModifiersPickLinkCopyOrMoveAndTheVolumeDecidesWithoutThem()
+    {
+        using var tmp = new TempDir();
+        var src = Path.Combine(tmp.Path, "a.txt");
+        File.WriteAllText(src, "a");
+        var here = Directory.CreateDirectory(Path.Combine(tmp.Path, "sub")).FullName;
+        Assert.Equal(DragDropEffects.Move, Effect(src, here, KeyModifiers.None));   // same volume
+        Assert.Equal(DragDropEffects.Copy, Effect(src, here, KeyModifiers.Control));
+        Assert.Equal(DragDropEffects.Move, Effect(src, here, KeyModifiers.Shift));
+        Assert.Equal(DragDropEffects.Link, Effect(src, here, KeyModifiers.Control | KeyModifiers.Shift));
+        Assert.Equal(DragDropEffects.Link, Effect(src, here, KeyModifiers.Alt));
+        Assert.Equal(DragDropEffects.Link, Effect(src, null, KeyModifiers.None, onProgram: true));
+        // A cloud folder is always a copy, and never a link.
+        Assert.Equal(DragDropEffects.Copy, Effect(src, "cloud:acc:/docs", KeyModifiers.Alt));
     }
 }
