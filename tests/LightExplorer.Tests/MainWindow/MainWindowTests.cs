@@ -316,6 +316,46 @@ public sealed class MainWindowTests : IDisposable
         (_, _, error) = await Updater.FetchLatestAsync($"http://127.0.0.1:{p}/latest");
         Assert.StartsWith("无法连接更新服务", error);
     }
+
+    static Window Dialog(MainWindow w, string title) =>
+        w.OwnedWindows.Single(d => d.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == title));
+
+    static void Press(Window dlg, string label) =>
+        dlg.GetLogicalDescendants().OfType<Button>().Single(b => (b.Content as string) == label)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public async Task AnExecutableAsksUntilRunIsRememberedAndAScriptAsksAsAScript()
+    {
+        var w = Open(_root);
+        var marker = Path.Combine(_root, "ran.txt");
+        var tool = Path.Combine(_root, "tool");
+        File.WriteAllText(tool, $"#!/bin/sh\necho x >> '{marker}'\n");
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Call(w, "OpenFile", tool);
+        Pump();
+        var ask = Dialog(w, "可执行文件");
+        ask.GetLogicalDescendants().OfType<CheckBox>().Single().IsChecked = true;
+        Press(ask, "直接运行");
+        await Until(() => File.Exists(marker));
+        Assert.Equal("run", MainWindow._settings.ExecAction);
+        // Remembered: the second open runs without a dialog.
+        Call(w, "OpenFile", tool);
+        Pump();
+        Assert.Empty(w.OwnedWindows);
+        await Until(() => File.ReadAllLines(marker).Length == 2);
+        Assert.Equal(2, File.ReadAllLines(marker).Length);
+
+        // A script with the execute bit asks how to open it as a script; a cancel runs nothing.
+        var script = Path.Combine(_root, "job.sh");
+        File.Copy(tool, script);
+        Call(w, "OpenFile", script);
+        Pump();
+        Press(Dialog(w, "打开脚本"), "取消");
+        Pump();
+        Assert.Equal(2, File.ReadAllLines(marker).Length);
+        Assert.Equal("", MainWindow._settings.ScriptAction);
+    }
 }
 
 /// <summary>The drop effect that dragged files get, by modifier keys, target program and volume.</summary>
