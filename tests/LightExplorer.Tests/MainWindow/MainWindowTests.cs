@@ -317,6 +317,60 @@ public sealed class MainWindowTests : IDisposable
         Assert.StartsWith("无法连接更新服务", error);
     }
 
+
+    [AvaloniaFact]
+    public async Task ACloudFileEditedElsewhereWaitsForSyncNowUnlessTheAccountSyncsByItself()
+    {
+        var w = Open(_root);
+        var (url, remote) = LightExplorer.Tests.Vfs.Servers.WebDav;
+        var acc = new CloudAccount { Kind = CloudKind.WebDav, DisplayName = "dav", AutoSync = false, Config = { ["url"] = url, ["username"] = "u" } };
+        CloudManager.Save(acc, new() { ["password"] = "pw" });
+        var name = $"wb{Guid.NewGuid():N}.txt";
+        File.WriteAllText(Path.Combine(remote, name), "old");
+        var local = Path.Combine(_tmp.Path, name);
+        File.WriteAllText(local, "old");
+        Call(w, "WatchForWriteBack", local, MountRegistry.MakeCloudPath(acc.Id, "/" + name));
+        File.WriteAllText(local, "edited");
+        File.SetLastWriteTimeUtc(local, DateTime.UtcNow.AddSeconds(5));
+        // The quiet time passes; without auto-sync the edit stays local until 立即同步修改.
+        await Until(() => Field<TextBlock>(w, "_statusText").Text?.Contains("立即同步修改") == true, 8000);
+        Assert.Equal("old", File.ReadAllText(Path.Combine(remote, name)));
+        await (Task)Call(w, "FlushWriteBacks", acc.Id)!;
+        Assert.Equal("edited", File.ReadAllText(Path.Combine(remote, name)));
+        var job = CloudSyncManager.Jobs.First(j => j.AccountId == acc.Id);
+        Assert.Equal((SyncKind.WriteBack, SyncState.Done), (job.Kind, job.State));
+
+        // With auto-sync the next edit goes up by itself after the quiet time.
+        acc.AutoSync = true;
+        CloudManager.Save(acc, null);
+        File.WriteAllText(local, "again");
+        File.SetLastWriteTimeUtc(local, DateTime.UtcNow.AddSeconds(10));
+        await Until(() => File.ReadAllText(Path.Combine(remote, name)) == "again", 10000);
+        Assert.Equal("again", File.ReadAllText(Path.Combine(remote, name)));
+        CloudManager.Delete(acc.Id);
+    }
+
+    [AvaloniaFact]
+    public async Task TheSyncWindowAndTrayItemShowAFailedJobThatRetries()
+    {
+        foreach (var old in CloudSyncManager.Jobs) CloudSyncManager.Remove(old.Id);
+        int tries = 0;
+        var job = CloudSyncManager.Begin("acc", "dav", "/x.txt", "x.txt", SyncDirection.Upload, SyncKind.WriteBack, 3,
+            _ => { tries++; return Task.CompletedTask; });
+        CloudSyncManager.Fail(job, "offline");
+        var tray = new TraySyncStatus(() => { });
+        Assert.Equal("同步失败：1 项", tray.Item.Header);
+        var win = new LauncherAvalonia.Tools.CloudSyncWindow();
+        win.Show();
+        Pump();
+        Assert.Contains(win.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "offline");
+        win.GetLogicalDescendants().OfType<Button>().First(b => (b.Content as string) == "全部重试")
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await Until(() => tray.Item.Header == "同步已经完成");
+        Assert.Equal((1, SyncState.Done, "同步已经完成"), (tries, job.State, tray.Item.Header));
+        Assert.DoesNotContain(win.GetLogicalDescendants().OfType<Button>(), b => (b.Content as string) == "重试");
+        win.Close();
+    }
     static Window Dialog(MainWindow w, string title) =>
         w.OwnedWindows.Single(d => d.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == title));
 
