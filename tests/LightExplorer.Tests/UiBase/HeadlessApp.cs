@@ -3,6 +3,9 @@ using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(LightExplorer.Tests.HeadlessApp))]
+// The headless platform starts on the first window test; tests of other collections running at
+// the same time could start it from their own thread.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace LightExplorer.Tests;
 
