@@ -383,6 +383,23 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
         catch { into.Children.Add(new TextBlock { Text = "（无法访问）", FontSize = 12, Foreground = _text3, Margin = new Thickness(indentPx, 2, 0, 2) }); }
     }
 
+    // A cloud node's folders come from its provider, not from the local disk.
+    private async void LoadCloudTreeChildren(string path, StackPanel into, int depth)
+    {
+        into.Children.Clear();
+        double indentPx = 6 + depth * 14 + 18;
+        try
+        {
+            MountRegistry.ParseCloud(path, out var acc, out var sub);
+            var (provider, backendPath) = MountRegistry.Resolve(path);
+            var dirs = (await provider!.ListAsync(backendPath, null, CancellationToken.None)).Where(e => e.IsDir).ToList();
+            foreach (var d in dirs)
+                into.Children.Add(BuildCloudTreeNode(MountRegistry.MakeCloudPath(acc, sub.TrimEnd('/') + "/" + d.Name), d.Name, "", _folder, null, depth));
+            if (dirs.Count == 0) into.Children.Add(new TextBlock { Text = "（空）", FontSize = 12, Foreground = _text3, Margin = new Thickness(indentPx, 2, 0, 2) });
+        }
+        catch { into.Children.Add(new TextBlock { Text = "（无法访问）", FontSize = 12, Foreground = _text3, Margin = new Thickness(indentPx, 2, 0, 2) }); }
+    }
+
     /// <summary>云端可展开树节点：点箭头/行展开并懒加载子项。</summary>
     private Control BuildCloudTreeNode(string cloudPath, string label, string glyph, IBrush color, MenuFlyout? menu, int depth)
     {
@@ -413,7 +430,7 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
         {
             children.IsVisible = !children.IsVisible;
             SyncChevron(chevron, children.IsVisible);
-            if (children.IsVisible && !loaded) { loaded = true; LoadTreeChildren(cloudPath, children, depth + 1); }
+            if (children.IsVisible && !loaded) { loaded = true; LoadCloudTreeChildren(cloudPath, children, depth + 1); }
         };
         chevron.PointerPressed += toggle;
         row.PointerPressed += (_, e) =>
@@ -425,7 +442,7 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
             {
                 SetCrumb(NavCrumb.Expand(cloudPath, ComputerEntry()));
                 children.IsVisible = true; SyncChevron(chevron, true);
-                if (!loaded) { loaded = true; LoadTreeChildren(cloudPath, children, depth + 1); }
+                if (!loaded) { loaded = true; LoadCloudTreeChildren(cloudPath, children, depth + 1); }
                 SetStatus(cloudPath);
             }
             else Navigate(cloudPath, true);   // 走 Navigate 保证 _current/成员列表同步（云端 VFS）

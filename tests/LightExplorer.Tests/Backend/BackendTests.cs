@@ -102,6 +102,7 @@ public class BackendTests
         await SignIn();
         AppBackend.Init(new RemoteSyncStore());
         var note = new NoteRec { Title = "from A", Body = "body" };
+        NotesStore.Data.Notes.Clear();   // notes other tests left in this data folder
         NotesStore.Data.Notes.Add(note);
         Assert.Equal(new SyncReport(1, 0, 0), await NotesStore.SyncAsync());
 

@@ -95,7 +95,8 @@ static class Servers
     static readonly Lazy<(string Url, string Root)> _dav = new(() =>
     {
         string root = NewFolder();
-        int port = Start("rclone", p => ["serve", "webdav", root, "--addr", "127.0.0.1:" + p, "--user", "u", "--pass", "pw"]);
+        // No directory cache: tests also write into the served folder directly.
+        int port = Start("rclone", p => ["serve", "webdav", root, "--addr", "127.0.0.1:" + p, "--user", "u", "--pass", "pw", "--dir-cache-time", "0s"]);
         return ($"http://127.0.0.1:{port}/", root);
     });
 
