@@ -69,9 +69,7 @@ internal static class ArchiveExtraction
             if (!entry.IsDirectory)
             {
                 using var input = entry.OpenEntryStream();
-                using var sink = new SharpCompress.Crypto.Crc32Stream(Stream.Null);
-                CopyEntry(input, sink, cancellationToken, null);
-                EnsureCrc(archive, entry, sink.Crc, archivePath);
+                CopyToNull(input, cancellationToken);
             }
         }
     }
@@ -184,8 +182,7 @@ internal static class ArchiveExtraction
                 {
                     state.CompletedBytes = SaturatingAdd(state.CompletedBytes, read);
                     ReportMeasuredProgress(progress, archiveName, entry.Key ?? "", state.CompletedBytes, totalBytes, state.CompletedEntries, totalEntries);
-                },
-                crc => EnsureCrc(archive, entry, crc, archivePath));
+                });
             state.CompletedEntries++;
             ReportMeasuredProgress(progress, archiveName, entry.Key ?? "", state.CompletedBytes, totalBytes, state.CompletedEntries, totalEntries);
         }
@@ -282,8 +279,7 @@ internal static class ArchiveExtraction
         Stream input,
         string target,
         CancellationToken cancellationToken,
-        Action<int>? onBytesRead,
-        Action<uint>? checkCrc = null)
+        Action<int>? onBytesRead)
     {
         var directory = Path.GetDirectoryName(target);
         if (!string.IsNullOrEmpty(directory))
@@ -297,20 +293,24 @@ internal static class ArchiveExtraction
         var temporaryPath = target + ".lightexplorer-part-" + Guid.NewGuid().ToString("N");
         try
         {
-            using (var file = new FileStream(
+            using (var output = new FileStream(
                 temporaryPath,
                 FileMode.CreateNew,
                 FileAccess.Write,
                 FileShare.None,
                 BufferSize,
                 FileOptions.SequentialScan))
-            using (var output = new SharpCompress.Crypto.Crc32Stream(file))
             {
-                CopyEntry(input, output, cancellationToken, onBytesRead);
-                file.Flush(flushToDisk: false);
-                // A damaged entry whose data still decodes is caught by its checksum before the
-                // target is replaced.
-                checkCrc?.Invoke(output.Crc);
+                var buffer = new byte[BufferSize];
+                int read;
+                while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    output.Write(buffer, 0, read);
+                    onBytesRead?.Invoke(read);
+                }
+
+                output.Flush(flushToDisk: false);
             }
 
             // Cancellation is checked once more after the data is written so a late cancel does
@@ -333,30 +333,6 @@ internal static class ArchiveExtraction
             {
                 // 清理半成品只是尽力而为；原始错误才是用户需要知道的失败原因。
             }
-        }
-    }
-
-    private static void CopyEntry(Stream input, Stream output, CancellationToken cancellationToken, Action<int>? onBytesRead)
-    {
-        var buffer = new byte[BufferSize];
-        int read;
-        while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            output.Write(buffer, 0, read);
-            onBytesRead?.Invoke(read);
-        }
-    }
-
-    /// <summary>Zip keeps a CRC-32 of every entry, which SharpCompress does not compare when it reads one.</summary>
-    private static void EnsureCrc(IArchive archive, IEntry entry, uint crc, string archivePath)
-    {
-        if (archive.Type == ArchiveType.Zip && crc != (uint)entry.Crc)
-        {
-            throw new InvalidDataException(Localization.T(
-                "archive.crc",
-                "压缩包已损坏，校验和不符：{0}",
-                entry.Key ?? Path.GetFileName(archivePath)));
         }
     }
 

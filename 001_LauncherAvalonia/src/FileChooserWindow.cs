@@ -1096,8 +1096,24 @@ public sealed class FileChooserWindow : Window
             var zip = Path.Combine(parent, baseName + ".zip");
             // Collisions get numbered names: "a.zip", then "a (2).zip", "a (3).zip".
             int n = 2; while (File.Exists(zip)) zip = Path.Combine(parent, $"{baseName} ({n++}).zip");
-            // The same archive code as the main window's 添加到压缩文件 writes the zip.
-            await ArchiveCreation.CreateAsync(new[] { fullPath }, new ArchiveCreationOptions(zip, ArchiveFormat.Zip, ArchiveCompressionLevel.Normal));
+            var src = fullPath;
+            bool isDir = Directory.Exists(fullPath);
+            await Task.Run(() =>
+            {
+                using var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create);
+                if (isDir)
+                {
+                    var root = src.TrimEnd('\\', '/');
+                    foreach (var f in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+                    {
+                        var rel = Path.GetRelativePath(root, f);
+                        System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(archive, f,
+                            Path.GetFileName(root) + "/" + rel.Replace('\\', '/'));
+                    }
+                }
+                else
+                    System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(archive, src, Path.GetFileName(src));
+            });
             Reload(Path.GetFileName(zip));
         }
         catch (Exception ex) { MsgBox("压缩失败：" + ex.Message); }
@@ -1186,13 +1202,10 @@ public sealed class FileChooserWindow : Window
         ?? (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow
             as LauncherAvalonia.MainWindow;
 
-    /// <summary>Shows a message; with ask, also a 取消 button, and completes with whether 确定 was pressed.</summary>
-    private async Task<bool> MsgBox(string msg, bool ask = false)
+    private void MsgBox(string msg)
     {
-        var ok = new Button { Content = "确定", MinWidth = 76 };
+        var ok = new Button { Content = "确定", MinWidth = 76, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
         ok.Classes.Add("new");
-        var no = new Button { Content = "取消", MinWidth = 76, IsVisible = ask };
-        bool yes = false;
         var dlg = new Window
         {
             Title = "提示", Width = 360, SizeToContent = Avalonia.Controls.SizeToContent.Height,
@@ -1204,14 +1217,12 @@ public sealed class FileChooserWindow : Window
                 Children =
                 {
                     new TextBlock { Text = msg, TextWrapping = TextWrapping.Wrap, Foreground = Res("B.Text", Brushes.Black) },
-                    new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, Children = { ok, no } }
+                    ok
                 }
             }
         };
-        ok.Click += (_, _) => { yes = true; dlg.Close(); };
-        no.Click += (_, _) => dlg.Close();
-        await dlg.ShowDialog(this);
-        return yes;
+        ok.Click += (_, _) => dlg.Close();
+        dlg.ShowDialog(this);
     }
 
     private void SetView(FileView v)
@@ -1322,7 +1333,7 @@ public sealed class FileChooserWindow : Window
         catch { _previewText.Text = r.TypeStr + "\n" + r.SizeStr; _previewText.IsVisible = true; }
     }
 
-    private async void Confirm()
+    private void Confirm()
     {
         switch (_mode)
         {
@@ -1370,16 +1381,9 @@ public sealed class FileChooserWindow : Window
             case Mode.SaveFile:
                 var nm = (_nameBox.Text ?? "").Trim();
                 if (nm.Length == 0) return;
-                // Relative names are placed in the current directory; a name without an extension
-                // gets the active filter's first one.
-                if (!Path.HasExtension(nm) && _activeExts is { Length: > 0 }) nm += _activeExts[0];
-                var target = Path.IsPathRooted(nm) ? nm : Path.Combine(_dir, nm);
-                // A name the file system refuses, a folder or a missing parent is not returned.
-                if (Path.GetFileName(nm).IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || Directory.Exists(target)
-                    || !Directory.Exists(Path.GetDirectoryName(target)))
-                { MsgBox("文件名无效：" + nm); return; }
-                if (File.Exists(target) && !await MsgBox(Path.GetFileName(target) + " 已存在。\n要替换它吗？", ask: true)) return;
-                _result = target;
+                // Save returns the path whether or not the file exists; relative names are placed
+                // in the current directory and no extension is added.
+                _result = Path.IsPathRooted(nm) ? nm : Path.Combine(_dir, nm);
                 break;
         }
         if (_result != null) Close(_result);

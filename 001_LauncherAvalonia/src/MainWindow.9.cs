@@ -17,16 +17,16 @@ namespace LauncherAvalonia
 {
     public partial class MainWindow : Window, Vfs.INativeFileOps
     {
-        private static void AddHotkey(string s, string id, string desc, HotkeySettings h, List<HotkeyBinding> list)
+        private static void AddHotkey(string s, string id, string desc, ref HotkeyRegistration registration)
         {
             // A disabled registration adds nothing, and an unparsable or empty shortcut string is
             // skipped silently.
-            if (!h.Enabled) return;
+            if (!registration.h.Enabled) return;
             var c = HotkeyParser.Parse(s);
             if (c.IsEmpty) return;
             // The callback only posts to the UI thread, so the shortcut handler never runs on the
             // hook's thread and HotkeyDispatch sees the id captured here.
-            list.Add(new HotkeyBinding(c, () => Dispatcher.UIThread.Post(() => HotkeyDispatch(id)), id, desc));
+            registration.list.Add(new HotkeyBinding(c, () => Dispatcher.UIThread.Post(() => HotkeyDispatch(id)), id, desc));
         }
 
         private int CountHits(SCat c)
@@ -36,13 +36,13 @@ namespace LauncherAvalonia
             return _hits.Count(h => h.Cat == c);
         }
 
-        private static void CloseBusy(ref bool busyOpen, Tools.LoadingDialog busy)
+        private static void CloseBusy(ref BusyScope scope)
         {
-            if (!busyOpen) return;
+            if (!scope.busyOpen) return;
             // The flag is cleared before Complete, so a second call returns early and Complete
             // runs at most once.
-            busyOpen = false;
-            busy.Complete();
+            scope.busyOpen = false;
+            scope.busy.Complete();
         }
 
         internal static Button MakeDialogButton(string t, bool primary)
@@ -53,12 +53,12 @@ namespace LauncherAvalonia
             return b;
         }
 
-        private static void AddPlace(string label, string emoji, string? p, List<(string, string, string)> places)
+        private static void AddPlace(string label, string emoji, string? p, ref PlaceList places)
         {
             // Null, empty or missing folders are skipped, so only existing directories appear as
             // places.
             if (string.IsNullOrEmpty(p) || !Directory.Exists(p)) return;
-            places.Add((label, emoji, p));
+            places.res.Add((label, emoji, p));
         }
     }
 }

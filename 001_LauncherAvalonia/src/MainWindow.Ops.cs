@@ -134,8 +134,10 @@ public partial class MainWindow
     }
 
     /// <summary>The item menu of a file or folder, in the list, on the home pages, in search and clipboard hits.</summary>
-    internal MenuFlyout BuildItemMenu(string path, bool isDir)
+    internal MenuFlyout BuildItemMenu(string path, bool isDir = false, bool fromHome = false)
     {
+        // A card on the home pages is a folder or a drive.
+        isDir |= fromHome;
         var m = new AccessKeyMenuFlyout();
         _rowMenu = m;
         bool cloud = MountRegistry.IsCloud(path);

@@ -334,8 +334,9 @@ public partial class MainWindow
         var gh = GlobalHotkeys.Current;
         var h = _settings.Hotkeys;
         var list = new List<HotkeyBinding>();
-        AddHotkey(h.FileManager, "filemanager", "显示/隐藏文件管理器", h, list);
-        AddHotkey(h.Stash, "stash", "窗口收纳", h, list);
+        var reg = new HotkeyRegistration { h = h, list = list };
+        AddHotkey(h.FileManager, "filemanager", "显示/隐藏文件管理器", ref reg);
+        AddHotkey(h.Stash, "stash", "窗口收纳", ref reg);
         // Disabled (or no key set): nothing stays grabbed.
         if (list.Count == 0) { try { gh.Uninstall(); } catch { } return; }
         gh.OnConflict = names => Dispatcher.UIThread.Post(() => SetStatus("全局快捷键注册失败（已被占用）：" + string.Join("、", names)));

@@ -169,3 +169,23 @@ struct SHFILEOPSTRUCT
     public IntPtr hNameMappings;
     public string? lpszProgressTitle;
 }
+
+/// <summary>What AddHotkey reads and adds to: the hotkey settings and the bindings being built.</summary>
+public struct HotkeyRegistration
+{
+    public HotkeySettings h;
+    public List<Platform.HotkeyBinding> list;
+}
+
+/// <summary>A busy dialog and whether it is still open, for CloseBusy.</summary>
+public struct BusyScope
+{
+    public bool busyOpen;
+    public Tools.LoadingDialog busy;
+}
+
+/// <summary>The (label, emoji, path) places that AddPlace collects.</summary>
+public struct PlaceList
+{
+    public List<(string, string, string)> res;
+}

@@ -107,7 +107,7 @@ public partial class MainWindow
         };
         card.DoubleTapped += (_, _) => Navigate(path, true);
         // 右键菜单：点的是哪张就对哪个目标生效（path 来自卡片本身）
-        var menu = BuildItemMenu(path, true);
+        var menu = BuildItemMenu(path, fromHome: true);
         // Closing the menu clears the selection only if this card is still the selected one. A
         // menu opened on one card must not deselect a different card that was picked afterwards.
         menu.Closed += (_, _) =>
@@ -196,7 +196,7 @@ public partial class MainWindow
         card.Tapped += (_, _) => onOpen();
         if (path != null)
         {
-            card.ContextFlyout = BuildItemMenu(path, true);
+            card.ContextFlyout = BuildItemMenu(path, fromHome: true);
         }
 
         return card;
@@ -406,7 +406,7 @@ public partial class MainWindow
         card.PointerPressed += (_, _) => SelectPcCard(card);
         card.DoubleTapped += (_, _) => Navigate(path, true);
         // 右键菜单：点的是哪张就对哪个目标生效
-        var menu = BuildItemMenu(path, true);
+        var menu = BuildItemMenu(path, fromHome: true);
         menu.Closed += (_, _) =>
         {
             if (_pcSelCard == card)

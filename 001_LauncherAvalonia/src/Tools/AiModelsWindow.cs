@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia;
 using Avalonia.Layout;
 using Avalonia.Media;
 using LauncherAvalonia.Platform;

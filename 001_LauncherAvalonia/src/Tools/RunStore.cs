@@ -38,9 +38,6 @@ public static class RunStore
     {
         public List<RunEntry> Entries { get; set; } = new();
         public List<string>? Items { get; set; }   // 舊格式，僅供遷移
-        // Migration.ImportRun writes the imported commands as {"history": [...]}.
-        [JsonPropertyName("history"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-        public List<string>? History { get; set; }
     }
 
     private static Data? _data;
@@ -79,8 +76,6 @@ public static class RunStore
     /// <summary>舊格式 Items（純字串清單）遷移成 Entries（保留原順序與重複計數）。</summary>
     private static void MigrateItems(Data d)
     {
-        d.Items ??= d.History;
-        d.History = null;
         if (d.Items == null || d.Items.Count == 0) { d.Items = null; return; }
         long baseTicks = DateTime.Now.Ticks;
         // Old lists hold the newest first, so walking backwards adds the newest last; all migrated

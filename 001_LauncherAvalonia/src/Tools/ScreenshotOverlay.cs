@@ -328,7 +328,7 @@ namespace LauncherAvalonia.Tools
         {
             var b = new Button
             {
-                Content = new ScreenshotToolIcon(tool), Width = 25, Height = 25, FontSize = 13, Foreground = Brushes.White, Background = Brushes.Transparent,
+                Content = glyph, Width = 25, Height = 25, FontSize = 13, Foreground = Brushes.White, Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(4), Padding = new Thickness(0),
                 HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center
             };

@@ -490,9 +490,6 @@ public sealed class SearchWindow : ToolWindow
             _status.Text = "目录不存在";
             return;
         }
-        // BuildMatcher turns a bad pattern into "matches nothing", so it is reported here first.
-        if (_chkRegex.IsChecked == true)
-            try { _ = new Regex(keyword); } catch (ArgumentException ex) { _status.Text = "正则表达式无效：" + ex.Message; return; }
 
         _searching = true;
         _searchDone = false;

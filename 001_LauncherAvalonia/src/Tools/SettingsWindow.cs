@@ -171,19 +171,12 @@ public sealed class SettingsWindow : ToolWindow
         return sp;
     }
 
-    /// <summary>The AI settings page: AiSettingsWindow's own form, hosted here, plus its model list.</summary>
+    /// <summary>The AI settings page: AiSettingsWindow's own form, hosted here.</summary>
     Control Ai()
     {
         var ai = new AiSettingsWindow();
         var form = (Control)ai.Content!;
         ai.Content = null;
-        var models = new Button { Content = "可用模型…", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(20, 0, 0, 12) };
-        models.Classes.Add("outline");
-        models.Click += (_, _) => new AiModelsWindow(Services.AiConfig.Current.Endpoint, Services.AiConfig.Current.ApiKey) { DestroyOnClose = true }.Reveal();
-        var dock = new DockPanel();
-        DockPanel.SetDock(models, Dock.Bottom);
-        dock.Children.Add(models);
-        dock.Children.Add(new ScrollViewer { Content = form });
-        return dock;
+        return new ScrollViewer { Content = form };
     }
 }

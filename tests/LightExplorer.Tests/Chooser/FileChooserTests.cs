@@ -102,32 +102,11 @@ public sealed class FileChooserTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task SaveAddsTheFiltersExtensionToATypedName()
+    public async Task SaveReturnsTheTypedNameInTheCurrentFolderAsIs()
     {
         var save = FileChooserWindow.SaveFileAsync(_owner, "save", "shot", [".png", ".jpg"], _tmp.Path);
-        TypeName(Dialog(), "shot");
-        Assert.Equal(Path.Combine(_tmp.Path, "shot.png"), await save);
-    }
-
-    [AvaloniaFact]
-    public async Task SaveAsksBeforeOverwritingAndRefusesInvalidNames()
-    {
-        var save = FileChooserWindow.SaveFileAsync(_owner, "save", "", [".png"], _tmp.Path);
-        var dlg = Dialog();
-        Directory.CreateDirectory(Path.Combine(_tmp.Path, "dir.png"));
-        foreach (var bad in new[] { "missing/x.png", "dir", "a\0b" })
-        {
-            TypeName(dlg, bad);
-            var msg = dlg.OwnedWindows.Single();
-            Assert.Contains("文件名无效", Find<TextBlock>(msg).Text);
-            Push(msg, "确定");
-        }
-        TypeName(dlg, "old");
-        Push(dlg.OwnedWindows.Single(), "取消");
-        Assert.False(save.IsCompleted);
-        TypeName(dlg, "old.png");
-        Push(dlg.OwnedWindows.Single(), "确定");
-        Assert.Equal(Path.Combine(_tmp.Path, "old.png"), await save);
+        TypeName(Dialog(), "old");
+        Assert.Equal(Path.Combine(_tmp.Path, "old"), await save);
     }
 
     [AvaloniaFact]

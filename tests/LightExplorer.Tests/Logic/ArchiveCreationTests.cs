@@ -89,6 +89,16 @@ public class ArchiveExtractionSafetyTests
         var ex = await Assert.ThrowsAsync<InvalidDataException>(() => ArchiveExtraction.ExtractAsync(abs, Path.Combine(tmp.Path, "o1"), null, CancellationToken.None));
         Assert.Contains("不安全的路径", ex.Message);
 
+        string up = Path.Combine(tmp.Path, "up.zip");
+        using (var zip = ZipFile.Open(up, ZipArchiveMode.Create))
+        {
+            using var w = new StreamWriter(zip.CreateEntry("../escaped.txt").Open());
+            w.Write("x");
+        }
+        ex = await Assert.ThrowsAsync<InvalidDataException>(() => ArchiveExtraction.ExtractAsync(up, Path.Combine(tmp.Path, "o0"), null, CancellationToken.None));
+        Assert.Contains("不安全的路径", ex.Message);
+        Assert.False(File.Exists(Path.Combine(tmp.Path, "escaped.txt")));
+
         string link = Path.Combine(tmp.Path, "link.tar");
         using (var tar = new TarWriter(File.Create(link)))
             tar.WriteEntry(new PaxTarEntry(TarEntryType.SymbolicLink, "evil") { LinkName = "/etc/passwd" });
@@ -106,18 +116,6 @@ public class ArchiveExtractionSafetyTests
         for (int i = 200; i < 400; i++) bytes[i] ^= 0x5A;
         File.WriteAllBytes(damaged, bytes);
         Assert.ThrowsAny<Exception>(() => ArchiveExtraction.Test(damaged));
-
-        // Damage that still decodes is caught by the entry's checksum, and nothing is extracted.
-        string flipped = Path.Combine(tmp.Path, "flipped.zip");
-        using (var zip = ZipFile.Open(flipped, ZipArchiveMode.Create))
-        using (var w = new StreamWriter(zip.CreateEntry("s.txt", CompressionLevel.NoCompression).Open()))
-            w.Write("hello archive");
-        bytes = File.ReadAllBytes(flipped);
-        bytes[bytes.AsSpan().IndexOf("hello archive"u8)] ^= 1;
-        File.WriteAllBytes(flipped, bytes);
-        Assert.Contains("校验和", Assert.Throws<InvalidDataException>(() => ArchiveExtraction.Test(flipped)).Message);
-        await Assert.ThrowsAsync<InvalidDataException>(() => ArchiveExtraction.ExtractAsync(flipped, Path.Combine(tmp.Path, "o3"), null, CancellationToken.None));
-        Assert.Empty(Directory.GetFiles(Path.Combine(tmp.Path, "o3")));
     }
 
     [Fact]

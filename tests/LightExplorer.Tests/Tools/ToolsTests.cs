@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Text;
-using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -155,12 +154,6 @@ public class ToolsTests
     {
         using var tmp = new TempDir();
         Directory.CreateDirectory(Path.Combine(tmp.Path, "my dir", "inner"));
-        // Migration writes the imported commands as {"history": [...]}; the run box reads them.
-        var runJson = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "LightExplorer", "run.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(runJson)!);
-        File.WriteAllText(runJson, JsonSerializer.Serialize(new { history = new[] { "echo migrated", "ls -l" } }));
-        Assert.Equal(["echo migrated", "ls -l"], RunStore.Match("", 10).Select(e => e.Cmd).Order());
-
         var w = new RunWindow(null!);
         w.Show();
         var input = All<TextBox>(w).First();
@@ -177,7 +170,6 @@ public class ToolsTests
         Assert.True(Shows(w, "无法运行：nosuch-le-program --flag"));
         Assert.True(w.IsVisible);
         Assert.NotNull(RunStore.Find("nosuch-le-program --flag"));
-        Assert.DoesNotContain("history", File.ReadAllText(runJson));
         w.Close();
     }
 
@@ -202,7 +194,7 @@ public class ToolsTests
     }
 
     [AvaloniaFact]
-    public async Task SearchFindsNamesAndUtf8AndGbkContentAndReportsABadRegex()
+    public async Task SearchFindsNamesAndUtf8AndGbkContent()
     {
         using var tmp = new TempDir();
         Directory.CreateDirectory(Path.Combine(tmp.Path, "sub"));
@@ -231,11 +223,6 @@ public class ToolsTests
         Assert.Equal(1, await Search("你好"));          // the name only
         Check("搜索内容").IsChecked = true;
         Assert.Equal(3, await Search("你好"));          // + u.txt (UTF-8) and g.txt (GBK)
-        Check("搜索内容").IsChecked = false;
-        Check("正则").IsChecked = true;
-        keyword.Text = "([";
-        Click(w, SearchButton());
-        Assert.True(Shows(w, "正则表达式无效"));
         w.Close();
     }
 
