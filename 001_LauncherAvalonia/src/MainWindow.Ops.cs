@@ -435,11 +435,19 @@ public partial class MainWindow
 
     // ---------------- Transfers ----------------
 
+    // While a conflict prompt is open, a progress window waits to come up (it would cover the prompt).
+    bool _askingConflict;
+
     /// <summary>A conflict met by VfsOps: the same folder keeps both, anything else asks.</summary>
     public async Task<TransferConflictChoice> ResolveConflictAsync(TransferConflict c)
     {
         if (c.SamePath) return new TransferConflictChoice(TransferConflictAction.KeepBoth);
-        var choice = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => AskConflict("复制", Path.GetFileName(c.Destination.TrimEnd('/', '\\')), c.DestinationIsDirectory));
+        var choice = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
+        {
+            _askingConflict = true;
+            try { return await AskConflict("复制", Path.GetFileName(c.Destination.TrimEnd('/', '\\')), c.DestinationIsDirectory); }
+            finally { _askingConflict = false; }
+        });
         return choice switch
         {
             ConflictChoice.Overwrite => new(TransferConflictAction.Overwrite),
@@ -454,6 +462,8 @@ public partial class MainWindow
     async Task DoTransfer(List<string> srcs, string? targetDir, bool move)
     {
         if (string.IsNullOrEmpty(targetDir) || srcs.Count == 0) return;
+        // Entries inside an archive are not copied out, as they are not opened: extract first.
+        if (srcs.Any(s => TryParseArchivePath(s, out _, out var inner) && inner.Length > 0 && !File.Exists(s))) { SetStatus("请先解压再复制压缩包内的文件"); return; }
         bool cloud = MountRegistry.IsCloud(targetDir) || srcs.Any(MountRegistry.IsCloud);
         if (!cloud)
         {
@@ -500,7 +510,12 @@ public partial class MainWindow
         dlg.Cancelled += () => cts.Cancel();
         bool finished = false;
         // Shown only when the transfer takes a moment, so quick ones don't flash a window.
-        Avalonia.Threading.DispatcherTimer.RunOnce(() => { if (!finished) try { dlg.Show(this); } catch { } }, TimeSpan.FromMilliseconds(400));
+        void ShowLater() => Avalonia.Threading.DispatcherTimer.RunOnce(() =>
+        {
+            if (finished) return;
+            if (_askingConflict) ShowLater(); else try { dlg.Show(this); } catch { }
+        }, TimeSpan.FromMilliseconds(400));
+        ShowLater();
         var prog = new Progress<TransferProg>(p => dlg.SetProgress(p.Total > 0 ? $"{FmtSize(p.Done)} / {FmtSize(p.Total)}" : FmtSize(p.Done), p.Total > 0 ? (double)p.Done / p.Total : -1));
         var syncJob = MountRegistry.ParseCloud(dest, out var accId, out var sub) ? CloudSyncManager.Begin(accId, CloudManager.Find(accId)?.DisplayName ?? accId, sub, string.Join(", ", srcs.Select(s => Path.GetFileName(s.TrimEnd('/', '\\')))), SyncDirection.Upload, SyncKind.Transfer, -1) : null;
         try
@@ -518,6 +533,8 @@ public partial class MainWindow
         catch (Exception ex)
         {
             if (syncJob != null) CloudSyncManager.Fail(syncJob, ex.Message);
+            // The progress window goes before the error box, which it would otherwise cover.
+            finished = true; dlg.Complete();
             Refresh();
             SetStatus((move ? "移动失败：" : "复制失败：") + ex.Message);
             await ShowInfo(move ? "移动失败" : "复制失败", ex is VfsException ? ex.Message : DescribeFileWriteFailure(dest, ex));

@@ -24,6 +24,7 @@ public partial class MainWindow
         box.TextChanged += (_, _) =>
         {
             _searchQ = box.Text?.Trim() ?? "";
+            _searchCat = SCat.All;
             // Rendering waits for a short pause in typing, so each key doesn't rebuild the list.
             _searchRender ??= new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(120) };
             _searchRender.Tick -= OnSearchRender;
@@ -58,6 +59,7 @@ public partial class MainWindow
     void HideSearch()
     {
         _searchPanel.IsVisible = false;
+        _searchCat = SCat.All;
         _searchRows.Clear();
         _searchSel = -1;
     }
@@ -193,7 +195,11 @@ public partial class MainWindow
                 Bitmap bmp = ext is ".heic" or ".heif" ? ImageFormatDecoder.DecodeHeif(fs, 1024, 1024)
                     : ext == ".svg" ? ImageFormatDecoder.DecodeSvg(fs, 1024, 1024)
                     : Bitmap.DecodeToWidth(fs, 640, BitmapInterpolationMode.HighQuality);
-                return new PreviewData(name, details + $"\n{bmp.PixelSize.Width} × {bmp.PixelSize.Height}", bmp, null);
+                // The preview is decoded at most 640 wide; the size shown is the file's own.
+                var size = bmp.PixelSize;
+                if (ext is not (".heic" or ".heif" or ".svg"))
+                    using (var codec = SkiaSharp.SKCodec.Create(path)) if (codec != null) size = new PixelSize(codec.Info.Width, codec.Info.Height);
+                return new PreviewData(name, details + $"\n{size.Width} × {size.Height}", bmp, null);
             }
             catch { return new PreviewData(name, details + "\n（图片无法解码）", null, null); }
         }

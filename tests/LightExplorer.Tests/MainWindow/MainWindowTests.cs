@@ -233,16 +233,28 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task APasteIntoTheSameFolderKeepsBothAndAConflictElsewhereAsks()
+    public async Task APasteIntoTheSameFolderKeepsBothAConflictElsewhereAsksAndAnArchiveEntryIsRefused()
     {
         var w = Open(_root);
         await Until(() => Names(w).Count == 5);
         var src = Path.Combine(_root, "small.md");
         await (Task)Call(w, "DoTransfer", new List<string> { src }, _root, false)!;
         Assert.True(File.Exists(Path.Combine(_root, "small (2).md")));
-        // Same folder: keep both without asking; another folder with the name: the user decides.
-        var same = await w.ResolveConflictAsync(new TransferConflict(src, src, false, false, true));
-        Assert.Equal(TransferConflictAction.KeepBoth, same.Action);
+
+        // Another folder with the name: the prompt asks, and no progress window comes up over it.
+        var other = Path.Combine(_root, "beta", "small.md");
+        File.WriteAllText(other, "other");
+        var paste = (Task)Call(w, "DoTransfer", new List<string> { src }, Path.Combine(_root, "beta"), false)!;
+        await Until(() => w.OwnedWindows.Count > 1, 1000);   // past the progress window's delay
+        Press(Assert.Single(w.OwnedWindows), "跳过");
+        await paste;
+        Assert.Equal("other", File.ReadAllText(other));
+
+        // An entry inside a zip is not copied out, as it is not opened: extract first.
+        await (Task)Call(w, "DoTransfer", new List<string> { Path.Combine(_root, "pack.zip", "inside", "one.txt") }, Path.Combine(_root, "beta"), false)!;
+        Assert.Equal("请先解压再复制压缩包内的文件", Field<TextBlock>(w, "_statusText").Text);
+        Assert.False(File.Exists(Path.Combine(_root, "beta", "one.txt")));
+        Assert.Empty(w.OwnedWindows);
     }
 
     [AvaloniaFact]
@@ -258,6 +270,17 @@ public sealed class MainWindowTests : IDisposable
         Assert.Equal(new[] { "small.md" }, hits.Where(h => h.Cat == SCat.Files).Select(h => h.Title));
         var sug = (List<(string, string, bool, double)>)Call(w, "AddressSuggestions", Path.Combine(_root, "al"))!;
         Assert.Equal(Path.Combine(_root, "alpha"), sug.Single().Item2);
+
+        // A chip chosen for one search doesn't hide the other kinds in the next one.
+        var box = w.FindControl<TextBox>("SearchInput")!;
+        box.Text = "a";
+        await Until(() => Field<Border>(w, "_searchPanel").IsVisible);
+        var chips = Field<StackPanel>(w, "_searchChips").Children.OfType<Button>();
+        chips.First(c => ((string)c.Content!).StartsWith("文件夹")).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        box.Text = "small";
+        bool Shown() => Field<StackPanel>(w, "_searchList").GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "small.md");
+        await Until(Shown);
+        Assert.True(Shown());
     }
 
     [AvaloniaFact]

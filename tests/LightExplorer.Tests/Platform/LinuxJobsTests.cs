@@ -73,7 +73,11 @@ public class LinuxJobsTests
     {
         Assert.SkipUnless(OperatingSystem.IsLinux(), "Linux /proc and /sys");
         var sections = await HardwareInfo.Current.CollectAsync();
-        Assert.Contains(sections, s => s.Title == "CPU" && s.Lines.Count > 0);
+        // /proc/cpuinfo pads its keys before the colon ("model name\t: …").
+        var cpu = sections.Single(s => s.Title == "CPU").Lines;
+        var model = File.ReadLines("/proc/cpuinfo").FirstOrDefault(l => l.StartsWith("model name"));
+        if (model != null) Assert.Equal("  " + model.Split(':', 2)[1].Trim(), cpu[0]);
+        Assert.Equal(File.ReadAllText("/proc/cpuinfo").Contains("cpu MHz"), cpu.Any(l => l.StartsWith("  主频: ")));
 
         var metrics = ResourceMetrics.Current;
         await metrics.SampleAsync();

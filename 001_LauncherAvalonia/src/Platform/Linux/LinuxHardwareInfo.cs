@@ -98,9 +98,7 @@ public sealed class LinuxHardwareInfo : IHardwareInfo
     {
         try
         {
-            // Matches the key followed directly by ':', so a key padded with a tab before the
-            // colon is not found and yields null.
-            var l = File.ReadLines(p).FirstOrDefault(v => v.StartsWith(key + ":"));
+            var l = File.ReadLines(p).FirstOrDefault(v => v.StartsWith(key) && v[key.Length..].TrimStart().StartsWith(':'));
             return l?.Split(':', 2).ElementAtOrDefault(1)?.Trim();
         }
         catch { return null; }
