@@ -1,19 +1,13 @@
 using System.Diagnostics;
-using System.Net.Http;
 using System.Text.Json;
-using Avalonia.Controls;
-using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
 using LauncherAvalonia;
 using LauncherAvalonia.Backend;
 using LauncherAvalonia.Tools;
 
 namespace LightExplorer.Tests.Backend;
 
-/// <summary>Sign-in, sync and attachments against the LeSync stand-in (stubs/lesync), started once for the run.
-/// One class, so the tests that sign in (BackendConfig.Current is process-wide) run one after another.</summary>
+/// <summary>Sync against the LeSync stand-in (stubs/lesync), started once for the run (signing in through the
+/// window: MainWindowTests). One class, so the tests that sign in (BackendConfig.Current is process-wide) run one after another.</summary>
 public class BackendTests
 {
     static readonly Lazy<string> _url = new(() =>
@@ -21,13 +15,15 @@ public class BackendTests
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "stubs", "lesync", "lesync_stub.py"))) dir = dir.Parent!;
         var psi = new ProcessStartInfo("python3") { UseShellExecute = false, RedirectStandardOutput = true };
-        foreach (var a in new[] { Path.Combine(dir.FullName, "stubs", "lesync", "lesync_stub.py"), "--port", "0", "--user", "alice:secret" })
+        foreach (var a in new[] { Path.Combine(dir.FullName, "stubs", "lesync", "lesync_stub.py"), "--port", "0", "--user", "alice:secret", "--dav-root", DavRoot })
             psi.ArgumentList.Add(a);
         var p = Process.Start(psi)!;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { p.Kill(); } catch { } };
         return p.StandardOutput.ReadLine()!.Replace("listening on ", "");
     });
-    static string Url => _url.Value;
+    internal static string Url => _url.Value;
+    /// <summary>The stand-in's folder of the users' own storage (its /dav/ route): DavRoot/USER.</summary>
+    internal static readonly string DavRoot = Directory.CreateTempSubdirectory("le-dav-").FullName;
 
     static async Task SignIn()
     {
@@ -35,50 +31,6 @@ public class BackendTests
         Assert.True(r.Ok, r.Error);
         var c = BackendConfig.Current;
         c.ServerUrl = Url; c.Username = r.Username; c.Token = r.Token; c.TokenExp = r.Exp;
-    }
-
-    [AvaloniaFact]
-    public async Task LoginWindowSignsInAndKeepsTheToken_WrongPasswordShowsTheServicesMessage()
-    {
-        var w = new LoginWindow();
-        string? user = null;
-        w.LoggedIn += u => user = u;
-        w.Show();
-        var boxes = w.GetVisualDescendants().OfType<TextBox>().ToList();
-        var hint = w.GetVisualDescendants().OfType<TextBlock>().First(t => t.Foreground is Avalonia.Media.ISolidColorBrush { Color.R: 0xe5 });
-        var btn = w.GetVisualDescendants().OfType<Button>().First();
-        async Task Login(string pass)
-        {
-            boxes[0].Text = Url; boxes[1].Text = "alice"; boxes[2].Text = pass;
-            btn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            for (int i = 0; i < 400 && !btn.IsEnabled || i == 0; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
-            Dispatcher.UIThread.RunJobs();
-        }
-
-        await Login("wrong");
-        Assert.Equal("登录失败:用户名或密码错误", hint.Text);
-        Assert.Null(user);
-
-        await Login("secret");
-        Assert.Equal("alice", user);
-        Assert.True(BackendConfig.Current.LoggedIn);
-        Assert.Equal("alice", await LesyncClient.MeAsync(Url, BackendConfig.Current.Token));
-        var saved = JsonDocument.Parse(File.ReadAllText(Path.Combine(LauncherAvalonia.Vfs.CloudAccounts.DataDir, "backend.json"))).RootElement;
-        Assert.Equal(BackendConfig.Current.Token, saved.GetProperty("Token").GetString());
-    }
-
-    [Fact]
-    public async Task RefusedAndExpiredTokensAreSignedOut()
-    {
-        Assert.Null(await LesyncClient.MeAsync(Url, "bogus"));
-        var ex = await Assert.ThrowsAsync<HttpRequestException>(
-            () => LesyncClient.SendAsync(HttpMethod.Get, Url + "/api/sync/notes", "bogus", null, default));
-        Assert.Equal("登录已失效,请重新登录", ex.Message);
-
-        var cfg = new BackendConfig { ServerUrl = Url, Username = "alice", Token = "t", TokenExp = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 1 };
-        Assert.False(cfg.LoggedIn);
-        cfg.TokenExp += 120;
-        Assert.True(cfg.LoggedIn);
     }
 
     /// <summary>Stands for a note on the second device: the JSON names of NoteRec that the rules need.</summary>
@@ -164,20 +116,5 @@ public class BackendTests
         Assert.True(OnA(gone).IsDeleted);
         Assert.Equal("kept, edited on B", OnA(kept).Title);
         Assert.False(OnA(kept).IsDeleted);
-    }
-
-    [Fact]
-    public async Task AttachmentsAreStoredOnceByContentHash()
-    {
-        using var d = new TempDir();
-        var store = new LocalAttachmentStore(d.Path);
-        var bytes = System.Text.Encoding.UTF8.GetBytes("hello");
-        var first = await store.PutAsync(new MemoryStream(bytes));
-        var again = await store.PutAsync(new MemoryStream(bytes));
-        Assert.Equal(first, again);
-        Assert.Equal(new AttachmentRef("2cf24dba5fb0a30e26e83b2ac5b9e29e1b161e5c1fa7425e73043362938b9824", 5), first);
-        using var read = await store.OpenReadAsync(first.Hash);
-        Assert.Equal(bytes, ((MemoryStream)read!).ToArray());
-        Assert.Null(await store.OpenReadAsync("00"));
     }
 }

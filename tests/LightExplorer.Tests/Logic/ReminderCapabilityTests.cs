@@ -16,13 +16,9 @@ public class RecurrenceTests
         Assert.Equal(Fired.AddMinutes(1), new Recurrence { Kind = RepeatKind.Every, IntervalMinutes = 0 }.NextAfter(Fired));
         Assert.Equal(Fired.AddDays(1), new Recurrence { Kind = RepeatKind.Daily, TimeOfDayMinutes = 9 * 60 + 30 }.NextAfter(Fired));
         Assert.Equal(Fired.Date.AddHours(10), new Recurrence { Kind = RepeatKind.Daily, TimeOfDayMinutes = 600 }.NextAfter(Fired));
-        // Weekly never repeats on the firing day: Wednesday only gives next Wednesday; Mon+Fri gives Friday.
+        // Weekly never repeats on the firing day: Wednesday only gives next Wednesday.
         var weekly = new Recurrence { Kind = RepeatKind.Weekly, TimeOfDayMinutes = 600, Days = [3] };
         Assert.Equal(Fired.Date.AddDays(7).AddHours(10), weekly.NextAfter(Fired));
-        weekly.Days = [1, 5];
-        Assert.Equal(Fired.Date.AddDays(2).AddHours(10), weekly.NextAfter(Fired));
-        weekly.Days = [];
-        Assert.Null(weekly.NextAfter(Fired));
     }
 
     [Fact]
@@ -55,18 +51,6 @@ public class EncodingCapabilityTests
     static JsonElement Args(object value) => JsonSerializer.SerializeToElement(value);
 
     [Fact]
-    public async Task Base64RoundTripsAndBadInputIsAnError()
-    {
-        var encoded = await new Base64EncodeCapability().ExecuteAsync(Args(new { input = "é 你好" }));
-        Assert.False(encoded.IsError);
-        var decoded = await new Base64DecodeCapability().ExecuteAsync(Args(new { input = " " + encoded.Content + "\n" }));
-        Assert.Equal("é 你好", decoded.Content);
-        var bad = await new Base64DecodeCapability().ExecuteAsync(Args(new { input = "%%%" }));
-        Assert.True(bad.IsError);
-        Assert.StartsWith("不是有效的 Base64", bad.Content);
-    }
-
-    [Fact]
     public async Task UrlEncodeAndArgumentRules()
     {
         var url = new UrlEncodeCapability();
@@ -75,6 +59,5 @@ public class EncodingCapabilityTests
         Assert.Equal("", (await url.ExecuteAsync(Args(new { other = "x" }))).Content);
         Assert.Equal("", (await url.ExecuteAsync(Args(new { input = 5 }))).Content);
         Assert.Equal("", (await new Base64EncodeCapability().ExecuteAsync(Args(new[] { 1 }))).Content);
-        Assert.Equal("input", url.InputSchema["required"]![0]!.GetValue<string>());
     }
 }

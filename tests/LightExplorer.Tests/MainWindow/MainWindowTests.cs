@@ -303,17 +303,51 @@ public sealed class MainWindowTests : IDisposable
         Assert.Null(typeof(MainWindow).GetMethod("BuildFilterRx", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { "plain" }));
     }
 
-    [Fact]
-    public void SettingsSurviveASaveAndLoad()
+    [AvaloniaFact]
+    public async Task AChangeInTheSettingsWindowIsSavedAndTakesEffect()
     {
-        var s = new AppSettings { ShowHidden = true, StartPage = "::computer", View = "List" };
-        s.DirPrefs["/x"] = new DirPref { Col = 2, Asc = false, View = "Small" };
-        s.Save();
-        var back = AppSettings.Load();
-        Assert.True(back.ShowHidden);
-        Assert.Equal("::computer", back.StartPage);
-        Assert.Equal(2, back.DirPrefs["/x"].Col);
-        Assert.True(double.IsNaN(back.X));
+        File.WriteAllText(Path.Combine(_root, ".hidden"), "h");
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        Call(w, "OpenTool", "::settings");
+        Field<Window>(w, "_settingsWin").GetLogicalDescendants().OfType<CheckBox>().First(c => (c.Content as string) == "显示隐藏文件和系统文件").IsChecked = true;
+        await Until(() => Names(w).Contains(".hidden"));
+        Assert.Contains(".hidden", Names(w));
+        Assert.True(AppSettings.Load().ShowHidden);
+    }
+
+    [AvaloniaFact]
+    public async Task SigningInMountsTheUsersLeSyncStorageAndSigningOutRemovesIt()
+    {
+        var w = Open(_root);
+        var mine = Directory.CreateDirectory(Path.Combine(LightExplorer.Tests.Backend.BackendTests.DavRoot, "alice")).FullName;
+        File.WriteAllText(Path.Combine(mine, "mine.txt"), "x");
+        Call(w, "OpenTool", "::login");
+        var login = Field<Window>(w, "_loginWin");
+        var boxes = login.GetLogicalDescendants().OfType<TextBox>().ToList();
+        var button = login.GetLogicalDescendants().OfType<Button>().First();
+        async Task SignIn(string pass)
+        {
+            boxes[0].Text = LightExplorer.Tests.Backend.BackendTests.Url; boxes[1].Text = "alice"; boxes[2].Text = pass;
+            button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            await Until(() => button.IsEnabled, 10000);
+        }
+        await SignIn("wrong");
+        Assert.Contains(login.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "登录失败:用户名或密码错误");
+        Assert.Null(CloudManager.Find("lesync"));
+
+        await SignIn("secret");
+        Assert.Equal("LeSync (alice)", CloudManager.Find("lesync")?.DisplayName);
+        var saved = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(CloudAccounts.DataDir, "backend.json"))).RootElement;
+        Assert.Equal(LauncherAvalonia.BackendConfig.Current.Token, saved.GetProperty("Token").GetString());
+        Call(w, "Navigate", MountRegistry.AccountRoot("lesync"), true);
+        await Until(() => Names(w).Contains("mine.txt"), 10000);
+        Assert.Contains("mine.txt", Names(w));
+
+        // The window opened again offers 退出登录, which takes the mount away.
+        Call(w, "OpenTool", "::login");
+        Press(Field<Window>(w, "_loginWin"), "退出登录 (alice)");
+        Assert.Null(CloudManager.Find("lesync"));
     }
 
     [Fact]

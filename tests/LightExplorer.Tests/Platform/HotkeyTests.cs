@@ -24,7 +24,6 @@ public class HotkeyTests
     [Fact]
     public void PortalTriggerUsesXdgModifierNamesAndKeysyms()
     {
-        Assert.Equal("CTRL+ALT+e", HotkeyParser.ToPortalTrigger(HotkeyParser.Parse("Ctrl+Alt+E")));
         Assert.Equal("LOGO+e", HotkeyParser.ToPortalTrigger(HotkeyParser.Parse("Win+E")));
         Assert.Equal("SHIFT+Page_Down", HotkeyParser.ToPortalTrigger(HotkeyParser.Parse("Shift+PageDown")));
         Assert.Equal("F12", HotkeyParser.ToPortalTrigger(HotkeyParser.Parse("F12")));

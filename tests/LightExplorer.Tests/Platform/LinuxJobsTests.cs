@@ -180,7 +180,7 @@ public class LinuxJobsTests
     /// </summary>
     private static async Task ConnectThroughGvfs(NetworkPlace share)
     {
-        if (!File.Exists("/usr/libexec/gvfsd-smb") || !File.Exists("/usr/libexec/gvfsd-fuse") || !File.Exists("/dev/fuse")) return;
+        Assert.SkipWhen(!File.Exists("/dev/fuse"), "this machine has no /dev/fuse, through which gvfs shows the mounted share");
         using var runtime = new TempDir();
         File.SetUnixFileMode(runtime.Path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var saved = Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR");

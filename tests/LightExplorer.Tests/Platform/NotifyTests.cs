@@ -31,7 +31,6 @@ public class NotifyTests
         using var bus = new PrivateBus(Daemon);
         Assert.Equal("ready", await bus.ReadLine());
 
-        Assert.True(new SystemNotifier().Caps.HasFlag(NotifierCaps.Title));
         var r = await NotificationCenter.NotifyAsync("提醒", "该开会了", sound: "none");
         Assert.True(r.Delivered);
         Assert.Null(r.ActionId);

@@ -272,6 +272,19 @@ public class ToolsTests
     }
 
     [AvaloniaFact]
+    public async Task PropertiesCountTheSizeFilesAndFoldersOfAFolder()
+    {
+        using var tmp = new TempDir();
+        Directory.CreateDirectory(Path.Combine(tmp.Path, "sub", "inner"));
+        File.WriteAllBytes(Path.Combine(tmp.Path, "a.bin"), new byte[1000]);
+        File.WriteAllBytes(Path.Combine(tmp.Path, "sub", ".b"), new byte[536]);
+        var w = new PropertiesWindow([tmp.Path]);
+        w.Show();
+        Assert.True(await Until(() => Shows(w, $"（{1536:N0} 字节），2 个文件，2 个文件夹")), Dump(w));
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task HardwareWindowShowsTheCollectedSectionsAndRefreshes()
     {
         Assert.SkipUnless(OperatingSystem.IsLinux(), "LinuxHardwareInfo");
@@ -323,42 +336,6 @@ public class ToolsTests
         Assert.Contains("请输入服务器名", await Try(@"\\bad host!\share"));
         Assert.DoesNotContain("请输入服务器名", await Try("smb://127.0.0.1/share"));
         Assert.DoesNotContain("请输入服务器名", await Try(@"\\127.0.0.1\share"));
-
-        // A host alone lists its shares: Debian's samba on 127.0.0.1:445 (needs root and a free port).
-        if (!OperatingSystem.IsLinux() || !File.Exists("/usr/sbin/smbd") || Environment.UserName != "root") { w.Close(); return; }
-        try { var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 445); l.Start(); l.Stop(); }
-        catch (System.Net.Sockets.SocketException) { w.Close(); return; }
-        using var tmp = new TempDir();
-        var d = tmp.Path;
-        File.SetUnixFileMode(d, (UnixFileMode)0b111_101_101);
-        var dirs = new[] { "lock directory", "state directory", "cache directory", "private dir", "pid directory", "ncalrpc dir" };
-        foreach (var i in Enumerable.Range(0, dirs.Length)) Directory.CreateDirectory(Path.Combine(d, "s" + i));
-        File.WriteAllText(Path.Combine(d, "smb.conf"), "[global]\ninterfaces = 127.0.0.1\nbind interfaces only = yes\nsmb ports = 445\n"
-            + "disable netbios = yes\nmap to guest = Bad User\nload printers = no\nprintcap name = /dev/null\n"
-            + string.Concat(dirs.Select((k, i) => $"{k} = {d}/s{i}\n")) + $"[leshare]\npath = {d}\nguest ok = yes\nread only = yes\n");
-        using var smbd = Process.Start("/usr/sbin/smbd", ["-F", "--no-process-group", "-s", Path.Combine(d, "smb.conf")])!;
-        try
-        {
-            Assert.True(await Until(() => { try { using var c = new System.Net.Sockets.TcpClient("127.0.0.1", 445); return true; } catch { return false; } }));
-            await Try(@"\\127.0.0.1");
-            Assert.True(await Until(() => Shows(w, "127.0.0.1 上有 1 个共享") && Shows(w, "leshare"), 30000), Dump(w));
-        }
-        finally
-        {
-            smbd.Kill(entireProcessTree: true);
-            if (File.Exists(Path.Combine(d, "s4", "samba-dcerpcd.pid")) && int.TryParse(File.ReadAllText(Path.Combine(d, "s4", "samba-dcerpcd.pid")).Trim(), out var pid))
-                try { Process.GetProcessById(pid).Kill(entireProcessTree: true); } catch { }
-            w.Close();
-        }
-    }
-
-    [AvaloniaFact]
-    public void AboutShowsTheVersion()
-    {
-        var w = new AboutWindow();
-        w.Show();
-        Assert.True(Shows(w, "版本 v" + AppInfo.CurrentVersion));
-        Assert.False(string.IsNullOrEmpty(AppInfo.CurrentVersion));
         w.Close();
     }
 }

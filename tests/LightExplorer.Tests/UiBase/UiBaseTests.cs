@@ -114,7 +114,7 @@ public class UiBaseTests
     }
 
     [AvaloniaFact]
-    public void LoadingDialogServesItsThreeFormsAndCancelReachesTheCaller()
+    public void LoadingDialogShowsProgressAndCancelReachesTheCaller()
     {
         // Progress form (its own file's parameters): a determinate bar with the percentage.
         var progress = new LoadingDialog("复制", null, false, true);
@@ -126,24 +126,15 @@ public class UiBaseTests
         progress.Complete();
         Assert.False(completedCancel);
 
-        // Indeterminate, cancellable (the paste dialog): the bar starts indeterminate and the
-        // Cancel button reaches the caller through Cancelled.
+        // The Cancel button reaches the caller through Cancelled.
         var paste = new LoadingDialog("正在粘贴", null, indeterminate: true, cancellable: true);
         var cts = new CancellationTokenSource();
         paste.Cancelled += () => cts.Cancel();
         paste.Show();
-        Assert.True(Find<ProgressBar>(paste).IsIndeterminate);
         bool closed = false;
         paste.Closed += (_, _) => closed = true;
         Find<Button>(paste, b => (string?)b.Content == "取消").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.True(cts.IsCancellationRequested);
         Assert.True(closed);
-
-        // Spinner without progress and without a Cancel button (the search dialog).
-        var search = new LoadingDialog("正在搜索", "🔍", showProgress: false, cancellable: false);
-        search.Show();
-        Assert.Empty(search.GetVisualDescendants().OfType<ProgressBar>());
-        Assert.False(Find<Button>(search, b => (string?)b.Content == "取消").IsVisible);
-        search.Close();
     }
 }

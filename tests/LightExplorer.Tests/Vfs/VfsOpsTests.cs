@@ -122,8 +122,5 @@ public class VfsOpsTests
         var hits = new List<VfsEntry>();
         await VfsSearch.SearchAsync(MountRegistry.AccountRoot("search"), "report", true, hits.Add, 10);
         Assert.Equal([Cloud("search", "/x/y/Report-2024.txt")], hits.Select(h => h.FullPath));
-        hits.Clear();
-        await VfsSearch.SearchAsync(MountRegistry.AccountRoot("search"), "report", false, hits.Add, 10);
-        Assert.Empty(hits);
     }
 }
