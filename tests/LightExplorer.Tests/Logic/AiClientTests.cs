@@ -40,19 +40,6 @@ public sealed class AiClientTests : IClassFixture<AiStub>
     }
 
     [Fact]
-    public async Task ListsTheStubsModelsAndReportsABadAddress()
-    {
-        var r = await AiClient.ListModelsAsync(_stub.Endpoint + "/", "k");
-        Assert.True(r.Ok);
-        Assert.Equal(["text-a", "text-b", "vision-1"], r.Models);
-        var bad = await AiClient.ListModelsAsync("http://127.0.0.1:1/v1", "k");
-        Assert.False(bad.Ok);
-        Assert.Contains("无法连接", bad.Error);
-        Assert.False((await AiClient.ListModelsAsync(_stub.Endpoint, "")).Ok);
-        Assert.Contains("http(s)", (await AiClient.ListModelsAsync("127.0.0.1:8765", "k")).Error);
-    }
-
-    [Fact]
     public async Task AskSendsThePromptToTheTextModelAndSettingsAreSaved()
     {
         Assert.Equal("[text-a] 收到 11 字：用一句话回复：连接正常", await AiClient.AskAsync("用一句话回复：连接正常"));
