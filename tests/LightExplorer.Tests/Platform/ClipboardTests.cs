@@ -20,6 +20,9 @@ public class ClipboardTests
         Assert.True(mon.Supported);
         var got = new List<ClipCapture>();
         mon.Captured += c => { lock (got) got.Add(c); };
+        // A Start right after a Stop (the last window closed, a new one opened) still watches.
+        mon.Start();
+        mon.Stop();
         mon.Start();
         try
         {

@@ -131,8 +131,8 @@ public static class LinuxFileClipboard
 /// </summary>
 internal sealed class LinuxClipboardMonitor : IClipboardMonitor
 {
-    private Thread? _thread;
-    private volatile bool _run;
+    // One per run: a loop told to stop ends on its own, and a Start right after a Stop runs a new one.
+    private CancellationTokenSource? _run;
     private string? _last;
 
     public bool Supported => ClipTool.Available;
@@ -141,20 +141,19 @@ internal sealed class LinuxClipboardMonitor : IClipboardMonitor
 
     public void Start()
     {
-        if (_thread is not null || !Supported) return;
-        _run = true;
-        _thread = new Thread(Loop) { IsBackground = true, Name = "ClipboardWatcherLinux" };
-        _thread.Start();
+        if (_run is not null || !Supported) return;
+        var run = _run = new CancellationTokenSource();
+        new Thread(() => Loop(run.Token)) { IsBackground = true, Name = "ClipboardWatcherLinux" }.Start();
     }
 
-    public void Stop() { _run = false; }
+    public void Stop() { _run?.Cancel(); _run = null; }
 
-    private void Loop()
+    private void Loop(CancellationToken stop)
     {
         // What is already on the clipboard at Start is the baseline, not a new copy; it is read
         // here so Start does not run the clipboard tool on the UI thread.
         try { _last = Signature(ReadNow()); } catch { }
-        while (_run)
+        while (!stop.IsCancellationRequested)
         {
             Thread.Sleep(1000);
             try
@@ -167,7 +166,6 @@ internal sealed class LinuxClipboardMonitor : IClipboardMonitor
             }
             catch { }
         }
-        _thread = null;
     }
 
     private static string? Signature(ClipCapture? c) => c == null ? null
