@@ -506,6 +506,7 @@ public partial class MainWindow
     {
         var dlg = new LoadingDialog(move ? "正在移动" : "正在复制", null, progress: true);
         dlg.SetText($"{(move ? "移动" : "复制")} {srcs.Count} 项到 {TabLabel(dest)}");
+        dlg.SetProgress("", -1);   // no byte count yet: the bar runs without a percentage
         var cts = new CancellationTokenSource();
         dlg.Cancelled += () => cts.Cancel();
         bool finished = false;

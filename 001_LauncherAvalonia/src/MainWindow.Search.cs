@@ -24,7 +24,6 @@ public partial class MainWindow
         box.TextChanged += (_, _) =>
         {
             _searchQ = box.Text?.Trim() ?? "";
-            _searchCat = SCat.All;
             // Rendering waits for a short pause in typing, so each key doesn't rebuild the list.
             _searchRender ??= new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(120) };
             _searchRender.Tick -= OnSearchRender;
@@ -110,6 +109,8 @@ public partial class MainWindow
         if (_searchQ.Length == 0) { HideSearch(); return; }
         _hits.AddRange(CollectHits(_searchQ));
         foreach (var h in _hits) if (!string.IsNullOrEmpty(h.Path)) _hitPaths.Add(h.Path);
+        // The chosen kind stays while the text changes, until it has no hit.
+        if (CountHits(_searchCat) == 0) _searchCat = SCat.All;
         _searchChips.Children.Clear();
         foreach (var (cat, label) in new[] { (SCat.All, "全部"), (SCat.Tabs, "标签页"), (SCat.Folders, "文件夹"), (SCat.Files, "文件"), (SCat.Web, "网址") })
         {
@@ -140,13 +141,13 @@ public partial class MainWindow
     {
         _preview.IsVisible = _settings.ShowPreview;
         if (!_settings.ShowPreview) return;
-        if (_selected is { } e && !string.IsNullOrEmpty(e.FullPath)) ShowPreviewFor(e.FullPath, e.IsDir);
+        if (_selected is { } e && !string.IsNullOrEmpty(e.FullPath)) ShowPreviewFor(e.FullPath, e.IsDir, e);
         else if (!IsSpecialPage && Directory.Exists(_current)) ShowPreviewFor(_current, true);
         else { _previewedPath = null; _preview.Child = PreviewNote("选择一个文件以预览"); }
     }
 
     /// <summary>Previews an image, a text file, a folder's summary, or an item's details.</summary>
-    void ShowPreviewFor(string path, bool isDir)
+    void ShowPreviewFor(string path, bool isDir, Entry? entry = null)
     {
         if (!_settings.ShowPreview || path == _previewedPath) return;
         _previewedPath = path;
@@ -155,7 +156,7 @@ public partial class MainWindow
         int token = ++_previewToken;
         _preview.IsVisible = true;
         _preview.Child = PreviewNote("加载中…");
-        _ = Task.Run(() => LoadPreview(path, isDir, cts.Token), cts.Token).ContinueWith(t =>
+        _ = Task.Run(() => LoadPreview(path, isDir, cts.Token, entry), cts.Token).ContinueWith(t =>
             Dispatcher.UIThread.Post(() =>
             {
                 if (token != _previewToken) return;
@@ -165,7 +166,7 @@ public partial class MainWindow
 
     sealed record PreviewData(string Title, string Details, Bitmap? Image, string? Text);
 
-    static PreviewData LoadPreview(string path, bool isDir, CancellationToken ct)
+    static PreviewData LoadPreview(string path, bool isDir, CancellationToken ct, Entry? entry = null)
     {
         var name = Path.GetFileName(path.TrimEnd('/', '\\'));
         if (string.IsNullOrEmpty(name)) name = path;
@@ -185,7 +186,9 @@ public partial class MainWindow
             catch (Exception ex) { return new PreviewData(name, "文件夹\n" + ex.Message, null, null); }
         }
         var fi = new FileInfo(path);
-        var details = $"{TypeOf(new Entry(name, path, false, 0, default, "", false, "", false))}\n大小：{FmtSize(fi.Exists ? fi.Length : 0)}\n修改日期：{fi.LastWriteTime:yyyy-MM-dd HH:mm}";
+        // An entry inside a zip has no file of its own: its size and date are the list's.
+        var (length, modified) = !fi.Exists && entry != null ? (entry.Size, entry.Modified) : (fi.Exists ? fi.Length : 0, fi.LastWriteTime);
+        var details = $"{TypeOf(new Entry(name, path, false, 0, default, "", false, "", false))}\n大小：{FmtSize(length)}\n修改日期：{modified:yyyy-MM-dd HH:mm}";
         var ext = Path.GetExtension(path).ToLowerInvariant();
         if (ImageExts.Contains(ext) && fi.Length <= ThumbMaxBytes)
         {

@@ -138,9 +138,7 @@ public partial class MainWindow
         }
 
         Add("桌面", "🖥", Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
-        // The Downloads path is assembled by hand and never checked for existence, so its card can
-        // point at a folder that does not exist.
-        Add("下载", "⬇", Path.Combine(home, "Downloads")); // SpecialFolder 无下载项，用拼法兜底
+        if (Directory.Exists(Path.Combine(home, "Downloads"))) Add("下载", "⬇", Path.Combine(home, "Downloads")); // SpecialFolder 无下载项，用拼法兜底
         Add("文档", "📄", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
         Add("图片", "🖼", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures));
         Add("音乐", "🎵", Environment.GetFolderPath(Environment.SpecialFolder.MyMusic));

@@ -122,7 +122,7 @@ public partial class MainWindow : Window, INativeFileOps
         LauncherAvalonia.Reminders.ReminderSync.Start();
         HookCloudSync();
 
-        ResolveResources(); WireChrome(); WireNav();
+        ResolveResources(); WireChrome(); WireNav(); WireDragDrop();
         BuildSidebar();
         var hdr = this.FindControl<Grid>("ColHeader");
         // The column header only makes sense in Detail view on a real folder, so it is hidden on
@@ -180,6 +180,12 @@ public partial class MainWindow : Window, INativeFileOps
             StartIpcServer();
             StartClipboardWatcher();
             InstallHotkeys();
+            // A drive or mount that comes or goes redraws each window's drives and its 此电脑 page.
+            VolumeChangeMonitor.Current.Changed += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            {
+                foreach (var w in _windows) { w.BuildSidebar(); if (w._current == Computer) w.Refresh(); }
+            });
+            VolumeChangeMonitor.Current.Start();
             NotesWindow.RestoreAtStartup();
             if (OperatingSystem.IsWindows()) Updater.CheckOnStartup(this);
             // The path is copied into a local before posting, so the deferred callback uses the

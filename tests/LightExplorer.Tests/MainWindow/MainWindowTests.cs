@@ -1,9 +1,12 @@
 using System.IO.Compression;
 using System.Net;
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.LogicalTree;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using LauncherAvalonia;
@@ -203,6 +206,48 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task ADragOnBlankSpaceSelectsTheRowsItCrossesAndAClickedRowTakesTheKeys()
+    {
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        var rows = w.FindControl<StackPanel>("ListRows")!;
+        Control Row(string name) => rows.Children.First(c => c.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == name));
+        Point At(Control c, double y) => c.TranslatePoint(new Point(40, y), w)!.Value;
+        var last = rows.Children.Last();
+        w.MouseDown(At(last, last.Bounds.Height + 30), MouseButton.Left);
+        w.MouseMove(At(Row("big.txt"), 5), RawInputModifiers.LeftMouseButton);
+        w.MouseUp(At(Row("big.txt"), 5), MouseButton.Left);
+        Assert.Equal(new[] { "big.txt", "pack.zip", "small.md" }, ((IEnumerable<Entry>)Call(w, "SelectedEntries")!).Select(e => e.Name).OrderBy(n => n));
+
+        // After typing in the search box, a click on a row moves the keys to the list.
+        w.FindControl<TextBox>("SearchInput")!.Focus();
+        w.MouseDown(At(Row("small.md"), 5), MouseButton.Left);
+        w.MouseUp(At(Row("small.md"), 5), MouseButton.Left);
+        Assert.True(w.FindControl<ScrollViewer>("ListScroll")!.IsFocused);
+    }
+
+    [AvaloniaFact]
+    public async Task ARemoteDriveThatComesOrGoesRedrawsThisPC()
+    {
+        var w = Open(_root);
+        await Until(() => Names(w).Count == 5);
+        await Go(w, "::computer");
+        var drive = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "thinclient_drives", "D");
+        bool Card() => w.FindControl<StackPanel>("ListRows")!.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "远程桌面 (D:)");
+        // The monitor's poll, woken now instead of after its 30 s.
+        var monitor = LauncherAvalonia.Platform.VolumeChangeMonitor.Current;
+        void Poll() => monitor.GetType().BaseType!.GetMethod("RequestRefresh", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(monitor, new object[] { false });
+        Directory.CreateDirectory(drive);
+        Poll();
+        await Until(Card);
+        Assert.True(Card());
+        Directory.Delete(drive);
+        Poll();
+        await Until(() => !Card());
+        Assert.False(Card());
+    }
+
+    [AvaloniaFact]
     public async Task AZipIsBrowsedAsAFolder()
     {
         var w = Open(_root);
@@ -271,16 +316,20 @@ public sealed class MainWindowTests : IDisposable
         var sug = (List<(string, string, bool, double)>)Call(w, "AddressSuggestions", Path.Combine(_root, "al"))!;
         Assert.Equal(Path.Combine(_root, "alpha"), sug.Single().Item2);
 
-        // A chip chosen for one search doesn't hide the other kinds in the next one.
+        // The chosen chip stays while the text changes, and goes back to 全部 when its kind has no hit.
         var box = w.FindControl<TextBox>("SearchInput")!;
         box.Text = "a";
         await Until(() => Field<Border>(w, "_searchPanel").IsVisible);
         var chips = Field<StackPanel>(w, "_searchChips").Children.OfType<Button>();
         chips.First(c => ((string)c.Content!).StartsWith("文件夹")).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        bool Shown(string name) => Field<StackPanel>(w, "_searchList").GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == name);
+        box.Text = "b";
+        await Until(() => !Shown("alpha"));
+        Assert.True(Shown("beta"));
+        Assert.False(Shown("big.txt"));
         box.Text = "small";
-        bool Shown() => Field<StackPanel>(w, "_searchList").GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "small.md");
-        await Until(Shown);
-        Assert.True(Shown());
+        await Until(() => Shown("small.md"));
+        Assert.True(Shown("small.md"));
     }
 
     [AvaloniaFact]
@@ -288,7 +337,7 @@ public sealed class MainWindowTests : IDisposable
     {
         var w = Open(_root, preview: true);
         await Until(() => Names(w).Count == 5);
-        Call(w, "ShowPreviewFor", Path.Combine(_root, "small.md"), false);
+        Call(w, "ShowPreviewFor", Path.Combine(_root, "small.md"), false, null);
         var pane = Field<Border>(w, "_preview");
         await Until(() => pane.GetLogicalDescendants().OfType<SelectableTextBlock>().Any(t => t.Text == "s"));
         Assert.Contains(pane.GetLogicalDescendants().OfType<SelectableTextBlock>(), t => t.Text == "s");
