@@ -16,6 +16,8 @@ public sealed class AccessKeyMenuFlyout : MenuFlyout
     /// in place.
     /// </summary>
     public static AccessKeyMenuFlyout? Current;
+    // 记录最近一次由 KeyDown 处理的字母，其后同字母的 TextInput 不再重复执行
+    char _keyHandledChar;
     public AccessKeyMenuFlyout()
     {
         Opened += (_, _) => Current = this;
@@ -29,18 +31,27 @@ public sealed class AccessKeyMenuFlyout : MenuFlyout
         Avalonia.Input.InputMethod.SetIsInputMethodEnabled(p, false);
         p.AddHandler(Avalonia.Input.InputElement.KeyDownEvent, (_, ke) =>
         {
+            _keyHandledChar = '\0';
             // 只处理不含修饰键或仅含 Alt 的按键
             if (ke.Handled || (ke.KeyModifiers & ~KeyModifiers.Alt) != 0) return;
             // Any key that maps to neither a letter nor a digit yields '\0', which TryAccessChar
             // rejects, so the event passes on unhandled.
-            if (TryAccessChar(this, KeyCharFromArgs(ke).ToString())) ke.Handled = true;
+            char c = KeyCharFromArgs(ke);
+            if (TryAccessChar(this, c.ToString())) { ke.Handled = true; _keyHandledChar = c; }
         }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         // 字母也可能只以 TextInput 的形式到达
         p.AddHandler(Avalonia.Input.InputElement.TextInputEvent, (_, te) =>
         {
             if (te.Handled) return;
-            // When the key event has already been handled, the matching TextInput is usually
-            // marked handled too, so the same letter is not acted on twice.
+            // When the key event has already been handled, the matching TextInput is marked
+            // handled here, so the same letter is not acted on twice.
+            if (_keyHandledChar != '\0' && !string.IsNullOrEmpty(te.Text)
+                && char.ToLowerInvariant(te.Text[0]) == _keyHandledChar)
+            {
+                _keyHandledChar = '\0';
+                te.Handled = true;
+                return;
+            }
             if (TryAccessChar(this, te.Text)) te.Handled = true;
         }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         return p;
