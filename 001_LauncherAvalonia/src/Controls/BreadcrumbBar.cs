@@ -41,7 +41,7 @@ public sealed class BreadcrumbBar : Border
             Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(6, 0) };
         _addrEdit.KeyDown += AddrEditKey;
         // 丢焦也退出编辑（点击空白处收尾）
-        _addrEdit.LostFocus += (_, _) => { if (_editing) ExitAddrEdit(); };
+        _addrEdit.LostFocus += (_, _) => { if (_editing && !_sugList.IsPointerOver) ExitAddrEdit(); };
         _addrEdit.PropertyChanged += (_, e) =>
         {
             if (e.Property == TextBox.TextProperty && _editing && !_navFilling) UpdateSuggestions();
@@ -172,10 +172,10 @@ public sealed class BreadcrumbBar : Border
             // "C:\Users", "C:\Users\a". The first segment gets its separator so that it stays a
             // drive root.
             var parts = path.TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries);
-            string acc = "";
+            string acc = "", unc = path.StartsWith(@"\\") ? @"\\" : "";
             for (int i = 0; i < parts.Length; i++)
             {
-                acc = i == 0 ? parts[0] + Path.DirectorySeparatorChar : Path.Combine(acc, parts[i]);
+                acc = i == 0 ? unc + parts[0] + Path.DirectorySeparatorChar : Path.Combine(acc, parts[i]);
                 list.Add((i == 0 ? parts[0] : parts[i], acc));
             }
         }
