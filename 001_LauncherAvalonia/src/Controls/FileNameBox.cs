@@ -69,8 +69,11 @@ public sealed class FileNameBox : Grid
         // Suggestions refresh on every text edit except in DirOnly mode, during arrow-key
         // filling and while the box has no focus (a name set by a list selection).
         _input.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty && !_dirOnly && !_navFilling && _input.IsFocused) UpdateSuggestions(); };
-        // The popup is not light-dismissable, so losing focus is what closes it.
-        _input.LostFocus += (_, _) => _sugPopup.IsOpen = false;
+        // The popup is not light-dismissable, so losing focus to anything outside the list is what closes it.
+        _input.LostFocus += (_, _) => Dispatcher.UIThread.Post(() =>
+        {
+            if (!_input.IsFocused && !_sugList.IsKeyboardFocusWithin) _sugPopup.IsOpen = false;
+        });
     }
 
     public void FocusInput()
@@ -184,7 +187,12 @@ public sealed class FileNameBox : Grid
     private void CommitSuggestion(string name)
     {
         _sugPopup.IsOpen = false;
+        // Closing the popup hands the focus back to the box, so the flag keeps the new text from
+        // opening the list again.
+        _navFilling = true;
         _input.Text = name;
+        _navFilling = false;
         _input.CaretIndex = name.Length;
+        _input.Focus();
     }
 }
