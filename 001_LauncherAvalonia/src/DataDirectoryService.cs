@@ -355,7 +355,7 @@ public static class DataDirectoryService
 
     private static bool IsApprovedLegacyCleanupPath(string path, string current)
     {
-        if (SamePath(path, current) || IsWithin(current, path)) return false;
+        if (SamePath(path, current) || Overlaps(current, path)) return false;
         if (SamePath(path, BootstrapDirectory) || IsWithin(path, BootstrapDirectory)) return false;
         return LegacyDataDirectories.Any(d => SamePath(d, path));
     }
@@ -437,7 +437,7 @@ public static class DataDirectoryService
         string newRoot;
         try
         {
-            newRoot = Path.GetFullPath(Environment.ExpandEnvironmentVariables(trimmed));
+            newRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Environment.ExpandEnvironmentVariables(trimmed)));
         }
         catch (Exception ex)
         {

@@ -83,6 +83,12 @@ public class DataFolderTests
         // KnowledgeStore opens its database once a process; the folder it would open now is here.
         Assert.StartsWith(target, DataDirectoryService.KnowledgeDirectory);
         Assert.StartsWith(target, CloudCache.DefaultRootDir);
+
+        // A folder typed with a trailing separator is staged beside it, not inside it.
+        string next = Path.Combine(home.Dir.Path, "next");
+        result = await DataDirectoryService.MigrateAsync(next + Path.DirectorySeparatorChar);
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(next, DataDirectoryService.Root);
     }
 
     [Fact]
