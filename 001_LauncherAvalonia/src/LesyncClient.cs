@@ -34,7 +34,8 @@ public static class LesyncClient
                 string tok = root.TryGetProperty("token", out var te) ? (te.GetString() ?? "") : "";
                 string un = root.TryGetProperty("username", out var ue) ? (ue.GetString() ?? user) : user;
                 // A missing or non-integer exp becomes 0, while the login still succeeds.
-                long exp = root.TryGetProperty("exp", out var ee) && ee.TryGetInt64(out var ex) ? ex : 0;
+                long exp = root.TryGetProperty("exp", out var ee) && ee.ValueKind == JsonValueKind.Number
+                    && ee.TryGetInt64(out var ex) ? ex : 0;
                 // A success status without a non-empty token is still a failure.
                 if (string.IsNullOrEmpty(tok)) return new LoginResult(false, "", "", 0, "服务器未返回 token");
                 return new LoginResult(true, un, tok, exp, "");
