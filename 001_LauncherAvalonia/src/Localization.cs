@@ -297,13 +297,18 @@ public static class Localization
             }
 
             var groupNames = zhTokens.Select((_, i) => "g" + i).ToArray();
-            // Only the placeholders become lazy groups. The literal parts are not regex-escaped,
-            // so regex metacharacters in the source text stay active.
-            string pattern = token.Replace(source, match =>
+            // Only the placeholders become lazy groups. The literal parts are regex-escaped,
+            // so they match as plain text.
+            string pattern = "";
+            int literalStart = 0;
+            foreach (Match match in token.Matches(source))
             {
                 int index = Array.IndexOf(zhTokens, match.Value);
-                return "(?<" + groupNames[index] + ">.*?)";
-            });
+                pattern += Regex.Escape(source[literalStart..match.Index]) +
+                    "(?<" + groupNames[index] + ">.*?)";
+                literalStart = match.Index + match.Length;
+            }
+            pattern += Regex.Escape(source[literalStart..]);
             var patternRegex = new Regex(
                 "^" + pattern + "$",
                 RegexOptions.CultureInvariant | RegexOptions.Singleline);
