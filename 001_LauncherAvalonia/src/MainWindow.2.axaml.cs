@@ -138,6 +138,10 @@ namespace LauncherAvalonia
             if (_settings.ShowPreview) UpdatePreview();
         }
 
+        // Evicted bitmaps with the load token current at eviction; they are disposed once the view
+        // that may still show them has been replaced.
+        readonly System.Collections.Generic.List<(int Token, Avalonia.Media.Imaging.Bitmap Bmp)> _thumbEvicted = new();
+
         bool ThumbTryGet(string path, out Avalonia.Media.Imaging.Bitmap bmp)
         {
             // A hit moves the node to the front of the LRU list so the least recently used entry
@@ -153,17 +157,18 @@ namespace LauncherAvalonia
             if (_thumbMap.TryGetValue(path, out var old)) { _thumbLru.Remove(old); _thumbMap.Remove(path); }
             var node = _thumbLru.AddFirst((path, bmp));
             _thumbMap[path] = node;
-            // Evicts from the tail until the map is back within ThumbCacheMax, disposing each
-            // evicted bitmap.
+            _thumbEvicted.RemoveAll(p => { if (p.Token == _loadToken) return false; p.Bmp?.Dispose(); return true; });
+            // Evicts from the tail until the map is back within ThumbCacheMax; each evicted bitmap
+            // is disposed after the view that may show it is gone.
             while (_thumbMap.Count > ThumbCacheMax)
             {
                 var last = _thumbLru.Last;
                 if (last == null) break;
                 _thumbLru.RemoveLast();
                 _thumbMap.Remove(last.Value.Path);
-                // Bitmaps may already be assigned to an Image; disposing here assumes that cell is
-                // no longer shown.
-                last.Value.Bmp?.Dispose();
+                // Bitmaps may already be assigned to an Image in the current view, so disposal
+                // waits until the load token changes.
+                _thumbEvicted.Add((_loadToken, last.Value.Bmp));
             }
         }
 

@@ -156,6 +156,19 @@ public sealed class MainWindowTests : IDisposable
             await Until(() => Field<System.Collections.IList>(w, "_rows").Count == 6);
             Assert.Equal(6, Field<System.Collections.IList>(w, "_rows").Count);   // ".." and 5 items
         }
+
+        // More pictures than the thumbnail cache holds: every thumbnail on show stays drawable.
+        string pics = Path.Combine(_root, "pics");
+        Directory.CreateDirectory(pics);
+        using (var sk = new SkiaSharp.SKBitmap(2, 2))
+        using (var png = sk.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
+            for (int i = 0; i < 610; i++) File.WriteAllBytes(Path.Combine(pics, $"p{i:000}.png"), png.ToArray());
+        Call(w, "SetView", ViewMode.Large);
+        await Go(w, pics);
+        Func<Avalonia.Media.Imaging.Bitmap, int> width = b => { try { return b.PixelSize.Width; } catch (Exception) { return 0; } };
+        var shown = () => w.GetLogicalDescendants().OfType<Image>().Select(i => i.Source).OfType<Avalonia.Media.Imaging.Bitmap>().Select(width).ToList();
+        await Until(() => shown().Count(x => x is 128 or 0) >= 610, 20000);
+        Assert.DoesNotContain(0, shown());
     }
 
     [AvaloniaFact]
