@@ -168,9 +168,9 @@ public partial class MainWindow : Window, INativeFileOps
                 // cmd.exe starts in the user's home folder when that is known.
                 var wd0 = Shell.UserHomeDirectory;
                 if (wd0 != null) psi.WorkingDirectory = wd0;
-                psi.ArgumentList.Add("/c");
-                psi.ArgumentList.Add(program);
-                foreach (var f in files) psi.ArgumentList.Add(f);
+                // Every path is quoted so the command interpreter treats & | < > as literal text;
+                // the outer pair of quotes is stripped by cmd.exe /c.
+                psi.Arguments = "/c \"\"" + program + "\" " + string.Join(" ", files.Select(f => "\"" + f + "\"")) + "\"";
             }
             else if (!OperatingSystem.IsWindows() && ext.Equals(".sh", StringComparison.OrdinalIgnoreCase))
             {
@@ -610,6 +610,9 @@ public partial class MainWindow : Window, INativeFileOps
         onUp = (_, ev) =>
         {
             released = true;
+            // The in-app target is taken from the folder row under the pointer at release.
+            var (_, upDir) = HitFolderTarget(ev.GetPosition(this));
+            inAppDir = upDir != null && !paths.Contains(upDir) ? upDir : null;
             // A pending in-app drop target takes priority. The move runs only if the X11 source
             // finished, and it is fire-and-forget.
             if (inAppDir != null)
@@ -641,8 +644,8 @@ public partial class MainWindow : Window, INativeFileOps
         // A folder row of our own under the pointer is an in-app drop target.
         var hitPt = pe.GetPosition(this);
         var (hitRow, hitDir) = HitFolderTarget(hitPt);
-        // Decided once at drag start from the press position. A folder that is itself being
-        // dragged never becomes the target.
+        // Highlighted from the position where the drag starts; the release position decides the
+        // target. A folder that is itself being dragged never becomes the target.
         if (hitDir != null && !paths.Contains(hitDir))
         {
             inAppDir = hitDir;
