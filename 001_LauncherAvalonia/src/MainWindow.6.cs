@@ -91,17 +91,24 @@ public partial class MainWindow : Window, INativeFileOps
             {
                 try
                 {
+                    var wslItems = new List<Entry>();
                     var distros = await System.Threading.Tasks.Task.Run(() => WslManager.GetDistributionsAsync());
+                    if (token != _loadToken) return;
                     foreach (var d in distros)
                     {
                         // 把 State 中英文统一成「运行中/已停止」
                         var stateCn = d.State.Equals("Running", StringComparison.OrdinalIgnoreCase)
                             ? "运行中" : "已停止";
                         var info = $"WSL {d.Version} · {stateCn}";
-                        _entries.Add(new Entry(d.Name, @"\\wsl$\" + d.Name, true, 0L, default, "", false, info, false));
+                        wslItems.Add(new Entry(d.Name, @"\\wsl$\" + d.Name, true, 0L, default, "", false, info, false));
                     }
+                    _entries = wslItems;
                 }
-                catch (Exception ex) { _loadError = "加载 WSL 发行版失败: " + ex.Message; }
+                catch (Exception ex)
+                {
+                    if (token != _loadToken) return;
+                    _loadError = "加载 WSL 发行版失败: " + ex.Message;
+                }
             }
             await RenderEntriesAsync(token, CancellationToken.None);
             return;
