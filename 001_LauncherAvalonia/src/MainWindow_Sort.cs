@@ -535,9 +535,9 @@ public partial class MainWindow
         // reopened later.
         PushRecentClosed(i == _active ? _current : _tabs[i].Cur);
         if (_tabs.Count <= 1) { Close(); return; }
-        // Only the closing active tab needs saving here; LoadActive below reloads whichever tab
-        // becomes active.
-        if (i == _active) SaveActive();
+        // The active tab's live state is saved before removal; LoadActive below reloads whichever
+        // tab becomes active.
+        SaveActive();
         _tabs.RemoveAt(i);
         // Removing the last tab while it is active moves to the new last; removing a tab left of
         // the active one shifts the active index down to keep the same tab.

@@ -186,8 +186,13 @@ public sealed class MainWindowTests : IDisposable
         Assert.Equal(Path.Combine(_root, "alpha"), tabs[0].Cur);
         Call(w, "SwitchTab", 1);
         Assert.Equal(_root, Field<string>(w, "_current"));
+        // Closing another tab keeps where the active tab has gone, and its way back.
+        await Go(w, Path.Combine(_root, "beta"));
         Call(w, "CloseTab", 0);
         Assert.Single(tabs);
+        Assert.Equal(Path.Combine(_root, "beta"), Field<string>(w, "_current"));
+        Call(w, "GoBack");
+        await Until(() => Field<string>(w, "_current") == _root);
         Assert.Equal(Path.Combine(_root, "alpha"), MainWindow._settings.RecentClosed[0]);
         Call(w, "RestoreRecentClosed");
         Assert.Equal(2, tabs.Count);
