@@ -17,6 +17,7 @@ public static class Migration
     static string Roaming => DataDirectoryService.Root;
     static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
     static string Marker => Path.Combine(Roaming, ".migrated-from-old");
+    static bool knowledgeIncomplete;
 
     public static void RunOnce()
     {
@@ -31,6 +32,7 @@ public static class Migration
             int imported = 0;
             imported += ImportKnowledge();
             imported += ImportConfig();
+            if (knowledgeIncomplete) return; // 知识库未完整导入，下次启动重试
 
             // Any exception before this line leaves no marker, so migration runs again next start;
             // once written, nothing is imported again even if the old data appears later.
@@ -42,6 +44,7 @@ public static class Migration
     // ---------- 知识库 knowledge.db ----------
     static int ImportKnowledge()
     {
+        string? copiedDb = null;
         try
         {
             string oldDir = Path.Combine(LocalAppData, "DesktopLauncher", "knowledge");
@@ -53,6 +56,7 @@ public static class Migration
             if (!File.Exists(oldDb) || File.Exists(newDb)) return 0;
 
             Directory.CreateDirectory(newDir);
+            copiedDb = newDb;
             // The write-ahead log and shared-memory files travel with the database so uncommitted
             // pages are not lost; missing ones are skipped.
             foreach (var suf in new[] { "", "-wal", "-shm" })
@@ -68,7 +72,15 @@ public static class Migration
                 CopyDir(oldBlobs, Path.Combine(newDir, "blobs"));
             return 1;
         }
-        catch { return 0; }
+        catch
+        {
+            // 删除半成品，使下次启动能重新导入
+            if (copiedDb != null)
+                foreach (var suf in new[] { "", "-wal", "-shm" })
+                    try { File.Delete(copiedDb + suf); } catch { }
+            knowledgeIncomplete = true;
+            return 0;
+        }
     }
 
     /// <summary>
