@@ -37,6 +37,8 @@ public sealed class X11DragSource
     /// pointer passed to XSetErrorHandler.
     /// </summary>
     private readonly XErrorHandler _errHandler;
+    private IntPtr _prevErrHandler;
+    private bool _errHandlerSet;
 
     private int _xfd = -1;                 // fd koneksi X (untuk poll)
     private readonly int[] _ctrl = { -1, -1 }; // pipe: [0]=read,[1]=write, untuk membangunkan poll
@@ -123,6 +125,7 @@ public sealed class X11DragSource
                 try { XCloseDisplay(_dpy); } catch { }
                 _dpy = IntPtr.Zero;
             }
+            if (_errHandlerSet) { XSetErrorHandlerPtr(_prevErrHandler); _errHandlerSet = false; }
             if (_ctrl[0] >= 0) close(_ctrl[0]);
             if (_ctrl[1] >= 0) close(_ctrl[1]);
             _ctrl[0] = _ctrl[1] = -1;
@@ -135,7 +138,8 @@ public sealed class X11DragSource
         // one.
         _dpy = XOpenDisplay(null);
         if (_dpy == IntPtr.Zero) return;
-        XSetErrorHandler(_errHandler);
+        _prevErrHandler = XSetErrorHandler(_errHandler);
+        _errHandlerSet = true;
         _root = XDefaultRootWindow(_dpy);
         _xfd = XConnectionNumber(_dpy);
 
@@ -470,6 +474,7 @@ public sealed class X11DragSource
     [DllImport(X11, EntryPoint = "XNextEvent")] private static extern int XNextEvent(IntPtr dpy, byte[] ev);
     [DllImport(X11, EntryPoint = "XConnectionNumber")] private static extern int XConnectionNumber(IntPtr dpy);
     [DllImport(X11, EntryPoint = "XSetErrorHandler")] private static extern IntPtr XSetErrorHandler(XErrorHandler handler);
+    [DllImport(X11, EntryPoint = "XSetErrorHandler")] private static extern IntPtr XSetErrorHandlerPtr(IntPtr handler);
 
     [DllImport("libc", SetLastError = true)] private static extern int pipe([Out] int[] fds);
     [DllImport("libc", SetLastError = true)] private static extern int poll(byte[] fds, uint nfds, int timeout);
