@@ -51,7 +51,10 @@ internal static class MacFileOps
             si.ArgumentList.Add(sb.ToString());
             using var p = Process.Start(si);
             if (p is null) return false;
+            var outTask = p.StandardOutput.ReadToEndAsync();
+            var errTask = p.StandardError.ReadToEndAsync();
             await p.WaitForExitAsync();
+            await Task.WhenAll(outTask, errTask);
             return p.ExitCode == 0;
         }
         catch { return false; }
