@@ -289,7 +289,10 @@ internal sealed class LinuxResourceMetricsProvider : ResourceMetricsProviderBase
             {
                 // Zone readings are in millidegrees, e.g. 45000 becomes 45.0 °C; unreadable zones
                 // are skipped.
-                if (!long.TryParse(File.ReadAllText(Path.Combine(path, "temp")).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var raw)) continue;
+                string text;
+                try { text = File.ReadAllText(Path.Combine(path, "temp")); }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException) { continue; }
+                if (!long.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var raw)) continue;
                 var value = raw / 1000.0;
                 if (value is > -30 and < 130) values.Add(value);
             }
@@ -332,11 +335,12 @@ internal sealed class LinuxResourceMetricsProvider : ResourceMetricsProviderBase
                 var p = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (p.Length < 10) continue;
                 var name = p[2];
-                // Loop, RAM and optical devices are skipped so they do not inflate disk
-                // throughput.
+                // Loop, RAM and optical devices and partitions are skipped so they do not inflate
+                // disk throughput.
                 if (name.StartsWith("loop", StringComparison.Ordinal) ||
                     name.StartsWith("ram", StringComparison.Ordinal) ||
-                    name.StartsWith("sr", StringComparison.Ordinal))
+                    name.StartsWith("sr", StringComparison.Ordinal) ||
+                    File.Exists(Path.Combine("/sys/class/block", name, "partition")))
                     continue;
                 if (ulong.TryParse(p[5], out var read)) readSectors += read;
                 if (ulong.TryParse(p[9], out var write)) writeSectors += write;
