@@ -196,8 +196,9 @@ namespace LauncherAvalonia.Tools
 
             // A bitmap can finish loading before the canvas has a size; the first real layout then
             // reruns the initial zoom with valid bounds. After bounds are valid once, later
-            // layouts only reposition overlays.
+            // layouts reposition overlays and redo the transform when the canvas size changes.
             bool _firstLayout = true;
+            var lastSize = _canvas.Bounds.Size;
             LayoutUpdated += (_, _) =>
             {
                 RepositionAll();
@@ -206,6 +207,11 @@ namespace LauncherAvalonia.Tools
                     _firstLayout = false;
                     SmartInitialZoom();
                 }
+                else if (!_firstLayout && _canvas.Bounds.Size != lastSize)
+                {
+                    if (_fitMode) FitToWindow(); else ApplyTransform();
+                }
+                lastSize = _canvas.Bounds.Size;
                 // Always mark first layout done once bounds are valid, regardless of bitmap
                 if (_canvas.Bounds.Width > 0)
                     _firstLayout = false;
@@ -227,8 +233,8 @@ namespace LauncherAvalonia.Tools
         };
 
         /// <summary>
-        /// Only one load runs at a time: a navigation request that arrives while loading is not
-        /// queued, though _index has already moved.
+        /// Only one load runs at a time: when it finishes and _index has moved meanwhile, the
+        /// image at the current index is loaded next.
         /// </summary>
         private async Task LoadImageAsync(string path)
         {
@@ -250,6 +256,7 @@ namespace LauncherAvalonia.Tools
                               BitmapCache.Put(path, b);
                               return b;
                           });
+                if (_images[_index] != path) return;
                 _bitmap = bmp;
                 _img.Source = bmp;
                 _gif.Source = path.EndsWith(".gif", StringComparison.OrdinalIgnoreCase)
@@ -272,7 +279,11 @@ namespace LauncherAvalonia.Tools
             {
                 _info.Text = $"无法加载：{ex.Message}";
             }
-            finally { _loading = false; }
+            finally
+            {
+                _loading = false;
+                if (_images[_index] != path) _ = LoadImageAsync(_images[_index]);
+            }
         }
 
         /// <summary>

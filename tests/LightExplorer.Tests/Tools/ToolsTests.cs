@@ -95,6 +95,16 @@ public class ToolsTests
         Assert.Contains(((Avalonia.Media.TransformGroup)img.RenderTransform!).Children, t => t is Avalonia.Media.RotateTransform { Angle: 90 });
         Key(w, Avalonia.Input.Key.Escape, PhysicalKey.Escape);
         Assert.False(w.IsVisible);
+
+        // Paging on while the first image still decodes ends on the page asked for.
+        WritePng(Path.Combine(tmp.Path, "c.png"), 4000, 3000);
+        WritePng(Path.Combine(tmp.Path, "d.png"), 30, 30);
+        w = Viewer(Path.Combine(tmp.Path, "c.png"));
+        w.Show();
+        Dispatcher.UIThread.RunJobs();
+        Key(w, Avalonia.Input.Key.Right, PhysicalKey.ArrowRight);
+        Assert.True(await Until(() => w.Title!.StartsWith("d.png")), w.Title);
+        w.Close();
     }
 
     [AvaloniaFact]
