@@ -606,7 +606,7 @@ internal sealed class OverlayView : Control
             var src = new Rect(Rect.X * scale, Rect.Y * scale, Rect.Width * scale, Rect.Height * scale);
             // About one block per 10 DIP, at least one. A 95×42 DIP rect gives 9×4 blocks.
             int sw = System.Math.Max(1, (int)(Rect.Width / 10)), sh = System.Math.Max(1, (int)(Rect.Height / 10));
-            var small = new RenderTargetBitmap(new PixelSize(sw, sh), new Avalonia.Vector(96, 96));
+            using var small = new RenderTargetBitmap(new PixelSize(sw, sh), new Avalonia.Vector(96, 96));
             using (var sctx = small.CreateDrawingContext())
                 sctx.DrawImage(bg, src, new Rect(0, 0, sw, sh));
             using (ctx.PushRenderOptions(new RenderOptions { BitmapInterpolationMode = Avalonia.Media.Imaging.BitmapInterpolationMode.None }))
