@@ -11,6 +11,7 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Controls.Shapes;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using LauncherAvalonia.Platform;
 
 namespace LauncherAvalonia.Tools;
@@ -414,7 +415,7 @@ public sealed class ResourceMonitorWindow : Window
             // Presses that land on a header button are let through so the settings and close
             // buttons still click instead of starting a drag. Only the left button drags; right
             // presses fall through to the context flyout.
-            if (e.Source is Button || !e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
+            if ((e.Source as Visual)?.FindAncestorOfType<Button>(true) is not null || !e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
             // The second press of a double-click toggles the mode instead of dragging; returning
             // here avoids calling BeginMoveDrag on that press.
             if (e.ClickCount >= 2) { doubleClick(); e.Handled = true; return; }

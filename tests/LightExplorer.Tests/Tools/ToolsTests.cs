@@ -316,10 +316,14 @@ public class ToolsTests
         Assert.True(await Until(() => All<TextBlock>(w).Any(t => t.IsEffectivelyVisible && t.Text?.Contains('%') == true)));
         typeof(ResourceMonitorWindow).GetMethod("SetExpanded", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(w, [true]);
         w.UpdateLayout();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
         Click(w, Btn(w, "⚙"));
         w.UpdateLayout();
         var checks = w.GetLogicalDescendants().OfType<CheckBox>().Where(c => c.Tag is ResourceMetricKind).ToList();
         Assert.True(checks.Count > 2, Dump(w));
+        // A click on the glyph reaches the button: the settings are shown.
+        Assert.True(checks[0].IsEffectivelyVisible);
         foreach (var c in checks) c.IsChecked = c == checks[1];
         w.GetLogicalDescendants().OfType<Button>().First(b => (b.Content as string) == "应用").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         var file = Path.Combine(DataDirectoryService.Root, "resource-monitor.json");
