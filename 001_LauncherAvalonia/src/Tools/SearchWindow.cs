@@ -36,6 +36,8 @@ public sealed class SearchWindow : ToolWindow
     private CancellationTokenSource? _cts;
     private bool _searching;
     private volatile bool _searchDone;
+    private volatile string? _searchError;
+    private readonly object _doneLock = new();
     private int _resultCount;
     private Stopwatch? _sw;
     private LoadingDialog? _busy;
@@ -374,6 +376,7 @@ public sealed class SearchWindow : ToolWindow
     {
         _searching = true;
         _searchDone = false;
+        _searchError = null;
         _resultCount = 0;
         // Leftovers from the previous search are drained before the list is cleared, or old
         // entries would reappear on the next tick.
@@ -410,9 +413,9 @@ public sealed class SearchWindow : ToolWindow
             catch (OperationCanceledException) { }
             catch (Exception ex)
             {
-                Dispatcher.UIThread.Post(() => _status.Text = "搜索失败：" + ex.Message);
+                if (!ct.IsCancellationRequested) _searchError = "搜索失败：" + ex.Message;
             }
-            finally { _searchDone = true; }
+            finally { lock (_doneLock) { if (!ct.IsCancellationRequested) _searchDone = true; } }
         }, ct);
     }
 
@@ -494,6 +497,7 @@ public sealed class SearchWindow : ToolWindow
         _searching = true;
         _searchDone = false;
         _resultCount = 0;
+        _searchError = null;
         // Drain leftovers
         while (_pending.TryDequeue(out _)) { }
         _results.Clear();
@@ -538,7 +542,7 @@ public sealed class SearchWindow : ToolWindow
         {
             try { WalkSearch(dir, matcher, content, skipCache, absSkip, noFollow, exts, foldersOnly, ct); }
             catch (OperationCanceledException) { }
-            finally { _searchDone = true; }
+            finally { lock (_doneLock) { if (!ct.IsCancellationRequested) _searchDone = true; } }
         }, ct);
     }
 
@@ -568,7 +572,7 @@ public sealed class SearchWindow : ToolWindow
             _pull.Stop();
             _btnSearch.IsVisible = true;
             _btnStop.IsVisible = false;
-            _status.Text = $"完成 — 共 {_resultCount} 项 ({_sw!.Elapsed.TotalSeconds:F1}s)";
+            _status.Text = _searchError ?? $"完成 — 共 {_resultCount} 项 ({_sw!.Elapsed.TotalSeconds:F1}s)";
             CloseBusy();
         }
     }
@@ -584,7 +588,7 @@ public sealed class SearchWindow : ToolWindow
 
     private void StopSearch()
     {
-        _cts?.Cancel();
+        lock (_doneLock) _cts?.Cancel();
         // Marked done before the final pull so that pull does not report progress; results queued
         // after this stay in the queue until the next search drains them.
         _searchDone = true;

@@ -245,6 +245,8 @@ public class ToolsTests
         MountRegistry.TryGet(s3.Id, out var p);
         await ProviderTests.Write(p!, "/docs/Report-2024.txt", "r");
         await ProviderTests.Write(p!, "/docs/other.txt", "o");
+        var gone = new CloudAccount { Kind = CloudKind.S3, DisplayName = "search-gone", Config = { ["bucket"] = bucket + "-gone", ["endpoint"] = endpoint } };
+        CloudManager.Save(gone, new() { ["accessKey"] = "k", ["secretKey"] = "s" });
 
         var w = new SearchWindow(null!);
         w.Show();
@@ -253,6 +255,12 @@ public class ToolsTests
         Click(w, Btn(w, "🔍 搜索"));
         Assert.True(await Until(() => Shows(w, "完成 — 共 1 项")), Dump(w));
         Assert.True(Shows(w, "Report-2024.txt"));
+
+        // A search that fails ends on its error, not on an empty result.
+        w.SelectCloudSource(gone.Id);
+        Click(w, Btn(w, "🔍 搜索"));
+        Assert.True(await Until(() => All<Button>(w).Any(b => b.IsEffectivelyVisible && (b.Content as string) == "🔍 搜索")), Dump(w));
+        Assert.True(Shows(w, "搜索失败"), Dump(w));
         w.Close();
     }
 
