@@ -189,14 +189,15 @@ public sealed class SpaceUsageWindow : ToolWindow
     {
         var name = new TextBlock { Text = node.Name, FontSize = 13, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
         ToolTip.SetTip(name, node.Path);
-        // Name is reposted on size and percent changes too. Handlers are added on each row build
-        // and never removed, and updates are marshalled to the UI thread because scans run on
+        // Name is reposted on size and percent changes too. Handlers are attached while the row is
+        // in the visual tree, and updates are marshalled to the UI thread because scans run on
         // workers.
-        node.PropertyChanged += (_, e) =>
+        PropertyChangedEventHandler onName = (_, e) =>
         {
             if (e.PropertyName is nameof(SpaceNode.Name) or nameof(SpaceNode.SizeText) or nameof(SpaceNode.PercentText))
                 Avalonia.Threading.Dispatcher.UIThread.Post(() => name.Text = node.Name);
         };
+        node.PropertyChanged += onName;
         var icon = GlyphIcon.Make(node.IsDirectory ? 0xE8B7 : 0xE8A5, 15, Brush("B.Text2", Colors.Gray));
         var first = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, VerticalAlignment = VerticalAlignment.Center };
         first.Children.Add(icon);
@@ -205,12 +206,13 @@ public sealed class SpaceUsageWindow : ToolWindow
         var size = new TextBlock { Text = node.SizeText, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Right };
         var files = new TextBlock { Text = node.FileCountText, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Right };
         var percent = new TextBlock { Text = node.PercentText, Width = 70, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Right, Foreground = Brush("B.Text2", Colors.Gray) };
-        node.PropertyChanged += (_, e) =>
+        PropertyChangedEventHandler onValues = (_, e) =>
         {
             if (e.PropertyName == nameof(SpaceNode.SizeText)) Avalonia.Threading.Dispatcher.UIThread.Post(() => size.Text = node.SizeText);
             if (e.PropertyName == nameof(SpaceNode.FileCountText)) Avalonia.Threading.Dispatcher.UIThread.Post(() => files.Text = node.FileCountText);
             if (e.PropertyName == nameof(SpaceNode.PercentText)) Avalonia.Threading.Dispatcher.UIThread.Post(() => percent.Text = node.PercentText);
         };
+        node.PropertyChanged += onValues;
 
         var row = new Grid
         {
@@ -246,7 +248,24 @@ public sealed class SpaceUsageWindow : ToolWindow
             row.ContextFlyout = BuildNodeMenu(node);
         }
 
-        return new Border { Padding = new Thickness(4, 1), Child = row };
+        var border = new Border { Padding = new Thickness(4, 1), Child = row };
+        border.DetachedFromVisualTree += (_, _) =>
+        {
+            node.PropertyChanged -= onName;
+            node.PropertyChanged -= onValues;
+        };
+        border.AttachedToVisualTree += (_, _) =>
+        {
+            node.PropertyChanged -= onName;
+            node.PropertyChanged -= onValues;
+            node.PropertyChanged += onName;
+            node.PropertyChanged += onValues;
+            name.Text = node.Name;
+            size.Text = node.SizeText;
+            files.Text = node.FileCountText;
+            percent.Text = node.PercentText;
+        };
+        return border;
     }
 
     private MenuFlyout BuildNodeMenu(SpaceNode node)
