@@ -198,10 +198,10 @@ public sealed class StashWindow : ToolWindow
 
     private void ToggleUnstashed()
     {
-        // Anything other than hidden, including off-screen, is treated as visible, so a
-        // double-click hides it. To bring back an off-screen window, use the menu's show item.
+        // Hidden and off-screen windows are shown (off-screen ones are moved back on screen);
+        // anything else is treated as visible, so a double-click hides it.
         if (_unlist.SelectedItem is not UnstashedWindow w) return;
-        if (w.State == WinVisualState.Hidden) { WindowStash.ForceShow(w.Hwnd); _status.Text = "已显示并激活"; }
+        if (w.State == WinVisualState.Hidden || w.State == WinVisualState.OffScreen) { WindowStash.ForceShow(w.Hwnd); _status.Text = "已显示并激活"; }
         else { WindowStash.HideOnly(w.Hwnd); _status.Text = "已隐藏"; }
         RefreshUnRow(w);
     }
