@@ -274,7 +274,36 @@ public sealed class S3Provider : IFileSystemProvider, IServerSearch
         // "/a/b" with newName "c", the destination is "/a/c".
         var parent = Path.GetDirectoryName(path.TrimEnd('/'))?.Replace('\\', '/') ?? "/";
         var dst = parent.TrimEnd('/') + "/" + newName;
-        await MoveAsync(path, dst, null, ct);
+        // A folder is every key under its prefix, marker included; each is copied to the new
+        // prefix before any source key is deleted.
+        var srcPrefix = ToKey(path, dir: true);
+        var dstPrefix = ToKey(dst, dir: true);
+        var keys = new List<string>();
+        string? token = null;
+        do
+        {
+            var req = new ListObjectsV2Request { BucketName = _bucket, Prefix = srcPrefix, ContinuationToken = token };
+            var resp = await _s3.ListObjectsV2Async(req, ct);
+            keys.AddRange(resp.S3Objects.Select(o => o.Key));
+            token = resp.NextContinuationToken;
+        } while (token != null);
+        if (keys.Count == 0)
+        {
+            await MoveAsync(path, dst, null, ct);
+            return;
+        }
+        foreach (var k in keys)
+        {
+            var copy = new CopyObjectRequest
+            {
+                SourceBucket = _bucket,
+                SourceKey = k,
+                DestinationBucket = _bucket,
+                DestinationKey = dstPrefix + k.Substring(srcPrefix.Length)
+            };
+            await _s3.CopyObjectAsync(copy, ct);
+        }
+        foreach (var k in keys) await _s3.DeleteObjectAsync(_bucket, k, ct);
     }
 
     public Task<byte[]?> GetThumbnailAsync(string path, int size, CancellationToken ct) => Task.FromResult<byte[]?>(null);

@@ -174,10 +174,7 @@ public static class VfsOps
         var (p, sub) = Need(path);
         string target = Join(p, ParentOf(p, sub), newName);
         if (await p.StatAsync(target, ct) != null) throw new VfsException("已存在同名项：" + newName);
-        var st = await p.StatAsync(sub, ct) ?? throw new VfsException("找不到：" + path);
-        // An S3 folder is every key under its prefix; the provider's rename moves one key only.
-        if (st.IsDir && p is S3Provider) await CopyItemAsync(p, sub, true, p, target, true, false, null, ct);
-        else await p.RenameAsync(sub, newName, ct);
+        await p.RenameAsync(sub, newName, ct);
         return ProgramPath(path, p, target);
     }
 
