@@ -130,7 +130,7 @@ public sealed class ReminderSnoozeCapability : Capability
         if (id == null) return Task.FromResult(CapabilityResult.Error("找不到该 id 的提醒"));
         // A missing or non-integer "minutes" (e.g. 2.5) falls back to 10; zero or negative values
         // are raised to 1, so -5 snoozes for 1 minute.
-        int minutes = args.TryGetProperty("minutes", out var mEl) && mEl.TryGetInt32(out var m) ? Math.Max(1, m) : 10;
+        int minutes = args.TryGetProperty("minutes", out var mEl) && mEl.ValueKind == JsonValueKind.Number && mEl.TryGetInt32(out var m) ? Math.Max(1, m) : 10;
         ReminderService.Snooze(id, TimeSpan.FromMinutes(minutes));
         return Task.FromResult(CapabilityResult.Text($"已推迟提醒 {id} {minutes} 分钟"));
     }

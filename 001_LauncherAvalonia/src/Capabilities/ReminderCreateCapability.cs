@@ -126,7 +126,7 @@ public sealed class ReminderCreateCapability : Capability
                 recurrence.Kind = RepeatKind.Every;
                 // A missing or non-integer interval means 60 minutes. Values below 1 are raised to
                 // 1 so the reminder never repeats with a zero or negative gap.
-                recurrence.IntervalMinutes = r.TryGetProperty("interval_minutes", out var im) && im.TryGetInt32(out var iv)
+                recurrence.IntervalMinutes = r.TryGetProperty("interval_minutes", out var im) && im.ValueKind == JsonValueKind.Number && im.TryGetInt32(out var iv)
                     ? Math.Max(1, iv) : 60;
                 break;
             case "daily":
@@ -138,7 +138,7 @@ public sealed class ReminderCreateCapability : Capability
                 recurrence.TimeOfDayMinutes = ParseHhmm(r, defaultMinutes);
                 if (r.TryGetProperty("days", out var days) && days.ValueKind == JsonValueKind.Array)
                     recurrence.Days = days.EnumerateArray()
-                        .Where(x => x.TryGetInt32(out _))
+                        .Where(x => x.ValueKind == JsonValueKind.Number && x.TryGetInt32(out _))
                         .Select(x => x.GetInt32() % 7)
                         .Distinct().ToArray();
                 // If the list is missing, empty or has no usable entries, the weekday of the first
