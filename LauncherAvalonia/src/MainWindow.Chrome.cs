@@ -41,7 +41,7 @@ public partial class MainWindow
 
     static string FmtSize(long b) => FileChooserWindow.FmtSize(b);
 
-    static Button awf(string text, bool primary) => MakeDialogButton(text, primary);
+    static Button DialogButton(string text, bool primary) => MakeDialogButton(text, primary);
 
     MenuItem Mi(string header, Action act, int glyph)
     {
@@ -483,7 +483,7 @@ public partial class MainWindow
     void BuildSidebar()
     {
         _sidebar.Children.Clear();
-        _driveNodes.Clear();
+        _sidebarNodes.Clear();
         _sidebar.Children.Add(Head("快速访问"));
         _sidebar.Children.Add(NavNode("快速访问", QaPath, "\uE728", _accent, 6));
         foreach (var (label, target) in FavItems())

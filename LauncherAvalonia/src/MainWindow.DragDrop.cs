@@ -677,7 +677,7 @@ public partial class MainWindow : Window, INativeFileOps
                 ShowInTaskbar = false,
                 CanResize = false,
                 ShowActivated = false,
-                Background = (global::Avalonia.Media.IBrush?)null,
+                Background = null,
                 TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent },
             };
             win.SizeToContent = SizeToContent.WidthAndHeight;

@@ -291,7 +291,7 @@ public partial class MainWindow
         AddSection(root, $"常用文件夹 ({freq.Count})", list);
 
         // ---- 最近使用的文件 ----
-        var recent = RecentFiles(AddrHistMinHits);
+        var recent = RecentFiles(RecentFilesShown);
         if (recent.Count == 0)
             AddSection(root, $"最近使用的文件 ({recent.Count})", new TextBlock { Text = "（暂无）", Foreground = _text3, Margin = new Thickness(2, 4) });
         else

@@ -207,16 +207,16 @@ public partial class MainWindow : Window, INativeFileOps
         scroll.Focus();
         // A press on a row returns here, so only a press on empty space starts a band.
         if (HitRowIndex(e.Source) >= 0) return;   // a row press is handled by that row
-        var ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Shift);
+        var additive = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Shift);
         // With Ctrl or Shift, the existing selection is copied as the base the band adds to.
         // Otherwise the selection is cleared.
         _marqueeBase.Clear();
-        if (ctrl) foreach (var i in _selIdx) _marqueeBase.Add(i);
+        if (additive) foreach (var i in _selIdx) _marqueeBase.Add(i);
         else ClearSelection();
         _marqueeActive = true; _marqueeShown = false; _mqMoves = 0;
         _marqueeStart = e.GetPosition(scroll);
         Op("框选");
-        MqLog($"PRESS start={_marqueeStart.X:0},{_marqueeStart.Y:0} rows={_rows.Count} add={ctrl}");
+        MqLog($"PRESS start={_marqueeStart.X:0},{_marqueeStart.Y:0} rows={_rows.Count} add={additive}");
     }
 
     // Marquee diagnostics log.
@@ -237,7 +237,7 @@ public partial class MainWindow : Window, INativeFileOps
             // is not touched.
             if (rect.Width < 4 && rect.Height < 4) return;   // below threshold: still a click, not a drag
             _marqueeShown = true;
-            if (this.FindControl<Border>("Marquee") is { } onC) onC.IsVisible = true;
+            if (this.FindControl<Border>("Marquee") is { } marquee) marquee.IsVisible = true;
         }
         if (this.FindControl<Border>("Marquee") is { } band)
         {

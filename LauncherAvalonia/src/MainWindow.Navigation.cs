@@ -109,10 +109,9 @@ public partial class MainWindow
         BuildTabs(); // 刷新标签标题/当前项
         SetupWatcher(_current);
         // 列表加载放后台线程（磁盘/网络 IO），UI 线程只负责套用结果；视图秒切不冻结
-        var target = _current;
         // Each load takes a new token; _loadToken is incremented on every load so a later request
         // supersedes one still running.
-        _ = LoadAndShowAsync(target, ++_loadToken);
+        _ = LoadAndShowAsync(_current, ++_loadToken);
     }
 
     private void GoBack()
@@ -168,8 +167,7 @@ public partial class MainWindow
 
     private void Refresh()
     {
-        var tgt = _current;
-        _ = LoadAndShowAsync(tgt, ++_loadToken);
+        _ = LoadAndShowAsync(_current, ++_loadToken);
     }
 
     private async System.Threading.Tasks.Task GotoPath()
@@ -329,13 +327,13 @@ public partial class MainWindow
         // Writes the live _current/_back/_fwd into the active tab before reordering, so the saved
         // Cur values persisted below are current.
         SaveActive();
-        var ct = _tabs[_active];
-        var mv = _tabs[from];
+        var activeTab = _tabs[_active];
+        var moved = _tabs[from];
         _tabs.RemoveAt(from);
-        _tabs.Insert(to, mv);
+        _tabs.Insert(to, moved);
         // The active tab is tracked by reference across the remove/insert, so its index follows it
         // even when a different tab was moved past it.
-        _active = _tabs.IndexOf(ct);
+        _active = _tabs.IndexOf(activeTab);
         // Only the primary window writes OpenTabs/ActiveTab, and both are rewritten together so
         // the saved list and the saved active index always describe the same order.
         if (_isPrimary)

@@ -183,9 +183,7 @@ public partial class MainWindow
             row.AddHandler(ContextRequestedEvent, (_, ce) =>
             {
                 ce.Handled = true;
-                var sel = SelectedEntries().ToList();
-                var menu = BuildItemMenu(e.FullPath, e.IsDir);
-                menu.ShowAt(row, true);
+                BuildItemMenu(e.FullPath, e.IsDir).ShowAt(row, true);
             }, RoutingStrategies.Bubble);
         WireRowDrag(row, isUp ? null : e, isUp);
     }

@@ -98,7 +98,7 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
             node.ContextFlyout = PathMenu(target, pinned);
         // Every enabled non-tool row is registered for selection highlighting, including Computer
         // and targets that no longer exist.
-        if (enabled && !target.StartsWith("::")) _driveNodes.Add((target, node));
+        if (enabled && !target.StartsWith("::")) _sidebarNodes.Add((target, node));
         if (enabled && target != Computer && !target.StartsWith("::") && Directory.Exists(target))
             WireFolderDropTarget(node, target);
         return node;
@@ -344,9 +344,9 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
     /// <summary>侧边栏文件夹图标：优先用系统文件夹图标，取不到时回退为字形。</summary>
     private Control SidebarFolderIcon(double size, IBrush color)
     {
-        var win = ShellIcons.ForFolder(false);
-        if (win != null)
-            return new Image { Source = win, Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center };
+        var folderIcon = ShellIcons.ForFolder(false);
+        if (folderIcon != null)
+            return new Image { Source = folderIcon, Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center };
         return new TextBlock
         {
             FontFamily = _ico, FontSize = size, Foreground = color,
@@ -421,7 +421,7 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
         var row = new Border { Child = rowIn, Height = TreeRowH };
         row.Classes.Add("tnode");
         if (menu != null) row.ContextFlyout = menu;
-        _driveNodes.Add((cloudPath, row));
+        _sidebarNodes.Add((cloudPath, row));
 
         var box = new StackPanel();
         box.Children.Add(row); box.Children.Add(children);
@@ -474,14 +474,14 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
 
         var rowIn = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4,
             Margin = new Thickness(6 + depth * 14, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-        rowIn.Children.Add(chevron); rowIn.Children.Add(iconCtrl as Control); rowIn.Children.Add(nameTb);
+        rowIn.Children.Add(chevron); rowIn.Children.Add(iconCtrl); rowIn.Children.Add(nameTb);
 
         var row = new Border { Child = rowIn, Height = TreeRowH };
         row.Classes.Add("tnode");
         // Unlike NavNode, tree rows always get a menu and a drop target without checking that the
         // path exists.
         row.ContextFlyout = PathMenu(path, false);
-        _driveNodes.Add((path, row));
+        _sidebarNodes.Add((path, row));
         WireFolderDropTarget(row, path);
 
         var box = new StackPanel();
@@ -541,7 +541,7 @@ public partial class MainWindow : Window, LauncherAvalonia.Vfs.INativeFileOps
 
     private void SyncSidebarSelection()
     {
-        foreach (var (path, row) in _driveNodes)
+        foreach (var (path, row) in _sidebarNodes)
             if (string.Equals(path.TrimEnd('\\'), _current.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) row.Classes.Add("sel");
             else row.Classes.Remove("sel");
     }

@@ -167,7 +167,7 @@ public partial class MainWindow
         var miDup = Mi("关闭重复的标签(_D)", CloseDuplicateTabs, 0xE8C8);
         // Enabled only when at least two tabs share a path, compared case-insensitively as
         // CloseDuplicateTabs does.
-        miDup.IsEnabled = _tabs.Select(t => t.Cur).GroupBy(p => p, (IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase).Any(g => g.Count() > 1);
+        miDup.IsEnabled = _tabs.Select(t => t.Cur).GroupBy(p => p, StringComparer.OrdinalIgnoreCase).Any(g => g.Count() > 1);
         menu.Items.Add(miDup);
         menu.Items.Add(new Separator());
         for (int i = 0; i < _tabs.Count; i++)

@@ -22,21 +22,21 @@ namespace LauncherAvalonia
         {
             var letter = d.Name.TrimEnd('\\');
             var cat = DriveCat(d);
-            double c = CardScale();
+            double scale = CardScale();
             bool comp = CompactHome();
-            var ic = new TextBlock { Text = char.ConvertFromUtf32(0xEDA2), FontFamily = _ico, FontSize = comp ? 16 : 24 * c, Foreground = _drive, VerticalAlignment = VerticalAlignment.Center };
+            var ic = new TextBlock { Text = char.ConvertFromUtf32(0xEDA2), FontFamily = _ico, FontSize = comp ? 16 : 24 * scale, Foreground = _drive, VerticalAlignment = VerticalAlignment.Center };
             var name = new TextBlock { Text = DefaultDriveNameC(cat) + " (" + letter + ")", FontSize = 13, Foreground = _text, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
             var bar = new ProgressBar { Minimum = 0, Maximum = 100, Value = 0, Height = 8, Margin = new Avalonia.Thickness(0, 5, 0, 3), IsVisible = false };
             var detail = new TextBlock { Text = "读取中…", FontSize = 11.5, Foreground = _text3, TextTrimming = TextTrimming.CharacterEllipsis };
             // The compact layout keeps fixed widths and ignores the card scale.
-            var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Width = (comp ? 200 : 196) * (comp ? 1 : c) };
+            var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Width = (comp ? 200 : 196) * (comp ? 1 : scale) };
             text.Children.Add(name);
             // In compact mode only the name is shown; the bar and detail still get updated later
             // but are never added to the card.
             if (!comp) { text.Children.Add(bar); text.Children.Add(detail); }
             var body = new StackPanel { Orientation = Orientation.Horizontal, Spacing = comp ? 8 : 10 };
             body.Children.Add(ic); body.Children.Add(text);
-            Border card = new Border { Width = comp ? 240 : 268 * c, Height = comp ? 34 : 76 * c, Padding = new Avalonia.Thickness(comp ? 10 : 12, comp ? 4 : 8), CornerRadius = new Avalonia.CornerRadius(4), Margin = new Avalonia.Thickness(0, 0, 10, comp ? 6 : 10), Child = body };
+            Border card = new Border { Width = comp ? 240 : 268 * scale, Height = comp ? 34 : 76 * scale, Padding = new Avalonia.Thickness(comp ? 10 : 12, comp ? 4 : 8), CornerRadius = new Avalonia.CornerRadius(4), Margin = new Avalonia.Thickness(0, 0, 10, comp ? 6 : 10), Child = body };
             card.Classes.Add("row");
             _pcCards.Add(card);
             card.PointerPressed += (_, _) => SelectPcCard(card);
@@ -224,7 +224,7 @@ namespace LauncherAvalonia
             bool isLk = !isUp && !e.IsDir && IsLnk(e.Name);
             // Drive entries on the Computer page never get a shell icon and fall through to the
             // drive glyph.
-            Bitmap bmp = isUp ? null : (_current == Computer && e.IsDir ? (Bitmap)null : (isLk ? (ShellIcons.ForPathExtraLarge(e.FullPath) ?? ShellIcons.ForExtraLarge(false, ".lnk")) : (ShellIcons.ForExtraLarge(e.IsDir, Path.GetExtension(e.Name)) ?? (e.IsDir ? ShellIcons.ForFolder(true) : ShellIcons.ForFile(Path.GetExtension(e.Name), true)))));
+            Bitmap bmp = isUp ? null : (_current == Computer && e.IsDir ? null : (isLk ? (ShellIcons.ForPathExtraLarge(e.FullPath) ?? ShellIcons.ForExtraLarge(false, ".lnk")) : (ShellIcons.ForExtraLarge(e.IsDir, Path.GetExtension(e.Name)) ?? (e.IsDir ? ShellIcons.ForFolder(true) : ShellIcons.ForFile(Path.GetExtension(e.Name), true)))));
             if (bmp == null && !isUp && !(_current == Computer && e.IsDir)) bmp = FileTypeIcon.Get(Path.GetExtension(e.Name), 64, e.IsDir && _current != Computer);
             Control icon;
             if (bmp == null)
@@ -259,11 +259,11 @@ namespace LauncherAvalonia
         static bool IsExecEntry(Entry e)
         {
             if (e.IsDir || e.IsDrive) return false;
-            var exec = Path.GetExtension(e.Name).TrimStart('.').ToLowerInvariant();
+            var ext = Path.GetExtension(e.Name).TrimStart('.').ToLowerInvariant();
             // On Windows executability is decided only by extension; elsewhere script extensions
             // or the Unix execute bit count.
-            if (OperatingSystem.IsWindows()) return exec is "exe" or "com" or "bat" or "cmd" or "lnk" or "ps1" or "msi" or "scr";
-            return ScriptExts.Contains(exec) || Shell.IsUnixExecutable(e.FullPath);
+            if (OperatingSystem.IsWindows()) return ext is "exe" or "com" or "bat" or "cmd" or "lnk" or "ps1" or "msi" or "scr";
+            return ScriptExts.Contains(ext) || Shell.IsUnixExecutable(e.FullPath);
         }
 
         IBrush NameBrush(Entry e, bool isUp) => isUp || !IsExecEntry(e) ? _text : _execBrush;
@@ -316,7 +316,7 @@ namespace LauncherAvalonia
                 deskPanel.Children.Add(dimg);
                 icon = deskPanel;
             }
-            else icon = GlyphIcon.Make(isUp ? (int)0xE74A : (e.IsDir ? (_current == Computer ? (int)0xEDA2 : (int)0xE8B7) : GlyphCp(e.Glyph)), size, isUp ? _dim : (e.IsDir ? (_current == Computer ? _drive : _folder) : _file));
+            else icon = GlyphIcon.Make(isUp ? 0xE74A : (e.IsDir ? (_current == Computer ? 0xEDA2 : 0xE8B7) : GlyphCp(e.Glyph)), size, isUp ? _dim : (e.IsDir ? (_current == Computer ? _drive : _folder) : _file));
             icon = WithLinkBadge(icon, size, (!isUp && e.IsLink) || isLk);
             return WithCloudBadge(icon, size, isUp ? null : e);
         }

@@ -159,8 +159,8 @@ public partial class MainWindow
         if (await SystemTransfer(srcs, _current, cut)) return true;
 
         // 系统未完成时再用程序复制兜底。
-        int ok = await CopyMoveWithProgress(srcs, _current, cut);
-        return ok > 0;
+        int copied = await CopyMoveWithProgress(srcs, _current, cut);
+        return copied > 0;
     }
 
     private async Task CopyPathsToOsClipboard(List<string> paths, bool cut)
@@ -275,7 +275,7 @@ public partial class MainWindow
             SetStatus("已粘贴为 " + Path.GetFileName(dst) + "，输入新文件名");
             return true;
         }
-        catch (Exception ex) { string m = "粘贴失败：" + ex.Message; SetStatus(m); await ShowInfo("粘贴失败", ex.Message); return true; }
+        catch (Exception ex) { SetStatus("粘贴失败：" + ex.Message); await ShowInfo("粘贴失败", ex.Message); return true; }
         finally { CloseBusyBox(); }
     }
 
@@ -305,29 +305,29 @@ public partial class MainWindow
         }
         catch { }
 
-        var ldb = new LoadingDialog("正在粘贴", null, indeterminate: true, cancellable: true);
-        ldb.SetText("正在从剪贴板写出文件…");
-        ldb.SetProgress("正在准备…", -1);
+        var pasteDialog = new LoadingDialog("正在粘贴", null, indeterminate: true, cancellable: true);
+        pasteDialog.SetText("正在从剪贴板写出文件…");
+        pasteDialog.SetProgress("正在准备…", -1);
         var cts = new CancellationTokenSource();
-        ldb.Cancelled += () => { try { cts.Cancel(); } catch { } };
+        pasteDialog.Cancelled += () => { try { cts.Cancel(); } catch { } };
         bool shown = false, finished = false;
 
         void CloseLoading()
         {
             if (!shown) return;
-            try { ldb.Complete(); } catch { }
+            try { pasteDialog.Complete(); } catch { }
             shown = false;
         }
 
         // The dialog appears only if the paste is still running after 300 ms, which avoids a flash
         // for quick pastes. The finished flag stops it from opening after completion.
-        DispatcherTimer.RunOnce(() => { if (!finished) { ldb.Show(this); shown = true; } }, TimeSpan.FromMilliseconds(300));
+        DispatcherTimer.RunOnce(() => { if (!finished) { pasteDialog.Show(this); shown = true; } }, TimeSpan.FromMilliseconds(300));
         var prog = new Progress<WindowsVirtualFilePaste.PasteProgress>(p =>
         {
             // A Total of 0 means the count is not known yet. Done then stands for a phase: 0 is
             // connecting, 1 is copying, and higher values are items copied so far.
-            if (p.Total > 0) ldb.SetProgress($"{p.Done}/{p.Total}", p.Fraction);
-            else ldb.SetProgress(p.Done == 0 ? "正在连接网盘…" : p.Done == 1 ? "正在复制…" : $"已复制 {p.Done} 项", p.Fraction);
+            if (p.Total > 0) pasteDialog.SetProgress($"{p.Done}/{p.Total}", p.Fraction);
+            else pasteDialog.SetProgress(p.Done == 0 ? "正在连接网盘…" : p.Done == 1 ? "正在复制…" : $"已复制 {p.Done} 项", p.Fraction);
         });
         try
         {

@@ -74,7 +74,7 @@ public partial class MainWindow : Window, INativeFileOps
     private readonly LinkedList<(string Path, Bitmap Bmp)> _thumbLru = new();
     private readonly Dictionary<string, IReadOnlyList<AppAssoc>> _assocCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<Control> _rowVerbItems = new();
-    private readonly List<(string, Border)> _driveNodes = new();
+    private readonly List<(string, Border)> _sidebarNodes = new();
     private readonly List<FileSystemWatcher> _cloudWatchers = new();
     private readonly object _pendingLock = new();
     private readonly Dictionary<string, PendingWriteBack> _pendingWb = new(StringComparer.OrdinalIgnoreCase);

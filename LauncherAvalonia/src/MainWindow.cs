@@ -157,7 +157,7 @@ public partial class MainWindow : Window, INativeFileOps
     int _addrSugToken;
     bool _addrSuppress;
 
-    const int AddrHistMinHits = 20;
+    const int RecentFilesShown = 20;
 
     DispatcherTimer _addrDebounce;
 
