@@ -104,8 +104,7 @@ public static class HotkeyParser
         }
         if ((name[0] == 'F' || name[0] == 'f') && int.TryParse(name.AsSpan(1), out int f) && f is >= 1 and <= 24)
             return 0x70 + f - 1;
-        var named = Array.Find(Named, n => n.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-        return named.Vk;
+        return Array.Find(Named, n => n.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Vk;
     }
 
     public static string Format(HotkeyCombo combo)
@@ -124,8 +123,7 @@ public static class HotkeyParser
     {
         if (vk is >= 'A' and <= 'Z' or >= '0' and <= '9') return ((char)vk).ToString();
         if (vk is >= 0x70 and <= 0x87) return "F" + (vk - 0x6F);
-        var named = Array.Find(Named, n => n.Vk == vk);
-        return named.Name;
+        return Array.Find(Named, n => n.Vk == vk).Name;
     }
 
     /// <summary>
@@ -137,7 +135,7 @@ public static class HotkeyParser
         if (combo.IsEmpty) return null;
         string? key = combo.Vk switch
         {
-            >= 'A' and <= 'Z' => ((char)char.ToLowerInvariant((char)combo.Vk)).ToString(),
+            >= 'A' and <= 'Z' => char.ToLowerInvariant((char)combo.Vk).ToString(),
             >= '0' and <= '9' => ((char)combo.Vk).ToString(),
             >= 0x70 and <= 0x87 => "F" + (combo.Vk - 0x6F),
             _ => Array.Find(Named, n => n.Vk == combo.Vk).Keysym

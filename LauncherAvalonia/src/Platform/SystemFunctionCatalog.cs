@@ -93,13 +93,13 @@ public static class SystemFunctionCatalog
         Add("system-information", "系统信息", "查看硬件和软件配置摘要", "管理工具", 0xe946, new LaunchSpec("msinfo32.exe"), ["system information", "系统信息", "msinfo32"]);
         // Built from the system directory so the 64-bit tool is named explicitly instead of being
         // picked through PATH.
-        var system32 = Path.Combine(Environment.SystemDirectory, "odbcad32.exe");
-        Add("odbc-64", "ODBC 数据源（64 位）", "管理 64 位 ODBC 数据源", "管理工具", 0xe71d, new LaunchSpec(system32), ["odbc", "ODBC", "数据源", "64 位"]);
-        var wow64Root = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        var odbc64Exe = Path.Combine(Environment.SystemDirectory, "odbcad32.exe");
+        Add("odbc-64", "ODBC 数据源（64 位）", "管理 64 位 ODBC 数据源", "管理工具", 0xe71d, new LaunchSpec(odbc64Exe), ["odbc", "ODBC", "数据源", "64 位"]);
+        var windowsDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         // The 32-bit copy lives under SysWOW64; when that folder is absent the entry is dropped by
         // Add's existence check.
-        var syswow64 = Path.Combine(wow64Root, "SysWOW64", "odbcad32.exe");
-        Add("odbc-32", "ODBC 数据源（32 位）", "管理 32 位 ODBC 数据源", "管理工具", 0xe71d, new LaunchSpec(syswow64), ["odbc", "ODBC", "数据源", "32 位"]);
+        var odbc32Exe = Path.Combine(windowsDir, "SysWOW64", "odbcad32.exe");
+        Add("odbc-32", "ODBC 数据源（32 位）", "管理 32 位 ODBC 数据源", "管理工具", 0xe71d, new LaunchSpec(odbc32Exe), ["odbc", "ODBC", "数据源", "32 位"]);
         Add("winver", "Windows 版本", "查看 Windows 版本和内部版本", "管理工具", 0xe946, new LaunchSpec("winver.exe"), ["winver", "版本", "内部版本"]);
         return list;
 

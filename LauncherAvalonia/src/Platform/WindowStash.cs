@@ -155,8 +155,7 @@ public static class WindowStash
             {
                 var cls = ClassOf(h);
                 if (!classes.Contains(cls) && !list.Any(x => x.Hwnd == (long)h)) continue;
-                var d = Describe(h);
-                windows.Add(d with { Visible = IsWindowVisible(h) });
+                windows.Add(Describe(h) with { Visible = IsWindowVisible(h) });
             }
             changed = ApplyLiveness(list, windows);
             if (changed) Save();

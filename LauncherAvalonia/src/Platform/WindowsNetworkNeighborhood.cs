@@ -173,8 +173,7 @@ internal sealed class WindowsNetworkNeighborhood : INetworkNeighborhood
 
     private static string NormalizeResourceName(string value)
     {
-        var name = value.Trim().TrimEnd('\\', '/');
-        return name;
+        return value.Trim().TrimEnd('\\', '/');
     }
     /// <summary>
     /// True only for "\\name" with no further segment; "\\host\share" is not a server path.

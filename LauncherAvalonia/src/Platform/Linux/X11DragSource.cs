@@ -183,9 +183,9 @@ public sealed class X11DragSource
             // Each pollfd is 8 bytes: an int fd at offset 0, short events at 4 and short revents
             // at 6. So the second entry's revents sits at byte 14.
             BitConverter.GetBytes(_xfd).CopyTo(pfd, 0);
-            BitConverter.GetBytes((short)POLLIN).CopyTo(pfd, 4);
+            BitConverter.GetBytes(POLLIN).CopyTo(pfd, 4);
             BitConverter.GetBytes(_ctrl[0]).CopyTo(pfd, 8);
-            BitConverter.GetBytes((short)POLLIN).CopyTo(pfd, 12);
+            BitConverter.GetBytes(POLLIN).CopyTo(pfd, 12);
             uint nfds = _ctrl[0] >= 0 ? 2u : 1u;
             // Poll hanya bila antrean Xlib kosong; event yang sudah di-buffer Xlib tidak terlihat oleh poll.
             int pendingNow = XPending(_dpy);

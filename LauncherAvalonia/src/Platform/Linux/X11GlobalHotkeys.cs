@@ -19,7 +19,7 @@ public sealed class X11GlobalHotkeys : IGlobalHotkeys
     private const short POLLIN = 1;
     // Lock/numlock bit combinations XGrabKey does not match unless we add them:
     // none / caps / num / caps+num
-    private static readonly uint[] LockVariants = { 0, 2u, 16u, 18u };
+    private static readonly uint[] LockVariants = { 0, X11Keysyms.LockMask, X11Keysyms.Mod2Mask, X11Keysyms.LockMask | X11Keysyms.Mod2Mask };
 
     private IntPtr _dpy;
     private ulong _root;
@@ -114,9 +114,9 @@ public sealed class X11GlobalHotkeys : IGlobalHotkeys
         {
             Array.Clear(pfd, 0, pfd.Length);
             BitConverter.GetBytes(_xfd).CopyTo(pfd, 0);
-            BitConverter.GetBytes((short)POLLIN).CopyTo(pfd, 4);
+            BitConverter.GetBytes(POLLIN).CopyTo(pfd, 4);
             BitConverter.GetBytes(_ctrl[0]).CopyTo(pfd, 8);
-            BitConverter.GetBytes((short)POLLIN).CopyTo(pfd, 12);
+            BitConverter.GetBytes(POLLIN).CopyTo(pfd, 12);
             uint nfds = _ctrl[0] >= 0 ? 2u : 1u;
             // Poll hanya bila antrean Xlib kosong; event yang sudah di-buffer Xlib tidak terlihat oleh poll.
             int pendingNow = XPending(_dpy);
@@ -145,7 +145,7 @@ public sealed class X11GlobalHotkeys : IGlobalHotkeys
                 uint kc = BitConverter.ToUInt32(ev, 84);      // keycode at byte 84
                 // 77 = Shift(1) | Control(4) | Mod1(8) | Mod4(64). Dropping lock bits lets the
                 // event match the stored mods, which hold no lock variant.
-                uint norm = state & 77u; // Shift | Control | Mod1 | Mod4
+                uint norm = state & (X11Keysyms.ShiftMask | X11Keysyms.ControlMask | X11Keysyms.Mod1Mask | X11Keysyms.Mod4Mask); // Shift | Control | Mod1 | Mod4
 
                 Action? handler = null;
                 foreach (var g in _grabbed)
