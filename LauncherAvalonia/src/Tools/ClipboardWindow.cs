@@ -162,8 +162,7 @@ public sealed class ClipboardWindow : ToolWindow
         var grid = new Grid { ColumnDefinitions = new("*,Auto") };
         Grid.SetColumn(left, 0); grid.Children.Add(left);
         Grid.SetColumn(copy, 1); grid.Children.Add(copy);
-        var card = new Border { Background = Brush("B.Surface2", Colors.White), CornerRadius = new CornerRadius(8), Padding = new(12, 10), Child = grid };
-        return card;
+        return new Border { Background = Brush("B.Surface2", Colors.White), CornerRadius = new CornerRadius(8), Padding = new(12, 10), Child = grid };
     }
 
     /// <summary>范围 chip 行:固定一行。</summary>
@@ -239,13 +238,13 @@ public sealed class ClipboardWindow : ToolWindow
             { // 折叠时给个最多 2 行的摘要预览
                 var sample = it.Files.Length > 2 ? new[] { it.Files[0], it.Files[1] } : it.Files;
                 foreach (var p in sample)
-                    panel.Children.Add(new TextBlock { Text = "• " + System.IO.Path.GetFileName(p.TrimEnd('\\', '/')), FontSize = 11.5, Foreground = _text2(), TextTrimming = TextTrimming.CharacterEllipsis });
+                    panel.Children.Add(new TextBlock { Text = "• " + System.IO.Path.GetFileName(p.TrimEnd('\\', '/')), FontSize = 11.5, Foreground = SecondaryTextBrush(), TextTrimming = TextTrimming.CharacterEllipsis });
             }
             body = panel;
         }
         else
             body = new TextBlock { Text = ClipPreview(it.Text), FontSize = 13, Foreground = Brush("B.Text", Colors.Black), TextWrapping = TextWrapping.Wrap, MaxLines = 9, TextTrimming = TextTrimming.CharacterEllipsis };
-        var meta = new TextBlock { Text = $"{KindName(it)} · {it.When:MM-dd HH:mm}", FontSize = 11, Foreground = _text2(), Margin = new(0, 4, 0, 0) };
+        var meta = new TextBlock { Text = $"{KindName(it)} · {it.When:MM-dd HH:mm}", FontSize = 11, Foreground = SecondaryTextBrush(), Margin = new(0, 4, 0, 0) };
         var left = new StackPanel(); left.Children.Add(body); left.Children.Add(meta);
 
         var copy = IconBtn("📋", "复制到剪贴板", () => CopyBack(it));
@@ -293,7 +292,7 @@ public sealed class ClipboardWindow : ToolWindow
         bool isDir = System.IO.Directory.Exists(path);
         bool exists = isDir || System.IO.File.Exists(path);
         var icon = new TextBlock { Text = isDir ? "📁" : "📄", FontSize = 13, VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 6, 0) };
-        var name = new TextBlock { Text = System.IO.Path.GetFileName(path.TrimEnd('\\', '/')), FontSize = 12.5, Foreground = exists ? Brush("B.Text", Colors.Black) : _text2(), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
+        var name = new TextBlock { Text = System.IO.Path.GetFileName(path.TrimEnd('\\', '/')), FontSize = 12.5, Foreground = exists ? Brush("B.Text", Colors.Black) : SecondaryTextBrush(), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
         var content = new StackPanel { Orientation = Orientation.Horizontal };
         content.Children.Add(icon); content.Children.Add(name);
         var row = new Border
@@ -410,7 +409,7 @@ public sealed class ClipboardWindow : ToolWindow
     { "image" => "图片", "files" => $"{it.Files.Length} 个文件", _ => "文本" };
 
     /// <summary>跟随主题的辅助文字色；保留原硬编码灰作 fallback。</summary>
-    private IBrush _text2() => Brush("B.Text2", Colors.Gray);
+    private IBrush SecondaryTextBrush() => Brush("B.Text2", Colors.Gray);
     private void OnSearchTextChanged(string t)
     {
         _q = (t ?? "").Trim();

@@ -88,14 +88,12 @@ public sealed class CloudSyncWindow : ToolWindow
 
     private void AddSection(string title)
     {
-        var c = _list.Children;
-        c.Add(new TextBlock { Text = title, FontWeight = FontWeight.SemiBold, FontSize = 13, Foreground = Brush("B.Text", Colors.Black), Margin = new Thickness(2, 12, 0, 4) });
+        _list.Children.Add(new TextBlock { Text = title, FontWeight = FontWeight.SemiBold, FontSize = 13, Foreground = Brush("B.Text", Colors.Black), Margin = new Thickness(2, 12, 0, 4) });
     }
 
     private void AddHint(string s)
     {
-        var c = _list.Children;
-        c.Add(new TextBlock { Text = s, FontSize = 12, Foreground = Brush("B.Text3", Color.Parse("#888")), Margin = new Thickness(8, 2, 0, 2) });
+        _list.Children.Add(new TextBlock { Text = s, FontSize = 12, Foreground = Brush("B.Text3", Color.Parse("#888")), Margin = new Thickness(8, 2, 0, 2) });
     }
 
     private Border JobRow(SyncJob j, bool failedRow)

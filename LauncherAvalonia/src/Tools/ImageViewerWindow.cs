@@ -74,8 +74,7 @@ namespace LauncherAvalonia.Tools
         {
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
-                var w = new ImageViewerWindow(path, browseDirTarget);
-                w.Show();
+                new ImageViewerWindow(path, browseDirTarget).Show();
             });
         }
 
@@ -197,24 +196,24 @@ namespace LauncherAvalonia.Tools
             // A bitmap can finish loading before the canvas has a size; the first real layout then
             // reruns the initial zoom with valid bounds. After bounds are valid once, later
             // layouts reposition overlays and redo the transform when the canvas size changes.
-            bool _firstLayout = true;
+            bool firstLayout = true;
             var lastSize = _canvas.Bounds.Size;
             LayoutUpdated += (_, _) =>
             {
                 RepositionAll();
-                if (_firstLayout && _bitmap != null && _canvas.Bounds.Width > 0)
+                if (firstLayout && _bitmap != null && _canvas.Bounds.Width > 0)
                 {
-                    _firstLayout = false;
+                    firstLayout = false;
                     SmartInitialZoom();
                 }
-                else if (!_firstLayout && _canvas.Bounds.Size != lastSize)
+                else if (!firstLayout && _canvas.Bounds.Size != lastSize)
                 {
                     if (_fitMode) FitToWindow(); else ApplyTransform();
                 }
                 lastSize = _canvas.Bounds.Size;
                 // Always mark first layout done once bounds are valid, regardless of bitmap
                 if (_canvas.Bounds.Width > 0)
-                    _firstLayout = false;
+                    firstLayout = false;
             };
             // Loading starts only once the window is open, so the canvas has at least begun
             // layout.

@@ -93,12 +93,12 @@ public sealed class KnowledgeWindow : ToolWindow
     private void BuildPills()
     {
         _pills.Children.Clear();
-        var seenKinds = new System.Collections.Generic.HashSet<string>();
+        var seenLabels = new System.Collections.Generic.HashSet<string>();
         foreach (var (label, kind) in Pills)
         {
             // Pills are de-duplicated by label, not by kind, so "收纳" and "截图" both survive as
             // separate buttons even though both filter on "capture".
-            if (!seenKinds.Add(label)) continue;
+            if (!seenLabels.Add(label)) continue;
             var b = new Button { Content = label }; b.Classes.Add("scat");
             // Copy the tuple element into a local so each click handler keeps its own kind; a null
             // kind means no filter.

@@ -117,8 +117,8 @@ public static class NoteImages
             ? root.TrimEnd('/') + "/" + libraryFolder
             : Path.Combine(root, libraryFolder);
         var filePath = MountRegistry.IsCloud(root) ? root.TrimEnd('/') + "/" + relative : Path.Combine(Path.GetFullPath(root), relative.Replace('/', Path.DirectorySeparatorChar));
-        var url = MountRegistry.ParseCloud(filePath, out var volumeId, out var tail)
-            ? $"cloud://{Uri.EscapeDataString(volumeId)}" + string.Join('/', tail.Split('/').Select(Uri.EscapeDataString))
+        var url = MountRegistry.ParseCloud(filePath, out var accountId, out var tail)
+            ? $"cloud://{Uri.EscapeDataString(accountId)}" + string.Join('/', tail.Split('/').Select(Uri.EscapeDataString))
             : new Uri(filePath).AbsoluteUri.Replace("(", "%28").Replace(")", "%29").Replace("[", "%5B").Replace("]", "%5D");
         await Transfers.WaitAsync(ct).ConfigureAwait(false);
         try

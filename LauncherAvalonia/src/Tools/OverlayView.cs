@@ -437,8 +437,8 @@ internal sealed class OverlayView : Control
                     _drag?.Draw(ctx, _bg!, EffX);
                 }
             }
-            var editing = CurrentPhase == Phase.Pick;  // 悬停高亮：亮蓝加粗 3px
-            var border = new Pen(Brushes.DeepSkyBlue, editing ? 3 : 1.5);
+            var hovering = CurrentPhase == Phase.Pick;  // 悬停高亮：亮蓝加粗 3px
+            var border = new Pen(Brushes.DeepSkyBlue, hovering ? 3 : 1.5);
             ctx.DrawRectangle(null, border, active);
             if (CurrentPhase == Phase.Operate)
                 foreach (var h in Handles(active))
@@ -472,20 +472,20 @@ internal sealed class OverlayView : Control
     private void DrawLoupe(DrawingContext ctx)
     {
         if (_bg is null) return;
-        double LW = 150, PH = 104, TX = 8, H = 196;
+        double loupeWidth = 150, previewHeight = 104, textLeft = 8, loupeHeight = 196;
         double ox = _cursor.X + 18, oy = _cursor.Y + 18;
         // The panel flips to the left of or above the cursor when it would overflow, then is kept
         // at least 2 DIP inside the top-left.
-        if (ox + LW > Bounds.Width) ox = _cursor.X - 18 - LW;
-        if (oy + H > Bounds.Height) oy = _cursor.Y - 18 - H;
+        if (ox + loupeWidth > Bounds.Width) ox = _cursor.X - 18 - loupeWidth;
+        if (oy + loupeHeight > Bounds.Height) oy = _cursor.Y - 18 - loupeHeight;
         ox = System.Math.Max(2, ox); oy = System.Math.Max(2, oy);
 
-        var panel = new Rect(ox, oy, LW, H);
+        var panel = new Rect(ox, oy, loupeWidth, loupeHeight);
         ctx.DrawRectangle(new SolidColorBrush(Avalonia.Media.Color.FromArgb(235, 28, 30, 36)), null, panel, 6, 6);
 
-        var prevRect = new Rect(ox, oy, LW, PH);
+        var prevRect = new Rect(ox, oy, loupeWidth, previewHeight);
         // 光标周围小块放大至填满 150×104
-        double dipW = 18.75, dipH = dipW * (PH / LW);  // 保持框比=预览盒比，避免放大条纹
+        double dipW = 18.75, dipH = dipW * (previewHeight / loupeWidth);  // 保持框比=预览盒比，避免放大条纹
         var srcRect = SrcOf(new Rect(_cursor.X - dipW / 2, _cursor.Y - dipH / 2, dipW, dipH));
         // Nearest-neighbour sampling keeps each screenshot pixel as a sharp square.
         using (ctx.PushClip(prevRect))
@@ -499,7 +499,7 @@ internal sealed class OverlayView : Control
         var px = PixelAt(_cursor);
         var sel = ActiveRect();
         string stage = CurrentPhase switch { Phase.Pick => "单击截窗口·拖动截区域", Phase.Selecting => "松开鼠标完成框选", _ => "方向键调整大小" };
-        var rows2 = new[]
+        var infoLines = new[]
         {
             $"{stage}",
             $"{(int)(sel.Width * EffX)} × {(int)(sel.Height * EffY)}",
@@ -508,22 +508,22 @@ internal sealed class OverlayView : Control
         };
         // Text rows start 6 DIP below the preview and step 16 DIP. The swatch sits after the last
         // row.
-        double y = oy + PH + 6;
-        for (int i = 0; FontsOk && i < rows2.Length; i++)
+        double y = oy + previewHeight + 6;
+        for (int i = 0; FontsOk && i < infoLines.Length; i++)
         {
-            var ft = new FormattedText(rows2[i], System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+            var ft = new FormattedText(infoLines[i], System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
                 Typeface.Default, i == 0 ? 12.5 : 12, i == 0 ? Brushes.Gold : Brushes.White);
-            ctx.DrawText(ft, new Point(ox + TX, y));
+            ctx.DrawText(ft, new Point(ox + textLeft, y));
             y += 16;
         }
-        var swatch = new Rect(ox + TX, y + 1, 12, 12);
+        var swatch = new Rect(ox + textLeft, y + 1, 12, 12);
         ctx.FillRectangle(new SolidColorBrush(px), swatch);
         ctx.DrawRectangle(null, new Pen(Brushes.White, 1), swatch);
         if (FontsOk)
         {
-            var ft2 = new FormattedText($"#{px.R:X2}{px.G:X2}{px.B:X2}", System.Globalization.CultureInfo.CurrentCulture,
+            var hexText = new FormattedText($"#{px.R:X2}{px.G:X2}{px.B:X2}", System.Globalization.CultureInfo.CurrentCulture,
                 FlowDirection.LeftToRight, Typeface.Default, 12, Brushes.White);
-            ctx.DrawText(ft2, new Point(ox + TX + 18, y));
+            ctx.DrawText(hexText, new Point(ox + textLeft + 18, y));
         }
     }
 

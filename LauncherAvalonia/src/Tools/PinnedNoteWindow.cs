@@ -79,8 +79,7 @@ public sealed class PinnedNoteWindow : Window
         // from being saved over the stored coordinates.
         Opened += (_, _) => { RestorePosition(); _positionReady = true; };
         PositionChanged += (_, _) => SavePosition();
-        var title = new TextBlock { Text = Title, FontSize = 13, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
-        _title = title;
+        _title = new TextBlock { Text = Title, FontSize = 13, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
         var color = new Button { Content = "颜色", Height = 28, MinWidth = 44, Padding = new Thickness(6, 0), Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
         color.Click += (_, _) => ChooseColor(color);
         var close = new Button { Content = "×", Width = 30, Height = 28, Padding = new Thickness(0), Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
@@ -93,8 +92,7 @@ public sealed class PinnedNoteWindow : Window
         Grid.SetColumn(color, 1); header.Children.Add(color);
         Grid.SetColumn(close, 2); header.Children.Add(close);
         BeginDragOn(titleDrag);
-        var body = new TextBox { Text = note.Body, AcceptsReturn = true, AcceptsTab = true, TextWrapping = TextWrapping.Wrap, BorderThickness = new Thickness(0), Background = Brushes.Transparent, Padding = new Thickness(10), FontSize = 14, VerticalContentAlignment = VerticalAlignment.Top };
-        _body = body;
+        _body = new TextBox { Text = note.Body, AcceptsReturn = true, AcceptsTab = true, TextWrapping = TextWrapping.Wrap, BorderThickness = new Thickness(0), Background = Brushes.Transparent, Padding = new Thickness(10), FontSize = 14, VerticalContentAlignment = VerticalAlignment.Top };
         // Every text change, down to single keystrokes, writes the whole store; loads through
         // Apply are skipped via _loading so they are not saved back, and so is the unchanged text
         // the subscription reports first, which would otherwise touch UpdatedAtUtc at each start.

@@ -215,8 +215,7 @@ public sealed class RunWindow : ToolWindow
     {
         var top = RunStore.Top(16);
         if (top.Count == 0) { HideList(); return; }
-        var hdr = new TextBlock { Text = "常用命令(单击运行 · 右键编辑)", FontSize = 11.5, FontWeight = FontWeight.SemiBold, Foreground = Brush("B.Text3", Colors.Gray), Margin = new Thickness(10, 8, 0, 6) };
-        _listHost.Children.Add(hdr);
+        _listHost.Children.Add(new TextBlock { Text = "常用命令(单击运行 · 右键编辑)", FontSize = 11.5, FontWeight = FontWeight.SemiBold, Foreground = Brush("B.Text3", Colors.Gray), Margin = new Thickness(10, 8, 0, 6) });
         var wrap = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 0, 8, 8) };
         foreach (var e in top) wrap.Children.Add(Chip(e));
         _listHost.Children.Add(wrap);

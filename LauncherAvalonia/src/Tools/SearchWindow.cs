@@ -70,8 +70,8 @@ public sealed class SearchWindow : ToolWindow
         /// </summary>
         private static System.Text.Encoding? InitGbk() { try { System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance); return System.Text.Encoding.GetEncoding(936); } catch { return null; } }
         private static readonly System.Text.Encoding? Gbk = InitGbk();
-        private readonly byte[] _n1, _n2;
-        private readonly bool _ci;
+        private readonly byte[] _utf8Needle, _gbkNeedle;
+        private readonly bool _ignoreCase;
         private const int ChunkSize = 262144;     // 256 KiB
         private const long MaxScan = 16777216;    // only the first 16 MiB of the file is scanned
 
@@ -79,10 +79,10 @@ public sealed class SearchWindow : ToolWindow
         {
             // Case folding is ASCII-only, applied the same way to the needles and the file bytes,
             // so non-ASCII letters still compare exactly.
-            _ci = !caseSens;
+            _ignoreCase = !caseSens;
             var u = System.Text.Encoding.UTF8.GetBytes(keyword);
-            if (_ci) AsciiLower(u);
-            _n1 = u;
+            if (_ignoreCase) AsciiLower(u);
+            _utf8Needle = u;
             // A second needle in the GBK code page is built only for keywords with non-ASCII
             // characters, since pure ASCII encodes the same bytes in both.
             if (Gbk != null && keyword.Any(c => c > 127))
@@ -90,10 +90,10 @@ public sealed class SearchWindow : ToolWindow
                 try
                 {
                     var g = Gbk.GetBytes(keyword);
-                    if (_ci) AsciiLower(g);
+                    if (_ignoreCase) AsciiLower(g);
                     // The GBK needle is dropped when its bytes equal the UTF-8 ones, sparing a
                     // second search of every chunk.
-                    if (!g.AsSpan().SequenceEqual(u)) _n2 = g;
+                    if (!g.AsSpan().SequenceEqual(u)) _gbkNeedle = g;
                 }
                 catch { }
             }
@@ -103,7 +103,7 @@ public sealed class SearchWindow : ToolWindow
         /// An empty keyword yields no needle; callers drop the searcher then rather than let every
         /// file match.
         /// </summary>
-        public bool Valid => _n1.Length > 0;
+        public bool Valid => _utf8Needle.Length > 0;
 
         private static void AsciiLower(Span<byte> b)
         {
@@ -113,10 +113,10 @@ public sealed class SearchWindow : ToolWindow
 
         public bool Matches(string path)
         {
-            if (_n1.Length == 0) return false;
+            if (_utf8Needle.Length == 0) return false;
             // Bytes kept from the end of each chunk so a keyword split across two reads is still
             // found; it is one less than the longest needle. A 5-byte needle keeps 4 bytes.
-            var overlap = (_n2 != null ? Math.Max(_n1.Length, _n2.Length) : _n1.Length) - 1;
+            var overlap = (_gbkNeedle != null ? Math.Max(_utf8Needle.Length, _gbkNeedle.Length) : _utf8Needle.Length) - 1;
             var pool = System.Buffers.ArrayPool<byte>.Shared;
             // Rented length is ChunkSize plus overlap, because each read lands after the
             // carried-over tail at offset start and may fill a whole chunk.
@@ -146,10 +146,10 @@ public sealed class SearchWindow : ToolWindow
                     }
                     // Only the freshly read bytes are lowered; the carried tail was lowered on the
                     // previous pass and must not be touched again.
-                    if (_ci) AsciiLower(buf.AsSpan(start, n));
+                    if (_ignoreCase) AsciiLower(buf.AsSpan(start, n));
                     var span = new ReadOnlySpan<byte>(buf, 0, end);
-                    if (span.IndexOf(_n1) >= 0) return true;
-                    if (_n2 != null && span.IndexOf(_n2) >= 0) return true;
+                    if (span.IndexOf(_utf8Needle) >= 0) return true;
+                    if (_gbkNeedle != null && span.IndexOf(_gbkNeedle) >= 0) return true;
                     scanned += n;
                     // Counts new bytes only, so a match starting in the final overlap of the 16
                     // MiB limit can still be found, but bytes past it are never read.
@@ -271,8 +271,8 @@ public sealed class SearchWindow : ToolWindow
         var chkRow = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(10, 0, 10, 6) };
         foreach (var chk in new Control[] { _chkSkip, _chkNoFollow, _chkExact, _chkCase, _chkRegex, _chkContent })
         {
-            ((CheckBox)chk).Margin = new Thickness(0, 0, 14, 0);
-            ((CheckBox)chk).VerticalAlignment = VerticalAlignment.Center;
+            chk.Margin = new Thickness(0, 0, 14, 0);
+            chk.VerticalAlignment = VerticalAlignment.Center;
             chkRow.Children.Add(chk);
         }
         chkRow.Children.Add(new TextBlock { Text = "类型", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });

@@ -57,13 +57,13 @@ public sealed class StashWindow : ToolWindow
             // Changed can be raised from the liveness check that runs on a pool thread. The
             // handler posts to the UI thread before it touches the ObservableCollections or the
             // status text.
-            Dispatcher.UIThread.Post((Action)(() =>
+            Dispatcher.UIThread.Post(() =>
             {
                 Refresh();
                 // The unstashed tab is only re-enumerated while it is showing. A stash or restore
                 // elsewhere moves windows between the two lists.
                 if (_tabs.SelectedIndex == 1) RefreshUnstashed();
-            }));
+            });
         };
         // This subscribes to a static event, so the handler is kept in _onChanged, which is the
         // same delegate instance needed to detach it.
@@ -152,8 +152,8 @@ public sealed class StashWindow : ToolWindow
         var menu = new MenuFlyout();
         var reveal = new MenuItem { Header = "显示并激活(_S)" };
         reveal.Click += (_, _) => { WindowStash.ForceShow(w.Hwnd); _status.Text = "已显示并激活"; RefreshUnRow(w); };
-        var hideBoth = new MenuItem { Header = "隐藏窗口(_H)" };
-        hideBoth.Click += (_, _) => { WindowStash.HideOnly(w.Hwnd); _status.Text = "已隐藏"; RefreshUnRow(w); };
+        var hide = new MenuItem { Header = "隐藏窗口(_H)" };
+        hide.Click += (_, _) => { WindowStash.HideOnly(w.Hwnd); _status.Text = "已隐藏"; RefreshUnRow(w); };
         var top = new MenuItem { Header = w.Topmost ? "✓ 取消最前端置顶(_P)" : "设为最前端置顶(_P)" };
         // w is the snapshot taken when the menu was built, so !w.Topmost toggles relative to that
         // state. The whole list is then re-read to pick up the real flag.
@@ -163,7 +163,7 @@ public sealed class StashWindow : ToolWindow
         // tab unchanged.
         stash.Click += (_, _) => { if (WindowStash.StashHandle(w.Hwnd) != null) RefreshUnstashed(); };
         menu.Items.Add(reveal);
-        menu.Items.Add(hideBoth);
+        menu.Items.Add(hide);
         menu.Items.Add(top);
         menu.Items.Add(stash);
         menu.Items.Add(new Separator());
@@ -185,14 +185,14 @@ public sealed class StashWindow : ToolWindow
         {
             var list = WindowStash.EnumMainWindows()
                 .OrderBy(w => StateOrder(w.State)).ThenBy(w => w.Proc, StringComparer.OrdinalIgnoreCase).ToList();
-            Dispatcher.UIThread.Post((Action)(() =>
+            Dispatcher.UIThread.Post(() =>
             {
                 _unitems.Clear();
                 foreach (var x in list) _unitems.Add(x);
                 var hid = list.Count(x => x.State == WinVisualState.Hidden);
                 var off = list.Count(x => x.State == WinVisualState.OffScreen);
                 _status.Text = $"未收纳主窗口 {list.Count} 个（隐藏 {hid}🙈 · 屏外 {off}↗）";
-            }));
+            });
         });
     }
 

@@ -61,7 +61,7 @@ public static class CloudManager
         catch { /* 构建失败则不注册 */ }
     }
 
-    private static string? NE(string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
+    private static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
 
     private static IFileSystemProvider? Build(CloudAccount a)
     {
@@ -82,7 +82,7 @@ public static class CloudManager
                 string bucket = a.Get("bucket");
                 string ak = sec.GetValueOrDefault("accessKey", ""), sk = sec.GetValueOrDefault("secretKey", "");
                 if (string.IsNullOrWhiteSpace(bucket) || string.IsNullOrWhiteSpace(ak)) return null;
-                return new S3Provider(a.Id, bucket, NE(a.Get("prefix")), ak, sk, NE(a.Get("endpoint")), NE(a.Get("region")));
+                return new S3Provider(a.Id, bucket, NullIfBlank(a.Get("prefix")), ak, sk, NullIfBlank(a.Get("endpoint")), NullIfBlank(a.Get("region")));
             }
             case CloudKind.Sftp:
             {
@@ -90,8 +90,8 @@ public static class CloudManager
                 if (string.IsNullOrWhiteSpace(host)) return null;
                 _ = int.TryParse(a.Get("port", "22"), out int port);
                 return new SftpProvider(a.Id, host, port, a.Get("username"),
-                    NE(sec.GetValueOrDefault("password")), NE(sec.GetValueOrDefault("privateKey")),
-                    NE(sec.GetValueOrDefault("passphrase")), NE(a.Get("rootPath")));
+                    NullIfBlank(sec.GetValueOrDefault("password")), NullIfBlank(sec.GetValueOrDefault("privateKey")),
+                    NullIfBlank(sec.GetValueOrDefault("passphrase")), NullIfBlank(a.Get("rootPath")));
             }
             case CloudKind.AliyunDrive:
             case CloudKind.BaiduPan:
@@ -103,8 +103,8 @@ public static class CloudManager
             {
                 string remote = a.Get("remoteName");
                 if (string.IsNullOrWhiteSpace(remote)) return null;
-                _ = int.TryParse(a.Get("port", "0"), out int ffPort);
-                return new RcloneProvider(a.Id, remote, NE(a.Get("rcloneExe")), ffPort);
+                _ = int.TryParse(a.Get("port", "0"), out int rclonePort);
+                return new RcloneProvider(a.Id, remote, NullIfBlank(a.Get("rcloneExe")), rclonePort);
             }
             default: return null;
         }

@@ -227,13 +227,13 @@ public sealed class SftpProvider : IFileSystemProvider, IDisposable
         var rs = await OpenReadAsync(src, ct);
         await using (rs)
         {
-            var stStat = await StatAsync(src, ct);
-            var ws = await OpenWriteAsync(dst, stStat?.Size, ct);
+            var srcStat = await StatAsync(src, ct);
+            var ws = await OpenWriteAsync(dst, srcStat?.Size, ct);
             await using (ws)
             {
                 var buf = new byte[65536];
                 long done = 0;
-                long total = stStat?.Size ?? -1L;
+                long total = srcStat?.Size ?? -1L;
                 int n;
                 while ((n = await rs.ReadAsync(buf, ct)) > 0)
                 {
