@@ -265,7 +265,7 @@ public sealed class CloudAccountDialog : Window
         if (IsRcloneKind(k))
         {
             // rclone 能用没？
-            var found = RcloneProvider.TryFindExe((_rcExe.Text ?? "").Trim().NullIfEmpty());
+            var found = RcloneProvider.TryFindExe((_rcExe.Text ?? "").Trim().NullIfWhiteSpace());
             if (found == null)
             {
                 _hint.Foreground = Brushes.OrangeRed;
@@ -318,8 +318,8 @@ public sealed class CloudAccountDialog : Window
                 // passed as "". Endpoint and region become null when empty.
                 using var p = new S3Provider("__test__", bucket, _s3Prefix.Text?.Trim(),
                     (_s3Ak.Text ?? "").Trim(), _s3Sk.Text ?? "",
-                    (_s3Endpoint.Text ?? "").Trim().NullIfEmpty(),
-                    (_s3Region.Text ?? "").Trim().NullIfEmpty());
+                    (_s3Endpoint.Text ?? "").Trim().NullIfWhiteSpace(),
+                    (_s3Region.Text ?? "").Trim().NullIfWhiteSpace());
                 var items = await p.ListAsync("/");
                 _hint.Foreground = Brushes.SeaGreen; _hint.Text = $"✓ 连接成功，桶内 {items.Count} 项";
             }
@@ -331,8 +331,8 @@ public sealed class CloudAccountDialog : Window
                 // and passphrase become null for the provider.
                 int.TryParse((_sPort.Text ?? "22").Trim(), out var port);
                 using var p = new SftpProvider("__test__", host, port, (_sUser.Text ?? "").Trim(),
-                    _sPass.Text?.NullIfEmpty(), _sKey.Text?.NullIfEmpty(), _sPhrase.Text?.NullIfEmpty(),
-                    (_sRoot.Text ?? "").Trim().NullIfEmpty());
+                    _sPass.Text?.NullIfWhiteSpace(), _sKey.Text?.NullIfWhiteSpace(), _sPhrase.Text?.NullIfWhiteSpace(),
+                    (_sRoot.Text ?? "").Trim().NullIfWhiteSpace());
                 var items = await p.ListAsync("/");
                 _hint.Foreground = Brushes.SeaGreen; _hint.Text = $"✓ 连接成功，根目录 {items.Count} 项";
             }
@@ -342,7 +342,7 @@ public sealed class CloudAccountDialog : Window
                 if (remote.Length == 0) { _hint.Foreground = Brushes.OrangeRed; _hint.Text = "⚠ 请先填写 Remote 名"; return; }
                 // The executable is looked up again at test time, because the hint's earlier check
                 // may be stale.
-                var exe = RcloneProvider.TryFindExe((_rcExe.Text ?? "").Trim().NullIfEmpty());
+                var exe = RcloneProvider.TryFindExe((_rcExe.Text ?? "").Trim().NullIfWhiteSpace());
                 if (exe == null) { _hint.Foreground = Brushes.OrangeRed; _hint.Text = "✗ 没找到 rclone 可执行文件。请在「rclone路径」填写完整路径，或把 rclone 放进 releases/ 目录 / 加入 PATH。"; return; }
                 using var p = new RcloneProvider("__test__", remote, exe);
                 var items = await p.ListAsync("/");

@@ -364,7 +364,7 @@ public static class DataDirectoryService
     {
         try
         {
-            return string.Equals(Path.GetPathRoot(path), Path.TrimEndingDirectorySeparator(path), PathComparer);
+            return string.Equals(Path.GetPathRoot(path), Path.TrimEndingDirectorySeparator(path), PathComparison);
         }
         catch
         {
@@ -386,7 +386,7 @@ public static class DataDirectoryService
         }
     }
 
-    private static StringComparison PathComparer =>
+    private static StringComparison PathComparison =>
         OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
     private static bool SamePath(string a, string b)
@@ -394,13 +394,13 @@ public static class DataDirectoryService
         if (string.IsNullOrWhiteSpace(a) || string.IsNullOrWhiteSpace(b)) return false;
         try
         {
-            return string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), PathComparer);
+            return string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), PathComparison);
         }
         catch
         {
             // If either path cannot be resolved, the raw strings are compared with the platform's
             // case rule.
-            return string.Equals(a, b, PathComparer);
+            return string.Equals(a, b, PathComparison);
         }
     }
 
@@ -413,8 +413,8 @@ public static class DataDirectoryService
             if (SamePath(parent, child)) return true;
             // The separator is appended so a sibling with a shared prefix does not count as
             // inside. For example, "/data/app2" is not within "/data/app".
-            if (child.StartsWith(parent + Path.DirectorySeparatorChar, PathComparer)) return true;
-            return child.StartsWith(parent + Path.AltDirectorySeparatorChar, PathComparer);
+            if (child.StartsWith(parent + Path.DirectorySeparatorChar, PathComparison)) return true;
+            return child.StartsWith(parent + Path.AltDirectorySeparatorChar, PathComparison);
         }
         catch
         {
@@ -624,7 +624,7 @@ public static class DataDirectoryService
         var conflicted = new List<string>();
         // Folders are deduplicated with the platform's case rule so the same folder is not merged
         // twice.
-        foreach (var dir in LegacyDataDirectories.Distinct(StringComparerFromPath()))
+        foreach (var dir in LegacyDataDirectories.Distinct(PathStringComparer()))
         {
             // A legacy folder inside or around the old root was already copied by the main copy
             // and is skipped.
@@ -669,7 +669,7 @@ public static class DataDirectoryService
         return new LegacyCopyResult(cleanup, conflicted);
     }
 
-    private static StringComparer StringComparerFromPath() =>
+    private static StringComparer PathStringComparer() =>
         OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
 
     private static bool HashesEqual(string a, string b)

@@ -229,12 +229,11 @@ public sealed class FileChooserWindow : Window
         footer = new StackPanel { Margin = new Thickness(10, 6, 10, 10) };
         footer.Children.Add(nameRow);
         footer.Children.Add(bot);
-        var footerHost = footer;
         DockPanel.SetDock(toolbar, Dock.Top);
-        DockPanel.SetDock(footerHost, Dock.Bottom);
+        DockPanel.SetDock(footer, Dock.Bottom);
         var root = new DockPanel();
         root.Children.Add(toolbar);
-        root.Children.Add(footerHost);
+        root.Children.Add(footer);
         root.Children.Add(body);
         Content = root;
 
@@ -561,7 +560,7 @@ public sealed class FileChooserWindow : Window
                 var iv = IconOnlyView();
                 var wrapIcons = new WrapPanel();
                 foreach (var r in rows)
-                    wrapIcons.Children.Add(SpecialTileV(r, iv));
+                    wrapIcons.Children.Add(SpecialTileForView(r, iv));
                 host.Children.Add(wrapIcons);
             }
             else if (details)
@@ -603,8 +602,8 @@ public sealed class FileChooserWindow : Window
             Avalonia.Media.Color.Parse("#d8ecfd")));
     }
 
-    private Control SpecialTile(Row r) => SpecialTileV(r, _view);
-    private Control SpecialTileV(Row r, FileView v) => v switch
+    private Control SpecialTile(Row r) => SpecialTileForView(r, _view);
+    private Control SpecialTileForView(Row r, FileView v) => v switch
     {
         FileView.Large => SpecialVTile(r, 48, 112, 120, 2, 12.5),
         FileView.Medium => SpecialVTile(r, 40, 84, 98, 2, 12),
@@ -681,7 +680,7 @@ public sealed class FileChooserWindow : Window
     private Control SpecialVTile(Row r, double icon, double cellW, double cellH, int maxLines, double font)
     {
         var iconC = RowIcon(r, icon) is { } src
-            ? (Control)new Image { Source = src, Width = icon, Height = icon, Stretch = Stretch.Uniform }
+            ? new Image { Source = src, Width = icon, Height = icon, Stretch = Stretch.Uniform }
             : GlyphIcon.Make(r.IsDir ? 0xE8B7 : 0xE7C3, icon * 0.85, Res("B.Text2", Brushes.Gray));
         var name = new TextBlock
         {
@@ -705,7 +704,7 @@ public sealed class FileChooserWindow : Window
     private Control SpecialHTile(Row r, double icon, double w, double h, double font)
     {
         var iconC = RowIcon(r, icon) is { } src
-            ? (Control)new Image
+            ? new Image
             {
                 Source = src, Width = icon, Height = icon, Stretch = Stretch.Uniform,
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
@@ -991,9 +990,8 @@ public sealed class FileChooserWindow : Window
             if (list.Count == 0) { top.Items.Add(new Avalonia.Controls.MenuItem { Header = "(无可用程序)", IsEnabled = false }); }
             else foreach (var a in list)
             {
-                var app = a;
                 var mi = new Avalonia.Controls.MenuItem { Header = a.DisplayName };
-                mi.Click += (_, _) => { try { LauncherAvalonia.Platform.FileAssociations.Current.Launch(app, path); } catch { } };
+                mi.Click += (_, _) => { try { LauncherAvalonia.Platform.FileAssociations.Current.Launch(a, path); } catch { } };
                 top.Items.Add(mi);
             }
             top.Items.Add(new Avalonia.Controls.Separator());
@@ -1096,14 +1094,13 @@ public sealed class FileChooserWindow : Window
             var zip = Path.Combine(parent, baseName + ".zip");
             // Collisions get numbered names: "a.zip", then "a (2).zip", "a (3).zip".
             int n = 2; while (File.Exists(zip)) zip = Path.Combine(parent, $"{baseName} ({n++}).zip");
-            var src = fullPath;
             bool isDir = Directory.Exists(fullPath);
             await Task.Run(() =>
             {
                 using var archive = System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create);
                 if (isDir)
                 {
-                    var root = src.TrimEnd('\\', '/');
+                    var root = fullPath.TrimEnd('\\', '/');
                     foreach (var f in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
                     {
                         var rel = Path.GetRelativePath(root, f);
@@ -1112,7 +1109,7 @@ public sealed class FileChooserWindow : Window
                     }
                 }
                 else
-                    System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(archive, src, Path.GetFileName(src));
+                    System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(archive, fullPath, Path.GetFileName(fullPath));
             });
             Reload(Path.GetFileName(zip));
         }
@@ -1122,9 +1119,9 @@ public sealed class FileChooserWindow : Window
     /// 属性: 非模态窗口（可开多个）
     private void ShowProps(System.Collections.Generic.IReadOnlyList<string> paths)
     {
-        var ok = paths.Where(p => !string.IsNullOrEmpty(p)).ToList();
-        if (ok.Count == 0) return;
-        new LauncherAvalonia.Tools.PropertiesWindow(ok, null).Show();
+        var validPaths = paths.Where(p => !string.IsNullOrEmpty(p)).ToList();
+        if (validPaths.Count == 0) return;
+        new LauncherAvalonia.Tools.PropertiesWindow(validPaths, null).Show();
     }
 
     private Task<string?> PromptAsync(string title, string initial)

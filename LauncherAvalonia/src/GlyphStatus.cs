@@ -89,7 +89,7 @@ public sealed class GlyphStatus : ContentControl
         int glyph = 0;
         if (text.Length > 0)
         {
-            var mapped = text[0] switch
+            glyph = text[0] switch
             {
                 '✓' => 0xE73E,
                 '✗' => 0xE711,
@@ -97,7 +97,6 @@ public sealed class GlyphStatus : ContentControl
                 '☁' => 0xE8B1,
                 _ => 0
             };
-            glyph = mapped;
             if (glyph != 0)
             {
                 // For example "✓ Saved" shows the glyph beside "Saved".

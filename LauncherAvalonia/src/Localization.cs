@@ -223,10 +223,8 @@ public static class Localization
         Dictionary<string, string> map)
     {
         var prefixes = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var (sourceText, translatedValue) in map)
+        foreach (var (source, translated) in map)
         {
-            var source = sourceText;
-            var translated = translatedValue;
             if (string.IsNullOrEmpty(source) || string.IsNullOrEmpty(translated))
             {
                 continue;
@@ -276,10 +274,8 @@ public static class Localization
     {
         var templates = new List<TranslationTemplate>();
         var token = new Regex(@"\{[^{}]+\}", RegexOptions.CultureInvariant);
-        foreach (var (sourceText, translatedValue) in map)
+        foreach (var (source, translated) in map)
         {
-            var source = sourceText;
-            var translated = translatedValue;
             if (string.IsNullOrEmpty(source) ||
                 string.IsNullOrEmpty(translated) ||
                 !source.Contains('{'))

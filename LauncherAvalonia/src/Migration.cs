@@ -14,16 +14,16 @@ namespace LauncherAvalonia;
 /// </summary>
 public static class Migration
 {
-    static string Roaming => DataDirectoryService.Root;
+    static string DataRoot => DataDirectoryService.Root;
     static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
-    static string Marker => Path.Combine(Roaming, ".migrated-from-old");
+    static string Marker => Path.Combine(DataRoot, ".migrated-from-old");
     static bool knowledgeIncomplete;
 
     public static void RunOnce()
     {
         try
         {
-            Directory.CreateDirectory(Roaming);
+            Directory.CreateDirectory(DataRoot);
             // The marker is written only after both imports return, so a crash mid-import retries
             // the whole migration next launch; each import skips its own existing target, so a
             // retry does not overwrite.
@@ -111,8 +111,7 @@ public static class Migration
         OldConfig? old;
         try
         {
-            var json = File.ReadAllText(cfgPath);
-            old = JsonSerializer.Deserialize<OldConfig>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            old = JsonSerializer.Deserialize<OldConfig>(File.ReadAllText(cfgPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
         }
         catch { return 0; }
         // A file containing the JSON literal null deserializes to null rather than throwing.
@@ -162,7 +161,7 @@ public static class Migration
 
     static int ImportSettings(OldConfig old)
     {
-        string target = Path.Combine(Roaming, "filemanager.json");
+        string target = Path.Combine(DataRoot, "filemanager.json");
         if (File.Exists(target)) return 0; // 新版已有自己的设置就不覆盖
         var s = new AppSettings();
         if (old.FileFavorites != null)
@@ -198,7 +197,7 @@ public static class Migration
 
     static int ImportNotes(OldConfig old)
     {
-        string target = Path.Combine(Roaming, "notes.json");
+        string target = Path.Combine(DataRoot, "notes.json");
         // An empty note list writes nothing, so the new version keeps creating its own default
         // store.
         if (File.Exists(target) || old.Notes == null || old.Notes.Count == 0) return 0;
@@ -221,7 +220,7 @@ public static class Migration
 
     static int ImportRun(OldConfig old)
     {
-        string target = Path.Combine(Roaming, "run.json");
+        string target = Path.Combine(DataRoot, "run.json");
         if (File.Exists(target) || old.SavedCommands == null || old.SavedCommands.Count == 0) return 0;
         // Duplicates differing only in case collapse to the first seen, and at most 50 survive;
         // e.g. 80 commands with 10 repeats keep the first 50 distinct.

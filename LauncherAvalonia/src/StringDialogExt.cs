@@ -6,7 +6,7 @@ namespace LauncherAvalonia
         /// Whitespace-only input becomes null; any other input is returned untrimmed, spaces
         /// included.
         /// </summary>
-        public static string? NullIfEmpty(this string? s) =>
+        public static string? NullIfWhiteSpace(this string? s) =>
             string.IsNullOrWhiteSpace(s) ? null : s;
     }
 }

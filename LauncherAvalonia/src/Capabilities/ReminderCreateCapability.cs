@@ -84,11 +84,11 @@ public sealed class ReminderCreateCapability : Capability
         var reminder = new Reminder
         {
             Title = title,
-            Body = NullIfEmpty(GetStr(args, "body")),
+            Body = NullIfWhiteSpace(GetStr(args, "body")),
             TriggerAtUtc = at,
             Repeat = ParseRepeat(args, at),
             Scope = scope,
-            Sound = NullIfEmpty(GetStr(args, "sound")),
+            Sound = NullIfWhiteSpace(GetStr(args, "sound")),
             CreatedBy = ReminderSource.AI,
         };
         ReminderService.Create(reminder);
@@ -178,7 +178,7 @@ public sealed class ReminderCreateCapability : Capability
         return false;
     }
 
-    private static string? NullIfEmpty(string s) => string.IsNullOrWhiteSpace(s) ? null : s;
+    private static string? NullIfWhiteSpace(string s) => string.IsNullOrWhiteSpace(s) ? null : s;
     private static Task<CapabilityResult> Ok(string s) => Task.FromResult(CapabilityResult.Text(s));
     private static Task<CapabilityResult> Err(string s) => Task.FromResult(CapabilityResult.Error(s));
 }

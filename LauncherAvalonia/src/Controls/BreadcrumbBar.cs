@@ -56,8 +56,7 @@ public sealed class BreadcrumbBar : Border
         _sugPopup = new Popup { PlacementTarget = this, Placement = PlacementMode.BottomEdgeAlignedLeft, IsLightDismissEnabled = false,
             Child = new Border { Background = CtrlUtil.Res("B.Surface", Brushes.White), BorderBrush = CtrlUtil.Res("B.Border", Brushes.Gainsboro),
                 BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4), Child = _sugList } };
-        var host = new Panel { Children = { _crumbs, _addrEdit, _sugPopup } };
-        _inner = host;
+        _inner = new Panel { Children = { _crumbs, _addrEdit, _sugPopup } };
         Height = 30; CornerRadius = new CornerRadius(6);
         Background = CtrlUtil.Res("B.Surface", Brushes.White);
         BorderBrush = CtrlUtil.Res("B.BorderStrong", Brushes.Gray);
@@ -94,8 +93,7 @@ public sealed class BreadcrumbBar : Border
         {
             var (name, full) = parts[i];
             var b = new Button { Content = name, Classes = { "crumb" }, Height = 26, Cursor = _hand };
-            string cap = full;
-            b.Click += (_, _) => NavigateRequested?.Invoke(cap);
+            b.Click += (_, _) => NavigateRequested?.Invoke(full);
             _crumbs.Children.Add(b);
             if (i < parts.Count - 1)
             {
@@ -122,9 +120,8 @@ public sealed class BreadcrumbBar : Border
         if (drives.Count == 0) mf.Items.Add(new MenuItem { Header = "(无驱动器)", IsEnabled = false });
         foreach (var (label, root) in drives)
         {
-            string cap = root;
             var mi = new MenuItem { Header = label };
-            mi.Click += (_, _) => NavigateRequested?.Invoke(cap);
+            mi.Click += (_, _) => NavigateRequested?.Invoke(root);
             mf.Items.Add(mi);
         }
         mf.ShowAt(anchor);
@@ -149,11 +146,10 @@ public sealed class BreadcrumbBar : Border
         var cur = current?.TrimEnd('\\', '/');
         foreach (var dir in subs)
         {
-            string cap = dir;
             var mi = new MenuItem { Header = System.IO.Path.GetFileName(dir) };
             // 加粗标出当前文件夹
             if (cur is not null && string.Equals(dir.TrimEnd('\\', '/'), cur, StringComparison.OrdinalIgnoreCase)) mi.FontWeight = FontWeight.Bold;
-            mi.Click += (_, _) => NavigateRequested?.Invoke(cap);
+            mi.Click += (_, _) => NavigateRequested?.Invoke(dir);
             mf.Items.Add(mi);
         }
         mf.ShowAt(anchor);

@@ -159,9 +159,9 @@ namespace LauncherAvalonia.Controls
                             // Redirected client drives show up as \\tsclient\X; the last segment
                             // becomes the drive letter in the title, e.g. \\tsclient\C gives "远程桌面
                             // (C:)".
-                            bool tstc = unc.ToLowerInvariant().Contains(@"\tsclient\");
+                            bool isTsClient = unc.ToLowerInvariant().Contains(@"\tsclient\");
                             string lastSeg = unc[(unc.LastIndexOf('\\') + 1)..];
-                            string title = tstc
+                            string title = isTsClient
                                 ? ($"远程桌面 ({lastSeg}:)")
                                 : unc;
                             list.Add((title, unc));
@@ -194,22 +194,22 @@ namespace LauncherAvalonia.Controls
                         showName = Path.GetFileName(n) is { Length: > 0 } f ? f : p;
                     else
                         showName = storedName;
-                    Gfs(showName, p, ref res, seen);
+                    AddExistingFolder(showName, p, ref res, seen);
                 }
                 return res;
             }
             string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            Gfs("主目录", home, ref res, seen);
-            Gfs("桌面", Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), ref res, seen);
-            Gfs("文档", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), ref res, seen);
-            Gfs("图片", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), ref res, seen);
-            // Downloads has no SpecialFolder value here, so it is built from the home folder; Gfs
+            AddExistingFolder("主目录", home, ref res, seen);
+            AddExistingFolder("桌面", Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), ref res, seen);
+            AddExistingFolder("文档", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), ref res, seen);
+            AddExistingFolder("图片", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), ref res, seen);
+            // Downloads has no SpecialFolder value here, so it is built from the home folder; AddExistingFolder
             // skips it when it does not exist.
-            Gfs("下载", string.IsNullOrEmpty(home) ? null : Path.Combine(home, "Downloads"), ref res, seen);
+            AddExistingFolder("下载", string.IsNullOrEmpty(home) ? null : Path.Combine(home, "Downloads"), ref res, seen);
             return res;
         }
 
-        private static void Gfs(string name, string? path, ref List<(string Title, string Path)> res, HashSet<string> seen) {
+        private static void AddExistingFolder(string name, string? path, ref List<(string Title, string Path)> res, HashSet<string> seen) {
             if (string.IsNullOrEmpty(path) || !Directory.Exists(path)) return;
             // The first entry for a path wins, compared without regard to case and trailing
             // separators, so a Desktop folder that resolves to the home folder is not listed

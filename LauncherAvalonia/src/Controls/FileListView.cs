@@ -130,8 +130,7 @@ public sealed class FileListView : UserControl
     // Blank-space right-click via MenuProvider(null).
     void PopMenu(object? item, Control anchor)
     {
-        var flyout = MenuProvider?.Invoke(item);
-        flyout?.ShowAt(anchor, true);
+        MenuProvider?.Invoke(item)?.ShowAt(anchor, true);
     }
 
     static SortKey ColToKey(int col) => col switch { 1 => SortKey.Date, 2 => SortKey.Type, 3 => SortKey.Size, _ => SortKey.Name };
@@ -259,8 +258,7 @@ public sealed class FileListView : UserControl
         var img = _iconImage?.Invoke(it, size);
         if (img != null)
         {
-            var image = new Image { Source = img, Width = size, Height = size, Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center };
-            return image;
+            return new Image { Source = img, Width = size, Height = size, Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center };
         }
         return CtrlUtil.Icon(_iconGlyph(it), size, IconBrush(it));
     }

@@ -39,8 +39,7 @@ public sealed class Recurrence
             case RepeatKind.Every:
                 // An interval of zero or less counts as one minute, so the next time always moves
                 // forward.
-                var mins = Math.Max(1, IntervalMinutes);
-                return firedLocal.AddMinutes(mins);
+                return firedLocal.AddMinutes(Math.Max(1, IntervalMinutes));
 
             case RepeatKind.Daily:
             {
