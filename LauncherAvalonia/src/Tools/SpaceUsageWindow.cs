@@ -197,7 +197,6 @@ public sealed class SpaceUsageWindow : ToolWindow
             if (e.PropertyName is nameof(SpaceNode.Name) or nameof(SpaceNode.SizeText) or nameof(SpaceNode.PercentText))
                 Avalonia.Threading.Dispatcher.UIThread.Post(() => name.Text = node.Name);
         };
-        node.PropertyChanged += onName;
         var icon = GlyphIcon.Make(node.IsDirectory ? 0xE8B7 : 0xE8A5, 15, Brush("B.Text2", Colors.Gray));
         var first = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, VerticalAlignment = VerticalAlignment.Center };
         first.Children.Add(icon);
@@ -212,7 +211,6 @@ public sealed class SpaceUsageWindow : ToolWindow
             if (e.PropertyName == nameof(SpaceNode.FileCountText)) Avalonia.Threading.Dispatcher.UIThread.Post(() => files.Text = node.FileCountText);
             if (e.PropertyName == nameof(SpaceNode.PercentText)) Avalonia.Threading.Dispatcher.UIThread.Post(() => percent.Text = node.PercentText);
         };
-        node.PropertyChanged += onValues;
 
         var row = new Grid
         {
@@ -256,8 +254,6 @@ public sealed class SpaceUsageWindow : ToolWindow
         };
         border.AttachedToVisualTree += (_, _) =>
         {
-            node.PropertyChanged -= onName;
-            node.PropertyChanged -= onValues;
             node.PropertyChanged += onName;
             node.PropertyChanged += onValues;
             name.Text = node.Name;
