@@ -52,6 +52,7 @@ public sealed class SftpProvider : IFileSystemProvider, IDisposable
             if (_client?.IsConnected == true) return _client;
             _client?.Dispose();
             _client = BuildClient();
+            _client.HostKeyReceived += (_, e) => e.CanTrust = IsKnownHostKey(_host, _port, e.HostKeyName, e.HostKey);
             await Task.Run(() => _client.Connect(), ct);
             return _client;
         }
@@ -155,6 +156,52 @@ public sealed class SftpProvider : IFileSystemProvider, IDisposable
         if (path == "~") return home;
         if (path.StartsWith("~/") || path.StartsWith("~\\")) return Path.Combine(home, path[2..]);
         return path;
+    }
+
+    /// <summary>
+    /// Checks the server's key against ~/.ssh/known_hosts the way OpenSSH's "accept-new" does: a
+    /// listed key is trusted, another key of the same type for this host is refused, and a host
+    /// with no key of that type yet is added to the file and trusted.
+    /// </summary>
+    private static bool IsKnownHostKey(string host, int port, string keyType, byte[] key)
+    {
+        var name = port == 22 ? host.ToLowerInvariant() : $"[{host.ToLowerInvariant()}]:{port}";
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "known_hosts");
+        var text = File.Exists(file) ? File.ReadAllText(file) : "";
+        var blob = Convert.ToBase64String(key);
+        bool otherKey = false;
+        foreach (var line in text.Split('\n'))
+        {
+            // "hosts keytype base64 [comment]"; marker lines (@cert-authority, @revoked) are not read.
+            var f = line.Trim().Split((char[])[' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
+            if (f.Length < 3 || f[0].StartsWith('#') || f[0].StartsWith('@') || f[1] != keyType || !KnownHostsEntryMatches(f[0], name)) continue;
+            if (f[2] == blob) return true;
+            otherKey = true;
+        }
+        if (otherKey) return false;
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.AppendAllText(file, (text.Length > 0 && !text.EndsWith('\n') ? "\n" : "") + $"{name} {keyType} {blob}\n");
+        }
+        catch { /* like ssh, a known_hosts that cannot be written does not stop the connection */ }
+        return true;
+    }
+
+    /// <summary>A known_hosts host field: comma-separated patterns, or "|1|salt|hash" (HMAC-SHA1 of the name).</summary>
+    private static bool KnownHostsEntryMatches(string hosts, string name)
+    {
+        var hashed = hosts.Split('|');
+        if (hosts.StartsWith("|1|") && hashed.Length == 4)
+        {
+            try
+            {
+                using var hmac = new System.Security.Cryptography.HMACSHA1(Convert.FromBase64String(hashed[2]));
+                return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(name))) == hashed[3];
+            }
+            catch (FormatException) { return false; }
+        }
+        return hosts.Split(',').Any(pat => MatchHostPattern(pat, name));
     }
 
     private string ToRemote(string backendPath)

@@ -88,6 +88,12 @@ public class ProviderTests
         var ssh = Servers.Sftp;
         using var sftp = new SftpProvider("sf", "127.0.0.1", ssh.Port, ssh.User, null, ssh.OtherKey, null, "/");
         await Assert.ThrowsAsync<SshAuthenticationException>(() => sftp.ListAsync("/"));
+        // A server whose key is not the one known_hosts holds for that name is refused before the login.
+        byte[] otherKey = [0, 0, 0, 11, .. Encoding.ASCII.GetBytes("ssh-ed25519"), 0, 0, 0, 32, .. new byte[32]];
+        File.AppendAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, ".ssh", "known_hosts"),
+            $"[localhost]:{ssh.Port} ssh-ed25519 {Convert.ToBase64String(otherKey)}\n");
+        using var impostor = new SftpProvider("sf", "localhost", ssh.Port, ssh.User, null, ssh.Key, null, "/");
+        await Assert.ThrowsAsync<SshConnectionException>(() => impostor.ListAsync("/"));
         using var dav = new WebDavProvider("dav", Servers.WebDav.Url, "u", "wrong", null);
         var ex = await Assert.ThrowsAsync<VfsException>(() => dav.ListAsync("/"));
         Assert.Contains("401", ex.Message);
