@@ -358,24 +358,11 @@ public sealed class CloudAccountDialog : Window
 
     private void Save()
     {
-        // Validation stops at the first empty required field. Fields written to _editing before
-        // that return stay changed on the instance, but ResultAccount remains null.
+        // Validation stops at the first empty required field, before anything is written to
+        // _editing, so a cancelled edit leaves the caller's account as it was.
         var name = (_name.Text ?? "").Trim();
         if (name.Length == 0) { _hint.Text = "⚠ 请填写名称"; _hint.Foreground = Brushes.OrangeRed; return; }
         var kind = CurrentKind;
-
-        // 编辑模式：_editing 是同一个实例（Id 已经在构造函数里设好），这里直接覆写字段
-        _editing!.DisplayName = name;
-        _editing.Kind = kind;
-        // ---- 本地缓存字段 ----
-        _editing.CacheEnabled = _cacheOn.IsChecked == true;
-        // The combo index is clamped the same way as CurrentKind.
-        _editing.CacheLevel = Levels[Math.Max(0, _cacheLevel.SelectedIndex)].level;
-        // A value that is empty, not a number, zero or negative keeps the account's previous
-        // CacheSizeMB. For a new account that is CloudAccount's own default.
-        if (int.TryParse((_cacheMB.Text ?? "").Trim(), out var mb) && mb > 0) _editing.CacheSizeMB = mb;
-        // 自动同步修改开关
-        _editing.AutoSync = _autoSync.IsChecked == true;
 
         // Secrets go back to the caller separately from Config, which holds only non-secret
         // settings. Empty secret boxes are still written as "", so an edit can clear a stored
@@ -424,6 +411,19 @@ public sealed class CloudAccountDialog : Window
             _editing.Config["remoteName"] = remote;
             SetOrRemove("rcloneExe", _rcExe.Text);
         }
+
+        // 编辑模式：_editing 是同一个实例（Id 已经在构造函数里设好），这里直接覆写字段
+        _editing!.DisplayName = name;
+        _editing.Kind = kind;
+        // ---- 本地缓存字段 ----
+        _editing.CacheEnabled = _cacheOn.IsChecked == true;
+        // The combo index is clamped the same way as CurrentKind.
+        _editing.CacheLevel = Levels[Math.Max(0, _cacheLevel.SelectedIndex)].level;
+        // A value that is empty, not a number, zero or negative keeps the account's previous
+        // CacheSizeMB. For a new account that is CloudAccount's own default.
+        if (int.TryParse((_cacheMB.Text ?? "").Trim(), out var mb) && mb > 0) _editing.CacheSizeMB = mb;
+        // 自动同步修改开关
+        _editing.AutoSync = _autoSync.IsChecked == true;
 
         // ResultAccount is set only on a successful save. Cancelling or closing the window leaves
         // both results null, which tells the caller nothing was saved.

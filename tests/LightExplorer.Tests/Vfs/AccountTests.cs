@@ -1,3 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using LauncherAvalonia;
 using LauncherAvalonia.Vfs;
 
 namespace LightExplorer.Tests.Vfs;
@@ -31,6 +36,20 @@ public class AccountTests
         Assert.False(CloudManager.IsReady(a.Id));
         Assert.Empty(CredentialStore.Get(a.Id));
         Assert.DoesNotContain(CloudAccounts.Load(), x => x.Id == a.Id);
+    }
+
+    [AvaloniaFact]
+    public void AnEditThatFailsToSaveLeavesTheAccountAsItWas()
+    {
+        var a = new CloudAccount { Kind = CloudKind.WebDav, DisplayName = "dav", Config = { ["url"] = "http://127.0.0.1:9/" } };
+        var dlg = new CloudAccountDialog(a);
+        dlg.Show();
+        dlg.GetLogicalDescendants().OfType<TextBox>().First(t => t.Text == "dav").Text = "renamed";
+        dlg.GetLogicalDescendants().OfType<ComboBox>().First().SelectedIndex = 2;   // S3, with no bucket
+        dlg.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, "保存")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Null(dlg.ResultAccount);
+        dlg.Close();
+        Assert.Equal(("dav", CloudKind.WebDav), (a.DisplayName, a.Kind));
     }
 
     [Fact]
