@@ -328,6 +328,8 @@ public partial class MainWindow : Window, INativeFileOps
             using var zip = ZipFile.Open(archivePath, ZipArchiveMode.Update);
             if (zip.Entries.Any(e => e.FullName.Equals(entryName, StringComparison.OrdinalIgnoreCase))) throw new IOException("同名项目已存在");
             zip.CreateEntry(entryName);
+            // The archive is written when it is disposed, so only a finished write counts as committed.
+            zip.Dispose();
             committed = true;
         }
         finally
