@@ -354,6 +354,8 @@ public sealed class FileChooserWindow : Window
 
     private void Reload(string? selectName)
     {
+        // A special page has no folder to list; a refresh or filter change redraws the page.
+        if (_dir is SentinelThisPc or SentinelQuickAccess) { Navigate(_dir, false); return; }
         _crumb.CurrentPath = _dir;
         _sidebar.SelectedPath = _dir;
         _nameBox.CurrentDir = _dir;
@@ -437,10 +439,10 @@ public sealed class FileChooserWindow : Window
         // The continuation runs on the UI synchronization context because it touches controls;
         // t.Result rethrows if the enumeration failed, and that fault stays inside the
         // continuation.
-        Task.Run(() => CtrlUtil.NetworkAndRdpLocations()).ContinueWith(t =>
+        Task.Run(() => TagType(SpecialRows(CtrlUtil.NetworkAndRdpLocations()), "网络位置")).ContinueWith(t =>
         {
             if (tok != _specialToken) return;
-            var net = TagType(SpecialRows(t.Result), "网络位置");
+            var net = t.Result;
             if (net.Count == 0) return; // 空网络不出分组标题
             // The same groups list is reused and the whole page re-rendered with the network group
             // appended after the drives.
@@ -1337,9 +1339,12 @@ public sealed class FileChooserWindow : Window
             case Mode.PickFolder:
                 // Without a selected folder, confirming picks the current directory.
                 _result = (_selected is { IsDir: true } s) ? s.FullPath : _dir;
+                // A special page is no folder, so confirming there picks nothing.
+                if (_result is SentinelThisPc or SentinelQuickAccess) _result = null;
                 break;
             case Mode.OpenFile:
-                if (_selected is { IsDir: false } f) _result = f.FullPath;
+                // The clicked file counts only while the box still holds its name; a typed name wins.
+                if (_selected is { IsDir: false } f && _nameBox.Text == f.Name) _result = f.FullPath;
                 else
                 {
                     var t = (_nameBox.Text ?? "").Trim();
@@ -1377,7 +1382,8 @@ public sealed class FileChooserWindow : Window
                 break;
             case Mode.SaveFile:
                 var nm = (_nameBox.Text ?? "").Trim();
-                if (nm.Length == 0) return;
+                // A relative name needs a folder, which a special page is not.
+                if (nm.Length == 0 || (!Path.IsPathRooted(nm) && _dir is SentinelThisPc or SentinelQuickAccess)) return;
                 // Save returns the path whether or not the file exists; relative names are placed
                 // in the current directory and no extension is added.
                 _result = Path.IsPathRooted(nm) ? nm : Path.Combine(_dir, nm);

@@ -60,6 +60,18 @@ public sealed class FileChooserTests : IDisposable
         Push(dlg, Find<Button>(dlg, b => b.Classes.Contains("new")).Content!.ToString()!);
     }
 
+    static void Click(Window w, Visual target)
+    {
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+        var p = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(p, MouseButton.Left);
+        w.MouseUp(p, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    static void ShowThisPc(Window dlg) => Click(dlg, Find<TextBlock>(Find<PlacesSidebar>(dlg), t => t.Text == "此电脑"));
+
     static void Key(Window w, PhysicalKey key, RawInputModifiers mods = RawInputModifiers.None)
     {
         w.KeyPressQwerty(key, mods);
@@ -97,7 +109,15 @@ public sealed class FileChooserTests : IDisposable
         Assert.Equal(Path.Combine(_tmp.Path, "a"), await pick);
 
         var cancelled = FileChooserWindow.PickFolderAsync(_owner, "pick", _tmp.Path);
-        Push(Dialog(), "取消");
+        dlg = Dialog();
+        // 此电脑 is a page, not a folder: a refresh keeps the page, and confirming there picks nothing.
+        var blankMenu = Find<FileListView>(dlg).MenuProvider!;
+        ShowThisPc(dlg);
+        ClickMenu(((MenuFlyout)blankMenu(null)!).Items, "刷新(_R)");
+        Find<TextBlock>(dlg, t => t.Text == "驱动器");
+        Push(dlg, "选择文件夹");
+        Assert.False(cancelled.IsCompleted);
+        Push(dlg, "取消");
         Assert.Null(await cancelled);
     }
 
@@ -105,7 +125,15 @@ public sealed class FileChooserTests : IDisposable
     public async Task SaveReturnsTheTypedNameInTheCurrentFolderAsIs()
     {
         var save = FileChooserWindow.SaveFileAsync(_owner, "save", "shot", [".png", ".jpg"], _tmp.Path);
-        TypeName(Dialog(), "old");
+        var dlg = Dialog();
+        // A bare name has no folder to go into on 此电脑.
+        ShowThisPc(dlg);
+        TypeName(dlg, "old");
+        Assert.False(save.IsCompleted);
+        Key(dlg, PhysicalKey.L, RawInputModifiers.Control);
+        dlg.KeyTextInput(_tmp.Path);
+        Key(dlg, PhysicalKey.Enter);
+        TypeName(dlg, "old");
         Assert.Equal(Path.Combine(_tmp.Path, "old"), await save);
     }
 
@@ -115,6 +143,9 @@ public sealed class FileChooserTests : IDisposable
         var open = FileChooserWindow.OpenFileAsync(_owner, "open", [".txt"], _tmp.Path);
         var dlg = Dialog();
         Assert.Equal(["a", "a.txt", "C.TXT"], Names(dlg));
+        // A name typed after a click wins over the clicked file.
+        Click(dlg, Find<TextBlock>(Find<FileListView>(dlg), t => t.Text == "a.txt"));
+        Assert.Equal("a.txt", Find<FileNameBox>(dlg).Text);
         TypeName(dlg, "*.md;*.png");
         Assert.Equal(["a", "b.md", "old.png"], Names(dlg));
         Find<ComboBox>(dlg).SelectedIndex = 1;
